@@ -1,0 +1,1 @@
+using Yarp.ReverseProxy.Configuration;namespace SNIAndYarp.Models{public class DomainConfiguration{public string Id{get;set;}public ClusterConfig ClusterConfig{get;set;}public RouteConfig RouteConfig{get;set;}}}

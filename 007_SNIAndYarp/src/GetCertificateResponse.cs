@@ -1,0 +1,1 @@
+using Newtonsoft.Json;namespace SNIAndYarp.Models{public class GetCertificateResponse{[JsonProperty("certificate.crt")]public string CertificateCrt{get;set;}[JsonProperty("ca_bundle.crt")]public string CaBundleCrt{get;set;}}}

@@ -1,0 +1,1 @@
+using System.Collections.Generic;using System.Net;using SNIAndYarp.Helpers;namespace SNIAndYarp.Models{public class IPRestrictionModel{public IPRestrictionModel(){IPAddresses = new List<IPNetwork2>();}public List<IPNetwork2> IPAddresses{get;set;}public bool IsAllowIpRestriction{get;set;}}}

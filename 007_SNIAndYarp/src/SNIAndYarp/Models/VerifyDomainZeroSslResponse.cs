@@ -1,0 +1,1 @@
+namespace SNIAndYarp.Models{public class VerifyDomainZeroSslResponse{public bool success{get;set;}public Error error{get;set;}}public class Error{public int code{get;set;}public string type{get;set;}}}

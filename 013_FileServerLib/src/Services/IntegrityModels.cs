@@ -1,0 +1,22 @@
+namespace FileServerLib.Services;
+
+/// <summary>
+/// Hash record for one stored file, with the size and modification time it covered.
+/// </summary>
+public sealed record ContentHashEntry(
+    string Path,
+    long Size,
+    DateTime ModifiedUtc,
+    string Sha256,
+    DateTime HashedAtUtc,
+    DateTime VerifiedAtUtc);
+
+public enum HashVerifyOutcome
+{
+    Absolute,
+    StaleKeptPreviousHash,
+    Redetected,
+    SizeMismatch
+}
+
+public sealed record HashVerifyResult(HashVerifyOutcome Outcome, ContentHashEntry Entry, string ActualSha256);
