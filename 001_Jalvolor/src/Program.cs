@@ -9,11 +9,12 @@ using System.Linq;
 using Spectre.Console;
 using NorvoRio;
 using NorvoRio.Services;
-using WelleLiaV2;
-using WelleLiaV2.Services;
+using WelleLia;
+using WelleLia.Services;
+using WelleLia.Terminal;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using WelleLiaV2.StaticContent;
+using WelleLia.StaticContent;
 using NorvoRio.Helpers;
 
 internal static class Program
@@ -22,8 +23,20 @@ internal static class Program
 
     private static async Task<int> Main(string[] args)
     {
+        // A session's command or transfer tool, started again as the user by the device terminal.
+        if (DeviceTerminalHelper.TryRun(args, out int helperExitCode))
+        {
+            return helperExitCode;
+        }
+        if (args.Length > 0 && args[0].Equals("ssh", StringComparison.OrdinalIgnoreCase))
+        {
+            return await DeviceSshCommand.RunAsync(args[1..]);
+        }
         // Read before anything else so that every SaveToken call in this process sees the flag.
         ephemeralToken = args.Contains("--ephemeral-token", StringComparer.OrdinalIgnoreCase);
+        // The settings file lives under the local application data folder, which a fresh Linux
+        // account may not have yet; its path is fixed when the settings are first read.
+        _ = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         if (CliHelp.HandleHelp(args))
         {
             return 0;
@@ -31,7 +44,7 @@ internal static class Program
         var argsList = args.ToList();
 
         //arguments
-        var arguments = new Dictionary<string, string>();
+        var arguments = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < args.Length; i++)
         {
             var arg = args[i];
@@ -73,8 +86,22 @@ internal static class Program
         {
             if (!string.IsNullOrWhiteSpace(net) && !string.IsNullOrWhiteSpace(ip))
             {
-                CommonService.SetGlobalIp(net, ip);
+                var ipError = CommonService.SetGlobalIp(net, ip);
+                if (!string.IsNullOrEmpty(ipError))
+                {
+                    AnsiConsole.MarkupLine($"[red]{Markup.Escape(ipError)}[/]");
+                    return 1;
+                }
             }
+        }
+        try
+        {
+            ClientOptions.Apply(CliArguments.Parse(args));
+        }
+        catch (ArgumentException ex)
+        {
+            AnsiConsole.MarkupLine($"[red]{Markup.Escape(ex.Message)}[/]");
+            return 2;
         }
         if (arguments.TryGetValue("--network", out _))
         {
@@ -137,6 +164,19 @@ internal static class Program
             token = AskToken();
         }
         token = token.Trim();
+        if (arguments.TryGetValue("--terminal", out var terminalAction))
+        {
+            int terminalExitCode = await DeviceTerminalCommand.RunAsync(terminalAction, token, arguments);
+            bool runningHere = Mutex.TryOpenExisting(token, out var running);
+            running?.Dispose();
+            // A device just enabled goes on to run the client, which serves the terminal.
+            if (terminalExitCode != 0 || !DeviceTerminalCommand.IsEnable(terminalAction)
+                || !await DeviceTerminalCommand.ShouldKeepRunningAsync(token, runningHere))
+            {
+                return terminalExitCode;
+            }
+            DeviceTerminalCommand.RemoveOptions(arguments, argsList);
+        }
         try
         {
             // When this returns true the process ends here. Any exception falls through to the
@@ -256,11 +296,14 @@ internal static class Program
                         {
                             try
                             {
-                                arguments.Add("--install-service", string.Empty);
+                                arguments["--install-service"] = string.Empty;
                                 // The service's argument list receives the token so that it can
                                 // start without a prompt.
-                                argsList.Add("--authtoken");
-                                argsList.Add(token);
+                                if (!argsList.Contains("--authtoken", StringComparer.OrdinalIgnoreCase) && !argsList.Contains("authtoken", StringComparer.OrdinalIgnoreCase))
+                                {
+                                    argsList.Add("--authtoken");
+                                    argsList.Add(token);
+                                }
                                 if (await AutoServiceHelper.Service(arguments, argsList, token))
                                 {
                                     Environment.Exit(0);
@@ -292,7 +335,9 @@ internal static class Program
         using var httpClient = new HttpClient();
         try
         {
-            var response = httpClient.GetAsync($"https://jalvolor.com/commonapi/bx88sR0h02/{pin}").GetAwaiter().GetResult();
+            // JALVOLOR_WEB_URL points the exchange at another web API, as it does the device API.
+            var webUrl = (Environment.GetEnvironmentVariable("JALVOLOR_WEB_URL") ?? "https://jalvolor.com").TrimEnd('/');
+            var response = httpClient.GetAsync($"{webUrl}/commonapi/bx88sR0h02/{pin}").GetAwaiter().GetResult();
             if (response.IsSuccessStatusCode)
             {
                 var token = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -332,7 +377,8 @@ internal static class Program
             catch
             {
                 ApplicationSettings.Default.AuthToken = null;
-                ApplicationSettings.Default.AuthToken = AnsiConsole.Prompt(new TextPrompt<string>("Please Enter AuthToken or PIN").PromptStyle("red"));
+                token = AnsiConsole.Prompt(new TextPrompt<string>("Please Enter AuthToken or PIN").PromptStyle("red"));
+                ApplicationSettings.Default.AuthToken = token;
             }
         }
         catch

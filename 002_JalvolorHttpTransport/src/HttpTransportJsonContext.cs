@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Jalvolor.HttpTransport.Records;
 
 namespace Jalvolor.HttpTransport;
 

@@ -43,7 +43,7 @@ namespace aldalix.libs
                 SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
                 EmptyWorkingSet(Process.GetCurrentProcess().Handle);
             }
-            if (LoggerHelper.Instance.LoggerLevel <= Logger.LoggerTypes.DEBUG)
+            if (LoggerHelper.Instance.LoggerLevel <= LoggerTypes.DEBUG)
             {
                 LoggerHelper.Instance.Debug($"Flush Memory");
             }

@@ -27,7 +27,7 @@ requestLog=await CreateRequestLogAsync(context);// 2. Response logging için buf
 originalResponseBody=context.Response.Body;responseBuffer=new ResponseBufferStream(originalResponseBody,MaxResponseSizeInBytes);context.Response.Body=responseBuffer;// 3. Pipeline
 // Failures are logged in the background. A generic 500 is set only while headers are unsent; once
 // the response has started, the status can no longer change, so the exception is rethrown.
-try{await _next(context);var responseBody=ReadResponseBodySafely(context,responseBuffer);}catch(Exception ex){_=LogExceptionAsync(context,requestLog,ex,stopwatch.Elapsed);// Client'a stack trace dönmemek, dev bilgisini sızdırmamak için generic 500 response.
+try{await _next(context);context.Items[ResponseBodyItemKey]=ReadResponseBodySafely(context,responseBuffer);}catch(Exception ex){_=LogExceptionAsync(context,requestLog,ex,stopwatch.Elapsed);// Client'a stack trace dönmemek, dev bilgisini sızdırmamak için generic 500 response.
 // Header'lar zaten gönderilmişse status code yazmak geçersiz response üretir;
 // bu durumda hata yeniden fırlatılır.
 if(!context.Response.HasStarted){context.Response.StatusCode=StatusCodes.Status500InternalServerError;}else{throw;}}// 4. Response body'yi oku ve original stream'e yaz

@@ -14,7 +14,7 @@ public sealed record V3Frame(V3FrameType Type, ushort Flags, long CorrelationId,
 public static class V3FrameCodec
 {
     public static byte[] Encode<T>(V3FrameType type, T payload, long correlationId = 0, ushort flags = 0)
-        => Encode(type, JsonSerializer.SerializeToUtf8Bytes(payload, V3Protocol.JsonOptions), correlationId, flags);
+        => Encode(type, new ReadOnlySpan<byte>(JsonSerializer.SerializeToUtf8Bytes(payload, V3Protocol.JsonOptions)), correlationId, flags);
 
     public static byte[] Encode(V3FrameType type, ReadOnlySpan<byte> payload, long correlationId = 0, ushort flags = 0)
     {

@@ -13,29 +13,6 @@ namespace FileServerLib;
 
 public partial class FileServer : IDisposable
 {
-    private const long MaxMemoryTelemetryFileBytes = 16 * 1024 * 1024;
-    private readonly HttpListener _listener;
-    private readonly FileServerLib.Models.FileServerConfig _config;
-    private readonly UserManager _userManager;
-    private readonly CacheService _cacheService;
-    private readonly VersionService _versionService;
-    private readonly DocumentIndexService _documentIndexService;
-    private readonly MemoryPressureService _memoryPressureService;
-    private readonly EncryptedFolderService _encryptedFolderService;
-    private readonly PathPermissionService _pathPermissionService;
-    private readonly BackupService _backupService;
-    private DataSafetyModule _dataSafety = null!;
-    private QuotaService _quotaService = null!;
-    private OpsModule _ops = null!;
-    private ContentHashIndex? _contentHashIndex;
-    private PerceptualHashService? _perceptualHashService;
-    private IdentityModule _identity = null!;
-
-    // S3 REST gateway.
-    private FileServerLib.Services.S3.S3Gateway? _s3Gateway;
-    private readonly System.Threading.Timer _memoryTelemetryTimer;
-    private readonly object _memoryTelemetryLock = new();
-    private CancellationTokenSource? _cancellationTokenSource;
     private static readonly JsonSerializerOptions RuntimeSettingsJson = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -45,12 +22,6 @@ public partial class FileServer : IDisposable
     {
         "path", "filePath", "file", "targetPath", "sourcePath", "destPath", "destinationPath", "from", "to"
     };
-    private LoopbackProxyFrontend? _proxyFrontend;
-
-    // Per-request permission path, consumed by HasPermission(user, perm) so handlers enforce
-    // per-folder grants without changing their signature. AsyncLocal keeps concurrent requests isolated.
-    private readonly System.Threading.AsyncLocal<string?> _currentPermissionPath = new();
-
     private sealed class PersistedRuntimeSettings
     {
         public int MemorySoftLimitMb { get; set; }

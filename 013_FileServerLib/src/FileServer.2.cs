@@ -5,9 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Runtime.CompilerServices;
 using FluentFTP;
 using FileServerLib.Models;
-using FileServerLib.Extensions;
 using FileServerLib.Http;
-using FileServerLib.Middleware;
 using FileServerLib.Services;
 using FileServerLib.Handlers;
 using FileServerLib.Handlers.Immich;
@@ -21,7 +19,7 @@ namespace FileServerLib
         /// Each entry pairs a count with the time its window began. Count and start must change
         /// together for the window to stay consistent.
         /// </summary>
-        private readonly ConcurrentDictionary<string, (int Count, DateTime Start)> _rateLimits = new();
+        private readonly ConcurrentDictionary<string, (int Count, DateTime WindowStartUtc)> _rateLimits = new();
         private readonly object _rateLimitLock = new object();
         private readonly object _memoryTelemetryLock = new object();
         /// <summary>
@@ -328,7 +326,7 @@ namespace FileServerLib
 
                     // The "global" scope is left out so the prewarm doesn't walk the whole
                     // media tree and compete with interactive requests.
-                    _immichAssetsHandlers.StartSnapshotPrewarm(includeGlobalScope: false);
+                    _immichAssetsHandlers.StartSnapshotPrewarm();
                 });
                 RunStartupStep("backup automation", _backupService.StartBackgroundAutomation);
                 RunStartupStep("memory telemetry", () =>

@@ -17,7 +17,6 @@ using FileServerLib.Handlers;
 using FileServerLib.Http;
 using FileServerLib.Models;
 using FileServerLib.Services;
-using FileServerLib.Utils;
 
 namespace FileServerLib
 {

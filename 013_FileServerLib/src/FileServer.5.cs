@@ -274,7 +274,7 @@ public partial class FileServer : IDisposable
         if (normalizedPath.Length == 0) normalizedPath = "/";
 
         var resolution = _immichRoutes.Resolve(context.Request.HttpMethod, normalizedPath);
-        if (resolution.Kind == Http.RouteResolutionKind.Matched)
+        if (resolution.Kind == Http.RouteMatchKind.Found)
         {
             await resolution.Route!.Handler(context, null);
             return;

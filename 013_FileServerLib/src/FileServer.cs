@@ -7,8 +7,6 @@ using FileServerLib.Services.S3;
 using FileServerLib.Bitwarden;
 using FileServerLib.Http;
 using FileServerLib.Models;
-using FileServerLib.Security;
-using FileServerLib.Settings;
 using Jalvolor.ProxyProtocol;
 
 namespace FileServerLib;

@@ -9,4 +9,5 @@ public enum SelectionUnit
     Connection = 1,
     DatagramFlow = 2,
     ConnectionAndFlow = 3,
+    Backend = 4,
 }

@@ -9,9 +9,9 @@ namespace SNIAndYarp;
 public class StaticValues
 {
     /// <summary>
-    /// Keyed by hostname. The tuple elements have no names, so callers depend on their position.
+    /// Keyed by hostname.
     /// </summary>
-    public static ConcurrentDictionary<string, (Guid, long?, bool, string, bool)> allHost = new();
+    public static ConcurrentDictionary<string, (Guid UserRelayGuidId, long? DomainId, bool IsHttp3Active, string shortId, bool RequestLogEnable)> allHost = new();
     public static ConcurrentDictionary<string, List<string>> tunnelDomains = new();
     public static ConcurrentDictionary<string, Models.DomainConfiguration> domainConfigurations = new();
     public static ConcurrentDictionary<string, Models.BasicAuthenticationModel> basicAuthentications = new();
@@ -30,6 +30,28 @@ public class StaticValues
     public static string authTokenStatic { get; set; }
     private static string[] wilcardDomains { get; set; }
     public static Services.SniTcpRouter sniTcpRouter;
+
+    /// <summary>
+    /// Listening ports: LTN_HTTP_PORT (Kestrel HTTP, 80), LTN_SNI_PORT (TCP SNI router, 443) and
+    /// LTN_TLS_BACKEND_PORT (loopback Kestrel HTTPS behind the router, 444).
+    /// </summary>
+    public static readonly int HttpPort = PortSetting("HTTP_PORT", 80);
+    public static readonly int SniPort = PortSetting("SNI_PORT", 443);
+    public static readonly int TlsBackendPort = PortSetting("TLS_BACKEND_PORT", 444);
+
+    /// <summary>
+    /// Outside services: LTN_SERVICE_API_URL (tunnel service API, certificate orders), LTN_WILDCARD_DOMAINS_URL,
+    /// LTN_ZEROSSL_API_URL, LTN_ACME_DIRECTORY_URL.
+    /// </summary>
+    public static string ServiceApiUrl => Setting("SERVICE_API_URL", "https://jalvolor.com");
+    public static string WildcardDomainsUrl => Setting("WILDCARD_DOMAINS_URL", "https://api.tunnel-service.example/get-wildcard-domains");
+    public static string ZeroSslApiUrl => Setting("ZEROSSL_API_URL", "https://api.zerossl.com");
+    public static string AcmeDirectoryUrl => Setting("ACME_DIRECTORY_URL", "https://acme-v02.api.letsencrypt.org/directory");
+
+    private static string Setting(string name, string fallback) => Helpers.Secrets.TryGet(name)?.TrimEnd('/') ?? fallback;
+
+    private static int PortSetting(string name, int fallback) =>
+        int.TryParse(Helpers.Secrets.TryGet(name), out var port) ? port : fallback;
 
     public static readonly string[] DefaultWildcardDomains =
     [
@@ -66,7 +88,7 @@ public class StaticValues
             if (wilcardDomains != null)
                 return wilcardDomains;
             using HttpClient httpClient = new() { Timeout = TimeSpan.FromSeconds(10) };
-            string resp = await (await httpClient.GetAsync("https://api.tunnel-service.example/get-wildcard-domains")).Content.ReadAsStringAsync().ConfigureAwait(false);
+            string resp = await (await httpClient.GetAsync(WildcardDomainsUrl)).Content.ReadAsStringAsync().ConfigureAwait(false);
             // A null result, such as from a "null" body, falls back to the defaults. Once a list
             // is stored it is never refreshed for the life of the process.
             wilcardDomains = Newtonsoft.Json.JsonConvert.DeserializeObject<string[]>(resp) is { } parsed

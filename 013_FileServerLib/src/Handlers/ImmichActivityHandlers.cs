@@ -1360,7 +1360,7 @@ public sealed class ImmichActivityHandlers : ImmichCompatHandlerBase
             var duplicates = await GetDuplicateGroupsAsync(user.Username);
             var result = duplicates.Select(group => new Dictionary<string, object>
             {
-                ["duplicateId"] = group.duplicateId,
+                ["duplicateId"] = group.groupId,
                 ["assets"] = group.assets.Select(BuildAssetDto).ToList<object>(),
                 ["suggestedKeepAssetIds"] = new List<string> { GetSuggestedDuplicateAssetId(group.assets) }
             }).ToList<object>();

@@ -11,7 +11,6 @@ using FileServerLib.Services;
 using FileServerLib.Models;
 using FileServerLib.Handlers.Immich;
 using FileServerLib.Http;
-using static FileServerLib.Http.ImmichCompatModels;
 
 namespace FileServerLib.Handlers;
 
@@ -147,7 +146,7 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
                 createOwnerDtoId,
                 await BuildAlbumAssetDtosAsync(album.AssetIds),
                 user.Username,
-                assetCount: album.AssetIds.Count));
+                assetCountOverride: album.AssetIds.Count));
             return;
         }
 
@@ -216,7 +215,7 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
             var dtoOwnerId = UsernameToUuid(a.OwnerId);
             // List entries carry no asset payload (assets null), only the count, which avoids a
             // metadata lookup per asset.
-            dtos.Add(BuildAlbumDto(a, dtoOwnerId, null, user.Username, assetCount: a.AssetIds.Count));
+            dtos.Add(BuildAlbumDto(a, dtoOwnerId, null, user.Username, assetCountOverride: a.AssetIds.Count));
         }
         OnLog($"[ALBUMS] GET user={user.Username} total={allAlbums.Count} filtered={albums.Count} shared={sharedParam ?? "null"} isShared={isSharedParam ?? "null"} isOwned={isOwnedParam ?? "null"}");
         await ImmichHandlerBase.SendJson(ctx.Response, dtos);
@@ -396,7 +395,7 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
                 ownerDtoIdPut,
                 await BuildAlbumAssetDtosAsync(album.AssetIds),
                 user.Username,
-                assetCount: album.AssetIds.Count));
+                assetCountOverride: album.AssetIds.Count));
             return;
         }
 
@@ -613,11 +612,11 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
             var ownerDtoId3 = UsernameToUuid(album.OwnerId);
             var assetDtos3 = await BuildAlbumAssetDtosAsync(album.AssetIds);
             await ImmichHandlerBase.SendJson(ctx.Response, BuildAlbumDto(
-                album: album,
-                ownerDtoId: ownerDtoId3,
+                a: album,
+                ownerUuid: ownerDtoId3,
                 assets: assetDtos3,
-                currentUsername: user.Username,
-                assetCount: album.AssetIds.Count));
+                currentUser: user.Username,
+                assetCountOverride: album.AssetIds.Count));
             return;
         }
 
@@ -678,5 +677,28 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Select(assetId => (object)new Dictionary<string, object> { ["id"] = assetId })
             .ToList();
+    }
+
+    /// <summary>
+    /// Keeps, in order, the ids of assets the user may put into an album: their own, ones shared
+    /// with them through an album, and their partners' assets. Unknown ids are dropped.
+    /// </summary>
+    private async Task<List<string>> FilterShareableAssetIdsAsync(User user, List<string> assetIds)
+    {
+        var result = new List<string>(assetIds.Count);
+        foreach (var assetId in assetIds)
+        {
+            var meta = await _assetService.GetAssetMetaAsync(assetId);
+            if (meta == null) continue;
+            if (meta.OwnerId != user.Username
+                && await _assetService.GetAlbumOwnerForSharedAssetAsync(assetId, user.Username) == null)
+            {
+                await EnsurePartnersLoadedAsync();
+                if (!_state.PartnerRelations.TryGetValue(user.Username, out var partners) || !partners.ContainsKey(meta.OwnerId))
+                    continue;
+            }
+            result.Add(assetId);
+        }
+        return result;
     }
 }

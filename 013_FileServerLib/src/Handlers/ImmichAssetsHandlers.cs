@@ -818,7 +818,7 @@ public sealed class ImmichAssetsHandlers : ImmichCompatHandlerBase
         }
 
         if (string.Equals(meta.Type, "VIDEO", StringComparison.OrdinalIgnoreCase))
-            return Math.Clamp(Math.Max(size / 4, 96L * 1024 * 1024), 96L * 1024 * 1024, MinFreeDiskAfterUploadBytes);
+            return Math.Clamp(Math.Max(size / 4, 96L * 1024 * 1024), 96L * 1024 * 1024, 256L * 1024 * 1024);
 
         // Image estimate: four times the file size, between 16 and 192 MiB. A 2 MiB file gives 16
         // MiB, 10 MiB gives 40 MiB, and 100 MiB gives 192 MiB.
@@ -1394,5 +1394,31 @@ public sealed class ImmichAssetsHandlers : ImmichCompatHandlerBase
             await _assetService.DeleteAssetAsync(id);
         }
         ctx.Response.StatusCode = 204; ctx.Response.Close();
+    }
+
+    private enum SharedAssetAccess { None, Granted, Expired }
+
+    /// <summary>
+    /// Access to an asset through a shared link given as ?key= (and ?password= when the link has
+    /// one): Granted when the asset is in the link or in the link's album, Expired for an expired
+    /// link, None otherwise.
+    /// </summary>
+    private async Task<(SharedAssetAccess Access, SharedLinkMeta? Link)> ResolveSharedAssetAccessAsync(HttpListenerRequest request, string assetId)
+    {
+        var key = request.QueryString["key"];
+        if (string.IsNullOrEmpty(key)) return (SharedAssetAccess.None, null);
+        var link = await _assetService.FindSharedLinkByKeyAsync(key);
+        if (link == null) return (SharedAssetAccess.None, null);
+        if (link.ExpiresAt.HasValue && link.ExpiresAt.Value <= DateTime.UtcNow) return (SharedAssetAccess.Expired, link);
+        if (!string.IsNullOrEmpty(link.Password)
+            && !string.Equals(request.QueryString["password"] ?? string.Empty, link.Password, StringComparison.Ordinal))
+            return (SharedAssetAccess.None, link);
+        var inLink = link.AssetIds.Contains(assetId);
+        if (!inLink && !string.IsNullOrWhiteSpace(link.AlbumId))
+        {
+            var album = await _assetService.GetAlbumAsync(link.AlbumId);
+            inLink = album != null && album.AssetIds.Contains(assetId);
+        }
+        return (inLink ? SharedAssetAccess.Granted : SharedAssetAccess.None, link);
     }
 }

@@ -1900,10 +1900,10 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
             if (gpsDir != null)
             {
                 var geoLocation = gpsDir.GetGeoLocation();
-                if (geoLocation.HasValue)
+                if (geoLocation != null)
                 {
-                    meta.Latitude = geoLocation.Value.Latitude;
-                    meta.Longitude = geoLocation.Value.Longitude;
+                    meta.Latitude = geoLocation.Latitude;
+                    meta.Longitude = geoLocation.Longitude;
                 }
             }
 
@@ -2086,7 +2086,7 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
     /// The caller owns the result and must dispose it to release the file. On error it is disposed
     /// here and the exception is rethrown.
     /// </summary>
-    protected static async Task<ImmichCompatModels.MultipartData> ParseMultipartAsync(HttpListenerRequest request)
+    protected static async Task<ImmichCompatModels.MultipartData> ParseMultipartAsync(HttpListenerRequest request, long maxBodyBytes = 0, Action<long>? checkBody = null)
     {
         var result = new ImmichCompatModels.MultipartData();
         try
@@ -2106,7 +2106,18 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
             TempFiles.Register(result.BodyFilePath);
             await using (var bodyWriter = new FileStream(result.BodyFilePath, FileMode.Create, FileAccess.Write, FileShare.None, 131072, FileOptions.SequentialScan | FileOptions.Asynchronous))
             {
-                await request.InputStream.CopyToAsync(bodyWriter);
+                // maxBodyBytes 0 means no cap; checkBody sees the running byte count.
+                var buffer = new byte[131072];
+                long total = 0;
+                int read;
+                while ((read = await request.InputStream.ReadAsync(buffer)) > 0)
+                {
+                    total += read;
+                    if (maxBodyBytes > 0 && total > maxBodyBytes)
+                        throw new FileServerLib.Http.RequestRejectedException(413, "Request body too large");
+                    checkBody?.Invoke(total);
+                    await bodyWriter.WriteAsync(buffer.AsMemory(0, read));
+                }
             }
 
             await using var body = new FileStream(result.BodyFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 131072, FileOptions.SequentialScan | FileOptions.Asynchronous);
@@ -2560,6 +2571,7 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
     }
 
     protected static string ToIsoUtc(DateTime value) => value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+    protected static string ToIsoUtc(DateTime? value) => value.HasValue ? ToIsoUtc(value.Value) : null;
 
     /// <summary>
     /// Strings without a zone are taken as UTC, and the result is always in UTC.

@@ -95,7 +95,7 @@ public sealed class ImmichCompatState
     public string? VersionCheckReleaseVersion;
 
     // ── Session presence ──────────────────────────────────────────────────────
-    public readonly ConcurrentDictionary<string, (DateTime LastSeenUtc, bool IsOwner)> SioSessions = new();
+    public readonly ConcurrentDictionary<string, (DateTime Created, bool Confirmed)> SioSessions = new();
 
     // ── Partners ──────────────────────────────────────────────────────────────
     public readonly ConcurrentDictionary<string, ConcurrentDictionary<string, bool>> PartnerRelations = new();

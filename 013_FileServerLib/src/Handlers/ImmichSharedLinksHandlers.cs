@@ -587,7 +587,7 @@ namespace FileServerLib.Handlers
 
                 await _assetService.SaveAssetMetaAsync(meta);
                 await AttachUploadToSharedLinkAsync(record, meta.Id);
-                _assetsHandlers.TryStartUploadThumbnailWarmAsync(meta);
+                _assetsHandlers.TryStartUploadThumbnailWarmAsync(meta, null, null);
 
                 ctx.Response.StatusCode = 201;
                 await SendSharedLinkResponseAsync(ctx, record);

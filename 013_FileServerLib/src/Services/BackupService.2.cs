@@ -87,7 +87,7 @@ public partial class BackupService : IDisposable
                 job.RetryCount = attempt + 1;
                 // The delay doubles per retry. With base 5 the waits are 5s, 10s, 20s.
                 var delay = TimeSpan.FromSeconds(baseDelaySec * Math.Pow(2, attempt));
-                UpdateJobTelemetry(job, "Retrying", $"Transient error. Retry {job.RetryCount} of {maxRetry} in {delay.TotalSeconds:0}s: {ex.Message}", forcePersist: true, addEvent: true, eventLevel: "Warning");
+                UpdateJobTelemetry(job, "Retrying", $"Transient error. Retry {job.RetryCount} of {maxRetry} in {delay.TotalSeconds:0}s: {ex.Message}", force: true, addEvent: true, eventLevel: "Warning");
                 // Cancelling during the wait throws OperationCanceledException instead of running
                 // another attempt.
                 await Task.Delay(delay, cancellationToken);
@@ -232,15 +232,15 @@ public partial class BackupService : IDisposable
     private void UpdateJobTelemetry(
         BackupJobState job,
         string phase,
-        string? phaseMessage = null,
+        string? message = null,
         string? currentPath = null,
-        bool forcePersist = false,
+        bool force = false,
         bool addEvent = false,
         string eventLevel = "Info")
     {
         job.Phase = phase;
-        if (phaseMessage != null)
-            job.PhaseMessage = phaseMessage;
+        if (message != null)
+            job.PhaseMessage = message;
         if (currentPath != null)
             job.CurrentPath = NormalizeRelativePath(currentPath);
 
@@ -264,10 +264,10 @@ public partial class BackupService : IDisposable
             job.EstimatedRemainingSeconds = 0;
 
         // An event is added only when a non-blank message is supplied.
-        if (addEvent && !string.IsNullOrWhiteSpace(phaseMessage))
-            AppendJobEvent(job, eventLevel, phaseMessage);
+        if (addEvent && !string.IsNullOrWhiteSpace(message))
+            AppendJobEvent(job, eventLevel, message);
 
-        PersistJobProgressMaybe(job, forcePersist);
+        PersistJobProgressMaybe(job, force);
     }
 
     private void AppendJobEvent(BackupJobState job, string level, string message)

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 
-using FileServerLib.Media;
 
 namespace FileServerLib.Services;
 

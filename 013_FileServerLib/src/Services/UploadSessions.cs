@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Threading.Channels;
-using FileServerLib.Configuration;
 using FileServerLib.Models;
 
 namespace FileServerLib.Services

@@ -17,7 +17,7 @@ public sealed class RestoreCandidates
 
     public List<RecycleCandidate> RecycleBin { get; set; } = new();
 
-    public List<BackupCopyCandidate> Backups { get; set; } = new();
+    public List<BackupVerifyService.BackupCopyCandidate> Backups { get; set; } = new();
 
     public string? BackupNote { get; set; }
 }

@@ -2,7 +2,6 @@ using WelleLia.Diagnostics;
 using WelleLia.Event;
 using WelleLia.Interfaces;
 using WelleLia.Models;
-using WelleLia.Protocols.V1;
 using WelleLia.StaticContent;
 using WelleLia.Services;
 using System;

@@ -542,7 +542,7 @@ namespace WelleLia.Services
             if (RelayClientServer.fileServers.TryGetValue(userRelayGuidId, out FileServerLib.FileServer fileServer))
             {
                 isFind = true;
-                var settingFileServer = JsonConvert.DeserializeObject<WelleLia.Models.FileServer.SettingFileServer>(settingFileServerJson);
+                var settingFileServer = JsonConvert.DeserializeObject<WebDAVServer.Models.SettingFileServer>(settingFileServerJson);
 
                 if (settingFileServer != null)
                 {
@@ -565,7 +565,7 @@ namespace WelleLia.Services
             if (RelayClientServer.sFTPUserManager.TryGetValue(userRelayGuidId, out (UserManager UserManager, string HomeDir, SFTPServer.Services.SftpServer SFTPServer2) fileServerSFTP))
             {
                 isFind = true;
-                var settingFileServer = JsonConvert.DeserializeObject<WelleLia.Models.FileServer.SettingFileServer>(settingFileServerJson);
+                var settingFileServer = JsonConvert.DeserializeObject<WebDAVServer.Models.SettingFileServer>(settingFileServerJson);
 
                 if (settingFileServer != null)
                 {

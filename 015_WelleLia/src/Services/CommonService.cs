@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using WelleLia.Enums;
-using WelleLia.HelperServices;
 using WelleLia.Models;
 using WelleLia.Networking;
 using WelleLia.StaticContent;

@@ -2,12 +2,13 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.DevTunnels.Ssh;
 using Microsoft.DevTunnels.Ssh.Algorithms;
-using Microsoft.DevTunnels.Ssh.Diagnostics;
 using Microsoft.DevTunnels.Ssh.IO;
-using Org.BouncyCastle.Vless.Crypto;
-using Org.BouncyCastle.Vless.Crypto.Parameters;
-using Org.BouncyCastle.Vless.Crypto.Signers;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
 using Buffer = Microsoft.DevTunnels.Ssh.Buffer;
+using ISigner = Microsoft.DevTunnels.Ssh.Algorithms.ISigner;
+using IVerifier = Microsoft.DevTunnels.Ssh.Algorithms.IVerifier;
 
 namespace WelleLia.Terminal;
 

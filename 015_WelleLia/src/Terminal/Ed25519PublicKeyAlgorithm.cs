@@ -2,8 +2,8 @@ using Microsoft.DevTunnels.Ssh;
 using Microsoft.DevTunnels.Ssh.Algorithms;
 using System.Security.Cryptography;
 using System.Text;
-using Org.BouncyCastle.Vless.Crypto.Parameters;
-using Org.BouncyCastle.Vless.Crypto.Signers;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
 using Buffer = Microsoft.DevTunnels.Ssh.Buffer;
 
 namespace WelleLia.Terminal;

@@ -1,4 +1,3 @@
-using WelleLia.Log;
 using WelleLia.Models;
 using WelleLia.Tunnels.Helpers;
  

@@ -72,13 +72,13 @@ namespace NorvoRio.Helpers
                 {
                     using Stream input = Console.OpenStandardInput();
                     using Stream output = Console.OpenStandardOutput();
-                    await DeviceRemoteSession.PipeAsync(session, input, output);
+                    await DeviceRemoteSession.PipeAsync(session, input, output, CancellationToken.None);
                     // --stdio reports 0 whatever the remote side did, since no exit status reaches
                     // the pipe.
                     return 0;
                 }
 
-                using SshClientSession ssh = await DeviceRemoteSession.ConnectAsync(session);
+                using SshClientSession ssh = await DeviceRemoteSession.ConnectAsync(session, CancellationToken.None);
                 return await RunRemoteAsync(ssh, command);
             }
             catch (Exception e) when (

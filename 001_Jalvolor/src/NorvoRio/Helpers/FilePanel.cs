@@ -20,7 +20,7 @@ internal static class FilePanel
             BoardLineKind.Problem => $"[{colors.Problem}]{text}[/]",
             BoardLineKind.Info => $"[{colors.Muted}]{text}[/]",
             BoardLineKind.Selected => $"[bold {colors.Selected}]> {text}[/]",
-            BoardLineKind.Choice => "  " + text,
+            BoardLineKind.Normal => "  " + text,
             _ => text,
         };
     }

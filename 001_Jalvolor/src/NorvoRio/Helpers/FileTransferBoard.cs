@@ -1,4 +1,5 @@
 using System.Text;
+using NorvoRio.API.Models;
 using WelleLia.VPN;
 
 namespace NorvoRio.Helpers;
@@ -489,7 +490,7 @@ internal sealed class FileTransferBoard
         return offer.Phase switch
         {
             FilePhase.Done => new BoardLine(BoardLineKind.Ok,
-                $"Saved \"{Name(offer.SavedAs.Length > 0 ? offer.SavedAs : offer.Name)}\" from {Who(offer.Peer)} " +
+                $"Saved \"{Name(offer.SavedAs is { Length: > 0 } ? offer.SavedAs : offer.Name)}\" from {Who(offer.Peer)} " +
                 $"({FileTransferText.Size(offer.Size)}){saved}."),
             FilePhase.Declined => new BoardLine(BoardLineKind.Info, $"Declined \"{Name(offer.Name)}\" from {Who(offer.Peer)}."),
             FilePhase.TimedOut => new BoardLine(BoardLineKind.Info,

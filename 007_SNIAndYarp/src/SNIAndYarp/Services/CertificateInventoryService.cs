@@ -443,7 +443,7 @@ public static class CertificateInventoryService
         // still re-read.
         _parseCache.TryRemove(pemPath, out _);
 
-        var added = CertificateService.AddCertificateToCache(domain, pemPath, null, requestCert: true);
+        var added = CertificateService.AddCertificateToCache(domain, pemPath, null, isZeroSSl: true);
         Invalidate();
         if (added == null)
         {

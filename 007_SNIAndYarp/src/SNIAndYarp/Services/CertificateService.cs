@@ -17,6 +17,7 @@ using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 using SNIAndYarp.Helpers;
 
 namespace SNIAndYarp.Services;
@@ -322,8 +323,8 @@ public class CertificateService
     // Wildcard SAN entries match subdomains only, never the bare root domain.
     static bool MatchesRequestedHostname(X509Certificate2 certificate, string domain)
     {
-        if (certificate.MatchesHostname(domain, validateWildcard: true,
-                allowWildcardToMatchHost: false)) return true;
+        if (certificate.MatchesHostname(domain, allowWildcards: true,
+                allowCommonName: false)) return true;
 
         AppLogger.LogDebug(()
             => $"Certificate lookup | SAN does not cover {domain}, Thumbprint={certificate.Thumbprint}");
@@ -1021,8 +1022,8 @@ public class CertificateService
 
             // The expected names are in normalized ASCII (A-label) form.
             var mismatched = expected.Where(host =>
-                !leafCert.MatchesHostname(host, validateWildcard: true,
-                    allowWildcardToMatchHost: false)).ToArray();
+                !leafCert.MatchesHostname(host, allowWildcards: true,
+                    allowCommonName: false)).ToArray();
 
             if (mismatched.Length > 0)
             {

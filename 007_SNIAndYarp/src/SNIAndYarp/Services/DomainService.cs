@@ -38,9 +38,9 @@ public class DomainService
                     // Reality shortId -> backend.
                     StaticValues.sniTcpRouter!.AddRealityRoute(
                         domainConfigModel.VlessRealityShortId,
-                        new BackendEndpoint(vHost, vPort, requiresProxyProtocol: false, tlsSniHost: false),
+                        new BackendEndpoint(vHost, vPort, isSslStream: false, setProxyProtocolHeader: false),
                         null,
-                        configurationIdentifier: domainConfigModel.Id);
+                        tunnelId: domainConfigModel.Id);
                     AppLogger.LogInformation($"DomainService.Convert: VLESS Reality route eklendi — shortId={domainConfigModel.VlessRealityShortId}, backend={vHost}:{vPort}");
 
                     // Service hostnames are terminated with an automatic certificate.
@@ -50,10 +50,10 @@ public class DomainService
                         // header to VlessRealitySNI on 443.
                         StaticValues.sniTcpRouter!.AddRoute(
                             vDomain,
-                            new BackendEndpoint(domainConfigModel.VlessRealitySNI, 443, requiresProxyProtocol: true, tlsSniHost: true),
-                            closeAction: null,
-                            tlsTerminationPolicy: TlsTerminationConfig.TerminateWithAutoCert,
-                            configurationIdentifier: domainConfigModel.Id);
+                            new BackendEndpoint(domainConfigModel.VlessRealitySNI, 443, isSslStream: true, setProxyProtocolHeader: true),
+                            ipRestriction: null,
+                            tlsTermination: TlsTerminationConfig.TerminateWithAutoCert,
+                            tunnelId: domainConfigModel.Id);
                         AppLogger.LogInformation($"DomainService.Convert: VLESS Reality SNI route eklendi — host={vDomain}, sni={domainConfigModel.VlessRealitySNI}");
                     }
                     continue;
@@ -81,10 +81,10 @@ public class DomainService
 
                     StaticValues.sniTcpRouter!.AddRoute(
                         tlsDomain,
-                        new BackendEndpoint(tlsHost, tlsPort, requiresProxyProtocol: domainConfigModel.IsSSLStream, tlsSniHost: false),
-                        closeAction: null,
-                        tlsTerminationPolicy: tlsPolicy,
-                        configurationIdentifier: domainConfigModel.Id);
+                        new BackendEndpoint(tlsHost, tlsPort, isSslStream: domainConfigModel.IsSSLStream, setProxyProtocolHeader: false),
+                        ipRestriction: null,
+                        tlsTermination: tlsPolicy,
+                        tunnelId: domainConfigModel.Id);
                     AppLogger.LogInformation($"DomainService.Convert: TLS Tunnel route eklendi — domain={tlsDomain}, backend={tlsHost}:{tlsPort}, passThrough={domainConfigModel.IsPassThrough}");
                     continue;
                 }
@@ -96,10 +96,10 @@ public class DomainService
                     // cluster by Host header.
                     StaticValues.sniTcpRouter!.AddRoute(
                         domain,
-                        new BackendEndpoint("127.0.0.1", 444, requiresProxyProtocol: false, tlsSniHost: true),
-                        closeAction: null,
-                        tlsTerminationPolicy: null,
-                        configurationIdentifier: domainConfigModel.Id);
+                        new BackendEndpoint("127.0.0.1", StaticValues.TlsBackendPort, isSslStream: false, setProxyProtocolHeader: true),
+                        ipRestriction: null,
+                        tlsTermination: null,
+                        tunnelId: domainConfigModel.Id);
                     AppLogger.LogInformation($"DomainService.Convert: SNI route eklendi — domain={domain} -> 127.0.0.1:444");
                 }
 
@@ -179,7 +179,7 @@ public class DomainService
         AppLogger.LogInformation("DomainService.Convert: tamamlandı.");
     }
 
-    private static bool TryParseDestination(string destination, out string host, out int port)
+    internal static bool TryParseDestination(string destination, out string host, out int port)
     {
         host = string.Empty;
         port = 0;

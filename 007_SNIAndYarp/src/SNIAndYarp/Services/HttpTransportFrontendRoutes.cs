@@ -1,3 +1,4 @@
+using SNIAndYarp.Helpers;
 using System.Text.Json;
 using Jalvolor.HttpTransport;
 

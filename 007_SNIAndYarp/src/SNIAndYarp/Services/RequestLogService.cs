@@ -1,13 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Channels;
-using Jalvolor.HttpTransport.Records;
 using MessagePack;
 using RabbitMQ.Client;
 using SNIAndYarp.Helpers;
-using SNIAndYarp.Records;
-using SNIAndYarp.Types;
-using SNIAndYarp.WebData;
 
 namespace SNIAndYarp.Services;
 
@@ -279,7 +275,7 @@ public class RequestLogService
 
             var factory = new ConnectionFactory
             {
-                HostName = "queue.example",
+                HostName = Secrets.TryGet("RABBITMQ_HOST") ?? "queue.example",
                 AutomaticRecoveryEnabled = true,
                 UserName = Secrets.Get("RABBITMQ_LOG_USER"),
                 Password = Secrets.Get("RABBITMQ_LOG_PASSWORD"),

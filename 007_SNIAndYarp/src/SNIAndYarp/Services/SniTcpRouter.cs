@@ -485,7 +485,7 @@ namespace SNIAndYarp.Services
                         {
                             _logger?.LogWarning("JA3 anomaly: {Remote}, Reason={Reason}, JA3={JA3}",
                                 remoteStr, ja3Result.Reason, ja3Hash);
-                            if (ja3Result.ThreatLevel >= WAF.FingerprintThreatLevel.Block)
+                            if (ja3Result.ThreatLevel >= Ja3ThreatLevel.High)
                             {
                                 _logger?.LogWarning("JA3 BLOCK: {Remote} (ThreatLevel={Level})", remoteStr, ja3Result.ThreatLevel);
                                 return;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Scintillating.ProxyProtocol.Middleware;
-using LetsEncryptMiddleware;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -41,10 +40,10 @@ public class StartService
             return;
         // Only names in the host table that have an owner get certificates, so an arbitrary SNI
         // never starts issuance.
-        if (!StaticValues.allHost.TryGetValue(domainName, out var host) || host.UserId is null)
+        if (!StaticValues.allHost.TryGetValue(domainName, out var host) || host.DomainId is null)
             return;
 
-        var attempt = ZeroSslService.GetAttempt(host.UserId.Value);
+        var attempt = ZeroSslService.GetAttempt(host.DomainId.Value);
         // A missing attempt record lets the fetch go ahead. An attempt that is still running, or
         // one whose RetryAt is in the future, blocks new fetches for every domain of that user.
         if (attempt?.Running == true || attempt?.RetryAt > DateTimeOffset.UtcNow)
@@ -63,7 +62,7 @@ public class StartService
             try
             {
                 await ZeroSslService.CreateCertificateAsync(
-                    new List<string> { domainName }, host.UserId.Value);
+                    new List<string> { domainName }, host.DomainId.Value);
             }
             catch (Exception ex)
             {
@@ -153,8 +152,8 @@ public class StartService
                 var options = new SniRouterOptions
                 {
                     RealityRoutes = new RealityRouteConfig { ServerPrivateKey = SniTcpRouter.DecodeXrayBase64Key(Secrets.Get("REALITY_PRIVATE_KEY")) },
-                    ListenPort = 443,
-                    DefaultBackend = new BackendEndpoint("127.0.0.1", 444, false, true),
+                    ListenPort = StaticValues.SniPort,
+                    DefaultBackend = new BackendEndpoint("127.0.0.1", StaticValues.TlsBackendPort, false, true),
                     PeekBufferSize = 8192,
                     PeekTimeout = TimeSpan.FromSeconds(6),
                     Backlog = 1024
@@ -267,9 +266,9 @@ public class StartService
                             serverOptions.Limits.Http2.MaxRequestHeaderFieldSize = 32 * 1024;
                             serverOptions.Limits.Http3.MaxRequestHeaderFieldSize = 32 * 1024;
 
-                            serverOptions.ListenAnyIP(80);
+                            serverOptions.ListenAnyIP(StaticValues.HttpPort);
                             AppLogger.LogInformation("Kestrel dinleniyor: HTTP :80, HTTPS :444 (loopback)");
-                            serverOptions.Listen(IPAddress.Loopback, 444, listenOptions =>
+                            serverOptions.Listen(IPAddress.Loopback, StaticValues.TlsBackendPort, listenOptions =>
                             {
                                 listenOptions.Protocols = HttpProtocols.Http1AndHttp2;
                                 // The PROXY header arrives in plain bytes ahead of the TLS
@@ -317,7 +316,7 @@ public class StartService
                                 {
                                     // QUIC uses UDP 443, which does not clash with the router's
                                     // TCP listener on the same port.
-                                    serverOptions.ListenAnyIP(443, listenOptions =>
+                                    serverOptions.ListenAnyIP(StaticValues.SniPort, listenOptions =>
                                     {
                                         listenOptions.Protocols = HttpProtocols.Http3;
                                         listenOptions.UseHttps(new TlsHandshakeCallbackOptions

@@ -1,6 +1,4 @@
 using Org.BouncyCastle.Asn1.Cms;
-using SNIAndYarp.Api.Cache;
-using SNIAndYarp.Api.Models;
 using SNIAndYarp.Helpers;
 using System.Collections.Concurrent;
 
@@ -11,7 +9,7 @@ namespace SNIAndYarp.Services
 
     public class TaskService
     {
-        private const string GeoIpDownloadUrl = "https://git.io/GeoLite2-City.mmdb";
+        private static string GeoIpDownloadUrl => Secrets.TryGet("GEOIP_DOWNLOAD_URL") ?? "https://git.io/GeoLite2-City.mmdb";
         private static readonly HttpClient _geoIpHttpClient = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         private static int _certTaskStarted;
 

@@ -1,3 +1,4 @@
+using SNIAndYarp.Helpers;
 using System.IO.Compression;
 
 namespace SNIAndYarp.Services
@@ -5,7 +6,7 @@ namespace SNIAndYarp.Services
     public class WafChecker
     {
         private const string WafFolder = "WAF";
-        private const string ZipUrl = "https://downloads.example/WAF.zip";
+        private static string ZipUrl => Secrets.TryGet("WAF_VIEWS_URL") ?? "https://downloads.example/WAF.zip";
         private static int _downloading;
 
         /// <summary>

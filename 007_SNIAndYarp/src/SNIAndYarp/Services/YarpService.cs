@@ -584,6 +584,7 @@ namespace SNIAndYarp.Services
                 List<string> domains = domainConfigModel.Domains ?? new List<string>();
                 // A TLS tunnel routes only its first domain; any other domains get no SNI route.
                 string? tlsTunnelHost = domains.FirstOrDefault();
+                DomainService.TryParseDestination(domainConfigModel.Destination, out var destHost, out var destPort);
                 List<string?>? ipAddress = domainConfigModel.IPAddress;
                 if (ipAddress != null && ipAddress.Count > 0)
                 {
@@ -610,8 +611,8 @@ namespace SNIAndYarp.Services
                         StaticValues.sniTcpRouter.AddRealityRoute(
                             domainConfigModel.VlessRealityShortId!,
                             new BackendEndpoint(
-                                domainConfigModel.Destination!.Split(":")[1].Replace("//", ""),
-                                int.Parse(domainConfigModel.Destination!.Split(":")[2]),
+                                destHost,
+                                destPort,
                                 false,
                                 false),
                             new SNIAndYarp.Models.IPRestrictionModel { IsAllowIpRestriction = domainConfigModel.IsAllowIpRestriction, IPAddresses = ipsItems },
@@ -635,7 +636,7 @@ namespace SNIAndYarp.Services
                             // written, because this branch never writes them.
                             return;
                         }
-                        StaticValues.sniTcpRouter.AddRoute(tlsTunnelHost, new BackendEndpoint(domainConfigModel.Destination!.Split(":")[1].Replace("//", ""), int.Parse(domainConfigModel.Destination!.Split(":")[2]), domainConfigModel.IsSSLStream, false), new SNIAndYarp.Models.IPRestrictionModel { IsAllowIpRestriction = domainConfigModel.IsAllowIpRestriction, IPAddresses = ipsItems }, domainConfigModel.IsPassThrough ? TlsTerminationConfig.PassThrough : TlsTerminationConfig.TerminateWithAutoCert, domainConfigModel.Id);
+                        StaticValues.sniTcpRouter.AddRoute(tlsTunnelHost, new BackendEndpoint(destHost, destPort, domainConfigModel.IsSSLStream, false), new SNIAndYarp.Models.IPRestrictionModel { IsAllowIpRestriction = domainConfigModel.IsAllowIpRestriction, IPAddresses = ipsItems }, domainConfigModel.IsPassThrough ? TlsTerminationConfig.PassThrough : TlsTerminationConfig.TerminateWithAutoCert, domainConfigModel.Id);
                     }
                     else
                     {
@@ -662,8 +663,8 @@ namespace SNIAndYarp.Services
                             StaticValues.sniTcpRouter.AddRealityRoute(
                                 domainConfigModel.VlessRealityShortId!,
                                 new BackendEndpoint(
-                                    domainConfigModel.Destination!.Split(":")[1].Replace("//", ""),
-                                    int.Parse(domainConfigModel.Destination!.Split(":")[2]),
+                                    destHost,
+                                    destPort,
                                     false,
                                     false),
                                 null,
@@ -686,7 +687,7 @@ namespace SNIAndYarp.Services
                             }
                             else
                             {
-                                StaticValues.sniTcpRouter.AddRoute(tlsTunnelHost, new BackendEndpoint(domainConfigModel.Destination!.Split(":")[1].Replace("//", ""), int.Parse(domainConfigModel.Destination!.Split(":")[2]), domainConfigModel.IsSSLStream, false), null, domainConfigModel.IsPassThrough ? TlsTerminationConfig.PassThrough : TlsTerminationConfig.TerminateWithAutoCert, domainConfigModel.Id);
+                                StaticValues.sniTcpRouter.AddRoute(tlsTunnelHost, new BackendEndpoint(destHost, destPort, domainConfigModel.IsSSLStream, false), null, domainConfigModel.IsPassThrough ? TlsTerminationConfig.PassThrough : TlsTerminationConfig.TerminateWithAutoCert, domainConfigModel.Id);
                             }
                         }
                     }

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Jalvolor.Vpn.Shared;
 using SNIAndYarp.Helpers;
 using SNIAndYarp.Models;
 using System.Collections.Concurrent;
@@ -156,7 +157,7 @@ namespace SNIAndYarp.Services
                 () =>
                 {
                     var request = new HttpRequestMessage(method,
-                        $"https://api.zerossl.com/certificates/{Uri.EscapeDataString(certificateId)}{path}?access_key={Uri.EscapeDataString(_accessKey)}&include_cross_signed=1");
+                        $"{StaticValues.ZeroSslApiUrl}/certificates/{Uri.EscapeDataString(certificateId)}{path}?access_key={Uri.EscapeDataString(_accessKey)}&include_cross_signed=1");
                     if (body != null)
                     {
                         request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
@@ -224,7 +225,7 @@ namespace SNIAndYarp.Services
                 var query = string.Join("&", domains.Select(d => "domains=" + Uri.EscapeDataString(d)));
                 var create = await CertificateHttp.JsonAsync(Http,
                     () => new HttpRequestMessage(HttpMethod.Get,
-                        $"https://jalvolor.com/domainsslverification/CreateCertificateAsync?token={Uri.EscapeDataString(Secrets.Get("JALVOLOR_API_TOKEN"))}&domainId={domainId}&{query}"),
+                        $"{StaticValues.ServiceApiUrl}/domainsslverification/CreateCertificateAsync?token={Uri.EscapeDataString(Secrets.Get("JALVOLOR_API_TOKEN"))}&domainId={domainId}&{query}"),
                     "CreateCertificate", ct);
                 var certificateId = create["Item1"]?.ToString() ?? "";
                 var privateKey = create["Item4"]?.ToString() ?? "";
@@ -345,7 +346,7 @@ namespace SNIAndYarp.Services
                 {
                     var download = (await CertificateHttp.JsonAsync(client,
                         () => new HttpRequestMessage(HttpMethod.Get,
-                            $"https://jalvolor.com/domainsslverification/DownloadManagedCertificate?host={Uri.EscapeDataString(item.Host)}&token={token}&domainId={domainId}"),
+                            $"{StaticValues.ServiceApiUrl}/domainsslverification/DownloadManagedCertificate?host={Uri.EscapeDataString(item.Host)}&token={token}&domainId={domainId}"),
                         "Managed certificate download", cancellationToken)).ToObject<DownloadSSlModel>()
                         ?? throw new CertificateProviderException("Invalid managed certificate response.");
                     // Here the PEM starts with the decrypted private key, followed by the leaf and
@@ -370,7 +371,7 @@ namespace SNIAndYarp.Services
             var query = string.Join("&", domains.Select(d => "domains=" + Uri.EscapeDataString(d)));
             var create = await CertificateHttp.JsonAsync(client,
                 () => new HttpRequestMessage(HttpMethod.Get,
-                    $"https://jalvolor.com/domainsslverification/CreateCertificateAsync?token={token}&domainId={domainId}&{query}"),
+                    $"{StaticValues.ServiceApiUrl}/domainsslverification/CreateCertificateAsync?token={token}&domainId={domainId}&{query}"),
                 "Web CreateCertificate", cancellationToken);
             // Item1 is the order ID, Item2 the challenge content and Item3 the challenge file
             // name. All three are required.
@@ -384,11 +385,11 @@ namespace SNIAndYarp.Services
             _verifyValues[file] = content;
             try
             {
-                using var verified = await client.GetAsync("https://jalvolor.com/domainsslverification/VerifyDomainsAsync?certificateId=" + Uri.EscapeDataString(id), cancellationToken);
+                using var verified = await client.GetAsync(StaticValues.ServiceApiUrl + "/domainsslverification/VerifyDomainsAsync?certificateId=" + Uri.EscapeDataString(id), cancellationToken);
                 if (!verified.IsSuccessStatusCode) throw new CertificateProviderException($"Web validation: HTTP {(int)verified.StatusCode}.");
                 while (true)
                 {
-                    using var response = await client.GetAsync("https://jalvolor.com/domainsslverification/DownloadCertificate?certificateId=" + Uri.EscapeDataString(id), cancellationToken);
+                    using var response = await client.GetAsync(StaticValues.ServiceApiUrl + "/domainsslverification/DownloadCertificate?certificateId=" + Uri.EscapeDataString(id), cancellationToken);
                     // HTTP 400 means the certificate is not ready yet. The loop polls every 3
                     // seconds with no cap.
                     if (response.StatusCode == HttpStatusCode.BadRequest)

@@ -1,3 +1,4 @@
+using SNIAndYarp.Helpers;
 using System.Collections.Concurrent;
 using System.Net;
 

@@ -791,7 +791,7 @@ namespace SNIAndYarp.WAF
             {
                 // Apply updates using the raw JSON element (unambiguous property access)
                 if (TryGetBool(body, "enabled", out var en)) { config.Enabled = en; changes.Add($"enabled={en}"); }
-                if (TryGetString(body, "mode", out var mode)) { config.Mode = mode.Equals("DetectionOnly", StringComparison.OrdinalIgnoreCase) ? WafMode.DetectionOnly : WafMode.Block; changes.Add($"mode={config.Mode}"); }
+                if (TryGetString(body, "mode", out var mode)) { config.Mode = mode.Equals("DetectionOnly", StringComparison.OrdinalIgnoreCase) ? WafMode.DetectionOnly : WafMode.Prevention; changes.Add($"mode={config.Mode}"); }
                 if (TryGetString(body, "sensitivity", out var sens)) { config.Sensitivity = sens.ToLowerInvariant() switch { "low" or "1" => WafSensitivity.Low, "medium" or "2" => WafSensitivity.Medium, "standard" or "3" => WafSensitivity.Standard, "high" or "4" => WafSensitivity.High, "paranoid" or "5" => WafSensitivity.Paranoid, _ => config.Sensitivity }; changes.Add($"sensitivity={config.Sensitivity}"); }
                 if (TryGetInt(body, "rateLimitPerMinute", out var rlm)) { config.RateLimitPerMinute = Math.Max(10, rlm); changes.Add($"rateLimitPerMinute={config.RateLimitPerMinute}"); }
                 if (TryGetInt(body, "rateLimitPerSecond", out var rls)) { config.RateLimitPerSecond = Math.Max(1, rls); changes.Add($"rateLimitPerSecond={config.RateLimitPerSecond}"); }
@@ -859,7 +859,7 @@ namespace SNIAndYarp.WAF
                 if (TryGetStringArray(body, "whitelistPaths", out var wp)) { config.WhitelistPaths = new HashSet<string>(wp, StringComparer.OrdinalIgnoreCase); changes.Add($"whitelistPaths=[{string.Join(",", wp)}]"); }
                 if (TryGetStringArray(body, "whitelistIps", out var wi)) { config.WhitelistIps = new HashSet<string>(wi, StringComparer.OrdinalIgnoreCase); changes.Add($"whitelistIps=[{string.Join(",", wi)}]"); }
                 if (TryGetStringArray(body, "blockedCountries", out var bc)) { config.BlockedCountries = new HashSet<string>(bc, StringComparer.OrdinalIgnoreCase); changes.Add($"blockedCountries=[{string.Join(",", bc)}]"); }
-                if (TryGetString(body, "geoBlockingMode", out var gm)) { config.GeoBlockingMode = gm.Equals("AllowedOnly", StringComparison.OrdinalIgnoreCase) ? GeoBlockingMode.AllowedOnly : GeoBlockingMode.BlockedOnly; changes.Add($"geoBlockingMode={config.GeoBlockingMode}"); }
+                if (TryGetString(body, "geoBlockingMode", out var gm)) { config.GeoBlockingMode = gm.Equals("AllowedOnly", StringComparison.OrdinalIgnoreCase) ? GeoBlockingMode.AllowedOnly : GeoBlockingMode.Blocked; changes.Add($"geoBlockingMode={config.GeoBlockingMode}"); }
                 if (TryGetStringArray(body, "honeypotPaths", out var hpp)) { config.HoneypotPaths = new HashSet<string>(hpp, StringComparer.OrdinalIgnoreCase); changes.Add($"honeypotPaths=[{string.Join(",", hpp)}]"); }
                 if (TryGetStringArray(body, "blockedFileExtensions", out var bfe)) { config.BlockedFileExtensions = new HashSet<string>(bfe, StringComparer.OrdinalIgnoreCase); changes.Add($"blockedFileExtensions=[{string.Join(",", bfe)}]"); }
                 if (TryGetStringArray(body, "allowedFileExtensions", out var afe)) { config.AllowedFileExtensions = new HashSet<string>(afe, StringComparer.OrdinalIgnoreCase); changes.Add($"allowedFileExtensions=[{string.Join(",", afe)}]"); }
@@ -1124,7 +1124,7 @@ namespace SNIAndYarp.WAF
                 // === Apply all settings from the import (ignoring stats/events/unknown fields)
 
                 if (TryGetBool(importJson, "enabled", out var en)) { config.Enabled = en; changes.Add($"enabled={en}"); }
-                if (TryGetString(importJson, "mode", out var mode)) { config.Mode = mode.Equals("DetectionOnly", StringComparison.OrdinalIgnoreCase) ? WafMode.DetectionOnly : WafMode.Block; changes.Add($"mode={config.Mode}"); }
+                if (TryGetString(importJson, "mode", out var mode)) { config.Mode = mode.Equals("DetectionOnly", StringComparison.OrdinalIgnoreCase) ? WafMode.DetectionOnly : WafMode.Prevention; changes.Add($"mode={config.Mode}"); }
                 if (TryGetString(importJson, "sensitivity", out var sens)) { config.Sensitivity = sens.ToLowerInvariant() switch { "low" or "1" => WafSensitivity.Low, "medium" or "2" => WafSensitivity.Medium, "standard" or "3" => WafSensitivity.Standard, "high" or "4" => WafSensitivity.High, "paranoid" or "5" => WafSensitivity.Paranoid, _ => config.Sensitivity }; changes.Add($"sensitivity={config.Sensitivity}"); }
                 if (TryGetInt(importJson, "rateLimitPerMinute", out var rlm)) { config.RateLimitPerMinute = Math.Max(10, rlm); changes.Add($"rateLimitPerMinute={config.RateLimitPerMinute}"); }
                 if (TryGetInt(importJson, "rateLimitPerSecond", out var rls)) { config.RateLimitPerSecond = Math.Max(1, rls); changes.Add($"rateLimitPerSecond={config.RateLimitPerSecond}"); }
@@ -1138,7 +1138,7 @@ namespace SNIAndYarp.WAF
                 if (TryGetStringArray(importJson, "whitelistPaths", out var wps)) { config.WhitelistPaths = new HashSet<string>(wps, StringComparer.OrdinalIgnoreCase); changes.Add($"whitelistPaths={wps.Length} items"); }
                 if (TryGetStringArray(importJson, "whitelistIps", out var wis)) { config.WhitelistIps = new HashSet<string>(wis, StringComparer.OrdinalIgnoreCase); changes.Add($"whitelistIps={wis.Length} items"); }
                 if (TryGetStringArray(importJson, "blockedCountries", out var bcs)) { config.BlockedCountries = new HashSet<string>(bcs, StringComparer.OrdinalIgnoreCase); changes.Add($"blockedCountries={bcs.Length} items"); }
-                if (TryGetString(importJson, "geoBlockingMode", out var gm)) { config.GeoBlockingMode = gm.Equals("AllowedOnly", StringComparison.OrdinalIgnoreCase) ? GeoBlockingMode.AllowedOnly : GeoBlockingMode.BlockedOnly; changes.Add($"geoBlockingMode={config.GeoBlockingMode}"); }
+                if (TryGetString(importJson, "geoBlockingMode", out var gm)) { config.GeoBlockingMode = gm.Equals("AllowedOnly", StringComparison.OrdinalIgnoreCase) ? GeoBlockingMode.AllowedOnly : GeoBlockingMode.Blocked; changes.Add($"geoBlockingMode={config.GeoBlockingMode}"); }
                 if (TryGetBool(importJson, "honeypotEnabled", out var he)) { config.HoneypotEnabled = he; changes.Add($"honeypotEnabled={he}"); }
                 if (TryGetStringArray(importJson, "honeypotPaths", out var hps)) { config.HoneypotPaths = new HashSet<string>(hps, StringComparer.OrdinalIgnoreCase); changes.Add($"honeypotPaths={hps.Length} items"); }
                 if (TryGetLong(importJson, "maxUploadSize", out var mus)) { config.MaxUploadSize = Math.Max(0, mus); changes.Add($"maxUploadSize={config.MaxUploadSize}"); }

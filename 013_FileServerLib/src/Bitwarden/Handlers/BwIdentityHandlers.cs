@@ -94,7 +94,7 @@ internal sealed class BwIdentityHandlers
         // IP key. Either one being blocked stops the attempt.
         if (throttle.IsBlocked([userKey, ipKey], out var retryAfter))
         {
-            await BwHttp.WriteThrottledAsync(ctx, retryAfter, wrapForBwClient: true);
+            await BwHttp.WriteThrottledAsync(ctx, retryAfter, identity: true);
             return;
         }
 
@@ -333,7 +333,7 @@ internal sealed class BwIdentityHandlers
     {
         if (RegistrationThrottled(ctx, out var retryAfter))
         {
-            await BwHttp.WriteThrottledAsync(ctx, retryAfter, wrapForBwClient: false);
+            await BwHttp.WriteThrottledAsync(ctx, retryAfter, identity: false);
             return;
         }
         // The attempt is counted before the body is read, so empty or malformed requests also
@@ -441,7 +441,7 @@ internal sealed class BwIdentityHandlers
         // A two-step signup therefore spends two: one here and one in the verification step.
         if (RegistrationThrottled(ctx, out var retryAfter))
         {
-            await BwHttp.WriteThrottledAsync(ctx, retryAfter, wrapForBwClient: false);
+            await BwHttp.WriteThrottledAsync(ctx, retryAfter, identity: false);
             return null;
         }
         NoteRegistrationAttempt(ctx);

@@ -171,8 +171,8 @@ public abstract class ImmichHandlerBase
         {
             // These reasons are not counted as failures, so they neither advance throttling nor
             // get reported.
-            if (check.FailureReason is AuthFailureReason.NotPermitted
-                or AuthFailureReason.Disabled)
+            if (check.FailureReason is AuthFailureReason.AccountDisabled
+                or AuthFailureReason.AppPasswordRequired or AuthFailureReason.TwoFactorSetupRequired)
             {
                 return null;
             }

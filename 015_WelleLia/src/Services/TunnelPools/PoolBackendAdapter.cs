@@ -293,7 +293,7 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
             if (config.IsSFTP == true)
             {
                 var users = new SFTPServer.Services.UserManager();
-                var settings = JsonConvert.DeserializeObject<SettingFileServer>(command.ManagedServiceSettingsJson) ?? throw new InvalidDataException("Missing file service permissions.");
+                var settings = JsonConvert.DeserializeObject<WebDAVServer.Models.SettingFileServer>(command.ManagedServiceSettingsJson) ?? throw new InvalidDataException("Missing file service permissions.");
                 foreach (var user in settings.UserRoleFileServer)
                     users.AddOrUpdateUser(new SFTPServer.Services.UserAccount(user.Key, user.Value.Password, root)
                     {
@@ -356,7 +356,7 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
                 });
                 managedService = server;
                 stopManaged = server.Stop;
-                var settings = JsonConvert.DeserializeObject<SettingFileServer>(command.ManagedServiceSettingsJson)!;
+                var settings = JsonConvert.DeserializeObject<WebDAVServer.Models.SettingFileServer>(command.ManagedServiceSettingsJson)!;
                 var commands = new CommandService();
                 foreach (var user in settings.UserRoleFileServer)
                     server.UserManager.AddUserIfNotExists(user.Key, user.Value.Password, commands.BuildPermissionFromEveryoneFlags(user.Value.CanReadAccess, user.Value.CanWriteAccess, user.Value.CanDeleteAccess, user.Value.CanShareAccess, user.Value.IsAdmin));

@@ -1,0 +1,9 @@
+namespace CrossPlatformService.Services;
+
+public enum ServiceStatus
+{
+    NotInstalled,
+    Stopped,
+    Running,
+    Unknown
+}

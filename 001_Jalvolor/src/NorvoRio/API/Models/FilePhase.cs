@@ -1,0 +1,12 @@
+namespace NorvoRio.API.Models;
+
+/// <summary>Where an incoming file offer stands.</summary>
+public enum FilePhase
+{
+    Pending,
+    Receiving,
+    Done,
+    Declined,
+    TimedOut,
+    Failed
+}

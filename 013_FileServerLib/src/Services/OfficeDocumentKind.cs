@@ -1,0 +1,8 @@
+namespace FileServerLib.Services;
+
+public enum OfficeDocumentKind
+{
+    Word,
+    Excel,
+    PowerPoint
+}

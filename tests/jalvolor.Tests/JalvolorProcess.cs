@@ -1,0 +1,103 @@
+using System.Diagnostics;
+using System.Text;
+
+namespace jalvolor.Tests;
+
+/// <summary>Runs the built jalvolor program with its own home and temp folders, optionally on a pseudo-terminal.</summary>
+internal sealed class JalvolorProcess : IDisposable
+{
+    private readonly Process process;
+    private readonly StringBuilder output = new();
+
+    public JalvolorProcess(string home, IEnumerable<string> args, string? webUrl = null, bool terminal = false)
+    {
+        var program = Path.Combine(AppContext.BaseDirectory, "jalvolor.dll");
+        var info = new ProcessStartInfo(terminal ? "script" : "dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+        };
+        if (terminal)
+        {
+            // script gives the program a terminal, which its prompts need.
+            info.ArgumentList.Add("-qfec");
+            info.ArgumentList.Add(string.Join(' ', new[] { "dotnet", program }.Concat(args).Select(a => "'" + a + "'")));
+            info.ArgumentList.Add("/dev/null");
+        }
+        else
+        {
+            info.ArgumentList.Add(program);
+            foreach (var arg in args) info.ArgumentList.Add(arg);
+        }
+        info.Environment["HOME"] = home;
+        info.Environment["TMPDIR"] = home;
+        info.Environment.Remove("XDG_DATA_HOME");
+        if (webUrl != null) info.Environment["JALVOLOR_WEB_URL"] = webUrl;
+        process = Process.Start(info)!;
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public string Output
+    {
+        get { lock (output) return output.ToString(); }
+    }
+
+    public void Type(string line)
+    {
+        process.StandardInput.Write(line + "\r");
+        process.StandardInput.Flush();
+    }
+
+    /// <summary>Waits until the output holds the text; false after the timeout.</summary>
+    public async Task<bool> WaitForAsync(string text, int seconds = 30)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < until)
+        {
+            if (Output.Contains(text)) return true;
+            if (process.HasExited) { process.WaitForExit(); return Output.Contains(text); }
+            await Task.Delay(100);
+        }
+        return false;
+    }
+
+    public async Task<int> ExitCodeAsync(int seconds = 30)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+        await process.WaitForExitAsync(timeout.Token);
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
+    /// <summary>Ctrl+C, as a terminal sends it.</summary>
+    public void Interrupt() => Process.Start("kill", ["-INT", process.Id.ToString()])!.WaitForExit();
+
+    public static async Task<(int ExitCode, string Output)> RunAsync(string home, params string[] args)
+    {
+        using var run = new JalvolorProcess(home, args);
+        return (await run.ExitCodeAsync(), run.Output);
+    }
+
+    /// <summary>The token saved in the program's user.config under home, or null.</summary>
+    public static string? SavedToken(string home)
+    {
+        var root = Path.Combine(home, ".local", "share");
+        if (!Directory.Exists(root)) return null;
+        var file = Directory.EnumerateFiles(root, "user.config", SearchOption.AllDirectories).FirstOrDefault();
+        if (file == null) return null;
+        var value = System.Xml.Linq.XDocument.Load(file).Descendants("setting")
+            .FirstOrDefault(s => (string?)s.Attribute("name") == "AuthToken")?.Element("value")?.Value;
+        return string.IsNullOrEmpty(value) ? null : value;
+    }
+
+    public void Dispose()
+    {
+        try { if (!process.HasExited) process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+        process.Dispose();
+    }
+}

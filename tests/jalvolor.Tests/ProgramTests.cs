@@ -1,0 +1,117 @@
+using System.Net.Http;
+
+namespace jalvolor.Tests;
+
+/// <summary>The jobs of the console program, run as the built program with a temporary home.</summary>
+public sealed class ProgramTests : IDisposable
+{
+    private const string Token = "abcdefghijklmnopqrstuvwxyz0123456";
+    private readonly string home = Directory.CreateTempSubdirectory("jalvolor-tests-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(home, true); } catch (IOException) { }
+    }
+
+    private async Task<bool> SavedAsync(string token, int seconds = 30)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < until)
+        {
+            if (JalvolorProcess.SavedToken(home) == token) return true;
+            await Task.Delay(100);
+        }
+        return false;
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task HelpAndVersionPrintAndExit()
+    {
+        var (helpCode, help) = await JalvolorProcess.RunAsync(home, "--help");
+        Assert.Equal(0, helpCode);
+        Assert.Contains("Usage: jalvolor", help);
+        Assert.Contains("--no-service", help);
+
+        var (versionCode, version) = await JalvolorProcess.RunAsync(home, "--version");
+        Assert.Equal(0, versionCode);
+        Assert.DoesNotContain("Welcome", version);
+        Assert.NotEmpty(version.Trim());
+    }
+
+    [Fact(Timeout = 90000)]
+    public async Task TokenInAnyCaseIsSavedThenReusedWithoutOne()
+    {
+        using (new JalvolorProcess(home, ["AuthToken", Token]))
+        {
+            Assert.True(await SavedAsync(Token));
+        }
+        using var headless = new JalvolorProcess(home, ["--no-service"]);
+        Assert.True(await headless.WaitForAsync("Connection:"), headless.Output);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task EphemeralTokenIsNotSaved()
+    {
+        using var run = new JalvolorProcess(home, ["--authtoken", Token, "--ephemeral-token"]);
+        Assert.True(await run.WaitForAsync("Status"), run.Output);
+        await Task.Delay(500);
+        Assert.Null(JalvolorProcess.SavedToken(home));
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task WrongLengthTokenIsAskedAgain()
+    {
+        using var run = new JalvolorProcess(home, ["authtoken", "short"], terminal: true);
+        Assert.True(await run.WaitForAsync("Wrong Token!"), run.Output);
+        await Task.Delay(1000);
+        run.Type(Token);
+        Assert.True(await SavedAsync(Token), run.Output);
+        Assert.Contains("Please Enter AuthToken or PIN", run.Output);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task SixDigitPinIsExchangedForTheToken()
+    {
+        await using var api = DeviceWebApi.WebApi.Build(["--urls", "http://127.0.0.1:0"]);
+        await api.StartAsync();
+        var url = api.Urls.First();
+        using var http = new HttpClient();
+        var pin = await (await http.PostAsync(url + "/commonapi/pin", new StringContent(Token))).Content.ReadAsStringAsync();
+
+        using var run = new JalvolorProcess(home, ["authtoken", pin], webUrl: url);
+        Assert.True(await SavedAsync(Token), run.Output);
+    }
+
+    [Fact(Timeout = 90000)]
+    public async Task HeadlessLogsAndRefusesASecondRunWithTheSameToken()
+    {
+        using var first = new JalvolorProcess(home, ["--no-service", "--authtoken", Token]);
+        Assert.True(await first.WaitForAsync("Jalvolor - headless log"), first.Output);
+        Assert.True(await first.WaitForAsync("Connection:"), first.Output);
+
+        var (code, output) = await JalvolorProcess.RunAsync(home, "--no-service", "--authtoken", Token);
+        Assert.Equal(1, code);
+        Assert.Contains("already running with this token", output);
+
+        first.Interrupt();
+        Assert.Equal(0, await first.ExitCodeAsync());
+        Assert.Contains("Stopped.", first.Output);
+        Assert.DoesNotContain(Token, first.Output);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task BadNetIpValueIsReported()
+    {
+        var (code, output) = await JalvolorProcess.RunAsync(home, "--authtoken", Token, "--net", "lo", "--ip", "not-an-ip");
+        Assert.Equal(1, code);
+        Assert.Contains("not-an-ip", output);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task IamServiceRunsTheClientInAGenericHost()
+    {
+        using var run = new JalvolorProcess(home, ["--authtoken", Token, "--iamservice"]);
+        Assert.True(await run.WaitForAsync("Application started"), run.Output);
+        Assert.True(await run.WaitForAsync("Jalvolor - headless log"), run.Output);
+    }
+}
