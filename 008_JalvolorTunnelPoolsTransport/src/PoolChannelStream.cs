@@ -4,7 +4,9 @@ namespace Jalvolor.TunnelPools.Transport;
 
 /// <summary>
 /// A stream over one multiplexed channel that can end its write half (the peer then reads end of
-/// stream) while reads go on. Disposing it disposes the channel.
+/// stream) while reads go on. Disposing it completes both halves, so data already written still
+/// reaches the peer, and the channel closes once the peer is done writing too, or is terminated
+/// after five seconds.
 /// </summary>
 public sealed class PoolChannelStream : Stream, IWriteCompletion
 {
@@ -49,8 +51,10 @@ public sealed class PoolChannelStream : Stream, IWriteCompletion
     {
         if (disposing)
         {
-            input.Dispose();
-            channel.Dispose();
+            Interlocked.Exchange(ref writesCompleted, 1);
+            channel.Output.Complete();
+            channel.Input.Complete();
+            _ = channel.Completion.WaitAsync(TimeSpan.FromSeconds(5)).ContinueWith(_ => channel.Dispose(), TaskScheduler.Default);
         }
         base.Dispose(disposing);
     }

@@ -63,7 +63,7 @@ public static class ServiceRegistration
         services.AddSingleton(sp => new PreviewService(config.RootDirectory));
         services.AddSingleton(sp => new PublicLinkService(config.RootDirectory));
         // The limit of ten versions per path is fixed here and is not taken from config.
-        services.AddSingleton(sp => new VersionService(config, maxVersionsPerPath: 10));
+        services.AddSingleton(sp => new VersionService(config, maxVersionsPerFile: 10));
         services.AddSingleton(sp => new ArchiveService(config.RootDirectory));
         services.AddSingleton(sp => new TagService(config.RootDirectory));
 

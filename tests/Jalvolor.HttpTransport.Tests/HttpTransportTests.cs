@@ -48,12 +48,12 @@ public class HttpTransportTests
     }
 
     [Fact]
-    public async Task ProducerOverloadStopsWhenReceiveFails()
+    public async Task ReceiveFailureEndsTheProducerOverload()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var output = new MemoryStream();
         var count = 0;
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => DatagramBatchWriter.WriteAsync(output,
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DatagramBatchWriter.WriteAsync(output,
             _ => ++count <= 2 ? ValueTask.FromResult(new byte[] { (byte)count }) : throw new InvalidOperationException("gone"), timeout.Token));
         output.Position = 0;
         Assert.Equal([1], await DatagramFraming.ReadAsync(output, timeout.Token));

@@ -19,9 +19,9 @@ public partial class AppShell : Shell {
         }
 
         if (LoginViewModel.TryGetSavedToken(out var token)) {
-            // Starts the client only when disconnected, so reopening a window never starts a
-            // second connection.
-            if (JalvolorClient.ConnectionStatus == ConnectionStatus.Disconnected) {
+            // Starts the client only when it is not running (a fresh client reports NotStarted), so
+            // reopening a window never starts a second connection.
+            if (JalvolorClient.ConnectionStatus is ConnectionStatus.Disconnected or ConnectionStatus.NotStarted) {
                 new JalvolorClient().StartJalvolor(token);
             }
 

@@ -8,8 +8,11 @@ namespace Jalvolor;
 /// </summary>
 public static class MauiProgram {
     public static MauiApp CreateMauiApp() {
-        // Runs before the builder so VPN setup is done before any page or service exists.
-        WelleLia.Mobile.Vpn.WindowsVpnManager.Configure();
+        // Runs before the builder so VPN setup is done before any page or service exists; the
+        // Wintun bridge is Windows-only.
+        if (OperatingSystem.IsWindows()) {
+            WelleLia.Mobile.Vpn.WindowsVpnManager.Configure();
+        }
         var builder = MauiApp.CreateBuilder();
         builder
             .UseMauiApp<App>()

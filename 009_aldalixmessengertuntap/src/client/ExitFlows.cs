@@ -161,7 +161,7 @@ internal sealed class ExitTcpFlow
                 // refusal as RST and then away with it (the client sees "connection refused" immediately instead of
                 // having to let a SYN time out)
                 owner.Emit(UserspaceIp.BuildTcp(Key.RemoteIp, Key.ClientIp, Key.RemotePort, Key.ClientPort,
-                    0, irs + 1, UserspaceIp.Rst | UserspaceIp.Ack, 0));
+                    0, irs + 1, UserspaceIp.Rst | UserspaceIp.Ack, 0, ReadOnlySpan<byte>.Empty, ReadOnlySpan<byte>.Empty));
                 Close(graceful: false);
                 return;
             }
@@ -668,7 +668,7 @@ internal sealed class ExitTcpFlow
     void SendAck()
     {
         owner.Emit(UserspaceIp.BuildTcp(Key.RemoteIp, Key.ClientIp, Key.RemotePort, Key.ClientPort,
-            sndNxt, rcvNxt, UserspaceIp.Ack, Window(scaled: true), ReadOnlySpan<byte>.Empty));
+            sndNxt, rcvNxt, UserspaceIp.Ack, Window(scaled: true), ReadOnlySpan<byte>.Empty, ReadOnlySpan<byte>.Empty));
         ackOwed = 0;
     }
 
@@ -677,13 +677,13 @@ internal sealed class ExitTcpFlow
     void SendProbe()
     {
         owner.Emit(UserspaceIp.BuildTcp(Key.RemoteIp, Key.ClientIp, Key.RemotePort, Key.ClientPort,
-            sndNxt - 1, rcvNxt, UserspaceIp.Ack, Window(scaled: true), ReadOnlySpan<byte>.Empty));
+            sndNxt - 1, rcvNxt, UserspaceIp.Ack, Window(scaled: true), ReadOnlySpan<byte>.Empty, ReadOnlySpan<byte>.Empty));
     }
 
     void SendReset()
     {
         owner.Emit(UserspaceIp.BuildTcp(Key.RemoteIp, Key.ClientIp, Key.RemotePort, Key.ClientPort,
-            sndNxt, rcvNxt, UserspaceIp.Rst | UserspaceIp.Ack, 0, ReadOnlySpan<byte>.Empty));
+            sndNxt, rcvNxt, UserspaceIp.Rst | UserspaceIp.Ack, 0, ReadOnlySpan<byte>.Empty, ReadOnlySpan<byte>.Empty));
     }
 
     /// <summary>Timer: retransmit timeout with exponential backoff (→ give up), delayed acknowledgement due, idle

@@ -383,7 +383,7 @@ await ReceiveAsync(stream, info, partialPath, directory, token).ConfigureAwait(f
 // The partial file now has its final name; clearing the path keeps the finally block from deleting
 // anything.
 partialPath = null;
-Finish(info, FileOfferState.Done, "");
+Finish(info, FileOfferState.Received, "");
 aldalix.libs.LoggerHelper.Instance.Info($"file received from {info.PeerName}: {info.SavedAs} ({info.Size} bytes)");
 // after the file is safely in place: a sender that gets
 // this word may forget the transfer, a sender that does not must not

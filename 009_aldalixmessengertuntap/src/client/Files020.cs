@@ -15,6 +15,10 @@ public enum FileOfferState
     Declined,
     /// <summary>Transfer failed — <see cref="FileOfferInfo.Error"/> the reason.</summary>
     Failed,
+    /// <summary>Nobody answered within the decision time.</summary>
+    TimedOut,
+    /// <summary>Not yet in any list.</summary>
+    None,
 }
 
 /// <summary>One peer, as offered by the drop's menu ("Send to").</summary>

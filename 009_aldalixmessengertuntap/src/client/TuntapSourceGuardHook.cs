@@ -37,12 +37,12 @@ namespace aldalix.messenger.tuntap.client
 			this.exit = exit;
 		}
 
-		public (AldalixTunPacketHookFlags Stop, AldalixTunPacketHookFlags Drop) Read(ReadOnlyMemory<byte> packet)
+		public (AldalixTunPacketHookFlags ProtocolChanges, AldalixTunPacketHookFlags RealChanges) Read(ReadOnlyMemory<byte> packet)
 		{
 			return (AldalixTunPacketHookFlags.None, AldalixTunPacketHookFlags.None);
 		}
 
-		public ValueTask<(AldalixTunPacketHookFlags Stop, AldalixTunPacketHookFlags Drop)> WriteAsync(
+		public ValueTask<(AldalixTunPacketHookFlags ProtocolChanges, AldalixTunPacketHookFlags RealChanges)> WriteAsync(
 			ReadOnlyMemory<byte> packet, uint originDstIp, string? srcId)
 		{
 			if (Allowed(packet.Span, srcId))

@@ -148,9 +148,9 @@ public sealed class UserspaceExit : IAldalixTunPacketHook, IDisposable
     internal void AddBytesDown(long count) => Interlocked.Add(ref bytesDown, count);
     internal void AddHeld(long delta) => Interlocked.Add(ref totalHeld, delta);
     
-    public (AldalixTunPacketHookFlags err, AldalixTunPacketHookFlags receiver) Read(ReadOnlyMemory<byte> packet)
+    public (AldalixTunPacketHookFlags ProtocolChanges, AldalixTunPacketHookFlags RealChanges) Read(ReadOnlyMemory<byte> packet)
         => default; // Never touches the read side
-    public ValueTask<(AldalixTunPacketHookFlags err, AldalixTunPacketHookFlags receiver)> WriteAsync(ReadOnlyMemory<byte> packet, uint originDstIp, string srcId)
+    public ValueTask<(AldalixTunPacketHookFlags ProtocolChanges, AldalixTunPacketHookFlags RealChanges)> WriteAsync(ReadOnlyMemory<byte> packet, uint originDstIp, string srcId)
     {
         ValueTask<(AldalixTunPacketHookFlags err, AldalixTunPacketHookFlags receiver)> inactive
             = ValueTask.FromResult<(AldalixTunPacketHookFlags err, AldalixTunPacketHookFlags receiver)>(default);

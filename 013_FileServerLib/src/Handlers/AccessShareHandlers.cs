@@ -78,7 +78,7 @@ public class AccessShareHandlers
     {
         // Output follows ListedFlags order, and any other bit (Share, for one) is silently left
         // out of the names.
-        return ListedFlags.Where(flags.HasFlag).Select(f => f.ToString()).ToList();
+        return ListedFlags.Where(f => flags.HasFlag(f)).Select(f => f.ToString()).ToList();
     }
 
     private static string NameOf(string path)

@@ -280,6 +280,121 @@ internal sealed class DropboxHandlers
         return e.Length == 0 ? string.Empty : "." + e;
     }
 
+    /// <summary>
+    /// POST /public/{id}/upload: one file (multipart part "file") from a visitor. The link's
+    /// password or page session, its file and byte allowance, its type lists and the owner's
+    /// storage plan are all checked before the file is stored under a name of its own.
+    /// </summary>
+    public async Task HandleUploadAsync(PublicLinkCall call)
+    {
+        var request = call.Request;
+        var response = call.Response;
+        var link = call.Link;
+        NoStore(response);
+        if (!request.HttpMethod.Equals("POST", StringComparison.OrdinalIgnoreCase))
+        {
+            await PublicLinkHandlers.SendJsonErrorAsync(response, 405, "Uploads are sent with POST.", "method_not_allowed");
+            return;
+        }
+        if (!await _host.AuthorizeUploadAsync(call)) return;
+
+        if (!_host.IsUploadTargetStillAllowed(link, out var owner))
+        {
+            _host.LogAccess(call, "denied", "owner_not_allowed");
+            await PublicLinkHandlers.SendJsonErrorAsync(response, 410, "This upload link is no longer active.", "closed");
+            return;
+        }
+        if (!TryReadVisitor(request, link, out var visitor, out var message, out var visitorError))
+        {
+            await PublicLinkHandlers.SendJsonErrorAsync(response, 400, visitorError!, "invalid_visitor");
+            return;
+        }
+        var contentType = request.ContentType ?? string.Empty;
+        var boundary = HttpHelpers.GetBoundary(contentType);
+        if (!contentType.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase) || boundary == null)
+        {
+            await PublicLinkHandlers.SendJsonErrorAsync(response, 415, "Expected a multipart/form-data upload.", "bad_request");
+            return;
+        }
+
+        var reserve = _host.Links.TryReserveUpload(link.Id, request.ContentLength64, _host.FileService.MaxUploadSize);
+        if (!reserve.Ok || reserve.Reservation == null)
+        {
+            var status = reserve.Status == UploadReserveStatus.NotFound ? 404 : reserve.Status == UploadReserveStatus.TooManyAtOnce ? 429 : 413;
+            await PublicLinkHandlers.SendJsonErrorAsync(response, status, reserve.Message ?? "The file cannot be received.", reserve.Status.ToString().ToLowerInvariant());
+            return;
+        }
+
+        using var reservation = reserve.Reservation;
+        var folder = PathGuard.NormalizeRelative(link.FilePath)!;
+        var ceiling = reservation.MaxFileBytes == long.MaxValue ? long.MaxValue : reservation.MaxFileBytes + 1024 * 1024;
+        PwaMultipartBody body;
+        try
+        {
+            body = await PwaMultipartBody.ReadAsync(request.InputStream, request.ContentLength64, boundary, ceiling);
+        }
+        catch (RequestRejectedException ex) when (ex.StatusCode == 413)
+        {
+            await PublicLinkHandlers.SendJsonErrorAsync(response, 413, reservation.TooLargeMessage(long.MaxValue), "too_large");
+            return;
+        }
+        using (body)
+        {
+            var part = body.Parts.FirstOrDefault(p => p.FileName != null && p.Name.Equals("file", StringComparison.OrdinalIgnoreCase))
+                       ?? body.Parts.FirstOrDefault(p => p.FileName != null);
+            if (part == null || part.Length == 0)
+            {
+                await PublicLinkHandlers.SendJsonErrorAsync(response, 400, "No file was received.", "no_file");
+                return;
+            }
+            if (part.Length > reservation.MaxFileBytes)
+            {
+                await PublicLinkHandlers.SendJsonErrorAsync(response, 413, reservation.TooLargeMessage(part.Length), "too_large");
+                return;
+            }
+            var name = CleanFileName(part.FileName);
+            if (name == null)
+            {
+                await PublicLinkHandlers.SendJsonErrorAsync(response, 400, "The file name cannot be used.", "bad_name");
+                return;
+            }
+            var extensionProblem = CheckExtension(link, ExtensionOf(name));
+            if (extensionProblem == null && !_host.FileService.IsFileNameAllowed(name, out var rejection))
+                extensionProblem = rejection ?? "This type of file is not accepted.";
+            if (extensionProblem != null)
+            {
+                await PublicLinkHandlers.SendJsonErrorAsync(response, 415, extensionProblem, "type_not_allowed");
+                return;
+            }
+
+            QuotaReservation? hold = null;
+            string? quotaProblem = null;
+            if (owner != null && (!TryCheckQuota(owner, folder, part.Length, out quotaProblem)
+                || !TryReserveQuota(owner, folder, name, part.Length, out hold, out quotaProblem)))
+            {
+                await PublicLinkHandlers.SendJsonErrorAsync(response, 507, quotaProblem!, "storage_full");
+                return;
+            }
+            using (hold)
+            {
+                (string Name, string Path) stored;
+                await using (var stream = body.Open(part))
+                {
+                    stored = await StoreWithoutOverwritingAsync(stream, folder, _host.FileService.GetWriteDirectory(folder), name);
+                }
+                reservation.Commit(part.Length);
+                _host.Cache?.InvalidatePath(folder);
+                _host.LogAccess(call, "upload", "ok", part.Length, visitor, stored.Name, message);
+                _host.PublishDropboxReceived(call, stored.Name, part.Length, visitor ?? string.Empty);
+                await response.SendJsonAsync(new
+                {
+                    success = true,
+                    data = new { name = stored.Name, size = part.Length, renamed = stored.Name != name }
+                });
+            }
+        }
+    }
+
     // --- the visitor, as far as the owner can tell ----------------------------------------------
 
     private static string? ReadTextHeader(HttpListenerRequest request, string name)

@@ -211,7 +211,7 @@ public sealed class IdentityHandlers
         }
 
         // Refused without recording anything, so a refresh flood stays inert.
-        if (!_optionsLimiter.Allow(ClientIp.Get(context.Request), limit: 120, TimeSpan.FromMinutes(1)))
+        if (!_optionsLimiter.Allow(ClientIp.Get(context.Request), max: 120, TimeSpan.FromMinutes(1)))
         {
             // The fixed 60 seconds matches the one-minute window.
             context.Response.Headers["Retry-After"] = "60";
@@ -268,7 +268,7 @@ public sealed class IdentityHandlers
 
         // Login and callback share one limiter under different prefixes (20 and 30 per minute).
         // The shared throttle key is charged only by failed callbacks.
-        if (!_oidcLimiter.Allow("login|" + ip, limit: 20, TimeSpan.FromMinutes(1))
+        if (!_oidcLimiter.Allow("login|" + ip, max: 20, TimeSpan.FromMinutes(1))
             || LoginThrottle.Shared.IsBlocked(OidcOkKey(ip), out _))
         {
             Redirect(context, "/login?error=oidc_throttled");
@@ -280,7 +280,7 @@ public sealed class IdentityHandlers
         {
             // The redirect value is passed through here and only sanitized on the way back, in the
             // callback.
-            begin = await _oidc.BeginLoginAsync(QueryValue(context.Request, "redirect"));
+            begin = await _oidc.BeginLoginAsync(QueryValue(context.Request, "redirect"), CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -316,7 +316,7 @@ public sealed class IdentityHandlers
         // Cleared before the result is acted on, so a binding cookie is used at most once.
         SetStateCookie(context, string.Empty, clear: true);
 
-        if (!_oidcLimiter.Allow("callback|" + ip, limit: 30, TimeSpan.FromMinutes(1))
+        if (!_oidcLimiter.Allow("callback|" + ip, max: 30, TimeSpan.FromMinutes(1))
             || LoginThrottle.Shared.IsBlocked(OidcOkKey(ip), out _))
         {
             Redirect(context, "/login?error=oidc_throttled");
@@ -336,7 +336,8 @@ public sealed class IdentityHandlers
                 QueryValue(request, "code"),
                 QueryValue(request, "error"),
                 QueryValue(request, "iss"),
-                client);
+                client,
+                CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -389,7 +390,7 @@ public sealed class IdentityHandlers
         }
 
         // A guess at a token is cheap, so the window is keyed by remote address rather than by link.
-        if (!_inviteLimiter.Allow("invite|" + ip, limit: 60, TimeSpan.FromMinutes(1)))
+        if (!_inviteLimiter.Allow("invite|" + ip, max: 60, TimeSpan.FromMinutes(1)))
         {
             context.Response.Headers["Retry-After"] = "60";
             await SendErrorAsync(context, 429, "Too many requests. Please try again shortly.");
@@ -644,7 +645,7 @@ public sealed class IdentityHandlers
     private async Task TestOidcAsync(HttpListenerContext context, User admin)
     {
         // Each test queries the provider, so a client looping on the button is answered 429.
-        if (!_testLimiter.Allow(admin?.Username ?? "?", limit: 12, TimeSpan.FromMinutes(1)))
+        if (!_testLimiter.Allow(admin?.Username ?? "?", max: 12, TimeSpan.FromMinutes(1)))
         {
             context.Response.Headers["Retry-After"] = "60";
             await SendErrorAsync(context, 429, "Too many tests. Please wait a minute.");
@@ -656,7 +657,7 @@ public sealed class IdentityHandlers
 
         try
         {
-            var result = await _oidc.TestAsync(request?.Issuer);
+            var result = await _oidc.TestAsync(request?.Issuer, CancellationToken.None);
             await SendOkAsync(context, result, "The provider answered correctly");
         }
         catch (OidcException ex)

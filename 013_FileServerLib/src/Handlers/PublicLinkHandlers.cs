@@ -1334,7 +1334,7 @@ namespace FileServerLib.Handlers
                 ExpiresAt = expiresAt,
                 Password = request.Password,
                 AllowedIp = allowedIp,
-                Title = LinkAccessLog.CleanText(request.Title, MaxTitleLength, removeNewlines: false),
+                Title = LinkAccessLog.CleanText(request.Title, MaxTitleLength, keepNewLines: true),
             };
 
             if (isUploadLink)

@@ -175,7 +175,7 @@ public sealed class SafetyHandlers
 
         // Start can still refuse if another scrub began after the IsRunning check, so that race
         // also gets a 409.
-        if (!_module.Scrub.Start(reason: "manual"))
+        if (!_module.Scrub.Start(trigger: "manual"))
         {
             await Fail(ctx, 409, "A scrub is already running.");
             return;
@@ -299,7 +299,7 @@ public sealed class SafetyHandlers
         // a run already in progress, and ArgumentException becomes 400 for a bad request.
         try
         {
-            var progress = _module.BackupVerify.Start(req, reason: "manual");
+            var progress = _module.BackupVerify.Start(req, trigger: "manual");
             await Ok(ctx, progress);
         }
         catch (InvalidOperationException ex)

@@ -55,7 +55,7 @@ namespace FileServerLib.Handlers
             try
             {
                 var hook = _svc.Create(req);
-                await HttpHelpers.SendJsonAsync(context.Response, ApiResponse<Models.Webhook>.Ok(hook));
+                await HttpHelpers.SendJsonAsync(context.Response, ApiResponse<Webhook>.Ok(hook));
             }
             catch (ArgumentException ex)
             { context.Response.StatusCode = 400; await HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Error(ex.Message)); }

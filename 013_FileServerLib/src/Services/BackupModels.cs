@@ -192,7 +192,7 @@ public class BackupVerifyResult
     public int SnapshotFileCount { get; set; }
     public string? Trigger { get; set; }
     public DateTime StartedUtc { get; set; }
-    public DateTime? FinishedUtc { get; set; }
+    public DateTime FinishedUtc { get; set; }
     public long DurationMs { get; set; }
     public string Status { get; set; } = "Running";
     public string? Message { get; set; }

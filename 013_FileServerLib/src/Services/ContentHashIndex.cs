@@ -457,7 +457,7 @@ public sealed class ContentHashIndex : IDisposable
         var message = $"Content of {canonical} differs from its recorded hash although size and modification time are unchanged (possible disk corruption or tampering).";
         LogMessage?.Invoke(this, $"[Integrity] {message}");
         // With no hub attached, the mismatch is only logged.
-        Events?.Publish("security.integrity_mismatch", subject: null, path: canonical, message: message, data: new Dictionary<string, object?>
+        Events?.Publish("security.integrity_mismatch", null, canonical, message, data: new Dictionary<string, object?>
         {
             ["expectedSha256"] = baseline.Sha256,
             ["actualSha256"] = actualHex,

@@ -653,7 +653,7 @@ public class DocumentIndexService : System.IDisposable
             WordCount = text == null ? 0 : CountWords(text),
             FileType = info.Extension,
             Owner = IndexScope.PrivateOwner(relative),
-            Flags = text == null ? FileIndexFlags.Skipped : FileIndexFlags.None
+            Flags = text == null ? IndexDoc.FlagSkipped : (byte)0
         };
         if (persist)
         {

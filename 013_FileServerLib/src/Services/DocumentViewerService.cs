@@ -868,6 +868,33 @@ public class DocumentViewerService
         return text.Substring(0, maxLength) + "...";
     }
 
+    /// <summary>
+    /// Opens a document for sending as is (inline or as a download). Files inside an encrypted
+    /// folder are refused, since this path carries no unlock token.
+    /// </summary>
+    public DocumentStreamResult CreateDocumentStream(string filePath, bool download)
+    {
+        var relativePath = PathGuard.NormalizeRelative(filePath);
+        if (relativePath == null || relativePath == "/" || PathGuard.IsReserved(relativePath))
+            return DocumentStreamResult.Fail("File not found");
+        var fullPath = PathGuard.ResolveUnderRoot(_rootDirectory, relativePath);
+        if (fullPath == null || !File.Exists(fullPath))
+            return DocumentStreamResult.Fail("File not found");
+        if (!string.IsNullOrEmpty(_encryptedFolderService?.FindEncryptedAncestor(relativePath)))
+            return DocumentStreamResult.Fail("Encrypted folder is locked. Unlock it first.");
+        try
+        {
+            var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
+            var mime = download ? "application/octet-stream" : MimeTypeService.GetMimeType(Path.GetExtension(fullPath));
+            return new DocumentStreamResult { Success = true, Stream = stream, MimeType = mime, ContentLength = stream.Length };
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            LogMessage?.Invoke(this, $"[DocumentViewer] Could not open {relativePath}: {ex.Message}");
+            return DocumentStreamResult.Fail("File could not be opened");
+        }
+    }
+
     // Resolves the requested file under the root. Files inside an encrypted folder are
     // decrypted to a temporary copy, which the returned handle releases on dispose.
     private async Task<ReadableDocumentHandle?> PrepareReadableDocumentAsync(string filePath, string? unlockToken)
@@ -950,5 +977,28 @@ public class DocumentViewerService
             if (!string.IsNullOrEmpty(_tempPath))
                 TempFiles.Release(_tempPath);
         }
+    }
+}
+
+/// <summary>An opened document for streaming; the receiver disposes <see cref="Stream"/>.</summary>
+public sealed class DocumentStreamResult
+{
+    public bool Success { get; init; }
+    public string Error { get; init; } = string.Empty;
+    public string MimeType { get; init; } = "application/octet-stream";
+    public long ContentLength { get; init; }
+    public Stream? Stream { get; init; }
+
+    public static DocumentStreamResult Fail(string error) => new() { Success = false, Error = error };
+}
+
+/// <summary>Size caps for document readers, checked before a parser opens a file.</summary>
+internal static class DocumentLimits
+{
+    public static void EnsureFileSize(string path, long maxBytes, string label)
+    {
+        var length = new FileInfo(path).Length;
+        if (length > maxBytes)
+            throw new InvalidOperationException($"The {label} file is too large to preview ({length / (1024 * 1024)} MB; the limit is {maxBytes / (1024 * 1024)} MB).");
     }
 }

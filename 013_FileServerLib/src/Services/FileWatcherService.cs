@@ -17,6 +17,19 @@ public class FileWatcherService : IDisposable
     /// <summary>Fires with forward-slash relative path when a file or directory changes (for cache invalidation).</summary>
     public event Action<string>? LocalFileChanged;
 
+    /// <summary>Every change with its kind, for the ransomware guard.</summary>
+    public event Action<FileChangeInfo>? FileChanged;
+
+    /// <summary>A watcher's buffer overflowed: notifications were lost and a full reconcile is due.</summary>
+    public event Action? Overflowed;
+
+    /// <summary>Where watcher problems are reported; the console when unset.</summary>
+    public Action<string>? Log { get; set; }
+
+    private int _failedWatchers;
+    private long _overflowCount;
+    private DateTime? _lastOverflowUtc;
+
     public FileWatcherService(StorageRouter router, FileSystemService fileSystem, RealtimeService realtime)
     {
         _router = router;
@@ -60,7 +73,8 @@ public class FileWatcherService : IDisposable
             // Live change notifications are an interactive convenience — on some
             // platforms the watcher can be unsupported. Disable it for this span
             // rather than crashing the host; cache invalidation + sync both degrade gracefully.
-            Console.Error.WriteLine($"[FileWatcher] Live change notifications disabled for '{path}': {ex.Message}");
+            Report($"[FileWatcher] Live change notifications disabled for '{path}': {ex.Message}");
+            Interlocked.Increment(ref _failedWatchers);
             watcher?.Dispose();
             return;
         }
@@ -71,10 +85,32 @@ public class FileWatcherService : IDisposable
             _watchers.Add(watcher);
     }
 
-    private static void OnWatcherError(object sender, System.IO.ErrorEventArgs e)
+    private void OnWatcherError(object sender, System.IO.ErrorEventArgs e)
     {
         if (sender is FileSystemWatcher watcher)
-            Console.Error.WriteLine($"[FileWatcher] '{watcher.Path}': {e.GetException()?.Message}");
+            Report($"[FileWatcher] '{watcher.Path}': {e.GetException()?.Message}");
+        // An overflow means events were dropped; whoever keeps derived state must reconcile.
+        if (e.GetException() is InternalBufferOverflowException)
+        {
+            Interlocked.Increment(ref _overflowCount);
+            _lastOverflowUtc = DateTime.UtcNow;
+            try { Overflowed?.Invoke(); } catch { }
+        }
+    }
+
+    private void Report(string message)
+    {
+        if (Log != null) Log(message);
+        else Console.Error.WriteLine(message);
+    }
+
+    public sealed record WatcherStatus(int Active, int Failed, long OverflowCount, DateTime? LastOverflowUtc);
+
+    public WatcherStatus GetStatus()
+    {
+        int active;
+        lock (_watcherLock) active = _watchers.Count;
+        return new WatcherStatus(active, Volatile.Read(ref _failedWatchers), Interlocked.Read(ref _overflowCount), _lastOverflowUtc);
     }
 
     private void RemoveWatcher(string path)
@@ -137,6 +173,19 @@ public class FileWatcherService : IDisposable
             };
 
             await _realtime.BroadcastAsync(evt);
+
+            if (!string.IsNullOrWhiteSpace(relative) && !isDirectory)
+            {
+                var kind = change switch
+                {
+                    "created" => FileChangeKind.Written,
+                    "deleted" => FileChangeKind.Deleted,
+                    "renamed" => FileChangeKind.Renamed,
+                    _ => FileChangeKind.Changed
+                };
+                try { FileChanged?.Invoke(new FileChangeInfo { Kind = kind, RelativePath = relative, OldRelativePath = oldRelative }); }
+                catch { }
+            }
 
             // Notify cache layer about the changed path.
             if (!string.IsNullOrWhiteSpace(relative))

@@ -40,6 +40,8 @@ public class DocumentSearchMatch
     public int LineNumber { get; set; }
     public int Position { get; set; }
     public double Relevance { get; set; }
+    /// <summary>The match lies in text recognised from an image (OCR).</summary>
+    public bool Ocr { get; set; }
 }
 
 public class DocumentIndex

@@ -13,10 +13,13 @@ public sealed record ContentHashEntry(
 
 public enum HashVerifyOutcome
 {
-    Absolute,
-    StaleKeptPreviousHash,
-    Redetected,
-    SizeMismatch
+    Ok,
+    Changed,
+    Mismatch,
+    Missing,
+    NoBaseline,
+    NotEligible,
+    Busy
 }
 
 public sealed record HashVerifyResult(HashVerifyOutcome Outcome, ContentHashEntry Entry, string ActualSha256);

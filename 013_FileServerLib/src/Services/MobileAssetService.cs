@@ -776,7 +776,11 @@ public class MobileAssetService
 
         var filePath = ResolveFilePath(meta.RelativePath);
         if (File.Exists(filePath))
+        {
+            var removedBytes = new FileInfo(filePath).Length;
             File.Delete(filePath);
+            Quota?.RecordRemoved("/" + meta.RelativePath.TrimStart('/'), removedBytes);
+        }
 
         var metaPaths = FindAllMetaPaths(id);
 
@@ -836,7 +840,22 @@ public class MobileAssetService
         return GetMetaPath(id); // fallback for new writes
     }
 
-    private static string SanitizeFileName(string name)
+    /// <summary>Mobile uploads count against the owner's storage quota.</summary>
+    public QuotaService? Quota { get; set; }
+
+    /// <summary>
+    /// The extension of a file name reduced to a safe form for temp files: a dot and up to ten
+    /// lowercase letters or digits, or "" when the name has none.
+    /// </summary>
+    public static string SafeExtension(string? fileName)
+    {
+        var ext = Path.GetExtension(fileName ?? string.Empty);
+        if (string.IsNullOrEmpty(ext)) return string.Empty;
+        var clean = new string(ext.Skip(1).Where(char.IsAsciiLetterOrDigit).Take(10).ToArray()).ToLowerInvariant();
+        return clean.Length == 0 ? string.Empty : "." + clean;
+    }
+
+    internal static string SanitizeFileName(string name)
     {
         // Only characters the platform rejects in file names are replaced; names that differ only
         // in those characters map to the same path.

@@ -17,10 +17,18 @@ public class PathPermissionService
         PropertyNameCaseInsensitive = true
     };
     private readonly object _lock = new();
+    private readonly string _groupStorePath;
+
+    /// <summary>User-to-user grants; their flags are added on the paths they cover.</summary>
+    public SharedAccessService? Shared { get; set; }
+
+    /// <summary>Group memberships; the rules of a user's groups apply like the user's own.</summary>
+    public GroupService? Groups { get; set; }
 
     public PathPermissionService(string rootDirectory)
     {
         _storePath = Path.Combine(rootDirectory, ".fsdata", "path-permissions.json");
+        _groupStorePath = Path.Combine(rootDirectory, ".fsdata", "group-path-permissions.json");
         Directory.CreateDirectory(Path.GetDirectoryName(_storePath)!);
     }
 
@@ -95,7 +103,14 @@ public class PathPermissionService
     public FilePermission Resolve(User user, string relativePath)
     {
         var perms = GetForUser(user.Username);
-        if (perms.Count == 0) return user.Permissions;
+        // Group rules join the user's own rules; a user rule wins over a group rule of the same depth.
+        if (Groups?.GroupIdsOf(user.Username) is { Count: > 0 } groupIds)
+        {
+            perms.AddRange(GetGroupPermissions(null).Where(g => groupIds.Contains(g.GroupId))
+                .Select(g => new PathPermission { Id = g.Id, Username = user.Username, Path = g.Path, Allow = g.Allow, Deny = g.Deny }));
+        }
+        var shared = Shared?.Resolve(user, PathGuard.NormalizeRelative(relativePath) ?? "/");
+        if (perms.Count == 0) return user.Permissions | (shared ?? FilePermission.None);
 
         var normalized = NormalizePath(relativePath);
 
@@ -119,12 +134,62 @@ public class PathPermissionService
             }
         }
 
-        if (best == null) return user.Permissions;
+        if (best == null) return user.Permissions | (shared ?? FilePermission.None);
 
         // Apply: allow adds bits, deny removes bits
         var result = user.Permissions | best.Allow;
         result = result & ~best.Deny;
-        return result;
+        return result | (shared ?? FilePermission.None);
+    }
+
+    /// <summary>Group rules, all of them when <paramref name="groupId"/> is null.</summary>
+    public List<GroupPathPermission> GetGroupPermissions(string? groupId)
+    {
+        lock (_lock)
+        {
+            List<GroupPathPermission> all;
+            try
+            {
+                all = File.Exists(_groupStorePath)
+                    ? JsonSerializer.Deserialize<List<GroupPathPermission>>(File.ReadAllText(_groupStorePath), _json) ?? []
+                    : [];
+            }
+            catch { all = []; }
+            return groupId == null ? all : all.Where(g => g.GroupId == groupId).ToList();
+        }
+    }
+
+    public GroupPathPermission SetGroupPermission(SetGroupPathPermissionRequest req)
+    {
+        if (string.IsNullOrWhiteSpace(req.GroupId)) throw new ArgumentException("groupId is required");
+        if (Groups != null && Groups.Get(req.GroupId) == null) throw new ArgumentException("Group not found");
+        lock (_lock)
+        {
+            var all = GetGroupPermissions(null);
+            var path = NormalizePath(req.Path ?? "/");
+            var rule = all.Find(p => p.GroupId == req.GroupId && p.Path.Equals(path, StringComparison.OrdinalIgnoreCase));
+            if (rule == null)
+            {
+                rule = new GroupPathPermission { GroupId = req.GroupId, Path = path };
+                all.Add(rule);
+            }
+            rule.Allow = req.Allow;
+            rule.Deny = req.Deny;
+            rule.CreatedUtc = DateTime.UtcNow;
+            File.WriteAllText(_groupStorePath, JsonSerializer.Serialize(all, _json));
+            return rule;
+        }
+    }
+
+    public bool DeleteGroupPermission(string id)
+    {
+        lock (_lock)
+        {
+            var all = GetGroupPermissions(null);
+            if (all.RemoveAll(p => p.Id == id) == 0) return false;
+            File.WriteAllText(_groupStorePath, JsonSerializer.Serialize(all, _json));
+            return true;
+        }
     }
 
     private static string NormalizePath(string path)

@@ -225,6 +225,55 @@ public sealed partial class PerceptualHashService : IDisposable
         return ComputeDHash(bitmap, origin, out _);
     }
 
+    /// <summary>
+    /// The 64-bit dHash: the image, turned to its displayed orientation, is reduced to a 9×8 grid
+    /// of grey values (each cell the average of 4×4 samples); bit i is set when a cell is brighter
+    /// than its right neighbour. <paramref name="mean"/> is the average grey of the grid.
+    /// </summary>
+    public static ulong ComputeDHash(SKBitmap bitmap, SKEncodedOrigin origin, out byte mean)
+    {
+        const int W = 9, H = 8, S = 4;
+        var grid = new double[H, W];
+        double total = 0;
+        int bw = bitmap.Width, bh = bitmap.Height;
+        for (int gy = 0; gy < H; gy++)
+        for (int gx = 0; gx < W; gx++)
+        {
+            double sum = 0;
+            for (int sy = 0; sy < S; sy++)
+            for (int sx = 0; sx < S; sx++)
+            {
+                // Display coordinates in [0,1), mapped back to the stored pixel grid.
+                double dx = (gx + (sx + 0.5) / S) / W, dy = (gy + (sy + 0.5) / S) / H;
+                (double u, double v) = origin switch
+                {
+                    SKEncodedOrigin.TopRight => (1 - dx, dy),
+                    SKEncodedOrigin.BottomRight => (1 - dx, 1 - dy),
+                    SKEncodedOrigin.BottomLeft => (dx, 1 - dy),
+                    SKEncodedOrigin.LeftTop => (dy, dx),
+                    SKEncodedOrigin.RightTop => (dy, 1 - dx),
+                    SKEncodedOrigin.RightBottom => (1 - dy, 1 - dx),
+                    SKEncodedOrigin.LeftBottom => (1 - dy, dx),
+                    _ => (dx, dy)
+                };
+                int px = Math.Clamp((int)(u * bw), 0, bw - 1), py = Math.Clamp((int)(v * bh), 0, bh - 1);
+                var c = bitmap.GetPixel(px, py);
+                // Transparent pixels count as white, as they show on a light background.
+                double a = c.Alpha / 255.0;
+                sum += (0.299 * c.Red + 0.587 * c.Green + 0.114 * c.Blue) * a + 255 * (1 - a);
+            }
+            grid[gy, gx] = sum / (S * S);
+            total += grid[gy, gx];
+        }
+        mean = (byte)Math.Clamp(Math.Round(total / (W * H)), 0, 255);
+        ulong hash = 0;
+        int bit = 0;
+        for (int gy = 0; gy < H; gy++)
+        for (int gx = 0; gx < W - 1; gx++, bit++)
+            if (grid[gy, gx] > grid[gy, gx + 1]) hash |= 1UL << bit;
+        return hash;
+    }
+
     /// <summary>Hamming distance between two fingerprints (0..64); small distances mean
     /// "looks the same".</summary>
     public static int Distance(ulong a, ulong b) => BitOperations.PopCount(a ^ b);

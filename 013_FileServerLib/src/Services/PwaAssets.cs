@@ -917,6 +917,22 @@ public sealed partial class PwaAssets
         return output.ToArray();
     }
 
+    /// <summary>Writes one PNG chunk: big-endian length, type, data and the CRC-32 of type and data.</summary>
+    private static void WriteChunk(string type, byte[] data, Stream output)
+    {
+        Span<byte> word = stackalloc byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(word, (uint)data.Length);
+        output.Write(word);
+        var typeBytes = System.Text.Encoding.ASCII.GetBytes(type);
+        output.Write(typeBytes);
+        output.Write(data);
+        uint crc = 0xFFFFFFFF;
+        foreach (var b in typeBytes) crc = Crc32Table[(crc ^ b) & 0xFF] ^ (crc >> 8);
+        foreach (var b in data) crc = Crc32Table[(crc ^ b) & 0xFF] ^ (crc >> 8);
+        BinaryPrimitives.WriteUInt32BigEndian(word, crc ^ 0xFFFFFFFF);
+        output.Write(word);
+    }
+
     private static readonly uint[] Crc32Table = BuildCrcTable();
 
     /// <summary>

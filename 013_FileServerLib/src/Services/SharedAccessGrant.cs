@@ -13,6 +13,6 @@ public class SharedAccessGrant
     public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
     public DateTime? ExpiresUtc { get; set; }
     /// <summary>Creation time of the target account when granted, so a later account with the same name does not inherit it.</summary>
-    public DateTime? TargetCreatedUtc { get; set; }
-    public DateTime? GrantedByCreatedUtc { get; set; }
+    public DateTime TargetCreatedUtc { get; set; }
+    public DateTime GrantedByCreatedUtc { get; set; }
 }

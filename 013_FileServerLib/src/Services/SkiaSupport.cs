@@ -28,9 +28,9 @@ internal static class SkiaSupport
     {
         try
         {
-            // With throwOnError false, a version mismatch returns false. A library that cannot be
+            // With throwIfIncompatible false, a version mismatch returns false. A library that cannot be
             // loaded at all surfaces as an exception, handled below.
-            return SkiaSharp.SkiaSharpVersion.CheckNativeLibraryCompatible(throwOnError: false)
+            return SkiaSharp.SkiaSharpVersion.CheckNativeLibraryCompatible(throwIfIncompatible: false)
                 ? (true, null)
                 : (false, "the native libSkiaSharp library that was loaded does not match this version of SkiaSharp " +
                           "(the loaded library reports an unexpected version)");

@@ -111,7 +111,7 @@ namespace WelleLia.Connections
         public void PollOnce()
         {
             // AutoRecycle=false: we recycle the reader manually once the frame has been consumed.
-            _cli.PollEvents(0);
+            _cli.PollEvents();
         }
 
         #region INetEventListener

@@ -136,7 +136,7 @@ namespace WelleLia.Connections
 
         public void PollOnce()
         {
-            _cli.PollEvents(0);
+            _cli.PollEvents();
         }
 
         /// <summary>

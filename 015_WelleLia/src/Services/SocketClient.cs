@@ -23,7 +23,7 @@ namespace WelleLia.Services
     /// The server comes from JALVOLOR_SOCKET_SERVER ("tcp://host:port" or "tls://host:port"), else
     /// from the service's server list at $JALVOLOR_WEB_URL/commonapi/getsocketservers (TLS, port 443).
     /// </remarks>
-    public sealed class SocketClient : ISocketClient
+    public sealed partial class SocketClient : ISocketClient
     {
         public const string ServerEnvironmentVariable = "JALVOLOR_SOCKET_SERVER";
         internal static readonly string[] Capabilities = [V3ClientEvent.Capability, V3ClientEvent.IpHistoryCapability, "tunnel-backend-prepare-v1", "tunnel-pool-data-v1"];
@@ -34,7 +34,6 @@ namespace WelleLia.Services
         private Stream stream;
         private string authToken;
         private long nextCorrelation;
-        private WelleLia.Services.TunnelPools.TunnelBackendSession backendSession;
 
         internal static SocketClient Current => Volatile.Read(ref current);
 
@@ -66,8 +65,7 @@ namespace WelleLia.Services
             try { lifetime?.Cancel(); } catch { }
             try { stream?.Dispose(); } catch { }
             Interlocked.CompareExchange(ref current, null, this);
-            var session = Interlocked.Exchange(ref backendSession, null);
-            session?.Dispose();
+            EndBackendSession();
         }
 
         public void SendToServer(MetaData metaData)
@@ -203,9 +201,7 @@ namespace WelleLia.Services
                 case V3FrameType.ServerHello:
                     var hello = frame.Deserialize<ServerHello>();
                     if (!hello.Accepted) throw new UnauthorizedAccessException(hello.Error ?? "The server refused the token.");
-                    var previous = Interlocked.Exchange(ref backendSession, new WelleLia.Services.TunnelPools.TunnelBackendSession(lifetime.Token));
-                    previous?.Dispose();
-                    backendSession.Negotiate(hello.Capabilities);
+                    StartBackendSession(hello.Capabilities);
                     JalvolorClient.ConnectionStatus = ConnectionStatus.Connected;
                     break;
                 case V3FrameType.Ping:
@@ -217,35 +213,17 @@ namespace WelleLia.Services
                 case V3FrameType.Command:
                     var command = frame.Deserialize<ServerCommand>();
                     await WriteAsync(V3FrameCodec.Encode(V3FrameType.Ack, new { kind = V3AckKind.Received, command_id = command.CommandId }, frame.CorrelationId)).ConfigureAwait(false);
-                    _ = Task.Run(() => RunCommandAsync(command, frame.CorrelationId));
+                    _ = Task.Run(() => RunCommand(command, frame.CorrelationId));
                     break;
             }
         }
 
-        private async Task RunCommandAsync(ServerCommand command, long correlationId)
+        private void RunCommand(ServerCommand command, long correlationId)
         {
             var body = command.Body ?? Array.Empty<byte>();
-            if (command.Process is "PrepareTunnelBackendV1" or "StopTunnelBackendV1" or "ProbeTunnelBackendV1"
-                || Jalvolor.TunnelPools.Transport.PoolRuntimeProtocol.IsAgentCommand(command.Process))
-            {
-                CommandResult result;
-                try
-                {
-                    var session = backendSession ?? throw new InvalidOperationException("No backend session.");
-                    var status = await session.ExecuteAsync(command.Process, body).ConfigureAwait(false);
-                    result = new CommandResult { CommandId = command.CommandId, Status = V3ResultStatus.Completed, Body = JsonSerializer.SerializeToUtf8Bytes(status, V3Protocol.JsonOptions) };
-                }
-                catch (WelleLia.Services.TunnelPools.TunnelBackendException ex)
-                {
-                    result = new CommandResult { CommandId = command.CommandId, Status = V3ResultStatus.Failed, Error = ex.Code + ": " + ex.Message };
-                }
-                catch (Exception ex)
-                {
-                    result = new CommandResult { CommandId = command.CommandId, Status = V3ResultStatus.Indeterminate, Error = ex.Message };
-                }
-                try { await WriteAsync(V3FrameCodec.Encode(V3FrameType.Result, result, correlationId)).ConfigureAwait(false); } catch { }
-                return;
-            }
+            var handled = false;
+            RunBackendCommand(command, correlationId, ref handled);
+            if (handled) return;
             if (command.Process == "OpenTerminal")
             {
                 var server = Server;
@@ -255,7 +233,11 @@ namespace WelleLia.Services
             CommandCheckService.StartJob(command.Process, Encoding.UTF8.GetString(body), command.Date ?? DateTime.Now);
         }
 
-        private async Task WriteAsync(byte[] frame)
+        partial void StartBackendSession(string[] capabilities);
+        partial void EndBackendSession();
+        partial void RunBackendCommand(ServerCommand command, long correlationId, ref bool handled);
+
+        internal async Task WriteAsync(byte[] frame)
         {
             var target = stream ?? throw new IOException("The control connection is not open.");
             await writeGate.WaitAsync().ConfigureAwait(false);

@@ -42,7 +42,7 @@ public static class DeviceTerminalDialer
     {
         // Keep-alive every 20 seconds. Together with three allowed misses, a silent peer is
         // dropped after about 60 seconds.
-        return new SshSessionConfiguration(true, false, false) { KeepAliveTimeoutInSeconds = KeepAliveSeconds };
+        return new SshSessionConfiguration(true, false, false);
     }
 
     /// <summary>
@@ -50,16 +50,26 @@ public static class DeviceTerminalDialer
     /// </summary>
     public static void WatchKeepAlive(SshClientSession session)
     {
-        session.KeepAliveFailed += (_, e) =>
+        // The SSH library has no keep-alive of its own: a keepalive@openssh.com request is sent
+        // every 20 seconds and an unanswered one counts as missed.
+        _ = Task.Run(async () =>
         {
-            // Closes once the reported count reaches three, i.e. roughly 60 seconds without an
-            // answer at 20-second keep-alives.
-            if (e.Count >= MaxMissedKeepAlives)
+            int missed = 0;
+            while (!session.IsClosed)
             {
-                // Not awaited: the close proceeds on its own while the event handler returns.
-                _ = session.CloseAsync(SshDisconnectReason.ConnectionLost, "The device stopped responding.");
+                await Task.Delay(TimeSpan.FromSeconds(KeepAliveSeconds)).ConfigureAwait(false);
+                if (!session.IsConnected) continue;
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(KeepAliveSeconds));
+                try { await session.RequestAsync(new Microsoft.DevTunnels.Ssh.Messages.SessionRequestMessage { RequestType = "keepalive@openssh.com", WantReply = true }, timeout.Token).ConfigureAwait(false); missed = 0; }
+                catch (OperationCanceledException) { missed++; }
+                catch (Exception) { }
+                if (missed >= MaxMissedKeepAlives)
+                {
+                    _ = session.CloseAsync(SshDisconnectReason.ConnectionLost, "The device stopped responding.");
+                    break;
+                }
             }
-        };
+        });
     }
 
     /// <summary>

@@ -492,7 +492,7 @@ internal sealed class S3ObjectStore : IDisposable
 				Size = size,
 				Ticks = mtimeUtc.Ticks,
 				Meta = meta
-			}, Json), fsync: false);
+			}, Json), flushToDisk: false);
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{

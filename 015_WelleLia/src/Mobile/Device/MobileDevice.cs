@@ -13,7 +13,7 @@ internal static class DevicePolicies {
   /// reported, in the order disconnection, schedule, battery.
   /// </summary>
   internal static string? RestartReason(AirplaneModeSettingWithEvent settings, ConnectionStatus connection, bool canRestart, DateTime? lastDisconnected, DateTime appStarted, int batteryLevel, DateTime now) {
-    if (connection == ConnectionStatus.None || !settings.IsAutoRestartOn) return null;
+    if (connection == ConnectionStatus.NotStarted || !settings.IsAutoRestartOn) return null;
     if (connection != ConnectionStatus.Connected && settings.ProxyIsDisconnectedInMinuteForRestart > 0 && canRestart && lastDisconnected is DateTime disconnected
         && disconnected.AddMinutes(settings.ProxyIsDisconnectedInMinuteForRestart) < now)
       return "Device restart was initiated due to a proxy disconnection exceeding the configured threshold of "
@@ -32,7 +32,7 @@ internal static class DevicePolicies {
   /// connection is neither None nor Connected.
   /// </summary>
   internal static string? IdleRotationReason(AirplaneModeSettingWithEvent settings, ConnectionStatus connection, DateTime? lastDisconnected, DateTime now) {
-    if (connection == ConnectionStatus.None || connection == ConnectionStatus.Connected) return null;
+    if (connection == ConnectionStatus.NotStarted || connection == ConnectionStatus.Connected) return null;
     return settings.IsMobileNetworkIsIdleForAirplaneMode
         && settings.MobileNetworkIsIdleInMinuteForAirplaneMode > 0
         && lastDisconnected is DateTime disconnected

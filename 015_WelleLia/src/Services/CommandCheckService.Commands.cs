@@ -1,0 +1,93 @@
+using Jalvolor.Vpn.Shared;
+using Newtonsoft.Json;
+using WelleLia.Models;
+using WelleLia.Models.AndroidModels;
+using WelleLia.Models.HttpInceptor;
+
+namespace WelleLia.Services
+{
+    public static partial class CommandCheckService
+    {
+        private static readonly CommandService commandService = new();
+
+        static partial void Dispatch(string process, string json, DateTime commandDate, ref bool handled)
+        {
+            handled = true;
+            switch (process)
+            {
+                case "StartRelay":
+                    commandService.StartRelay(Read<ClientRelayPort>(json), commandDate);
+                    break;
+                case "StartRelayRabbit":
+                    commandService.StartRelay(Read<ClientRelayPort>(json), commandDate, true);
+                    break;
+                case "StopRelay":
+                    commandService.StopRelay(ReadString(json));
+                    break;
+                case "TunnelCount":
+                    commandService.TunnelCount(Read<List<Guid>>(json));
+                    break;
+                case "UserInfo":
+                    commandService.UserInfo(Read<UserInfo>(json));
+                    break;
+                case "AddServerIpRestriction":
+                    var restriction = Read<(string, List<string>)>(json);
+                    commandService.AddServerIpRestriction(restriction.Item1, restriction.Item2);
+                    break;
+                case "AddAccessControlList":
+                    var acl = Read<(Guid, bool, List<string>)>(json);
+                    _ = commandService.AddAccessControlList(acl.Item1, acl.Item2, acl.Item3);
+                    break;
+                case "DeleteAccessControlList":
+                    commandService.DeleteAccessControlList(Read<Guid>(json));
+                    break;
+                case "ReplayRequest":
+                    commandService.ReplayRequest(Read<ReplayRequestModel>(json));
+                    break;
+                case "GetMyIp":
+                    commandService.GetMyIp();
+                    break;
+                case "UpdateSettingFileServer":
+                    var setting = Read<(string, Guid)>(json);
+                    _ = commandService.UpdateSettingFileServer(setting.Item1, setting.Item2);
+                    break;
+                case "StartVPN":
+                    _ = commandService.StartVPN(Read<VpnConfig>(json));
+                    break;
+                case "StopVPN":
+                    _ = commandService.StopVPN();
+                    break;
+                case "VPNTunTapSettings":
+                    _ = commandService.VPNTunTapSettings(Read<VpnTuntap>(json));
+                    break;
+                case "VPNAddFirewallRule":
+                    _ = commandService.VPNAddFirewallRule(Read<VpnFirewallRule>(json));
+                    break;
+                case "VPNRemoveFirewallRule":
+                    _ = commandService.VPNRemoveFirewallRule(ReadString(json));
+                    break;
+                case "ToogleAirplaneMode":
+                    commandService.ToogleAirplaneMode();
+                    break;
+                case "RestartPhone":
+                    commandService.RestartPhone();
+                    break;
+                case "ChangeTcpIpFingerprint":
+                    commandService.ChangeTcpIpFingerprint(ReadString(json));
+                    break;
+                case "AirPlaneModeSettings":
+                    commandService.AirPlaneModeSettings(Read<AirplaneModeSetting>(json));
+                    break;
+                default:
+                    handled = false;
+                    break;
+            }
+        }
+
+        private static T Read<T>(string json) => JsonConvert.DeserializeObject<T>(json) ?? throw new InvalidDataException("Empty command body.");
+
+        /// <summary>A body that is a plain string may come JSON-quoted or bare.</summary>
+        private static string ReadString(string json)
+            => json.TrimStart().StartsWith('"') ? JsonConvert.DeserializeObject<string>(json) : json.Trim();
+    }
+}

@@ -1,0 +1,100 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using FileServerLib.Models;
+
+namespace FileServerLib.Tests.Core;
+
+[Collection("core")]
+public class AuthTests
+{
+    private readonly CoreServer _s;
+
+    public AuthTests(CoreServer server) => _s = server;
+
+    [Fact]
+    public async Task FirstRunCreatesAdminThatMustChangePasswordAndStopEndsListening()
+    {
+        var root = Directory.CreateTempSubdirectory("fs-first-").FullName;
+        int port = CoreServer.FreePort();
+        var lines = new List<string>();
+        var server = new FileServer(new FileServerConfig { RootDirectory = root, Host = "127.0.0.1", Port = port });
+        server.LogMessage += (_, line) => { lock (lines) lines.Add(line); };
+        try
+        {
+            server.Start();
+            Assert.True(server.IsRunning);
+            string setup;
+            lock (lines) setup = lines.Single(l => l.StartsWith("[SETUP]"));
+            var password = Regex.Match(setup, "password '([^']+)'").Groups[1].Value;
+
+            using var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(30) };
+            var login = await CoreServer.ReadJson(await client.PostAsync("/api/login", CoreServer.Json(new { username = "admin", password })));
+            Assert.True(login["data"]!["mustChangePassword"]!.GetValue<bool>());
+
+            // Until the password is changed only the change itself (and a few pages) are reachable.
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/list?path=/")).StatusCode);
+            await CoreServer.ReadJson(await client.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = password, newPassword = "Changed-pass-789" })));
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/list?path=/")).StatusCode);
+
+            server.Stop();
+            Assert.False(server.IsRunning);
+            await Assert.ThrowsAnyAsync<HttpRequestException>(() => client.GetAsync("/api/ping"));
+        }
+        finally
+        {
+            server.Dispose();
+            try { Directory.Delete(root, true); } catch { }
+        }
+    }
+
+    [Fact]
+    public async Task LoginSetsSessionCookieAndLogoutEndsIt()
+    {
+        using var anonymous = _s.Client();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/user/current")).StatusCode);
+        var page = await anonymous.GetAsync("/");
+        Assert.Equal(HttpStatusCode.Found, page.StatusCode);
+        Assert.StartsWith("/login", page.Headers.Location!.OriginalString);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync("/api/login", CoreServer.Json(new { username = CoreServer.AdminName, password = "wrong-password" }))).StatusCode);
+
+        using var client = await _s.SignInAsync(CoreServer.AdminName, CoreServer.AdminPassword);
+        var me = await CoreServer.ReadJson(await client.GetAsync("/api/user/current"));
+        Assert.Equal(CoreServer.AdminName, me["data"]!["username"]!.GetValue<string>());
+        Assert.True(me["data"]!["isAdmin"]!.GetValue<bool>());
+        var loginPage = await (await client.GetAsync("/login")).Content.ReadAsStringAsync();
+        Assert.Contains("loginForm", loginPage);
+
+        await CoreServer.ReadJson(await client.PostAsync("/api/logout", null));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/user/current")).StatusCode);
+    }
+
+    [Fact]
+    public async Task AdminManagesUsersAndPermissionsLimitThem()
+    {
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/users", CoreServer.Json(new { username = "viewer", password = "Viewer-pass-1", permissions = (int)FilePermission.ReadOnly })));
+        var users = await CoreServer.ReadJson(await _s.Admin.GetAsync("/api/users"));
+        Assert.Contains(users["data"]!.AsArray(), u => u!["username"]!.GetValue<string>() == "viewer");
+
+        using var viewer = await _s.SignInAsync("viewer", "Viewer-pass-1");
+        await CoreServer.ReadJson(await viewer.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "Viewer-pass-1", newPassword = "Viewer-pass-2" })));
+        Assert.Equal(HttpStatusCode.OK, (await viewer.GetAsync("/api/list?path=/")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PostAsync("/api/upload?path=/", CoreServer.Files(("v.txt", "x")))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("/api/users")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("/api/ops/details")).StatusCode);
+
+        await CoreServer.ReadJson(await _s.Admin.DeleteAsync("/api/users?username=viewer"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await viewer.GetAsync("/api/list?path=/")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ChangePasswordNeedsTheCurrentOne()
+    {
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/users", CoreServer.Json(new { username = "changer", password = "Changer-pass-1", permissions = (int)FilePermission.ReadOnly })));
+        using var client = await _s.SignInAsync("changer", "Changer-pass-1");
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "nope", newPassword = "Changer-pass-2" }))).StatusCode);
+        await CoreServer.ReadJson(await client.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "Changer-pass-1", newPassword = "Changer-pass-2" })));
+        using var again = await _s.SignInAsync("changer", "Changer-pass-2");
+        var me = await CoreServer.ReadJson(await again.GetAsync("/api/user/current"));
+        Assert.False(me["data"]!["mustChangePassword"]!.GetValue<bool>());
+    }
+}

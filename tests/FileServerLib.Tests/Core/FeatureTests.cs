@@ -1,0 +1,135 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+
+namespace FileServerLib.Tests.Core;
+
+[Collection("core")]
+public class FeatureTests
+{
+    private readonly CoreServer _s;
+    private HttpClient A => _s.Admin;
+
+    public FeatureTests(CoreServer server) => _s = server;
+
+    [Fact]
+    public async Task TagsRatingsAndNotes()
+    {
+        await _s.UploadAsync("/", ("tagged.txt", "t"));
+        var tag = await CoreServer.ReadJson(await A.PostAsync("/api/tags", CoreServer.Json(new { name = "project-x", color = "#ff0000" })));
+        var tagId = tag["data"]!["id"]!.GetValue<string>();
+        var path = CoreServer.Q("/tagged.txt");
+        await CoreServer.ReadJson(await A.PostAsync("/api/metadata/tags?path=" + path, CoreServer.Json(new { tagIds = new[] { tagId } })));
+        await CoreServer.ReadJson(await A.PostAsync("/api/metadata/rating?path=" + path + "&rating=4", null));
+        await CoreServer.ReadJson(await A.PostAsync("/api/metadata/notes?path=" + path, CoreServer.Json(new { notes = "check" })));
+
+        var meta = await CoreServer.ReadJson(await A.GetAsync("/api/metadata?path=" + path));
+        Assert.Equal(4, meta["data"]!["rating"]!.GetValue<int>());
+        Assert.Equal("check", meta["data"]!["notes"]!.GetValue<string>());
+        var byTag = await CoreServer.ReadJson(await A.GetAsync("/api/search/tags?tagIds=" + tagId));
+        Assert.Contains(byTag["data"]!.AsArray(), r => r!["path"]!.GetValue<string>().EndsWith("tagged.txt"));
+        var byRating = await CoreServer.ReadJson(await A.GetAsync("/api/search/rating?minRating=4"));
+        Assert.Contains(byRating["data"]!.AsArray(), r => r!["path"]!.GetValue<string>().EndsWith("tagged.txt"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await A.PostAsync("/api/metadata/rating?path=" + path + "&rating=9", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task ArchivesAreCreatedPreviewedAndExtracted()
+    {
+        await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=zipme", null));
+        await _s.UploadAsync("/zipme", ("one.txt", "1"), ("two.txt", "22"));
+        await CoreServer.ReadJson(await A.PostAsync("/api/archive/create", CoreServer.Json(new { paths = new[] { "/zipme" }, destination = "/", name = "bundle.zip" })));
+        var preview = await CoreServer.ReadJson(await A.GetAsync("/api/archive/preview?path=" + CoreServer.Q("/bundle.zip")));
+        Assert.Contains(preview["data"]!["entries"]!.AsArray(), e => e!["name"]!.GetValue<string>() == "zipme/two.txt");
+        await CoreServer.ReadJson(await A.PostAsync("/api/archive/extract?path=" + CoreServer.Q("/bundle.zip") + "&destination=" + CoreServer.Q("/unzipped"), null));
+        Assert.Equal("22", await A.GetStringAsync("/api/download?path=" + CoreServer.Q("/unzipped/zipme/two.txt")));
+    }
+
+    [Fact]
+    public async Task EncryptedFolderNeedsItsUnlockToken()
+    {
+        await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=vault", null));
+        await CoreServer.ReadJson(await A.PostAsync("/api/encryptedfolder/create", CoreServer.Json(new { path = "/vault", password = "vault-password" })));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await A.PostAsync("/api/encryptedfolder/unlock", CoreServer.Json(new { path = "/vault", password = "wrong-password" }))).StatusCode);
+        var unlock = await CoreServer.ReadJson(await A.PostAsync("/api/encryptedfolder/unlock", CoreServer.Json(new { path = "/vault", password = "vault-password" })));
+        var token = unlock["data"]!["unlockToken"]!.GetValue<string>();
+
+        await CoreServer.ReadJson(await A.PostAsync("/api/encryptedfolder/savefilecontent", CoreServer.Json(new { path = "/vault/s.txt", content = "hidden", unlockToken = token })));
+        Assert.NotEqual("hidden", File.ReadAllText(Path.Combine(_s.Root, "vault", "s.txt")));
+        var plain = await CoreServer.ReadJson(await A.GetAsync("/api/encryptedfolder/filecontent?path=" + CoreServer.Q("/vault/s.txt") + "&unlockToken=" + CoreServer.Q(token)));
+        Assert.Equal("hidden", plain["data"]!["content"]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.Forbidden, (await A.GetAsync("/api/encryptedfolder/filecontent?path=" + CoreServer.Q("/vault/s.txt"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task TaskBoardIsSavedAndShown()
+    {
+        var path = CoreServer.Q("/plan.task");
+        Assert.Equal(HttpStatusCode.BadRequest, (await A.PostAsync("/api/task/save?path=" + path, new StringContent("[]"))).StatusCode);
+        await CoreServer.ReadJson(await A.PostAsync("/api/task/save?path=" + path,
+            new StringContent("{\"name\":\"plan\",\"columns\":[{\"id\":\"todo\",\"title\":\"To do\",\"cards\":[{\"id\":\"1\",\"title\":\"Write tests\"}]}]}", Encoding.UTF8, "application/json")));
+        var page = await A.GetStringAsync("/api/task/view?path=" + path);
+        Assert.Contains("Write tests", page);
+        var users = await CoreServer.ReadJson(await A.GetAsync("/api/task/users"));
+        Assert.Contains(users["data"]!.AsArray(), u => u!.GetValue<string>() == CoreServer.AdminName);
+    }
+
+    [Fact]
+    public async Task RealtimeUpdatesArriveOverTheWebSocket()
+    {
+        using var socket = new ClientWebSocket();
+        var cookies = new CookieContainer();
+        var login = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(_s.BaseUrl) };
+        await CoreServer.ReadJson(await login.PostAsync("/api/login", CoreServer.Json(new { username = CoreServer.AdminName, password = CoreServer.AdminPassword })));
+        socket.Options.Cookies = cookies;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        await socket.ConnectAsync(new Uri(_s.BaseUrl.Replace("http", "ws") + "/ws/updates"), timeout.Token);
+
+        await _s.UploadAsync("/", ("live.txt", "live"));
+        var buffer = new byte[16384];
+        string text = "";
+        while (!text.Contains("live.txt"))
+        {
+            var result = await socket.ReceiveAsync(buffer, timeout.Token);
+            text += Encoding.UTF8.GetString(buffer, 0, result.Count);
+        }
+        Assert.Contains("live.txt", text);
+        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+    }
+
+    /// <summary>One request into each other route group reaches its handler and gets its answer.</summary>
+    [Theory]
+    [InlineData("/api/ping")]
+    [InlineData("/api/cache/stats")]
+    [InlineData("/api/ffmpeg/status")]
+    [InlineData("/api/search/advanced?q=x")]
+    [InlineData("/api/collections/list")]
+    [InlineData("/api/retention/policy")]
+    [InlineData("/api/bitwarden/settings")]
+    [InlineData("/api/rbac/list")]
+    [InlineData("/api/webhooks/list")]
+    [InlineData("/api/backup/providers/list")]
+    [InlineData("/api/fulltext/supported")]
+    [InlineData("/api/storage/disks")]
+    [InlineData("/api/storage/memory")]
+    [InlineData("/api/security/status")]
+    [InlineData("/api/ops/health")]
+    [InlineData("/api/quota/me")]
+    [InlineData("/api/access/shared-with-me")]
+    [InlineData("/api/dedupe/status")]
+    [InlineData("/api/safety/summary")]
+    [InlineData("/api/identity/groups")]
+    [InlineData("/api/s3/status")]
+    [InlineData("/api/archive/status")]
+    [InlineData("/api/analytics/storage?path=/")]
+    [InlineData("/api/publiclink/options")]
+    [InlineData("/manifest.webmanifest")]
+    [InlineData("/api/login/options")]
+    public async Task RouteGroupAnswers(string url)
+    {
+        var res = await A.GetAsync(url);
+        var body = await res.Content.ReadAsStringAsync();
+        Assert.True(res.StatusCode == HttpStatusCode.OK, $"{url}: {(int)res.StatusCode} {body}");
+        Assert.DoesNotContain("\"success\":false", body);
+    }
+}

@@ -1,0 +1,76 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+
+namespace FileServerLib.Tests.Core;
+
+[Collection("core")]
+public class SharingTests
+{
+    private readonly CoreServer _s;
+    private HttpClient A => _s.Admin;
+
+    public SharingTests(CoreServer server) => _s = server;
+
+    [Fact]
+    public async Task DownloadLinkServesTheFileToAnyoneAndKeepsALog()
+    {
+        await _s.UploadAsync("/", ("public.txt", "public content"));
+        var created = await CoreServer.ReadJson(await A.PostAsync("/api/publiclink/create", CoreServer.Json(new { filePath = "/public.txt", maxDownloads = 1 })));
+        var id = created["data"]!["id"]!.GetValue<string>();
+        Assert.EndsWith("/public/" + id, created["data"]!["url"]!.GetValue<string>());
+
+        using var stranger = _s.Client();
+        Assert.Equal("public content", await stranger.GetStringAsync("/public/" + id));
+        Assert.Equal(HttpStatusCode.Gone, (await stranger.GetAsync("/public/" + id)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await stranger.GetAsync("/public/doesnotexist")).StatusCode);
+
+        var list = await CoreServer.ReadJson(await A.GetAsync("/api/publiclink/list"));
+        Assert.Contains(list["data"]!.AsArray(), l => l!["id"]!.GetValue<string>() == id);
+        var log = await CoreServer.ReadJson(await A.GetAsync("/api/publiclink/log?id=" + id));
+        Assert.Contains("download", log.ToJsonString());
+        await CoreServer.ReadJson(await A.PostAsync("/api/publiclink/cleanup", null));
+    }
+
+    [Fact]
+    public async Task PasswordLinkAsksForThePassword()
+    {
+        await _s.UploadAsync("/", ("secret.txt", "secret content"));
+        var created = await CoreServer.ReadJson(await A.PostAsync("/api/publiclink/create", CoreServer.Json(new { filePath = "/secret.txt", password = "link-pass" })));
+        var id = created["data"]!["id"]!.GetValue<string>();
+        using var stranger = _s.Client();
+        var prompt = await stranger.GetAsync("/public/" + id);
+        Assert.Equal(HttpStatusCode.Unauthorized, prompt.StatusCode);
+        Assert.Contains("password", await prompt.Content.ReadAsStringAsync());
+        var ok = await stranger.PostAsync("/public/" + id, new FormUrlEncodedContent(new Dictionary<string, string> { ["password"] = "link-pass" }));
+        Assert.Equal("secret content", await ok.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task UploadLinkReceivesVisitorFiles()
+    {
+        await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=inbox", null));
+        var created = await CoreServer.ReadJson(await A.PostAsync("/api/publiclink/create", CoreServer.Json(new { filePath = "/inbox", kind = "upload", maxFiles = 2 })));
+        var id = created["data"]!["id"]!.GetValue<string>();
+
+        using var stranger = _s.Client();
+        Assert.Contains("Drop files here", await stranger.GetStringAsync("/public/" + id));
+        var form = new MultipartFormDataContent();
+        var part = new ByteArrayContent(Encoding.UTF8.GetBytes("dropped"));
+        part.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
+        form.Add(part, "file", "drop.txt");
+        var res = await CoreServer.ReadJson(await stranger.PostAsync($"/public/{id}/upload", form));
+        Assert.Equal("drop.txt", res["data"]!["name"]!.GetValue<string>());
+        Assert.Equal("dropped", await A.GetStringAsync("/api/download?path=" + CoreServer.Q("/inbox/drop.txt")));
+    }
+
+    [Fact]
+    public async Task ShareLinkServesTheFileUnderItsName()
+    {
+        await _s.UploadAsync("/", ("shared.txt", "shared content"));
+        var share = await CoreServer.ReadJson(await A.PostAsync("/api/share?path=" + CoreServer.Q("/shared.txt"), null));
+        var url = new Uri(share["data"]!["url"]!.GetValue<string>());
+        using var stranger = _s.Client();
+        Assert.Equal("shared content", await stranger.GetStringAsync(url.PathAndQuery));
+    }
+}

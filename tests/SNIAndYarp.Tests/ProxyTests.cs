@@ -1,0 +1,126 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+
+namespace SNIAndYarp.Tests;
+
+[Collection("edge")]
+public sealed class ProxyTests(EdgeFixture edge)
+{
+    private object Tunnel(string host, object? extra = null)
+    {
+        var model = new Dictionary<string, object?>
+        {
+            ["Id"] = "t-" + host, ["UserRelayGuidId"] = Guid.NewGuid(), ["Domains"] = new[] { host },
+            ["Destination"] = $"http://127.0.0.1:{edge.BackendPort}"
+        };
+        if (extra != null)
+            foreach (var p in extra.GetType().GetProperties()) model[p.Name] = p.GetValue(extra);
+        edge.SeedCertificate(host);
+        return model;
+    }
+
+    [Fact]
+    public async Task TunnelDomain_IsProxiedToBackend_OverHttpAndThroughSniRouter()
+    {
+        await EdgeFixture.AddTunnel(Tunnel("web.edge.test"));
+
+        using var http = new HttpClient();
+        var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{edge.HttpPort}/hello");
+        request.Headers.Host = "web.edge.test";
+        var plain = await http.SendAsync(request);
+        Assert.Matches("^backend /hello host=127.0.0.1:\\d+ xff=127.0.0.1$", await plain.Content.ReadAsStringAsync());
+
+        // TLS through the :443 router, which forwards to the loopback listener with a PROXY header.
+        using var router = new HttpClient(new SocketsHttpHandler
+        {
+            SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true },
+            ConnectCallback = async (_, ct) =>
+            {
+                var c = new System.Net.Sockets.TcpClient();
+                await c.ConnectAsync(IPAddress.Loopback, edge.SniPort, ct);
+                return c.GetStream();
+            }
+        });
+        var body = await router.GetStringAsync("https://web.edge.test/tls");
+        Assert.StartsWith("backend /tls", body);
+    }
+
+    [Fact]
+    public async Task BasicAuth_RejectsMissingCredentials_AndAcceptsValidOnes()
+    {
+        await EdgeFixture.AddTunnel(Tunnel("auth.edge.test", new { BasicAuthentication = true, BasicAuthenticationUsername = "u", BasicAuthenticationPassword = "p" }));
+        using var client = edge.Client();
+
+        var denied = await client.GetAsync("https://auth.edge.test/");
+        Assert.Equal(HttpStatusCode.Unauthorized, denied.StatusCode);
+        Assert.Contains("Basic", denied.Headers.WwwAuthenticate.ToString());
+
+        var request = new HttpRequestMessage(HttpMethod.Get, "https://auth.edge.test/in");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("u:p")));
+        Assert.StartsWith("backend /in", await (await client.SendAsync(request)).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task IpRestriction_AllowListAdmitsListedSourceOnly()
+    {
+        await EdgeFixture.AddTunnel(Tunnel("iprest.edge.test", new { IsAllowIpRestriction = true, IPAddress = new[] { "203.0.113.0/24" } }));
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await edge.Client("192.0.2.1").GetAsync("https://iprest.edge.test/")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await edge.Client("203.0.113.9").GetAsync("https://iprest.edge.test/")).StatusCode);
+    }
+
+    [Fact]
+    public async Task HttpsTunnel_RedirectsPlainHttp()
+    {
+        await EdgeFixture.AddTunnel(Tunnel("secure.edge.test", new { IsHttps = true }));
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{edge.HttpPort}/a?b=1");
+        request.Headers.Host = "secure.edge.test";
+
+        var response = await http.SendAsync(request);
+
+        Assert.Equal(HttpStatusCode.PermanentRedirect, response.StatusCode);
+        Assert.Equal("https://secure.edge.test/a?b=1", response.Headers.Location!.ToString());
+    }
+
+    [Fact]
+    public async Task TunnelSso_SendsToLogin_ThenAdmitsVerifiedToken()
+    {
+        var tunnelId = Guid.NewGuid();
+        var model = (Dictionary<string, object?>)Tunnel("sso.edge.test", new { IsSSO = true, SSOPaths = new[] { "/private" }, SSOLogoutPath = "/logout" });
+        model["UserRelayGuidId"] = tunnelId;
+        await EdgeFixture.AddTunnel(model);
+        edge.Api.AllowTunnelToken(tunnelId, "good-token");
+        using var client = edge.Client();
+
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("https://sso.edge.test/public")).StatusCode);
+        var login = await client.GetAsync("https://sso.edge.test/private/x");
+        Assert.StartsWith($"http://127.0.0.1:{edge.ApiPort}/tunnelauth/login?tunnelId={tunnelId}", login.Headers.Location!.ToString());
+        Assert.Equal(HttpStatusCode.Found, (await client.GetAsync("https://sso.edge.test/private/x?tunnel_auth_token=bad-token")).StatusCode);
+
+        var accepted = await client.GetAsync("https://sso.edge.test/private/x?tunnel_auth_token=good-token");
+        Assert.Equal("/private/x", accepted.Headers.Location!.ToString());
+        var cookie = accepted.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
+        var request = new HttpRequestMessage(HttpMethod.Get, "https://sso.edge.test/private/x");
+        request.Headers.Add("Cookie", cookie);
+        Assert.StartsWith("backend /private/x", await (await client.SendAsync(request)).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task RequestLog_IsQueuedWithResponse_ForHostsWithLoggingOn()
+    {
+        var logged = new TaskCompletionSource<WebRequestLog>();
+        Services.RequestLogService.OnRequestLogged += log => { if (log.Host == "log.edge.test") logged.TrySetResult(log); };
+        await EdgeFixture.AddTunnel(Tunnel("log.edge.test", new { RequestLogEnable = true }));
+
+        await edge.Client().GetAsync("https://log.edge.test/logged?password=secret");
+
+        var entry = await logged.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("/logged", entry.Path);
+        Assert.DoesNotContain("secret", entry.QueryString);
+        Assert.Equal(HttpStatusCode.OK, entry.WebResponseLog!.StatusCode);
+        Assert.StartsWith("backend /logged", entry.WebResponseLog.Body);
+        Assert.True(Services.RequestLogService.GetStats().Queued + Services.RequestLogService.GetStats().Published > 0);
+    }
+}

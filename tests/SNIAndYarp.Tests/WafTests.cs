@@ -1,0 +1,226 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace SNIAndYarp.Tests;
+
+[Collection("edge")]
+public sealed partial class WafTests(EdgeFixture edge)
+{
+    private const string Browser = "Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:128.0) Gecko/20100101 Firefox/128.0";
+
+    private async Task<string> WafHost(string name, object wafConfig, string key = "")
+    {
+        var host = name + ".edge.test";
+        edge.SeedCertificate(host);
+        await EdgeFixture.AddTunnel(new
+        {
+            Id = "waf-" + host, UserRelayGuidId = Guid.NewGuid(), Domains = new[] { host },
+            Destination = $"http://127.0.0.1:{edge.BackendPort}", IsWafEnable = true, WafKey = key,
+            WAFConfig = JsonSerializer.Serialize(wafConfig)
+        });
+        return host;
+    }
+
+    private static async Task<HttpResponseMessage> Get(HttpClient client, string url, string? cookie = null, string ua = Browser)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.UserAgent.ParseAdd(ua);
+        request.Headers.Accept.ParseAdd("text/html");
+        request.Headers.AcceptLanguage.ParseAdd("en-US,en;q=0.9");
+        request.Headers.AcceptEncoding.ParseAdd("gzip, deflate, br");
+        // What a browser sends; the advanced bot rule scores requests that lack it.
+        request.Headers.Add("Upgrade-Insecure-Requests", "1");
+        request.Headers.Add("Sec-Fetch-Dest", "document");
+        request.Headers.Add("Sec-Fetch-Mode", "navigate");
+        request.Headers.Add("Sec-Fetch-Site", "none");
+        request.Version = HttpVersion.Version20;
+        request.VersionPolicy = HttpVersionPolicy.RequestVersionExact;
+        if (cookie != null) request.Headers.Add("Cookie", cookie);
+        return await client.SendAsync(request);
+    }
+
+    private static HttpRequestMessage Dashboard(string host, HttpMethod method, string action, string key = "admin-key", string? body = null)
+    {
+        var request = new HttpRequestMessage(method, $"https://{host}/.well-known/waf-dashboard/" + action);
+        if (key.Length > 0) request.Headers.Add("X-WAF-Dashboard-Key", key);
+        if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+        return request;
+    }
+
+    [Fact]
+    public async Task Prevention_PassesCleanRequest_AndBlocksInjectionAttacks()
+    {
+        var host = await WafHost("waf", new { WafThreatIntelEnabled = false });
+
+        var clean = await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/products?page=2");
+        Assert.True(clean.StatusCode == HttpStatusCode.OK, await clean.Content.ReadAsStringAsync());
+        foreach (var attack in new[] { "?id=1' OR '1'='1", "?q=<script>alert(1)</script>", "?file=../../etc/passwd", "?host=x;cat /etc/passwd" })
+        {
+            var response = await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/search{attack}");
+            Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+            Assert.Equal("true", response.Headers.GetValues("X-WAF-Block").Single());
+        }
+    }
+
+    [Fact]
+    public async Task DetectionOnly_ForwardsAttack_WithScoreHeader()
+    {
+        var host = await WafHost("wafdetect", new { WafThreatIntelEnabled = false, WafMode = "DetectionOnly" });
+
+        var response = await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/s?id=1 UNION SELECT password FROM users");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.True(int.Parse(response.Headers.GetValues("X-WAF-Score").Single()) >= 10);
+    }
+
+    [Fact]
+    public async Task SpoofedGoodBotUserAgent_IsNotWhitelisted()
+    {
+        var host = await WafHost("wafbot", new { WafThreatIntelEnabled = false });
+
+        var response = await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/?id=1' OR '1'='1",
+            ua: "Mozilla/5.0 (compatible; Googlebot/2.1; +http://www.google.com/bot.html)");
+
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task RateLimit_EscalatesToBan_AndDashboardUnbanLiftsIt()
+    {
+        var host = await WafHost("wafrate", new { WafThreatIntelEnabled = false, WafRateLimitPerSecond = 2, WafAdaptiveRateLimitEnabled = false });
+        var ip = EdgeFixture.NextIp();
+        using var client = edge.Client(ip);
+
+        var statuses = new List<HttpStatusCode>();
+        for (var i = 0; i < 9; i++) statuses.Add((await Get(client, $"https://{host}/r")).StatusCode);
+        Assert.Equal(HttpStatusCode.TooManyRequests, statuses[2]);
+        Assert.Equal(HttpStatusCode.Forbidden, statuses[^1]);  // banned after five violations
+
+        var unban = await client.SendAsync(Dashboard(host, HttpMethod.Post, "unban", body: JsonSerializer.Serialize(new { ip })));
+        Assert.Equal(HttpStatusCode.OK, unban.StatusCode);
+        await Task.Delay(1100);
+        Assert.Equal(HttpStatusCode.OK, (await Get(client, $"https://{host}/r")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ChallengeRule_IsPassedWithProofOfWork_ThenCaptcha()
+    {
+        var host = await WafHost("wafchal", new
+        {
+            WafThreatIntelEnabled = false,
+            WafCustomRules = new[] { new { Id = "c1", Name = "guard", Enabled = true, Field = "Path", MatchType = "StartsWith", MatchValue = "/guarded", Action = "Challenge", Score = 1 } }
+        });
+        using var client = edge.Client(EdgeFixture.NextIp());
+        var url = $"https://{host}/guarded";
+
+        var page = await Get(client, url);
+        Assert.Equal(HttpStatusCode.Forbidden, page.StatusCode);
+        var html = await page.Content.ReadAsStringAsync();
+        var id = ChallengeId().Match(html).Groups[1].Value;
+        var difficulty = int.Parse(Difficulty().Match(html).Groups[1].Value);
+        var nonce = 0;
+        while (!Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(id + ":" + nonce))).StartsWith(new string('0', difficulty))) nonce++;
+        var wrong = await client.PostAsync($"https://{host}/.well-known/waf-verify", Json(new { challengeId = id, nonce = "x" }));
+        Assert.Equal(HttpStatusCode.Forbidden, wrong.StatusCode);
+        page = await Get(client, url);
+        id = ChallengeId().Match(await page.Content.ReadAsStringAsync()).Groups[1].Value;
+        nonce = 0;
+        while (!Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(id + ":" + nonce))).StartsWith(new string('0', difficulty))) nonce++;
+        var verified = await client.PostAsync($"https://{host}/.well-known/waf-verify", Json(new { challengeId = id, nonce = nonce.ToString() }));
+        var powCookie = verified.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
+
+        var captchaPage = await Get(client, url, powCookie);
+        Assert.Contains("waf-captcha-new", await captchaPage.Content.ReadAsStringAsync());
+        var captcha = JsonDocument.Parse(await (await client.PostAsync($"https://{host}/.well-known/waf-captcha-new", null)).Content.ReadAsStringAsync()).RootElement;
+        var svg = Encoding.UTF8.GetString(Convert.FromBase64String(captcha.GetProperty("svgBase64").GetString()!));
+        var answer = string.Concat(SvgText().Matches(svg).Select(m => m.Groups[1].Value));
+        var solved = await client.PostAsync($"https://{host}/.well-known/waf-captcha-verify", Json(new { challengeId = captcha.GetProperty("challengeId").GetString(), answer }));
+        var captchaCookie = solved.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
+
+        Assert.Equal(HttpStatusCode.OK, (await Get(client, url, captchaCookie)).StatusCode);
+    }
+
+    [Fact]
+    public async Task CustomBlockPage_IsServedForBlockedRequest()
+    {
+        var host = await WafHost("wafpage", new { WafThreatIntelEnabled = false, WafCustomBlockPageHtml = "<h1>Custom stop</h1><p>{{REASON}}</p>" });
+
+        var response = await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/?q=<script>alert(1)</script>");
+
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.StartsWith("<h1>Custom stop</h1>", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task GeoBlocking_WithoutGeoDatabase_LetsRequestsThrough()
+    {
+        var host = await WafHost("wafgeo", new { WafThreatIntelEnabled = false, WafBlockedCountries = new[] { "US", "DE" } });
+
+        Assert.Equal(HttpStatusCode.OK, (await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Dashboard_RefusesWithoutKey_AndServesAuthenticatedEndpoints()
+    {
+        var host = await WafHost("wafdash", new { WafThreatIntelEnabled = false }, key: "domain-key");
+        var domainHost = host;
+        using var client = edge.Client(EdgeFixture.NextIp());
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Dashboard(host, HttpMethod.Get, "stats", key: ""))).StatusCode);
+        var login = await client.SendAsync(Dashboard(host, HttpMethod.Post, "login", key: "", body: "{\"key\":\"domain-key\"}"));
+        Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+        var session = login.Headers.GetValues("Set-Cookie").First().Split(';')[0];
+        var scoped = Dashboard(host, HttpMethod.Get, "config?domain=" + domainHost, key: "");
+        scoped.Headers.Add("Cookie", session);
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(scoped)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Dashboard(host, HttpMethod.Post, "logout", key: ""))).StatusCode);
+
+        foreach (var action in new[] { "stats", "events", "config?domain=" + domainHost, "config/export?domain=" + domainHost, "threats", "domains", "rules", "rule-stats", "custom-rules?domain=" + domainHost, "custom-rules/templates", "ip/198.51.100.250" })
+            Assert.True((await client.SendAsync(Dashboard(host, HttpMethod.Get, action))).IsSuccessStatusCode, action);
+
+        var set = await client.SendAsync(Dashboard(host, HttpMethod.Post, "config?domain=" + domainHost, body: "{\"mode\":\"DetectionOnly\",\"rateLimitPerMinute\":900}"));
+        Assert.Equal(HttpStatusCode.OK, set.StatusCode);
+        var config = await (await client.SendAsync(Dashboard(host, HttpMethod.Get, "config?domain=" + domainHost))).Content.ReadAsStringAsync();
+        Assert.Contains("DetectionOnly", config);
+        var export = await (await client.SendAsync(Dashboard(host, HttpMethod.Get, "config/export?domain=" + domainHost))).Content.ReadAsStringAsync();
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Dashboard(host, HttpMethod.Post, "config/import?domain=" + domainHost, body: export))).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Dashboard(host, HttpMethod.Post, "ban", body: "{\"ip\":\"198.51.100.251\",\"durationMinutes\":5}"))).StatusCode);
+        Assert.Contains("true", await (await client.SendAsync(Dashboard(host, HttpMethod.Get, "ip/198.51.100.251"))).Content.ReadAsStringAsync(), StringComparison.OrdinalIgnoreCase);
+
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var stream = await client.SendAsync(Dashboard(host, HttpMethod.Get, "stream"), HttpCompletionOption.ResponseHeadersRead, cts.Token);
+        Assert.Equal("text/event-stream", stream.Content.Headers.ContentType!.MediaType);
+        stream.Dispose();
+    }
+
+    [Fact]
+    public async Task CustomRules_AddedAndFromTemplate_BlockMatchingRequests()
+    {
+        var host = await WafHost("wafrules", new { WafThreatIntelEnabled = false });
+        using var client = edge.Client(EdgeFixture.NextIp());
+
+        var add = await client.SendAsync(Dashboard(host, HttpMethod.Post, "custom-rules?domain=" + host,
+            body: "{\"name\":\"no evilbot\",\"field\":\"UserAgent\",\"matchType\":\"Contains\",\"matchValue\":\"evilbot\",\"action\":\"Block\",\"score\":10}"));
+        Assert.Equal(HttpStatusCode.OK, add.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/", ua: "evilbot/1.0")).StatusCode);
+
+        var template = await client.SendAsync(Dashboard(host, HttpMethod.Post, $"custom-rules/templates/apply?domain={host}&templateId=TPL-004"));
+        Assert.Equal(HttpStatusCode.OK, template.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/dump.sql")).StatusCode);
+
+        var rules = JsonDocument.Parse(await (await client.SendAsync(Dashboard(host, HttpMethod.Get, "custom-rules?domain=" + host))).Content.ReadAsStringAsync());
+        var id = rules.RootElement.EnumerateObject().First(p => p.Value.ValueKind == JsonValueKind.Array).Value[0].GetProperty("id").GetString();
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Dashboard(host, HttpMethod.Post, $"custom-rules/{id}/delete?domain={host}"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/", ua: "evilbot/1.0")).StatusCode);
+    }
+
+    private static StringContent Json(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
+
+    [GeneratedRegex("var id = \"([0-9a-f]+)\"")] private static partial Regex ChallengeId();
+    [GeneratedRegex("repeat\\((\\d+)\\)")] private static partial Regex Difficulty();
+    [GeneratedRegex(">([A-Z0-9])</text>")] private static partial Regex SvgText();
+}
