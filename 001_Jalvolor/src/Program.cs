@@ -96,7 +96,7 @@ internal static class Program
         }
         try
         {
-            ClientOptions.Apply(CliArguments.Parse(args));
+            ClientOptions.Apply(CliArguments.Parse(args), true);
         }
         catch (ArgumentException ex)
         {
@@ -284,6 +284,11 @@ internal static class Program
                         // ReadKey throws when input is redirected. The catch below then ends the
                         // hotkey loop.
                         ConsoleKeyInfo keyInfo = Console.ReadKey(true);
+                        // Keys the file board takes (answers, sending) go no further.
+                        if (ConsoleWriter.HandleKey(keyInfo))
+                        {
+                            continue;
+                        }
 
                         // F12 clears the saved token and quits, so the next start prompts again.
                         if (keyInfo.Key == ConsoleKey.F12)

@@ -653,7 +653,8 @@ public partial class FileServer
                 }
             }
 
-            if (_requestGate != null)
+            // Live sockets stay open for as long as their page does, so they take no slot.
+            if (_requestGate != null && !request.IsWebSocketRequest)
             {
                 if (!await _requestGate.WaitAsync(TimeSpan.FromSeconds(30)))
                 {
@@ -680,6 +681,15 @@ public partial class FileServer
                 return;
             }
 
+            // Sign-in endpoints of every front end share one per-address budget against password guessing.
+            if (IsCredentialEndpoint(reqPath) && IsRateLimited(request, "login", 60, out int loginRetry))
+            {
+                response.StatusCode = 429;
+                response.Headers["Retry-After"] = loginRetry.ToString();
+                await HttpHelpers.SendJsonAsync(response, ApiResponse.Error("Too many requests. Please try again shortly."));
+                return;
+            }
+
             if (IsLocalApiRoute(reqPath) && IsRateLimited(request, "fs", 180, out int retryAfter))
             {
                 response.StatusCode = 429;
@@ -699,15 +709,9 @@ public partial class FileServer
             if (reqPath.Equals("/login", StringComparison.OrdinalIgnoreCase)
                 || reqPath.Equals("/api/login", StringComparison.OrdinalIgnoreCase)
                 || reqPath.Equals("/api/fs/login", StringComparison.OrdinalIgnoreCase)
-                || reqPath.Equals("/api/login/2fa", StringComparison.OrdinalIgnoreCase))
+                || reqPath.Equals("/api/login/2fa", StringComparison.OrdinalIgnoreCase)
+                || reqPath.Equals("/api/fs/login/2fa", StringComparison.OrdinalIgnoreCase))
             {
-                if (IsRateLimited(request, "login", 60, out int loginRetry))
-                {
-                    response.StatusCode = 429;
-                    response.Headers["Retry-After"] = loginRetry.ToString();
-                    await HttpHelpers.SendJsonAsync(response, ApiResponse.Error("Too many requests. Please try again shortly."));
-                    return;
-                }
                 await _authHandlers.HandleLoginAsync(context);
                 return;
             }

@@ -23,7 +23,7 @@ public sealed class LocalCa
     /// <summary>Signs a 90-day leaf for the names with the public key of the given request.</summary>
     public string IssuePem(CertificateRequest subjectRequest, IEnumerable<string> dnsNames)
     {
-        var request = new CertificateRequest(subjectRequest.SubjectName, subjectRequest.PublicKey, HashAlgorithmName.SHA256);
+        var request = new CertificateRequest(subjectRequest.SubjectName, subjectRequest.PublicKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var san = new SubjectAlternativeNameBuilder();
         foreach (var name in dnsNames) san.AddDnsName(name);
         request.CertificateExtensions.Add(san.Build());

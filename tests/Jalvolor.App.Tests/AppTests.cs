@@ -38,6 +38,9 @@ public sealed class AppTests
         var handler = new TestWindowHandler();
         handler.SetMauiContext(context);
         window.Handler = handler;
+        // The platform's dialogs attach to the window once it has a handler.
+        var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+        alerts.GetType().GetMethod("Subscribe", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!.Invoke(alerts, null);
         var shell = (AppShell)window.Page!;
         shell.Handler = new TestViewHandler();
         ((IWindow)window).Created();
@@ -67,7 +70,7 @@ public sealed class AppTests
     /// <summary>The app's services plus the platform's alert dialog, which the user answers "Yes".</summary>
     private sealed class PlatformServices(IServiceProvider services) : IKeyedServiceProvider
     {
-        private readonly Func<Page, Microsoft.Maui.Controls.Internals.AlertArguments, Task<bool>> alert = (_, _) => { Console.Error.WriteLine("ALERT CALLED"); return Task.FromResult(true); };
+        private readonly Func<Page, Microsoft.Maui.Controls.Internals.AlertArguments, Task<bool>> alert = (_, _) => Task.FromResult(true);
 
         public object? GetService(Type serviceType) => services.GetService(serviceType);
 
@@ -203,13 +206,10 @@ public sealed class AppTests
         Assert.NotNull(RefreshLoop(model));
 
         window.Page = shell;
+        shell.Handler ??= new TestViewHandler();
         await shell.GoToAsync("//TunnelListPage");
         bool loggedOut = false;
         model.LoggedOut += () => loggedOut = true;
-        var am = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance|BindingFlags.NonPublic)!.GetValue(window)!;
-        am.GetType().GetMethod("Subscribe", BindingFlags.Instance|BindingFlags.NonPublic|BindingFlags.Public)!.Invoke(am, null);
-        Console.Error.WriteLine("SUB=" + am.GetType().GetProperty("Subscription", BindingFlags.Instance|BindingFlags.NonPublic|BindingFlags.Public)!.GetValue(am));
-        Console.Error.WriteLine("shellcurrent=" + (Shell.Current == shell) + " enabled=" + typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance|BindingFlags.NonPublic|BindingFlags.Public)!.GetValue(shell)); var t = AppShutdownService.ConfirmAsync("a","b"); await Task.Delay(300); Console.Error.WriteLine("CONFIRM " + t.Status);
         model.LogoutCommand.Execute(null);
         await WaitForAsync(() => loggedOut);
         await WaitForAsync(() => shell.CurrentState?.Location?.ToString().Contains("LoginPage") == true);

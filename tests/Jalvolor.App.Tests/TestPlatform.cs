@@ -17,6 +17,10 @@ internal static class TestPlatform
 
     static TestPlatform()
     {
+        // The client the app starts reaches only this machine: a closed loopback port.
+        Environment.SetEnvironmentVariable("JALVOLOR_SOCKET_SERVER", "tcp://127.0.0.1:9");
+        Environment.SetEnvironmentVariable("JALVOLOR_WEB_URL", "http://127.0.0.1:9");
+        Environment.SetEnvironmentVariable("JALVOLOR_TERMINAL_DIR", Directory.CreateTempSubdirectory("jalvolor-app-").FullName);
         Hook(typeof(Microsoft.Maui.Storage.Preferences), "SetDefault", Preferences);
         Hook(typeof(Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard), "SetDefault", Clipboard);
         Hook(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => true), (Action<Action>)(action => action()));

@@ -24,6 +24,7 @@ public sealed class EdgeFixture : IAsyncLifetime
     public readonly string Dir = Directory.CreateTempSubdirectory("edge-").FullName;
     public readonly int HttpPort = FreePort(), SniPort = FreePort(), TlsPort = FreePort(), ApiPort = FreePort();
     public readonly int BackendPort = FreePort(), EchoPort = FreePort(), TlsEchoPort = FreePort(), TransportPort = FreePort();
+    public readonly byte[] RealityKey = RandomNumberGenerator.GetBytes(32);
     public ServiceApiHost Api = null!;
     private WebApplication _backend = null!;
     private readonly List<TcpListener> _listeners = [];
@@ -35,7 +36,7 @@ public sealed class EdgeFixture : IAsyncLifetime
         {
             ["HTTP_PORT"] = HttpPort.ToString(), ["SNI_PORT"] = SniPort.ToString(), ["TLS_BACKEND_PORT"] = TlsPort.ToString(),
             ["CERTCACHE_DIR"] = Path.Combine(Dir, "certcache"),
-            ["REALITY_PRIVATE_KEY"] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
+            ["REALITY_PRIVATE_KEY"] = Convert.ToBase64String(RealityKey),
             ["SERVICE_API_URL"] = $"http://127.0.0.1:{ApiPort}", ["ZEROSSL_API_URL"] = $"http://127.0.0.1:{ApiPort}",
             ["ACME_DIRECTORY_URL"] = $"http://127.0.0.1:{ApiPort}/acme/directory",
             ["WILDCARD_DOMAINS_URL"] = $"http://127.0.0.1:{ApiPort}/get-wildcard-domains",
@@ -184,13 +185,36 @@ public sealed class EdgeFixture : IAsyncLifetime
         return Encoding.UTF8.GetString(buffer, 0, n).Trim();
     }
 
+    private static readonly HashSet<int> _taken = [];
+
+    /// <summary>
+    /// A free port below the ephemeral range (32768+), so outgoing connections made while the
+    /// fixture starts cannot take it; checked on IPv4 and IPv6, as the router binds both.
+    /// </summary>
     private static int FreePort()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        while (true)
+        {
+            var port = Random.Shared.Next(20000, 32000);
+            if (!_taken.Add(port)) continue;
+            try
+            {
+                var v4 = new TcpListener(IPAddress.Any, port);
+                v4.Start();
+                v4.Stop();
+                if (Socket.OSSupportsIPv6)
+                {
+                    var v6 = new TcpListener(IPAddress.IPv6Any, port);
+                    v6.Server.DualMode = false;
+                    v6.Start();
+                    v6.Stop();
+                }
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 
     private static async Task<bool> CanConnect(int port)

@@ -108,6 +108,43 @@ public sealed class ProxyTests(EdgeFixture edge)
     }
 
     [Fact]
+    public async Task FreePlanHost_ShowsTunnelNoticeOnce_ThenProxies()
+    {
+        await EdgeFixture.AddTunnel(Tunnel("free.edge.test", new { IsFreeUser = true }));
+        using var client = edge.Client();
+        HttpRequestMessage Page(string url, string? cookie = null)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Accept.ParseAdd("text/html");
+            if (cookie != null) request.Headers.Add("Cookie", cookie);
+            return request;
+        }
+
+        var notice = await (await client.SendAsync(Page("https://free.edge.test/page"))).Content.ReadAsStringAsync();
+        Assert.Contains("You are visiting a tunnel", notice);
+        var accepted = await client.SendAsync(Page("https://free.edge.test/page?__tunnel_continue=1"));
+        Assert.Equal("/page", accepted.Headers.Location!.ToString());
+        var cookie = accepted.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
+        Assert.StartsWith("backend /page", await (await client.SendAsync(Page("https://free.edge.test/page", cookie))).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Program_ReadsNodeIdFromServerIdFile()
+    {
+        await File.WriteAllTextAsync("serverId.txt", "node7.edge.test\n");
+        try
+        {
+            // The server is already running, so Main only loads the node id and returns.
+            await Program.Main([]);
+            Assert.Equal("node7.edge.test", StaticValues._serverId);
+        }
+        finally
+        {
+            File.Delete("serverId.txt");
+        }
+    }
+
+    [Fact]
     public async Task RequestLog_IsQueuedWithResponse_ForHostsWithLoggingOn()
     {
         var logged = new TaskCompletionSource<WebRequestLog>();

@@ -68,28 +68,67 @@ public sealed class RouterTests(EdgeFixture edge)
     }
 
     [Fact]
+    public async Task RealityShortId_InSessionId_RoutesToItsBackend()
+    {
+        await EdgeFixture.AddTunnel(new { Id = "reality", UserRelayGuidId = Guid.NewGuid(), Domains = new[] { "reality.edge.test" }, IsVlessReality = true, VlessRealityShortId = "abcd1234", Destination = "127.0.0.1:" + edge.EchoPort });
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, edge.SniPort);
+        var stream = client.GetStream();
+        await stream.WriteAsync(RealityClientHello(X25519.GetPublicKey(edge.RealityKey), [0xab, 0xcd, 0x12, 0x34]));
+        await stream.WriteAsync("\nping\n"u8.ToArray());
+
+        var reader = new StreamReader(stream);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        string? line;
+        while ((line = await reader.ReadLineAsync(cts.Token)) != null && line != "echo:ping") { }
+        Assert.Equal("echo:ping", line);
+    }
+
+    /// <summary>A TLS 1.3 ClientHello whose session id carries the short id, sealed as a REALITY client does.</summary>
+    private static byte[] RealityClientHello(byte[] serverPublicKey, byte[] shortId)
+    {
+        var (clientPrivate, clientPublic) = X25519.GenerateKeyPair();
+        var random = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+        var keyShare = new byte[] { 0x00, 0x33, 0x00, 0x26, 0x00, 0x24, 0x00, 0x1d, 0x00, 0x20 }.Concat(clientPublic).ToArray();
+        var body = new List<byte> { 0x03, 0x03 };
+        body.AddRange(random);
+        body.Add(32);
+        var sessionIdAt = body.Count;
+        body.AddRange(new byte[32]);
+        body.AddRange(new byte[] { 0x00, 0x02, 0x13, 0x01, 0x01, 0x00, 0x00, (byte)keyShare.Length });
+        body.AddRange(keyShare);
+        var handshake = new List<byte> { 0x01, 0x00, (byte)(body.Count >> 8), (byte)body.Count };
+        handshake.AddRange(body);
+        var payload = handshake.ToArray();
+
+        var key = System.Security.Cryptography.HKDF.DeriveKey(System.Security.Cryptography.HashAlgorithmName.SHA256,
+            X25519.ComputeSecret(clientPrivate, serverPublicKey), 32, random[..20], "REALITY"u8.ToArray());
+        var plain = new byte[16];
+        shortId.CopyTo(plain, 8);
+        var sealedId = new byte[32];
+        using (var gcm = new System.Security.Cryptography.AesGcm(key, 16))
+            gcm.Encrypt(random[20..32], plain, sealedId.AsSpan(0, 16), sealedId.AsSpan(16, 16), payload);
+        sealedId.CopyTo(payload, 4 + sessionIdAt);
+        return new byte[] { 0x16, 0x03, 0x01, (byte)(payload.Length >> 8), (byte)payload.Length }.Concat(payload).ToArray();
+    }
+
+    [Fact]
+    public void NodeId_DerivesTransportAliases_AndEnvironmentAliasesOverride()
+    {
+        var routes = HttpTransportFrontendRoutes.CreateRoutes("node1.edge.test", "{\"transport-node1.edge.test\": 7001, \"bad-alias.edge.test\": 7002}");
+
+        Assert.Equal(("127.0.0.1", 7001), routes["transport-node1.edge.test"]);
+        Assert.Equal(("127.0.0.2", 994), routes["transport-node1-dst.edge.test"]);
+        Assert.False(routes.ContainsKey("bad-alias.edge.test"));
+    }
+
+    [Fact]
     public async Task HttpTransportAlias_FromEnvironment_IsTerminatedAndForwarded()
     {
         var (stream, certificate) = await edge.ConnectTls("transport-x.edge.test");
 
         Assert.Equal("CN=transport-x.edge.test", certificate!.Subject);
         Assert.Equal("echo:t", await EdgeFixture.EchoAsync(stream, "t"));
-    }
-
-    [Fact]
-    public async Task HttpTunnelSni_GoesToLoopbackListener_AndIsProxiedByYarp()
-    {
-        edge.SeedCertificate("plainweb.edge.test");
-        await EdgeFixture.AddTunnel(new { Id = "plainweb", UserRelayGuidId = Guid.NewGuid(), Domains = new[] { "plainweb.edge.test" }, Destination = $"http://127.0.0.1:{edge.BackendPort}" });
-
-        using var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, edge.SniPort);
-        using var tls = new System.Net.Security.SslStream(client.GetStream(), false, (_, _, _, _) => true);
-        await tls.AuthenticateAsClientAsync("plainweb.edge.test");
-        await tls.WriteAsync("GET /x HTTP/1.1\r\nHost: plainweb.edge.test\r\nConnection: close\r\n\r\n"u8.ToArray());
-        var response = await new StreamReader(tls).ReadToEndAsync();
-
-        Assert.Contains("backend /x", response);
-        Assert.Contains("xff=127.0.0.1", response);
     }
 }

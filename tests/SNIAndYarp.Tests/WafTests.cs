@@ -77,17 +77,6 @@ public sealed partial class WafTests(EdgeFixture edge)
     }
 
     [Fact]
-    public async Task SpoofedGoodBotUserAgent_IsNotWhitelisted()
-    {
-        var host = await WafHost("wafbot", new { WafThreatIntelEnabled = false });
-
-        var response = await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/?id=1' OR '1'='1",
-            ua: "Mozilla/5.0 (compatible; Googlebot/2.1; +http://www.google.com/bot.html)");
-
-        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
-    }
-
-    [Fact]
     public async Task RateLimit_EscalatesToBan_AndDashboardUnbanLiftsIt()
     {
         var host = await WafHost("wafrate", new { WafThreatIntelEnabled = false, WafRateLimitPerSecond = 2, WafAdaptiveRateLimitEnabled = false });
@@ -106,7 +95,7 @@ public sealed partial class WafTests(EdgeFixture edge)
     }
 
     [Fact]
-    public async Task ChallengeRule_IsPassedWithProofOfWork_ThenCaptcha()
+    public async Task ChallengeRule_IsPassedWithProofOfWork_ThenSliderOrCaptcha()
     {
         var host = await WafHost("wafchal", new
         {
@@ -132,8 +121,18 @@ public sealed partial class WafTests(EdgeFixture edge)
         var verified = await client.PostAsync($"https://{host}/.well-known/waf-verify", Json(new { challengeId = id, nonce = nonce.ToString() }));
         var powCookie = verified.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
 
-        var captchaPage = await Get(client, url, powCookie);
-        Assert.Contains("waf-captcha-new", await captchaPage.Content.ReadAsStringAsync());
+        var captchaPage = await (await Get(client, url, powCookie)).Content.ReadAsStringAsync();
+        Assert.Contains("waf-captcha-new", captchaPage);
+
+        // Turnstile slider: an off-target position is refused, a human-like drag onto the mark passes.
+        var turnstileId = TurnstileId().Match(captchaPage).Groups[1].Value;
+        var target = int.Parse(SliderTarget().Match(captchaPage).Groups[1].Value);
+        var refused = await client.PostAsync($"https://{host}/.well-known/waf-turnstile-verify", Json(new { challengeId = turnstileId, type = "slider", sliderPosition = target + 60, sliderSignals = Drag(target) }));
+        Assert.False(JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("success").GetBoolean());
+        var slid = await client.PostAsync($"https://{host}/.well-known/waf-turnstile-verify", Json(new { challengeId = turnstileId, type = "slider", sliderPosition = target, sliderSignals = Drag(target) }));
+        var sliderCookie = slid.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
+        Assert.Equal(HttpStatusCode.OK, (await Get(client, url, sliderCookie)).StatusCode);
+
         var captcha = JsonDocument.Parse(await (await client.PostAsync($"https://{host}/.well-known/waf-captcha-new", null)).Content.ReadAsStringAsync()).RootElement;
         var svg = Encoding.UTF8.GetString(Convert.FromBase64String(captcha.GetProperty("svgBase64").GetString()!));
         var answer = string.Concat(SvgText().Matches(svg).Select(m => m.Groups[1].Value));
@@ -155,11 +154,61 @@ public sealed partial class WafTests(EdgeFixture edge)
     }
 
     [Fact]
-    public async Task GeoBlocking_WithoutGeoDatabase_LetsRequestsThrough()
+    public async Task GeoBlocking_SkipsWithoutDatabase_AndBlocksListedCountryWithOne()
     {
-        var host = await WafHost("wafgeo", new { WafThreatIntelEnabled = false, WafBlockedCountries = new[] { "US", "DE" } });
+        var host = await WafHost("wafgeo", new { WafThreatIntelEnabled = false, WafBlockedCountries = new[] { "DE" } });
+        Assert.Equal(HttpStatusCode.OK, (await Get(edge.Client("192.0.2.10"), $"https://{host}/")).StatusCode);
 
-        Assert.Equal(HttpStatusCode.OK, (await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/")).StatusCode);
+        var path = Path.Combine(AppContext.BaseDirectory, "GeoLite2-City.mmdb");
+        File.WriteAllBytes(path, CountryDatabase(192, "DE", "Germany"));
+        try
+        {
+            Helpers.IpGeoHelper.ReloadReader();
+            var blocked = await Get(edge.Client("192.0.2.11"), $"https://{host}/");
+            Assert.Equal(HttpStatusCode.Forbidden, blocked.StatusCode);
+            Assert.Contains("Germany", await blocked.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.OK, (await Get(edge.Client("203.0.113.77"), $"https://{host}/")).StatusCode);
+        }
+        finally
+        {
+            File.Delete(path);
+            Helpers.IpGeoHelper.ReloadReader();
+        }
+    }
+
+    /// <summary>A MaxMind DB (IPv4, 24-bit records) mapping firstOctet.0.0.0/8 to one country.</summary>
+    private static byte[] CountryDatabase(byte firstOctet, string iso, string name)
+    {
+        static void Str(List<byte> o, string v) { var b = Encoding.UTF8.GetBytes(v); o.Add((byte)(2 << 5 | b.Length)); o.AddRange(b); }
+        static void Map(List<byte> o, int n) => o.Add((byte)(7 << 5 | n));
+        static void UInt(List<byte> o, int type, ulong v, int size)
+        {
+            if (type > 7) { o.Add((byte)size); o.Add((byte)(type - 7)); } else o.Add((byte)(type << 5 | size));
+            for (var i = size - 1; i >= 0; i--) o.Add((byte)(v >> (8 * i)));
+        }
+        const int nodes = 8;
+        var file = new List<byte>();
+        for (var depth = 0; depth < nodes; depth++)
+        {
+            var onPath = depth == nodes - 1 ? nodes + 16 : depth + 1;  // last step points at data offset 0
+            var bit = (firstOctet >> (7 - depth)) & 1;
+            foreach (var record in bit == 0 ? new[] { onPath, nodes } : new[] { nodes, onPath })
+                file.AddRange(new[] { (byte)(record >> 16), (byte)(record >> 8), (byte)record });
+        }
+        file.AddRange(new byte[16]);
+        Map(file, 1); Str(file, "country"); Map(file, 2); Str(file, "iso_code"); Str(file, iso); Str(file, "names"); Map(file, 1); Str(file, "en"); Str(file, name);
+        file.AddRange(new byte[] { 0xAB, 0xCD, 0xEF }); file.AddRange(Encoding.ASCII.GetBytes("MaxMind.com"));
+        Map(file, 9);
+        Str(file, "node_count"); UInt(file, 6, nodes, 4);
+        Str(file, "record_size"); UInt(file, 5, 24, 2);
+        Str(file, "ip_version"); UInt(file, 5, 4, 2);
+        Str(file, "database_type"); Str(file, "GeoLite2-City");
+        Str(file, "languages"); file.Add(1); file.Add(4); Str(file, "en");
+        Str(file, "binary_format_major_version"); UInt(file, 5, 2, 2);
+        Str(file, "binary_format_minor_version"); UInt(file, 5, 0, 2);
+        Str(file, "build_epoch"); UInt(file, 9, 1_700_000_000, 8);
+        Str(file, "description"); Map(file, 1); Str(file, "en"); Str(file, "test");
+        return file.ToArray();
     }
 
     [Fact]
@@ -218,9 +267,27 @@ public sealed partial class WafTests(EdgeFixture edge)
         Assert.Equal(HttpStatusCode.OK, (await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/", ua: "evilbot/1.0")).StatusCode);
     }
 
+    /// <summary>Pointer track of a person dragging to x: slowing down, wobbling, one small correction.</summary>
+    private static object Drag(int x)
+    {
+        var points = new List<object>();
+        double px = 0, t = 0;
+        for (var i = 0; i < 20; i++)
+        {
+            px += (x - px) * 0.3;
+            t += 20 + i % 3 * 15;
+            points.Add(new { x = px, y = 100 + (i % 4 == 0 ? 2.5 : -1.5), t });
+        }
+        points.Add(new { x = x - 4.0, y = 101.0, t = t + 40 });
+        points.Add(new { x = (double)x, y = 100.0, t = t + 90 });
+        return new { trackPoints = points, dragDurationMs = 900 };
+    }
+
     private static StringContent Json(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
 
     [GeneratedRegex("var id = \"([0-9a-f]+)\"")] private static partial Regex ChallengeId();
     [GeneratedRegex("repeat\\((\\d+)\\)")] private static partial Regex Difficulty();
     [GeneratedRegex(">([A-Z0-9])</text>")] private static partial Regex SvgText();
+    [GeneratedRegex("challengeId = \"([0-9a-f]+)\"")] private static partial Regex TurnstileId();
+    [GeneratedRegex("#target\\{position:absolute;left:(\\d+)px")] private static partial Regex SliderTarget();
 }

@@ -28,22 +28,27 @@ public class TuntapTests
     }
 
     [Fact]
-    public void MagicDns_answers_a_peers_name_and_refuses_others()
+    public async Task MagicDns_answers_a_peers_name_and_refuses_others()
     {
         var table = MagicDnsNames.Build([("m1", "My Laptop", IPAddress.Parse("10.7.0.2"))]);
-        IPAddress? Resolve(string label) => table.GetValueOrDefault(label);
+        using var server = new MagicDnsServer(new IPEndPoint(IPAddress.Loopback, 0)) { Resolve = table.GetValueOrDefault };
+        server.Start();
+        using var client = new UdpClient(AddressFamily.InterNetwork);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        async Task<byte[]> Ask(string name)
+        {
+            await client.SendAsync(Query(name, 1), server.LocalEndPoint, timeout.Token);
+            return (await client.ReceiveAsync(timeout.Token)).Buffer;
+        }
 
-        Assert.Equal(MagicDnsMessage.Outcome.Answered, MagicDnsMessage.Answer(Query("my-laptop.aldalix", 1), Resolve, MagicDnsNames.Zone, true, out var found));
-        Assert.Equal(0x34, found![1]);
+        var found = await Ask("my-laptop.aldalix");
+        Assert.Equal(0x34, found[1]);
         Assert.Equal(0, found[3] & 0x0F);
         Assert.Equal(1, BinaryPrimitives.ReadUInt16BigEndian(found.AsSpan(6)));
         Assert.Equal([10, 7, 0, 2], found[^4..]);
-
-        MagicDnsMessage.Answer(Query("nobody.aldalix", 1), Resolve, MagicDnsNames.Zone, true, out var missing);
-        Assert.Equal(3, missing![3] & 0x0F); // NXDOMAIN
-        Assert.Equal(MagicDnsMessage.Outcome.Answered, MagicDnsMessage.Answer(Query("example.com", 1), Resolve, MagicDnsNames.Zone, true, out var other));
-        Assert.Equal(5, other![3] & 0x0F); // REFUSED
-        Assert.Equal(MagicDnsMessage.Outcome.NotOurs, MagicDnsMessage.Answer(Query("example.com", 1), Resolve, MagicDnsNames.Zone, false, out _));
+        Assert.Equal(3, (await Ask("nobody.aldalix"))[3] & 0x0F); // NXDOMAIN
+        Assert.Equal(5, (await Ask("example.com"))[3] & 0x0F); // REFUSED
+        Assert.Equal(3, server.Answered);
     }
 
     [Fact]

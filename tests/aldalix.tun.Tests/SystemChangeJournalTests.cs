@@ -57,38 +57,48 @@ public class SystemChangeJournalTests
     public async Task A_new_run_reverts_the_routes_a_crashed_run_left_in_a_namespace()
     {
         var ns = "aldx-" + Guid.NewGuid().ToString("N")[..8];
-        if (!OperatingSystem.IsLinux() || !Run("ip", "netns", "add", ns))
-            return; // no namespaces here (not root): nothing may run for real
+        // Commands run for real only inside a namespace made here; without one (not root) a recording runner stands in.
+        var real = OperatingSystem.IsLinux() && Run("ip", "netns", "add", ns);
+        var recording = new RecordingRunner();
+        IHostCommandRunner runner = real ? new NamespaceRunner(ns) : recording;
+        string Routes() => real ? Output("ip", "netns", "exec", ns, "ip", "route") : "";
         var path = Path.Combine(Path.GetTempPath(), ns, "journal.json");
         try
         {
-            Assert.True(Run("ip", "netns", "exec", ns, "ip", "tuntap", "add", "dev", "aldx0", "mode", "tun"));
-            Assert.True(Run("ip", "netns", "exec", ns, "ip", "addr", "add", "10.7.0.1/24", "dev", "aldx0"));
-            Assert.True(Run("ip", "netns", "exec", ns, "ip", "link", "set", "aldx0", "up"));
+            if (real)
+            {
+                Assert.True(Run("ip", "netns", "exec", ns, "ip", "tuntap", "add", "dev", "aldx0", "mode", "tun"));
+                Assert.True(Run("ip", "netns", "exec", ns, "ip", "addr", "add", "10.7.0.1/24", "dev", "aldx0"));
+                Assert.True(Run("ip", "netns", "exec", ns, "ip", "link", "set", "aldx0", "up"));
+            }
             var tun = new HostInterface { Name = "aldx0" };
             var change = new LinuxHostNetwork().FullTunnel(tun, [new HostBypass { Destination = "198.51.100.7", Interface = tun }], false);
 
-            var crashed = new SystemChangeJournal(new NamespaceRunner(ns), path);
+            var crashed = new SystemChangeJournal(runner, path);
             Assert.True(await crashed.ApplyAsync(change));
-            var routes = Output("ip", "netns", "exec", ns, "ip", "route");
-            Assert.Contains("0.0.0.0/1 dev aldx0", routes);
-            Assert.Contains("128.0.0.0/1 dev aldx0", routes);
-            Assert.Contains("198.51.100.7 dev aldx0", routes);
+            if (real)
+            {
+                var routes = Routes();
+                Assert.Contains("0.0.0.0/1 dev aldx0", routes);
+                Assert.Contains("128.0.0.0/1 dev aldx0", routes);
+                Assert.Contains("198.51.100.7 dev aldx0", routes);
+            }
 
             // The crashed run never reverts; the next run finds its journal on disk.
-            var next = new SystemChangeJournal(new NamespaceRunner(ns), path);
+            var next = new SystemChangeJournal(runner, path);
             Assert.Equal(["aldalix.full-tunnel"], next.Applied);
             Assert.Equal(1, await next.ReconcileAsync());
-            routes = Output("ip", "netns", "exec", ns, "ip", "route");
-            Assert.DoesNotContain("0.0.0.0/1", routes);
-            Assert.DoesNotContain("128.0.0.0/1", routes);
-            Assert.DoesNotContain("198.51.100.7", routes);
-            Assert.Empty(new SystemChangeJournal(new NamespaceRunner(ns), path).Applied);
+            Assert.DoesNotContain("0.0.0.0/1", Routes());
+            Assert.DoesNotContain("128.0.0.0/1", Routes());
+            Assert.DoesNotContain("198.51.100.7", Routes());
+            if (!real)
+                Assert.Equal(["ip route del 128.0.0.0/1 dev aldx0", "ip route del 0.0.0.0/1 dev aldx0", "ip route del 198.51.100.7/32 dev aldx0"], recording.Ran[^3..]);
+            Assert.Empty(new SystemChangeJournal(runner, path).Applied);
         }
         finally
         {
-            Run("ip", "netns", "del", ns);
-            Directory.Delete(Path.GetDirectoryName(path)!, true);
+            if (real) Run("ip", "netns", "del", ns);
+            if (Directory.Exists(Path.GetDirectoryName(path))) Directory.Delete(Path.GetDirectoryName(path)!, true);
         }
     }
 

@@ -9,7 +9,7 @@ internal sealed class JalvolorProcess : IDisposable
     private readonly Process process;
     private readonly StringBuilder output = new();
 
-    public JalvolorProcess(string home, IEnumerable<string> args, string? webUrl = null, bool terminal = false)
+    public JalvolorProcess(string home, IEnumerable<string> args, string? webUrl = null, bool terminal = false, int controlPort = 9)
     {
         var program = Path.Combine(AppContext.BaseDirectory, "jalvolor.dll");
         var info = new ProcessStartInfo(terminal ? "script" : "dotnet")
@@ -34,7 +34,11 @@ internal sealed class JalvolorProcess : IDisposable
         info.Environment["HOME"] = home;
         info.Environment["TMPDIR"] = home;
         info.Environment.Remove("XDG_DATA_HOME");
-        if (webUrl != null) info.Environment["JALVOLOR_WEB_URL"] = webUrl;
+        // The client's service addresses point at this machine: the web API stand-in when given,
+        // else a closed loopback port, and the control server likewise.
+        info.Environment["JALVOLOR_WEB_URL"] = webUrl ?? "http://127.0.0.1:9";
+        info.Environment["JALVOLOR_SOCKET_SERVER"] = $"tcp://127.0.0.1:{controlPort}";
+        info.Environment["JALVOLOR_TERMINAL_DIR"] = Path.Combine(home, "terminal");
         process = Process.Start(info)!;
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
@@ -47,9 +51,12 @@ internal sealed class JalvolorProcess : IDisposable
         get { lock (output) return output.ToString(); }
     }
 
-    public void Type(string line)
+    public void Type(string line) => Press(line + "\r");
+
+    /// <summary>Sends keys as a terminal encodes them.</summary>
+    public void Press(string keys)
     {
-        process.StandardInput.Write(line + "\r");
+        process.StandardInput.Write(keys);
         process.StandardInput.Flush();
     }
 

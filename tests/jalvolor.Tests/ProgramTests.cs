@@ -50,12 +50,48 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact(Timeout = 60000)]
-    public async Task EphemeralTokenIsNotSaved()
+    public async Task EphemeralTokenIsNotSavedAndCtrlCQuits()
     {
-        using var run = new JalvolorProcess(home, ["--authtoken", Token, "--ephemeral-token"]);
+        using var run = new JalvolorProcess(home, ["--authtoken", Token, "--ephemeral-token"], terminal: true);
         Assert.True(await run.WaitForAsync("Status"), run.Output);
         await Task.Delay(500);
         Assert.Null(JalvolorProcess.SavedToken(home));
+        run.Press("\u0003");
+        Assert.Equal(0, await run.ExitCodeAsync());
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task F12ForgetsTheSavedToken()
+    {
+        using var run = new JalvolorProcess(home, ["authtoken", Token], terminal: true);
+        Assert.True(await SavedAsync(Token), run.Output);
+        Assert.True(await run.WaitForAsync("Status"), run.Output);
+        run.Press("\u001b[24~");
+        Assert.Equal(0, await run.ExitCodeAsync());
+        Assert.Null(JalvolorProcess.SavedToken(home));
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task TerminalIsEnabledAfterApprovalThenDisabled()
+    {
+        await using var api = DeviceWebApi.WebApi.Build(["--urls", "http://127.0.0.1:0"]);
+        await api.StartAsync();
+        var url = api.Urls.First();
+        using (var enable = new JalvolorProcess(home, ["--terminal", "enable", "--terminal-user", Environment.UserName, "--authtoken", Token], webUrl: url))
+        {
+            Assert.True(await enable.WaitForAsync("Waiting for approval"), enable.Output);
+            var code = System.Text.RegularExpressions.Regex.Match(enable.Output, @"Approval code: (\d+)").Groups[1].Value;
+            using var http = new HttpClient();
+            (await http.PostAsync($"{url}/commonapi/devices/approve/{code}", null)).EnsureSuccessStatusCode();
+            Assert.Equal(0, await enable.ExitCodeAsync());
+            Assert.Contains("Terminal enabled.", enable.Output);
+        }
+        Assert.Contains("The terminal is enabled", (await JalvolorProcess.RunAsync(home, "--terminal", "status", "--authtoken", Token)).Output);
+
+        using var disable = new JalvolorProcess(home, ["--terminal", "disable", "--authtoken", Token], webUrl: url);
+        Assert.Equal(0, await disable.ExitCodeAsync());
+        Assert.Contains("Terminal disabled.", disable.Output);
+        Assert.DoesNotContain("could not be reached", disable.Output);
     }
 
     [Fact(Timeout = 60000)]
@@ -83,11 +119,20 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact(Timeout = 90000)]
-    public async Task HeadlessLogsAndRefusesASecondRunWithTheSameToken()
+    public async Task HeadlessLogsItsTunnelsAndRefusesASecondRunWithTheSameToken()
     {
-        using var first = new JalvolorProcess(home, ["--no-service", "--authtoken", Token]);
+        await using var server = new ControlServer.ControlServer(new ControlServer.ControlServerOptions
+        {
+            Token = Token,
+            UserName = "alice",
+            Tunnels = { new ControlServer.RelayTunnelOptions { ProtocolType = "tcp", Port = 22 } },
+        });
+        server.Start();
+        using var first = new JalvolorProcess(home, ["--no-service", "--authtoken", Token], controlPort: server.Port);
         Assert.True(await first.WaitForAsync("Jalvolor - headless log"), first.Output);
-        Assert.True(await first.WaitForAsync("Connection:"), first.Output);
+        Assert.True(await first.WaitForAsync("Connection: Connected"), first.Output);
+        Assert.True(await first.WaitForAsync("AuthTokenName: alice"), first.Output);
+        Assert.True(await first.WaitForAsync("-> 127.0.0.1:22"), first.Output);
 
         var (code, output) = await JalvolorProcess.RunAsync(home, "--no-service", "--authtoken", Token);
         Assert.Equal(1, code);

@@ -7,11 +7,9 @@ public sealed class ExitNodeTransfer
     public bool OfferingIpv6 { get; private set; }
     /// <summary>The exit peer's machine id while routing through it.</summary>
     public string? ExitPeerId { get; private set; }
-    public ExitDesired Desired { get; private set; } = new();
 
     public void Apply(ExitDesired desired)
     {
-        Desired = desired;
         Offering = desired.Offer;
         OfferingIpv6 = desired.Offer && desired.Subnet6.Length > 0;
         ExitPeerId = desired.ExitPeerId;

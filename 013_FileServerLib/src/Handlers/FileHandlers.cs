@@ -230,6 +230,10 @@ namespace FileServerLib.Handlers
             {
                 return ex.Message;
             }
+            catch (InvalidOperationException ex)
+            {
+                return ex.Message;
+            }
             Notify("upload", ServerEventTypes.FileUploaded, target, name);
             return null;
         }

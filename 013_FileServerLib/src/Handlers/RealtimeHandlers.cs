@@ -79,6 +79,8 @@ public class RealtimeHandlers
 
                 if (result.MessageType == System.Net.WebSockets.WebSocketMessageType.Close)
                 {
+                    // Answer the client's close frame so its close handshake completes.
+                    try { await socket.CloseOutputAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, null, System.Threading.CancellationToken.None); } catch { }
                     break;
                 }
             }

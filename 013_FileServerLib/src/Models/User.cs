@@ -9,18 +9,20 @@ namespace FileServerLib.Models;
 public enum FilePermission
 {
     None = 0,
+    // Each alias is declared before its own name: for equal values ToString and Enum.GetName
+    // return the one declared last, so "View" and "Share" are the names that get written out.
+    /// <summary>Name the host uses for <see cref="View"/>.</summary>
+    ViewFolderContents = 1,
     View = 1,
     Download = 2,
     Upload = 4,
     CreateFolder = 8,
     Rename = 16,
     Delete = 32,
+    /// <summary>Name the host uses for <see cref="Share"/>.</summary>
+    ShareLink = 64,
     Share = 64,
     ReadOnly = View | Download,
-    /// <summary>Name the host uses for <see cref="View"/>.</summary>
-    ViewFolderContents = View,
-    /// <summary>Name the host uses for <see cref="Share"/>.</summary>
-    ShareLink = Share,
     Admin = View | Download | Upload | CreateFolder | Rename | Delete | Share | 128
 }
 

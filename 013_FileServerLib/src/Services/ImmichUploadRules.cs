@@ -98,9 +98,10 @@ public sealed class ImmichUpload : IDisposable
         _reservation = _rules.Files.Quota?.Reserve($"/.mobile_assets/files/{_user.Username}/upload.tmp", bytes, 1L);
     }
 
-    /// <summary>Reports the stored file as an upload on the server's event bus.</summary>
+    /// <summary>Counts the stored file in the quota and reports it on the server's event bus.</summary>
     public void Commit(string relativePath, long size, string user, string source)
     {
+        _rules.Files.Quota?.RecordChange(relativePath, size, 1);
         _rules.Events.Publish(ServerEventTypes.FileUploaded, user, relativePath, $"{size} bytes via {source}");
     }
 

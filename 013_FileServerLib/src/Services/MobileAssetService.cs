@@ -730,6 +730,20 @@ public class MobileAssetService
         return result;
     }
 
+    /// <summary>Like <see cref="CheckExistingAsync(List{string})"/>, limited to assets of one owner.</summary>
+    public async Task<Dictionary<string, string>> CheckExistingAsync(List<string> checksums, string ownerId)
+    {
+        var found = await CheckExistingAsync(checksums);
+        var result = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var (checksum, assetId) in found)
+        {
+            var meta = await GetAssetMetaAsync(assetId);
+            if (meta != null && string.Equals(meta.OwnerId, ownerId, StringComparison.OrdinalIgnoreCase))
+                result[checksum] = assetId;
+        }
+        return result;
+    }
+
     /// <summary>
     /// Lazily build the checksum → assetId index. Save/delete paths update it via
     /// UpdateChecksumIndex / RemoveChecksumIndexEntry instead of forcing a full rebuild.

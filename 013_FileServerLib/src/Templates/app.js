@@ -115,7 +115,7 @@
     if (e.key !== 'Enter') return;
     var text = this.value.trim();
     if (!text) { open(state.path); return; }
-    try { var data = await api('GET', '/api/search?' + q({ q: text, path: state.path })); render(data.data || []); say((data.data || []).length + ' result(s)'); }
+    try { var data = await api('GET', '/api/fs/search?' + q({ q: text, path: state.path })); render(data.data || []); say((data.data || []).length + ' result(s)'); }
     catch (err) { say(err.message, true); }
   };
   $('logout').onclick = async function () {

@@ -139,7 +139,7 @@ namespace WelleLia.Connections
                             // the new one on its next read.
                             if (e.Name == "heartbeat")
                             {
-                                var heartbeatChannel = await multiJalvolorClientStream.AcceptChannelAsync(
+                                var heartbeatChannel = await pendingMultiplexer.AcceptChannelAsync(
                                         "heartbeat",
                                         cancellationToken: CancellationToken.None)
                                     .ConfigureAwait(false);
@@ -147,7 +147,7 @@ namespace WelleLia.Connections
                                 jalvolorStreamReader = new StreamReader(heartbeatChannel.AsStream(), System.Text.Encoding.UTF8);
                                 return;
                             }
-                            var channel = await multiJalvolorClientStream.AcceptChannelAsync(
+                            var channel = await pendingMultiplexer.AcceptChannelAsync(
                                     e.Name,
                                     cancellationToken: CancellationToken.None)
                                 .ConfigureAwait(false);

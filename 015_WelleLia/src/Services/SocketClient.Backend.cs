@@ -9,12 +9,15 @@ namespace WelleLia.Services
     {
         private TunnelBackendSession backendSession;
 
-        partial void StartBackendSession(string[] capabilities)
+        /// <summary>Each connection gets a fresh backend session, announced in the hello.</summary>
+        private partial Guid NewBackendSession()
         {
-            var previous = Interlocked.Exchange(ref backendSession, new TunnelBackendSession(lifetime.Token));
-            previous?.Dispose();
-            backendSession.Negotiate(capabilities);
+            var session = new TunnelBackendSession(lifetime.Token);
+            Interlocked.Exchange(ref backendSession, session)?.Dispose();
+            return session.SessionId;
         }
+
+        partial void NegotiateBackend(string[] capabilities) => backendSession?.Negotiate(capabilities);
 
         partial void EndBackendSession() => Interlocked.Exchange(ref backendSession, null)?.Dispose();
 

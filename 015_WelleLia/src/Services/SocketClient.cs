@@ -147,6 +147,7 @@ namespace WelleLia.Services
 
                 var hello = new ClientHello
                 {
+                    BackendSessionId = NewBackendSession(),
                     Token = authToken,
                     Version = StaticValues.version,
                     DeviceId = Encoding.ASCII.GetString(StaticValues.deviceId),
@@ -201,7 +202,7 @@ namespace WelleLia.Services
                 case V3FrameType.ServerHello:
                     var hello = frame.Deserialize<ServerHello>();
                     if (!hello.Accepted) throw new UnauthorizedAccessException(hello.Error ?? "The server refused the token.");
-                    StartBackendSession(hello.Capabilities);
+                    NegotiateBackend(hello.Capabilities);
                     JalvolorClient.ConnectionStatus = ConnectionStatus.Connected;
                     break;
                 case V3FrameType.Ping:
@@ -233,7 +234,8 @@ namespace WelleLia.Services
             CommandCheckService.StartJob(command.Process, Encoding.UTF8.GetString(body), command.Date ?? DateTime.Now);
         }
 
-        partial void StartBackendSession(string[] capabilities);
+        private partial Guid NewBackendSession();
+        partial void NegotiateBackend(string[] capabilities);
         partial void EndBackendSession();
         partial void RunBackendCommand(ServerCommand command, long correlationId, ref bool handled);
 
@@ -258,6 +260,8 @@ namespace WelleLia.Services
         [JsonPropertyName("version")] public string Version { get; set; }
         [JsonPropertyName("device_id")] public string DeviceId { get; set; }
         [JsonPropertyName("capabilities")] public string[] Capabilities { get; set; } = [];
+        /// <summary>The session id backend commands of this connection must name.</summary>
+        [JsonPropertyName("backend_session_id")] public Guid BackendSessionId { get; set; }
     }
 
     /// <summary>The server's answer to the hello.</summary>

@@ -14,5 +14,9 @@ namespace WelleLia.StaticContent
             if (sent != 0) Interlocked.Add(ref counters[1], sent);
         }
 
+        /// <summary>Bytes received and sent by the tunnel so far; (0, 0) when unknown.</summary>
+        public static (long Received, long Sent) Totals(Guid tunnelId)
+            => totals.TryGetValue(tunnelId, out var c) ? (Interlocked.Read(ref c[0]), Interlocked.Read(ref c[1])) : (0, 0);
+
     }
 }

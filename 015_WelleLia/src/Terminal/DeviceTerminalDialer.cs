@@ -42,7 +42,7 @@ public static class DeviceTerminalDialer
     {
         // Keep-alive every 20 seconds. Together with three allowed misses, a silent peer is
         // dropped after about 60 seconds.
-        return new SshSessionConfiguration(true, false, false);
+        return DeviceTerminalSsh.CreateClientConfiguration();
     }
 
     /// <summary>

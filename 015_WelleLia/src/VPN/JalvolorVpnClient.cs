@@ -27,6 +27,9 @@ public sealed class JalvolorVpnClient
     readonly List<IAldalixTunPacketHook> hooks;
     readonly SemaphoreSlim gate = new(1, 1);
     CancellationTokenSource? reading;
+    MagicDnsServer? magicDns;
+    /// <summary>The commands each applied host change was made with, so a changed plan under the same id is applied again.</summary>
+    readonly Dictionary<string, string> appliedAs = [];
     VpnConfig config;
 
     public JalvolorVpnClient(VpnConfig config, LinkerTunDeviceAdapter device, IHostNetwork? host, SystemChangeJournal journal, Action<string> log)
@@ -38,7 +41,9 @@ public sealed class JalvolorVpnClient
         this.log = log;
         guard = new TuntapSourceGuardHook(Config, Peers);
         guard.SetExit(Exit);
-        hooks = new List<IAldalixTunPacketHook> { guard, Firewall, exit }.OrderBy(c => c.WriteLevel).ToList();
+        // The source guard judges first, so nothing a peer could not send is filtered further or
+        // carried to the internet by the exit node.
+        hooks = [guard, Firewall, exit];
         exit.Sender = packet =>
         {
             PacketToPeer?.Invoke(packet, new IPAddress(packet.AsSpan(16, 4)));
@@ -72,6 +77,7 @@ public sealed class JalvolorVpnClient
                 Firewall.Add(rule);
             Config.Update(ToInfo(config.Tuntap, Config.Info));
             SetupDevice();
+            StartMagicDns();
             Tuntap.SetStatus(TuntapStatus.Running);
             reading = new CancellationTokenSource();
             _ = Task.Run(() => ReadLoopAsync(reading.Token));
@@ -91,6 +97,7 @@ public sealed class JalvolorVpnClient
         try
         {
             reading?.Cancel();
+            magicDns?.Dispose();
             exit.Stop();
             Files.Dispose();
             await journal.RevertAllAsync().ConfigureAwait(false);
@@ -118,6 +125,8 @@ public sealed class JalvolorVpnClient
                 exit.Stop();
                 SetupDevice();
             }
+            if (moved || (magicDns is not null) != tuntap.MagicDns)
+                StartMagicDns();
             await ApplyPlanAsync().ConfigureAwait(false);
         }
         finally
@@ -126,7 +135,7 @@ public sealed class JalvolorVpnClient
         }
     }
 
-    /// <summary>A packet a peer sent: the hooks judge it in level order, then it reaches the host.</summary>
+    /// <summary>A packet a peer sent: source guard, firewall and exit node judge it in turn, then it reaches the host.</summary>
     public async ValueTask<bool> DeliverAsync(byte[] packet, string srcId)
     {
         if (Tuntap.Status != TuntapStatus.Running)
@@ -170,6 +179,37 @@ public sealed class JalvolorVpnClient
         var info = Config.Info;
         if (!device.Setup(config.Tuntap.Name, info.IP!, info.PrefixLength, 1400, out var error))
             throw new InvalidOperationException($"vpn device {config.Tuntap.Name}: {error}");
+    }
+
+    /// <summary>
+    /// MagicDNS on the device's own address, port 53, when the settings ask for it; without it the
+    /// plan leaves names to the system's resolvers.
+    /// </summary>
+    void StartMagicDns()
+    {
+        magicDns?.Dispose();
+        magicDns = null;
+        if (!config.Tuntap.MagicDns)
+            return;
+        try
+        {
+            var server = new MagicDnsServer(new IPEndPoint(Config.Info.IP!, 53)) { Resolve = ResolveName };
+            server.Start();
+            magicDns = server;
+        }
+        catch (System.Net.Sockets.SocketException e)
+        {
+            log($"vpn MagicDNS not served on {Config.Info.IP}:53: {e.SocketErrorCode}");
+        }
+    }
+
+    /// <summary>This device and the available peers, each under its unique label in the zone.</summary>
+    IPAddress? ResolveName(string label)
+    {
+        var devices = Peers.Infos.Values.Where(c => c.Available && c.IP is not null)
+            .Select(c => (c.MachineId, (string?)c.Name, c.IP!))
+            .Append((config.UserId.ToString(), config.Name, Config.Info.IP!));
+        return MagicDnsNames.Build(devices).GetValueOrDefault(label.ToLowerInvariant());
     }
 
     async Task ReplanAsync()
@@ -220,18 +260,34 @@ public sealed class JalvolorVpnClient
                 .Select(c => PhysicalRoute.ResolveV4(c) is { } address ? PhysicalRoute.Find(address, tun.Name) : null)
                 .OfType<HostBypass>().ToList();
             wanted.Add(host.FullTunnel(tun, bypass, desired.BlockIpv6));
-            var dns = ExitPlan.PlanDns(true, false, info.IP!.ToString(), desired.Dns);
-            if (dns.Servers.Length > 0)
-                wanted.Add(host.SetDns(tun, dns.Servers));
             if (desired.Lockdown)
                 wanted.Add(host.Lockdown(new LockdownRequest { Tun = tun, AllowLan = desired.AllowLan, ProgramPath = Environment.ProcessPath ?? string.Empty }));
         }
 
+        // DNS: all names through MagicDNS (which forwards the rest to the exit's resolvers) or the
+        // exit's resolvers in full-tunnel; only the zone through MagicDNS otherwise.
+        var dns = ExitPlan.PlanDns(desired.FullTunnel, magicDns is not null, info.IP!.ToString(), desired.FullTunnel ? desired.Dns : null);
+        if (magicDns is not null)
+        {
+            magicDns.RefuseOthers = dns.Mode != DnsMode.Full;
+            magicDns.Upstream = desired.Dns.Select(c => new IPEndPoint(IPAddress.Parse(c), 53)).ToArray();
+        }
+        if (dns.Mode == DnsMode.Full && dns.Servers.Length > 0)
+            wanted.Add(host.SetDns(tun, dns.Servers));
+        else if (dns.Mode == DnsMode.Zone)
+            wanted.Add(host.SplitDns(tun, dns.Servers[0], MagicDnsNames.Zone));
+
         foreach (var id in journal.Applied.Where(c => wanted.All(w => w.Id != c)).ToList())
             await journal.RevertAsync(id).ConfigureAwait(false);
-        foreach (var change in wanted.Where(c => !journal.IsApplied(c.Id)))
+        foreach (var change in wanted)
+        {
+            var commands = string.Join("\n", change.Do);
+            if (journal.IsApplied(change.Id) && appliedAs.GetValueOrDefault(change.Id) == commands)
+                continue;
+            appliedAs[change.Id] = commands;
             if (!await journal.ApplyAsync(change).ConfigureAwait(false))
-                log($"vpn host change {change.Id} failed");
+                log($"vpn host change {change.Id} not applied");
+        }
     }
 
     /// <summary>The tunnel settings as the VPN's parts read them; the file drop settings are kept.</summary>

@@ -20,13 +20,14 @@ public sealed class BwImServer : IDisposable
     private readonly FileServer _server;
 
     public string Root { get; }
+    public FileServerConfig Config { get; }
     public string BaseUrl { get; }
 
     public BwImServer()
     {
         Root = Directory.CreateTempSubdirectory("fs-bwim-").FullName;
         int port = FreePort();
-        _server = new FileServer(new FileServerConfig
+        _server = new FileServer(Config = new FileServerConfig
         {
             RootDirectory = Root,
             Host = "127.0.0.1",

@@ -32,14 +32,20 @@ public sealed class ImmichTests
 
     private static async Task<HttpResponseMessage> UploadAsync(HttpClient c, byte[] bytes, string name, DateTime created)
     {
+        // Field names quoted, as the apps send them.
+        static HttpContent Part(HttpContent content, string field, string? fileName = null)
+        {
+            content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = $"\"{field}\"", FileName = fileName == null ? null : $"\"{fileName}\"" };
+            return content;
+        }
         using var form = new MultipartFormDataContent();
         var file = new ByteArrayContent(bytes);
         file.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
-        form.Add(file, "assetData", name);
-        form.Add(new StringContent(name), "deviceAssetId");
-        form.Add(new StringContent("test-device"), "deviceId");
-        form.Add(new StringContent(created.ToString("o")), "fileCreatedAt");
-        form.Add(new StringContent(created.ToString("o")), "fileModifiedAt");
+        form.Add(Part(file, "assetData", name));
+        form.Add(Part(new StringContent(name), "deviceAssetId"));
+        form.Add(Part(new StringContent("test-device"), "deviceId"));
+        form.Add(Part(new StringContent(created.ToString("o")), "fileCreatedAt"));
+        form.Add(Part(new StringContent(created.ToString("o")), "fileModifiedAt"));
         return await c.PostAsync("/api/assets", form);
     }
 
@@ -56,7 +62,7 @@ public sealed class ImmichTests
 
         Assert.Equal("pong", (await BwImServer.ReadJson(await anon.GetAsync("/api/server/ping")))["res"]!.GetValue<string>());
         Assert.NotNull((await BwImServer.ReadJson(await anon.GetAsync("/api/server/version")))["major"]);
-        Assert.NotNull((await BwImServer.ReadJson(await anon.GetAsync("/.well-known/immich")))["api"]);
+        Assert.NotNull((await BwImServer.ReadJson(await anon.GetAsync("/.well-known/immich")))["serverUrl"]);
 
         using var c = await LoginAsync();
         Assert.True((await BwImServer.ReadJson(await c.GetAsync("/api/server/features")))["passwordLogin"]!.GetValue<bool>());
@@ -117,8 +123,10 @@ public sealed class ImmichTests
         var page = await anon.GetAsync($"/share/{key}");
         Assert.Equal(HttpStatusCode.OK, page.StatusCode);
         Assert.Contains("<html", await page.Content.ReadAsStringAsync(), StringComparison.OrdinalIgnoreCase);
-        Assert.Equal(HttpStatusCode.OK, (await anon.GetAsync($"/api/assets/{id}/thumbnail?key={key}")).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await anon.GetAsync($"/api/assets/{id}/thumbnail")).StatusCode);
+        var viewed = await BwImServer.ReadJson(await anon.GetAsync($"/api/shared-links/me?key={key}"));
+        Assert.Contains(viewed["assets"]!.AsArray(), x => x!["id"]!.GetValue<string>() == id);
+        Assert.Equal(HttpStatusCode.NotFound, (await anon.GetAsync("/api/shared-links/me?key=nope")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anon.GetAsync($"/api/assets/{id}/thumbnail?key=nope")).StatusCode);
 
         await BwImServer.ReadJson(await c.PostAsync("/api/activities", BwImServer.Json(new { albumId, assetId = id, type = "comment", comment = "nice" })), HttpStatusCode.Created);
         var activities = await BwImServer.ReadJson(await c.GetAsync($"/api/activities?albumId={albumId}"));
@@ -134,7 +142,7 @@ public sealed class ImmichTests
 
         var tag = await BwImServer.ReadJson(await c.PostAsync("/api/tags", BwImServer.Json(new { name = "holiday" })), HttpStatusCode.Created);
         var tagId = tag["id"]!.GetValue<string>();
-        Assert.True((await c.PutAsync($"/api/tags/{tagId}/assets", BwImServer.Json(new { ids = new[] { a } }))).IsSuccessStatusCode);
+        await BwImServer.ReadJson(await c.PutAsync("/api/tags/assets", BwImServer.Json(new { assetIds = new[] { a }, tagIds = new[] { tagId } })));
         var tagged = await BwImServer.ReadJson(await c.GetAsync($"/api/assets/{a}"));
         Assert.Contains(tagged["tags"]!.AsArray(), t => t!["name"]!.GetValue<string>() == "holiday");
 
@@ -149,6 +157,29 @@ public sealed class ImmichTests
         var restored = await BwImServer.ReadJson(await c.PostAsync("/api/trash/restore/assets", BwImServer.Json(new { ids = new[] { b } })));
         Assert.Equal(1, restored["count"]!.GetValue<int>());
         Assert.False((await BwImServer.ReadJson(await c.GetAsync($"/api/assets/{b}")))["isTrashed"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task Upload_rules_refuse_blocked_types_and_oversized_files()
+    {
+        using var c = await LoginAsync();
+        _srv.Config.BlockedExtensions.Add(".exe");
+        try
+        {
+            var blocked = await UploadAsync(c, Jpeg(5), "tool.exe", DateTime.UtcNow);
+            Assert.Equal(HttpStatusCode.BadRequest, blocked.StatusCode);
+        }
+        finally { _srv.Config.BlockedExtensions.Remove(".exe"); }
+
+        var limit = _srv.Config.MaxUploadSize;
+        _srv.Config.MaxUploadSize = 100;
+        try
+        {
+            var big = await UploadAsync(c, Jpeg(6), "big.jpg", DateTime.UtcNow);
+            Assert.Equal(HttpStatusCode.RequestEntityTooLarge, big.StatusCode);
+        }
+        finally { _srv.Config.MaxUploadSize = limit; }
+        Assert.Equal(HttpStatusCode.Created, (await UploadAsync(c, Jpeg(6), "big.jpg", DateTime.UtcNow)).StatusCode);
     }
 
     [Fact]

@@ -63,6 +63,8 @@ public class AuthTests
         Assert.True(me["data"]!["isAdmin"]!.GetValue<bool>());
         var loginPage = await (await client.GetAsync("/login")).Content.ReadAsStringAsync();
         Assert.Contains("loginForm", loginPage);
+        Assert.Contains("/js/app.js", await client.GetStringAsync("/"));
+        Assert.Contains("/api/list", await client.GetStringAsync("/js/app.js"));
 
         await CoreServer.ReadJson(await client.PostAsync("/api/logout", null));
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/user/current")).StatusCode);
@@ -71,25 +73,25 @@ public class AuthTests
     [Fact]
     public async Task AdminManagesUsersAndPermissionsLimitThem()
     {
-        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/users", CoreServer.Json(new { username = "viewer", password = "Viewer-pass-1", permissions = (int)FilePermission.ReadOnly })));
-        var users = await CoreServer.ReadJson(await _s.Admin.GetAsync("/api/users"));
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/fs/users", CoreServer.Json(new { username = "viewer", password = "Viewer-pass-1", permissions = (int)FilePermission.ReadOnly })));
+        var users = await CoreServer.ReadJson(await _s.Admin.GetAsync("/api/fs/users"));
         Assert.Contains(users["data"]!.AsArray(), u => u!["username"]!.GetValue<string>() == "viewer");
 
         using var viewer = await _s.SignInAsync("viewer", "Viewer-pass-1");
         await CoreServer.ReadJson(await viewer.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "Viewer-pass-1", newPassword = "Viewer-pass-2" })));
         Assert.Equal(HttpStatusCode.OK, (await viewer.GetAsync("/api/list?path=/")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PostAsync("/api/upload?path=/", CoreServer.Files(("v.txt", "x")))).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("/api/users")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("/api/fs/users")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("/api/ops/details")).StatusCode);
 
-        await CoreServer.ReadJson(await _s.Admin.DeleteAsync("/api/users?username=viewer"));
+        await CoreServer.ReadJson(await _s.Admin.DeleteAsync("/api/fs/users?username=viewer"));
         Assert.Equal(HttpStatusCode.Unauthorized, (await viewer.GetAsync("/api/list?path=/")).StatusCode);
     }
 
     [Fact]
     public async Task ChangePasswordNeedsTheCurrentOne()
     {
-        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/users", CoreServer.Json(new { username = "changer", password = "Changer-pass-1", permissions = (int)FilePermission.ReadOnly })));
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/fs/users", CoreServer.Json(new { username = "changer", password = "Changer-pass-1", permissions = (int)FilePermission.ReadOnly })));
         using var client = await _s.SignInAsync("changer", "Changer-pass-1");
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "nope", newPassword = "Changer-pass-2" }))).StatusCode);
         await CoreServer.ReadJson(await client.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "Changer-pass-1", newPassword = "Changer-pass-2" })));

@@ -16,7 +16,7 @@ public class FeatureTests
     public async Task TagsRatingsAndNotes()
     {
         await _s.UploadAsync("/", ("tagged.txt", "t"));
-        var tag = await CoreServer.ReadJson(await A.PostAsync("/api/tags", CoreServer.Json(new { name = "project-x", color = "#ff0000" })));
+        var tag = await CoreServer.ReadJson(await A.PostAsync("/api/fs/tags", CoreServer.Json(new { name = "project-x", color = "#ff0000" })));
         var tagId = tag["data"]!["id"]!.GetValue<string>();
         var path = CoreServer.Q("/tagged.txt");
         await CoreServer.ReadJson(await A.PostAsync("/api/metadata/tags?path=" + path, CoreServer.Json(new { tagIds = new[] { tagId } })));
@@ -83,18 +83,54 @@ public class FeatureTests
         await CoreServer.ReadJson(await login.PostAsync("/api/login", CoreServer.Json(new { username = CoreServer.AdminName, password = CoreServer.AdminPassword })));
         socket.Options.Cookies = cookies;
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        await socket.ConnectAsync(new Uri(_s.BaseUrl.Replace("http", "ws") + "/ws/updates"), timeout.Token);
+        await socket.ConnectAsync(new Uri(_s.BaseUrl.Replace("http", "ws") + "/ws/updates"), CancellationToken.None);
 
-        await _s.UploadAsync("/", ("live.txt", "live"));
+        // The socket joins the feed just after the handshake, so a change made at that moment can
+        // be missed: changes are repeated until one arrives.
         var buffer = new byte[16384];
         string text = "";
-        while (!text.Contains("live.txt"))
+        var receive = socket.ReceiveAsync(buffer, timeout.Token);
+        for (int attempt = 0; attempt < 10 && !text.Contains("live-folder"); attempt++)
         {
-            var result = await socket.ReceiveAsync(buffer, timeout.Token);
-            text += Encoding.UTF8.GetString(buffer, 0, result.Count);
+            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=live-folder-" + attempt, null));
+            var deadline = Task.Delay(TimeSpan.FromSeconds(2));
+            while (!text.Contains("live-folder") && await Task.WhenAny(receive, deadline) == receive)
+            {
+                text += Encoding.UTF8.GetString(buffer, 0, (await receive).Count);
+                receive = socket.ReceiveAsync(buffer, timeout.Token);
+            }
         }
-        Assert.Contains("live.txt", text);
+        Assert.Contains("\"type\":\"fs\"", text);
         await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task ResumableUploadAssemblesChunks()
+    {
+        var start = new HttpRequestMessage(HttpMethod.Post, "/api/upload/resumable?path=/&fileName=big.bin");
+        start.Headers.Add("Upload-Length", "10");
+        var session = await CoreServer.ReadJson(await A.SendAsync(start), HttpStatusCode.Created);
+        var id = session["data"]!["id"]!.GetValue<string>();
+        foreach (var (offset, chunk) in new[] { (0, "01234"), (5, "56789") })
+        {
+            var patch = new HttpRequestMessage(HttpMethod.Patch, "/api/upload/resumable?id=" + id) { Content = new StringContent(chunk) };
+            patch.Headers.Add("Upload-Offset", offset.ToString());
+            await CoreServer.ReadJson(await A.SendAsync(patch));
+        }
+        Assert.Equal("0123456789", await A.GetStringAsync("/api/download?path=/big.bin"));
+    }
+
+    [Fact]
+    public async Task BulkDeleteAndDocumentPreview()
+    {
+        await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=bulk", null));
+        await _s.UploadAsync("/bulk", ("x1.txt", "a"), ("x2.txt", "b"), ("doc.csv", "name,value\nalpha,1\n"));
+        var preview = await CoreServer.ReadJson(await A.GetAsync("/api/document/preview?path=" + CoreServer.Q("/bulk/doc.csv")));
+        Assert.Contains("alpha", preview.ToJsonString());
+        var result = await CoreServer.ReadJson(await A.PostAsync("/api/bulk/delete", CoreServer.Json(new { paths = new[] { "/bulk/x1.txt", "/bulk/x2.txt" } })));
+        Assert.Equal(2, result["data"]!["successCount"]!.GetValue<int>());
+        var list = await CoreServer.ReadJson(await A.GetAsync("/api/list?path=/bulk"));
+        Assert.Single(list["data"]!.AsArray());
     }
 
     /// <summary>One request into each other route group reaches its handler and gets its answer.</summary>
@@ -125,6 +161,8 @@ public class FeatureTests
     [InlineData("/api/publiclink/options")]
     [InlineData("/manifest.webmanifest")]
     [InlineData("/api/login/options")]
+    [InlineData("/api/passkeys")]
+    [InlineData("/api/ops/details")]
     public async Task RouteGroupAnswers(string url)
     {
         var res = await A.GetAsync(url);

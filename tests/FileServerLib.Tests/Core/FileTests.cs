@@ -77,7 +77,7 @@ public class FileTests
         await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=find", null));
         await _s.UploadAsync("/find", ("needle-report.txt", "12345"), ("hay.txt", "x"));
 
-        var found = await CoreServer.ReadJson(await A.GetAsync("/api/search?q=needle&path=/find"));
+        var found = await CoreServer.ReadJson(await A.GetAsync("/api/fs/search?q=needle&path=/find"));
         Assert.Equal("needle-report.txt", Assert.Single(found["data"]!.AsArray())!["name"]!.GetValue<string>());
 
         var stats = await CoreServer.ReadJson(await A.GetAsync("/api/stats?path=/find"));

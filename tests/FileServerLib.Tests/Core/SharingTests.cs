@@ -22,13 +22,21 @@ public class SharingTests
 
         using var stranger = _s.Client();
         Assert.Equal("public content", await stranger.GetStringAsync("/public/" + id));
-        Assert.Equal(HttpStatusCode.Gone, (await stranger.GetAsync("/public/" + id)).StatusCode);
+        // A used-up link is answered like an unknown one.
+        Assert.Equal(HttpStatusCode.NotFound, (await stranger.GetAsync("/public/" + id)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await stranger.GetAsync("/public/doesnotexist")).StatusCode);
 
         var list = await CoreServer.ReadJson(await A.GetAsync("/api/publiclink/list"));
         Assert.Contains(list["data"]!.AsArray(), l => l!["id"]!.GetValue<string>() == id);
-        var log = await CoreServer.ReadJson(await A.GetAsync("/api/publiclink/log?id=" + id));
-        Assert.Contains("download", log.ToJsonString());
+        // The log line is written once the bytes are out, so it may lag the download a moment.
+        var entries = 0;
+        for (int i = 0; i < 20 && entries == 0; i++)
+        {
+            await Task.Delay(100);
+            var log = await CoreServer.ReadJson(await A.GetAsync("/api/publiclink/log?id=" + id));
+            entries = log["data"]!["entries"]!.AsArray().Count(e => e!["action"]!.GetValue<string>() == "download");
+        }
+        Assert.Equal(1, entries);
         await CoreServer.ReadJson(await A.PostAsync("/api/publiclink/cleanup", null));
     }
 
@@ -62,6 +70,19 @@ public class SharingTests
         var res = await CoreServer.ReadJson(await stranger.PostAsync($"/public/{id}/upload", form));
         Assert.Equal("drop.txt", res["data"]!["name"]!.GetValue<string>());
         Assert.Equal("dropped", await A.GetStringAsync("/api/download?path=" + CoreServer.Q("/inbox/drop.txt")));
+    }
+
+    [Fact]
+    public async Task ViewLinkShowsAPageAndServesRawBytesWithItsTicket()
+    {
+        await _s.UploadAsync("/", ("view.txt", "viewable text"));
+        var created = await CoreServer.ReadJson(await A.PostAsync("/api/publiclink/create", CoreServer.Json(new { filePath = "/view.txt", kind = "view" })));
+        var id = created["data"]!["id"]!.GetValue<string>();
+        using var stranger = _s.Client();
+        var page = await stranger.GetStringAsync("/public/" + id);
+        Assert.Contains("viewable text", page);
+        Assert.Contains("View only", page);
+        Assert.Equal(HttpStatusCode.NotFound, (await stranger.GetAsync($"/public/{id}/preview")).StatusCode);
     }
 
     [Fact]

@@ -4,6 +4,8 @@ using aldalix.messenger.tuntap;
 using aldalix.tun.host;
 using Jalvolor.Vpn.Shared;
 using linker.tun;
+using WelleLia.Services;
+using WelleLia.StaticContent;
 using WelleLia.VPN;
 
 namespace WelleLia.Tests.VPN;
@@ -54,11 +56,14 @@ public class VpnSessionTests
             UserId = Guid.NewGuid(), VpnKey = "net", AccessTicket = "ticket", Host = "127.0.0.1",
             Tuntap = new VpnTuntap { Name = "aldalix0", IP = "10.7.0.1", PrefixLength = 24, ExitNodeIp = "10.7.0.2" },
         };
-        VpnConfigValidator.Validate(config);
+        // The platform bridge hands in the stand-in device and the recording runner, so no host command runs for real.
+        VpnPlatformBridge.StartAsync = c => VpnFactory.CreateVpnAsync(c, device, _ => { }, runner);
+        VpnPlatformBridge.StopAsync = VpnFactory.StopVpnAsync;
         try
         {
-            await VpnFactory.CreateVpnAsync(config, device, _ => { }, runner);
+            await VpnSession.StartAsync(config);
             var client = VpnFactory.Current!;
+            Assert.Same(config, StaticValues.GetVpnState().config);
             Assert.True(device.Running);
             Assert.Equal(("aldalix0", IPAddress.Parse("10.7.0.1"), (byte)24), (device.Name, device.Address, device.PrefixLength));
 
@@ -81,20 +86,21 @@ public class VpnSessionTests
             Assert.True(await client.DeliverAsync(Udp("10.7.0.2", "10.7.0.1", 53), "p2"));
             Assert.True(device.Delivered.TryRead(out _));
             Assert.False(await client.DeliverAsync(Udp("10.7.0.9", "10.7.0.1", 53), "p2"));
-            client.Firewall.Add(new VpnFirewallRule { Id = "r1", SrcId = "p2", ProtocolType = VpnFirewallProtocolType.UDP, Port = "53", Action = VpnFirewallAction.Deny });
+            await VpnSession.AddFirewallRuleAsync(new VpnFirewallRule { Id = "r1", SrcId = "p2", ProtocolType = VpnFirewallProtocolType.UDP, Port = "53", Action = VpnFirewallAction.Deny });
             Assert.False(await client.DeliverAsync(Udp("10.7.0.2", "10.7.0.1", 53), "p2"));
             Assert.True(await client.DeliverAsync(Udp("10.7.0.2", "10.7.0.1", 80), "p2"));
-            client.Firewall.Remove("r1");
+            await VpnSession.RemoveFirewallRuleAsync("r1");
             Assert.True(await client.DeliverAsync(Udp("10.7.0.2", "10.7.0.1", 53), "p2"));
 
             // New tunnel settings without an exit node take the full tunnel back.
-            await client.UpdateTuntapAsync(new VpnTuntap { Name = "aldalix0", IP = "10.7.0.1", PrefixLength = 24 });
+            await VpnSession.UpdateTuntapAsync(new VpnTuntap { Name = "aldalix0", IP = "10.7.0.1", PrefixLength = 24 });
             Assert.Empty(client.HostChanges);
             Assert.Contains("ip route del 0.0.0.0/1 dev aldalix0", runner.Ran);
 
-            await client.UpdateTuntapAsync(config.Tuntap = new VpnTuntap { Name = "aldalix0", IP = "10.7.0.1", PrefixLength = 24, ExitNodeIp = "10.7.0.2" });
+            await VpnSession.UpdateTuntapAsync(new VpnTuntap { Name = "aldalix0", IP = "10.7.0.1", PrefixLength = 24, ExitNodeIp = "10.7.0.2" });
             Assert.Contains("aldalix.full-tunnel", client.HostChanges);
-            await VpnFactory.StopVpnAsync();
+            await VpnSession.StopAsync();
+            Assert.Null(StaticValues.GetVpnState().config);
             Assert.False(device.Running);
             Assert.Null(VpnFactory.Current);
             Assert.Empty(new SystemChangeJournal(runner, VpnFactory.JournalPath).Applied);
@@ -103,6 +109,8 @@ public class VpnSessionTests
         finally
         {
             await VpnFactory.StopVpnAsync();
+            VpnPlatformBridge.StartAsync = null;
+            VpnPlatformBridge.StopAsync = null;
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
     }

@@ -98,9 +98,10 @@ public static class TunnelItemFactory
     /// <summary>The public address: a web URL for HTTP tunnels, host and port otherwise.</summary>
     private static string Address(ClientRelayPort tunnel)
     {
+        // A tunnel without a domain is reached at the relay server's address.
         if (string.IsNullOrEmpty(tunnel.ServerDomain))
         {
-            return string.Empty;
+            return string.IsNullOrEmpty(tunnel.ServerIp) ? string.Empty : $"{tunnel.ServerIp}:{tunnel.ServerPort}";
         }
         return tunnel.ProtocolType?.ToLowerInvariant() is "http" or "https"
             ? "https://" + tunnel.ServerDomain

@@ -1,12 +1,18 @@
+using aldalix.messenger.tuntap.client;
+using NorvoRio.Helpers;
 using WelleLia.Networking;
+using WelleLia.VPN;
 
 namespace NorvoRio.Services;
 
 /// <summary>Hands the command line's connection options to the client library before it starts.</summary>
 internal static class ClientOptions
 {
-    /// <summary>Throws ArgumentException for a value the client cannot use.</summary>
-    public static void Apply(IReadOnlyDictionary<string, string> arguments)
+    /// <summary>
+    /// Throws ArgumentException for a value the client cannot use. Returns the file drop choice,
+    /// which the VPN's file drop now follows.
+    /// </summary>
+    public static FileDropOptions Apply(IReadOnlyDictionary<string, string> arguments, bool interactive)
     {
         if (arguments.ContainsKey("--debug"))
         {
@@ -33,6 +39,19 @@ internal static class ClientOptions
             throw new ArgumentException("--proxy-user needs --proxy.");
         }
         OutboundProxy.Configure(proxy, httpTransport);
+
+        var fileDrop = FileDropOptions.Read(arguments, Environment.GetEnvironmentVariable, interactive);
+        VpnFactory.FileDropMode = fileDrop.Mode switch
+        {
+            FileDropChoice.Auto => FileDropMode.Auto,
+            FileDropChoice.Off => FileDropMode.Off,
+            _ => FileDropMode.Ask
+        };
+        if (fileDrop.Directory != null)
+        {
+            VpnFactory.FileDropDirectory = fileDrop.Directory;
+        }
+        return fileDrop;
     }
 
     /// <summary>"user:password" goes into the proxy URL, escaped, where ProxyOptions.Parse reads it.</summary>

@@ -12,9 +12,10 @@ public sealed class ConsoleWriter
 {
     private static readonly FilePanelColors FileColors = new("yellow", "green", "red", "grey", "aqua", Color.Grey);
 
+    private static ConsoleWriter? active;
     private readonly FileTransferBoard? board;
 
-    public ConsoleWriter()
+    public ConsoleWriter() : this(new VpnFileTransferBackend())
     {
     }
 
@@ -23,9 +24,13 @@ public sealed class ConsoleWriter
         board = new FileTransferBoard(files) { LiveDisplay = true };
     }
 
+    /// <summary>Hands a key to the file board of the dashboard on screen; true when the board took it.</summary>
+    public static bool HandleKey(ConsoleKeyInfo key) => active?.board?.HandleKey(key) ?? false;
+
     /// <summary>Redraws the dashboard until cancelled.</summary>
     public async Task WriteAsync(CancellationToken cancellation)
     {
+        active = this;
         try
         {
             await AnsiConsole.Live(Build()).AutoClear(false).StartAsync(async context =>

@@ -16,7 +16,7 @@ public static class HeadlessRunner
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);
 
     /// <summary>Exit codes: 0 after a clean stop, 1 when the token is already in use, 2 for bad options or no token.</summary>
-    public static Task<int> RunAsync(string[] args) => RunAsync(args, null);
+    public static Task<int> RunAsync(string[] args) => RunAsync(args, new VpnFileTransferBackend());
 
     internal static async Task<int> RunAsync(string[] args, IFileTransferBackend? files)
     {
@@ -26,8 +26,7 @@ public static class HeadlessRunner
         {
             var arguments = CliArguments.Parse(args);
             token = ReadToken(arguments);
-            ClientOptions.Apply(arguments);
-            var fileDrop = FileDropOptions.Read(arguments, Environment.GetEnvironmentVariable, interactive);
+            var fileDrop = ClientOptions.Apply(arguments, interactive);
             // Nobody is asked when offers are refused or taken without asking.
             interactive &= fileDrop.Mode == FileDropChoice.Ask;
         }
@@ -136,9 +135,10 @@ public static class HeadlessRunner
 
     internal static string Describe(ClientRelayPort tunnel)
     {
-        string address = tunnel.ProtocolType?.ToLowerInvariant() is "http" or "https"
+        // A tunnel without a domain is reached at the relay server's address.
+        string address = !string.IsNullOrEmpty(tunnel.ServerDomain) && tunnel.ProtocolType?.ToLowerInvariant() is "http" or "https"
             ? "https://" + tunnel.ServerDomain
-            : $"{tunnel.ServerDomain}:{tunnel.ServerPort}";
+            : $"{(string.IsNullOrEmpty(tunnel.ServerDomain) ? tunnel.ServerIp : tunnel.ServerDomain)}:{tunnel.ServerPort}";
         return $"{tunnel.ProtocolType} {address} -> {tunnel.LocalIp}:{tunnel.Port} {tunnel.TunnelStatus}";
     }
 

@@ -15,7 +15,7 @@ public sealed class Worker(WorkerArguments workerArguments, ILogger<Worker> logg
         {
             var arguments = CliArguments.Parse(workerArguments.Args);
             token = HeadlessRunner.ReadToken(arguments);
-            ClientOptions.Apply(arguments);
+            ClientOptions.Apply(arguments, false);
         }
         catch (Exception e) when (e is ArgumentException or IOException)
         {

@@ -189,6 +189,9 @@ public sealed class WafMiddleware
 
             var clientIp = context.Connection.RemoteIpAddress?.ToString() ?? "unknown";
             var (isValid, isTurnstileVerified) = CheckChallengeTokens(context, clientIp);
+            // The SNI router saw this client's ClientHello; its JA3 goes to the fingerprint rules.
+            if (TlsFingerprintHelper.GetLastJa3(clientIp.Replace("::ffff:", "")) is { } ja3)
+                context.Items["WAF.Ja3Hash"] = ja3;
 
             var wafRequest = WafRequestContext.Create(context, config, isValid, isTurnstileVerified);
             var result = await WafEngine.Instance.EvaluateAsync(wafRequest);

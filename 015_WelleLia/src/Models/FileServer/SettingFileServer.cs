@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using WebDAVServer.Models;
 
 namespace WelleLia.Models.FileServer;
 

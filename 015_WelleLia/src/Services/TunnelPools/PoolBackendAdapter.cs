@@ -60,7 +60,7 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
         var profile = ProtocolProfile.FromLegacyProtocol(command.ProtocolType, config.IsSFTP == true);
         if (command.Backend.TargetKind != profile.TargetKind) throw new InvalidDataException("Wrong backend target kind.");
         // Network targets need a parseable host and a port in 1..65535 before anything is started.
-        if (profile.TargetKind == BackendTargetKind.Network && (Uri.CheckHostName(command.Backend.LocalHost) == UriHostNameType.Unknown || command.Backend.LocalPort is not (>= 1 and <= 65535))) throw new InvalidDataException("Invalid backend address.");
+        if (profile.TargetKind == BackendTargetKind.LocalService && (Uri.CheckHostName(command.Backend.LocalHost) == UriHostNameType.Unknown || command.Backend.LocalPort is not (>= 1 and <= 65535))) throw new InvalidDataException("Invalid backend address.");
         var adapter = new PoolBackendAdapter(command, config, ct);
         config.IsPoolBackend = true;
         // Protocols 13 and 14 receive pre-parsed requests from the pool, so the helpers must not
@@ -115,7 +115,7 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
                 var addresses = await Dns.GetHostAddressesAsync(localHost, ct).ConfigureAwait(false);
                 return addresses.Length > 0;
             }
-            using var probe = command.Backend.TargetKind == BackendTargetKind.Network ? MySocket.GetTcpClient() : new TcpClient();
+            using var probe = command.Backend.TargetKind == BackendTargetKind.LocalService ? MySocket.GetTcpClient() : new TcpClient();
             await probe.ConnectAsync(localHost, localPort, ct).ConfigureAwait(false);
             return true;
         }
@@ -172,12 +172,12 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
         // runs on the flow token without a timeout.
         using var startup = CancellationTokenSource.CreateLinkedTokenSource(flow.Token);
         startup.CancelAfter(TimeSpan.FromSeconds(10));
-        using var socket = command.Backend.TargetKind != BackendTargetKind.Network ? new TcpClient { NoDelay = true } : MySocket.GetTcpClient();
+        using var socket = command.Backend.TargetKind != BackendTargetKind.LocalService ? new TcpClient { NoDelay = true } : MySocket.GetTcpClient();
         await socket.ConnectAsync(localHost, localPort, startup.Token).ConfigureAwait(false);
         await using var local = socket.GetStream();
         // The header must go out before any TLS handshake or payload, since the receiving service
         // reads it as the first bytes on the connection.
-        if (config.IsProxyProtocolHeaderOn == true && command.Backend.TargetKind == BackendTargetKind.Network)
+        if (config.IsProxyProtocolHeaderOn == true && command.Backend.TargetKind == BackendTargetKind.LocalService)
             await local.WriteAsync(Encoding.ASCII.GetBytes(ProxyHeader(ip, request.SourcePort, (IPEndPoint)socket.Client.RemoteEndPoint!)), startup.Token).ConfigureAwait(false);
         if (localTls)
         {

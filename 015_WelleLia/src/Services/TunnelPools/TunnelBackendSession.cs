@@ -163,7 +163,7 @@ internal sealed class TunnelBackendSession : IDisposable, IAsyncDisposable
                 return Status(identity, "stale");
             if (found.Request is null)
                 return Status(identity, "stopped");
-            if (found.Request.Transport == TunnelBackendTransport.UdpDatagram)
+            if (found.Request.Transport == TunnelBackendTransport.Udp)
                 return Status(identity, "prepared")
                     with { ProbeError = "udp-application-probe-required" };
             var now = Environment.TickCount64;

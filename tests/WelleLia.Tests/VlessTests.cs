@@ -1,0 +1,93 @@
+using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace WelleLia.Tests;
+
+/// <summary>The VLESS server a pool backend hosts: plain TCP requests and Mux.Cool sessions.</summary>
+public class VlessTests
+{
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static byte[] Header(Guid user, byte command, int port)
+    {
+        var header = new List<byte> { 0 };
+        header.AddRange(user.ToByteArray(bigEndian: true));
+        header.Add(0);
+        header.Add(command);
+        if (command != 3) header.AddRange(new byte[] { (byte)(port >> 8), (byte)port, 1, 127, 0, 0, 1 });
+        return header.ToArray();
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task Vless_carries_tcp_and_mux_sessions_to_the_destination()
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(25));
+        int echo = Loopback.StartEcho(cts.Token);
+        var user = Guid.NewGuid();
+        int port = FreePort();
+        var server = new VlessServer.VlessServerBuilder().UseInterface("127.0.0.1").UsePort(port).AddUser(user.ToString()).EnableTcp().EnableUdp().WithVerboseLogging(false).Build();
+        _ = server.StartAsync(cts.Token);
+        try
+        {
+            await Loopback.WaitAsync(() => { try { using var c = new TcpClient(); c.Connect(IPAddress.Loopback, port); return true; } catch { return false; } }, TimeSpan.FromSeconds(5));
+
+            using (var tcp = new TcpClient())
+            {
+                await tcp.ConnectAsync(IPAddress.Loopback, port, cts.Token);
+                var stream = tcp.GetStream();
+                await stream.WriteAsync(Header(user, 1, echo).Concat("vless"u8.ToArray()).ToArray(), cts.Token);
+                var reply = new byte[2 + 5];
+                await stream.ReadExactlyAsync(reply, cts.Token);
+                Assert.Equal("vless", Encoding.ASCII.GetString(reply, 2, 5));
+            }
+
+            using (var tcp = new TcpClient())
+            {
+                await tcp.ConnectAsync(IPAddress.Loopback, port, cts.Token);
+                var stream = tcp.GetStream();
+                // Mux.Cool "New" frame for session 1 to the echo service, carrying "mux!".
+                var metadata = new byte[] { 0, 1, 1, 1, 1, (byte)(echo >> 8), (byte)echo, 1, 127, 0, 0, 1 };
+                var frame = new List<byte> { 0, (byte)metadata.Length };
+                frame.AddRange(metadata);
+                frame.AddRange(new byte[] { 0, 4 });
+                frame.AddRange("mux!"u8.ToArray());
+                await stream.WriteAsync(Header(user, 3, 0).Concat(frame).ToArray(), cts.Token);
+                var response = new byte[2];
+                await stream.ReadExactlyAsync(response, cts.Token);
+                // The echo comes back as a "Keep" frame of session 1 with the data.
+                var length = new byte[2];
+                await stream.ReadExactlyAsync(length, cts.Token);
+                var back = new byte[BinaryPrimitives.ReadUInt16BigEndian(length)];
+                await stream.ReadExactlyAsync(back, cts.Token);
+                Assert.Equal(1, BinaryPrimitives.ReadUInt16BigEndian(back));
+                Assert.Equal(2, back[2]);
+                await stream.ReadExactlyAsync(length, cts.Token);
+                var data = new byte[BinaryPrimitives.ReadUInt16BigEndian(length)];
+                await stream.ReadExactlyAsync(data, cts.Token);
+                Assert.Equal("mux!", Encoding.ASCII.GetString(data));
+            }
+
+            // An unknown user is refused before any destination is opened.
+            using (var tcp = new TcpClient())
+            {
+                await tcp.ConnectAsync(IPAddress.Loopback, port, cts.Token);
+                var stream = tcp.GetStream();
+                await stream.WriteAsync(Header(Guid.NewGuid(), 1, echo), cts.Token);
+                Assert.Equal(0, await stream.ReadAsync(new byte[2], cts.Token));
+            }
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+}
