@@ -156,7 +156,7 @@ namespace Jalvolor.ProxyProtocol
         /// <summary>
         /// Returns a null status while more bytes are needed.
         /// </summary>
-        private static (ProxyHeaderStatus? Status, IPEndPoint? Origin, int Length) Parse(ReadOnlySpan<byte> data)
+        public static (ProxyHeaderStatus? Status, IPEndPoint? Origin, int Length) Parse(ReadOnlySpan<byte> data)
         {
             ReadOnlySpan<byte> v1 = "PROXY "u8;
             if (data.StartsWith(v1)) return ParseV1(data);

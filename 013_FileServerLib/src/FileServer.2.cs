@@ -324,8 +324,8 @@ namespace FileServerLib
                         return;
                     }
 
-                    // The "global" scope is left out so the prewarm doesn't walk the whole
-                    // media tree and compete with interactive requests.
+                    // The prewarm runs in the background (it does not block until complete), so
+                    // startup does not wait on the media tree.
                     _immichAssetsHandlers.StartSnapshotPrewarm();
                 });
                 RunStartupStep("backup automation", _backupService.StartBackgroundAutomation);

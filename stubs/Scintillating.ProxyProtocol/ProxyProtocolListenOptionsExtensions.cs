@@ -1,11 +1,10 @@
 // Stands in for the Scintillating.ProxyProtocol.Middleware package (not served by any registry):
-// the ListenOptions.UseProxyProtocol() connection middleware that reads a PROXY protocol v1 line
-// ("PROXY TCP4 src dst sport dport\r\n") ahead of the TLS handshake and makes the source address
-// the connection's remote endpoint. A connection that does not start with "PROXY " passes as is.
+// the ListenOptions.UseProxyProtocol() connection middleware that reads a PROXY protocol header
+// (v1 text or v2 binary, parsed by 005's LoopbackProxyFrontend.Parse) ahead of the TLS handshake and
+// makes the source address the connection's remote endpoint. A connection without a header passes as is.
 using System.Buffers;
-using System.IO.Pipelines;
 using System.Net;
-using System.Text;
+using Jalvolor.ProxyProtocol;
 using Microsoft.AspNetCore.Connections;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 
@@ -13,8 +12,7 @@ namespace Scintillating.ProxyProtocol.Middleware;
 
 public static class ProxyProtocolListenOptionsExtensions
 {
-    private static readonly byte[] Signature = "PROXY "u8.ToArray();
-    private const int MaxHeaderLength = 107;
+    private const int MaxHeaderLength = 4096;
 
     public static ListenOptions UseProxyProtocol(this ListenOptions listenOptions)
     {
@@ -34,35 +32,21 @@ public static class ProxyProtocolListenOptionsExtensions
         {
             var result = await input.ReadAsync(connection.ConnectionClosed);
             var buffer = result.Buffer;
-            var prefixLength = (int)Math.Min(buffer.Length, Signature.Length);
-            var prefix = buffer.Slice(0, prefixLength).ToArray();
-            if (!prefix.AsSpan().SequenceEqual(Signature.AsSpan(0, prefixLength)))
+            var (status, origin, length) = LoopbackProxyFrontend.Parse(buffer.Slice(0, Math.Min(buffer.Length, MaxHeaderLength)).ToArray());
+            switch (status)
             {
-                input.AdvanceTo(buffer.Start);
-                return null;
+                case ProxyHeaderStatus.Proxied or ProxyHeaderStatus.Unknown:
+                    input.AdvanceTo(buffer.GetPosition(length));
+                    return origin;
+                case ProxyHeaderStatus.Missing:
+                    input.AdvanceTo(buffer.Start);
+                    return null;
+                case null when !result.IsCompleted:
+                    input.AdvanceTo(buffer.Start, buffer.End);
+                    continue;
+                default:
+                    throw new InvalidDataException("Invalid PROXY protocol header.");
             }
-            var lineEnd = buffer.PositionOf((byte)'\n');
-            if (lineEnd is { } end)
-            {
-                var line = Encoding.ASCII.GetString(buffer.Slice(0, end).ToArray()).TrimEnd('\r');
-                input.AdvanceTo(buffer.GetPosition(1, end));
-                return Parse(line);
-            }
-            if (buffer.Length > MaxHeaderLength || result.IsCompleted)
-                throw new InvalidDataException("Invalid PROXY protocol header.");
-            input.AdvanceTo(buffer.Start, buffer.End);
         }
-    }
-
-    /// <summary>"PROXY TCP4|TCP6 src dst sport dport"; "PROXY UNKNOWN" names no address.</summary>
-    private static IPEndPoint? Parse(string line)
-    {
-        var parts = line.Split(' ');
-        if (parts.Length == 6 && parts[1] is "TCP4" or "TCP6"
-            && IPAddress.TryParse(parts[2], out var address) && int.TryParse(parts[4], out var port))
-            return new IPEndPoint(address, port);
-        if (parts.Length >= 2 && parts[1] == "UNKNOWN")
-            return null;
-        throw new InvalidDataException("Invalid PROXY protocol header.");
     }
 }

@@ -41,6 +41,9 @@ public sealed class EdgeFixture : IAsyncLifetime
             ["ACME_DIRECTORY_URL"] = $"http://127.0.0.1:{ApiPort}/acme/directory",
             ["WILDCARD_DOMAINS_URL"] = $"http://127.0.0.1:{ApiPort}/get-wildcard-domains",
             ["GEOIP_DOWNLOAD_URL"] = "http://127.0.0.1:9/GeoLite2-City.mmdb", ["WAF_VIEWS_URL"] = "http://127.0.0.1:9/WAF.zip",
+            ["SPAMHAUS_DROP_URL"] = "http://127.0.0.1:9/drop", ["SPAMHAUS_EDROP_URL"] = "http://127.0.0.1:9/edrop", ["BLOCKLISTDE_URL"] = "http://127.0.0.1:9/bl",
+            ["FIREHOL_URL"] = "http://127.0.0.1:9/fh", ["IPSUM_URL"] = "http://127.0.0.1:9/ipsum", ["TOR_EXIT_LIST_URL"] = "http://127.0.0.1:9/tor",
+            ["ABUSEIPDB_API_URL"] = "http://127.0.0.1:9/abuseipdb",
             ["RABBITMQ_HOST"] = "127.0.0.1", ["RABBITMQ_LOG_USER"] = "guest", ["RABBITMQ_LOG_PASSWORD"] = "guest",
             ["JALVOLOR_API_TOKEN"] = "stand-in-api-token", ["ZEROSSL_ACCESS_KEY"] = "stand-in-access-key",
             ["WAF_DASHBOARD_KEY"] = "admin-key",
@@ -149,8 +152,8 @@ public sealed class EdgeFixture : IAsyncLifetime
     /// <summary>A source address no other test uses, so per-IP WAF state stays apart.</summary>
     public static string NextIp() => "198.51.100." + Interlocked.Increment(ref _ipCounter);
 
-    /// <summary>HTTPS client to the loopback TLS listener, announcing <paramref name="sourceIp"/> in a PROXY header.</summary>
-    public HttpClient Client(string sourceIp = "127.0.0.1") => new(new SocketsHttpHandler
+    /// <summary>HTTPS client to the loopback TLS listener, announcing <paramref name="sourceIp"/> in a PROXY v1 (or v2) header.</summary>
+    public HttpClient Client(string sourceIp = "127.0.0.1", bool v2 = false) => new(new SocketsHttpHandler
     {
         AllowAutoRedirect = false,
         UseCookies = false,
@@ -160,7 +163,10 @@ public sealed class EdgeFixture : IAsyncLifetime
             var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
             await socket.ConnectAsync(IPAddress.Loopback, TlsPort, ct);
             var stream = new NetworkStream(socket, true);
-            await stream.WriteAsync(Encoding.ASCII.GetBytes($"PROXY TCP4 {sourceIp} 127.0.0.1 40000 443\r\n"), ct);
+            await stream.WriteAsync(v2
+                ? [0x0D, 0x0A, 0x0D, 0x0A, 0x00, 0x0D, 0x0A, 0x51, 0x55, 0x49, 0x54, 0x0A, 0x21, 0x11, 0, 12,
+                   ..IPAddress.Parse(sourceIp).GetAddressBytes(), 127, 0, 0, 1, 0x9C, 0x40, 0x01, 0xBB]
+                : Encoding.ASCII.GetBytes($"PROXY TCP4 {sourceIp} 127.0.0.1 40000 443\r\n"), ct);
             return stream;
         }
     }) { Timeout = TimeSpan.FromSeconds(20) };

@@ -47,6 +47,53 @@ public sealed class ProxyTests(EdgeFixture edge)
     }
 
     [Fact]
+    public async Task PoolFrontend_ReachesSelectedBackend_ThroughPinnedPoolIngress()
+    {
+        using var key = System.Security.Cryptography.RSA.Create(2048);
+        using var cert = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=ingress", key, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var serverCert = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(cert.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx), null);
+        var (secret, backendId) = (Jalvolor.TunnelPools.Transport.PoolSecrets.Create(), Guid.NewGuid());
+        var seen = new List<Jalvolor.TunnelPools.Transport.BackendConnect>();
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        // Pool ingress on the test side: checks the secret and backend, then relays to the HTTP backend.
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using var tls = new System.Net.Security.SslStream(client.GetStream());
+                    await tls.AuthenticateAsServerAsync(serverCert);
+                    var connect = await Jalvolor.TunnelPools.Transport.PoolWire.ReadJsonAsync<Jalvolor.TunnelPools.Transport.BackendConnect>(tls, default);
+                    lock (seen) seen.Add(connect);
+                    var ok = connect.Secret == secret && connect.BackendId == backendId;
+                    await Jalvolor.TunnelPools.Transport.PoolWire.WriteJsonAsync(tls, ok, default);
+                    if (!ok) return;
+                    using var backend = new System.Net.Sockets.TcpClient();
+                    await backend.ConnectAsync(IPAddress.Loopback, edge.BackendPort);
+                    await Jalvolor.TunnelPools.Transport.PoolWire.CopyDuplexAsync(tls, backend.GetStream(), default);
+                });
+            }
+        });
+        var pin = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(cert.RawData));
+        Services.PoolHttpRouting.Apply(new Jalvolor.TunnelPools.Transport.PoolHttpRoute("t-pool.edge.test",
+            new Jalvolor.TunnelPools.PoolDefinition { Version = 3, ProtocolType = 1, Algorithm = Jalvolor.TunnelPools.PoolAlgorithm.RoundRobin, Backends = [new() { BackendId = backendId }] },
+            new Jalvolor.TunnelPools.Transport.PoolIngressEndpoint("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, pin, Guid.NewGuid(), secret),
+            true, true, DateTime.UtcNow.AddMinutes(5),
+            [new Jalvolor.TunnelPools.BackendStatus(backendId, Guid.NewGuid(), Jalvolor.TunnelPools.BackendHealth.Healthy, true, false, 0)]));
+        await EdgeFixture.AddTunnel(Tunnel("pool.edge.test"));
+
+        var body = await edge.Client("203.0.113.40").GetStringAsync("https://pool.edge.test/pooled");
+
+        Assert.StartsWith("backend /pooled", body);
+        lock (seen) Assert.Equal(("tcp", "203.0.113.40"), (seen[0].Ingress!.Kind, seen[0].Ingress!.SourceAddress));
+        listener.Stop();
+    }
+
+    [Fact]
     public async Task BasicAuth_RejectsMissingCredentials_AndAcceptsValidOnes()
     {
         await EdgeFixture.AddTunnel(Tunnel("auth.edge.test", new { BasicAuthentication = true, BasicAuthenticationUsername = "u", BasicAuthenticationPassword = "p" }));
@@ -67,7 +114,7 @@ public sealed class ProxyTests(EdgeFixture edge)
         await EdgeFixture.AddTunnel(Tunnel("iprest.edge.test", new { IsAllowIpRestriction = true, IPAddress = new[] { "203.0.113.0/24" } }));
 
         Assert.Equal(HttpStatusCode.Forbidden, (await edge.Client("192.0.2.1").GetAsync("https://iprest.edge.test/")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await edge.Client("203.0.113.9").GetAsync("https://iprest.edge.test/")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await edge.Client("203.0.113.9", v2: true).GetAsync("https://iprest.edge.test/")).StatusCode);
     }
 
     [Fact]
@@ -145,19 +192,44 @@ public sealed class ProxyTests(EdgeFixture edge)
     }
 
     [Fact]
-    public async Task RequestLog_IsQueuedWithResponse_ForHostsWithLoggingOn()
+    public async Task RequestLog_ReachesRabbitMqQueue_OrIsBufferedWhileBrokerIsDown()
     {
         var logged = new TaskCompletionSource<WebRequestLog>();
-        Services.RequestLogService.OnRequestLogged += log => { if (log.Host == "log.edge.test") logged.TrySetResult(log); };
+        var path = "/logged-" + Guid.NewGuid().ToString("N");
+        Services.RequestLogService.OnRequestLogged += log => { if (log.Path == path) logged.TrySetResult(log); };
         await EdgeFixture.AddTunnel(Tunnel("log.edge.test", new { RequestLogEnable = true }));
 
-        await edge.Client().GetAsync("https://log.edge.test/logged?password=secret");
+        await edge.Client().GetAsync($"https://log.edge.test{path}?password=secret");
 
         var entry = await logged.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("/logged", entry.Path);
         Assert.DoesNotContain("secret", entry.QueryString);
         Assert.Equal(HttpStatusCode.OK, entry.WebResponseLog!.StatusCode);
         Assert.StartsWith("backend /logged", entry.WebResponseLog.Body);
-        Assert.True(Services.RequestLogService.GetStats().Queued + Services.RequestLogService.GetStats().Published > 0);
+
+        // Read back from the broker named by RABBITMQ_HOST (.ci/run starts Debian's rabbitmq-server).
+        var factory = new RabbitMQ.Client.ConnectionFactory { HostName = Helpers.Secrets.TryGet("RABBITMQ_HOST")!, UserName = "guest", Password = "guest" };
+        RabbitMQ.Client.IConnection connection;
+        try
+        {
+            connection = await factory.CreateConnectionAsync();
+        }
+        catch (RabbitMQ.Client.Exceptions.BrokerUnreachableException)
+        {
+            Assert.True(Services.RequestLogService.GetStats().Queued > 0);  // no broker: the log waits in the buffer
+            return;
+        }
+        await using var _ = connection;
+        await using var channel = await connection.CreateChannelAsync();
+        await channel.QueueDeclareAsync("webRequestLog", false, false, false);
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        WebRequestLog? published = null;
+        while (published?.Path != path && DateTime.UtcNow < deadline)
+        {
+            var message = await channel.BasicGetAsync("webRequestLog", autoAck: true);
+            if (message == null) await Task.Delay(200);
+            else published = MessagePack.MessagePackSerializer.Deserialize<WebRequestLog>(message.Body);
+        }
+        Assert.Equal(path, published?.Path);
+        Assert.Equal(HttpStatusCode.OK, published!.WebResponseLog!.StatusCode);
     }
 }

@@ -267,6 +267,20 @@ public sealed partial class WafTests(EdgeFixture edge)
         Assert.Equal(HttpStatusCode.OK, (await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/", ua: "evilbot/1.0")).StatusCode);
     }
 
+    [Fact]
+    public async Task KnownBotUserAgent_IsNotWhitelisted_WhenReverseDnsNamesAnotherDomain()
+    {
+        // The system resolver names 127.0.0.1 "localhost" (/etc/hosts): no Google domain, so no whitelisting.
+        var host = await WafHost("wafbot", new { WafThreatIntelEnabled = false });
+        const string googlebot = "Mozilla/5.0 (compatible; Googlebot/2.1; +http://www.google.com/bot.html)";
+        var url = $"https://{host}/search?q=<script>alert(1)</script>";
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await Get(edge.Client("127.0.0.1"), url, ua: googlebot)).StatusCode);
+        await Task.Delay(1000);  // the background reverse and forward lookups
+        Assert.False(WAF.GoodBotWhitelist.IsVerifiedBot("127.0.0.1"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await Get(edge.Client("127.0.0.1"), url, ua: googlebot)).StatusCode);
+    }
+
     /// <summary>Pointer track of a person dragging to x: slowing down, wobbling, one small correction.</summary>
     private static object Drag(int x)
     {

@@ -1,11 +1,14 @@
 using System.Text.Json.Nodes;
 using ControlServer;
 using Jalvolor.ProtocolV3;
+using Jalvolor.TunnelPools;
+using Jalvolor.TunnelPools.Transport;
 
 namespace WelleLia.Tests;
 
 /// <summary>Tunnel backends the control server prepares, probes and stops through the control connection.</summary>
-public class BackendTests
+[Collection("client")]
+public class BackendTests(ClientSession session)
 {
     private static JsonNode Status(JsonNode result)
     {
@@ -16,12 +19,8 @@ public class BackendTests
     [Fact(Timeout = 60000)]
     public async Task Backend_is_prepared_probed_and_stopped()
     {
-        using var cts = new CancellationTokenSource();
-        int echo = Loopback.StartEcho(cts.Token);
-        await using var server = new ControlServer.ControlServer(new ControlServerOptions());
-        server.Start();
-        var client = await Loopback.StartClientAsync(server, "backend-token");
-        try
+        var server = session.Server;
+        int echo = session.Echo;
         {
             var identity = new TunnelBackendIdentity
             {
@@ -50,10 +49,114 @@ public class BackendTests
             }, timeout);
             Assert.Equal((int)V3ResultStatus.Failed, foreign["status"]!.GetValue<int>());
         }
-        finally
+    }
+
+    /// <summary>008's pool relay broker plays the service's pool relay on loopback, with one backend of this client.</summary>
+    private sealed class Pool : IAsyncDisposable
+    {
+        private readonly System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
+        public PoolRelayBroker Broker { get; }
+        public PoolDeployment Deployment { get; }
+        public TunnelBackendIdentity Identity { get; }
+        public BackendDefinition Backend { get; }
+
+        public Pool(Guid sessionId, int protocol, BackendTargetKind kind, int localPort)
         {
-            client.StopJalvolor();
-            cts.Cancel();
+            using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+            using var created = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=relay", key, System.Security.Cryptography.HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(created.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pkcs12), null);
+            Broker = new PoolRelayBroker(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0), certificate);
+            Identity = new TunnelBackendIdentity { SessionId = sessionId, TunnelId = Guid.NewGuid(), BackendId = Guid.NewGuid(), Generation = Guid.NewGuid(), Epoch = 1, PoolVersion = 1 };
+            Backend = new BackendDefinition { BackendId = Identity.BackendId, UserTokenId = 1, Name = "a", TargetKind = kind, LocalHost = "127.0.0.1", LocalPort = localPort };
+            Deployment = new PoolDeployment
+            {
+                DeploymentId = Guid.NewGuid(), FrontendId = "front", MaxConnections = 10, OwnsFrontend = true,
+                IngressSecret = PoolSecrets.Create(), ExpiresUtc = DateTime.UtcNow.AddHours(1),
+                Definition = new PoolDefinition { TunnelId = Identity.TunnelId, Version = 1, ProtocolType = protocol, Algorithm = PoolAlgorithm.RoundRobin, Backends = [Backend] },
+                Grants = [new PoolBackendGrant(Identity.BackendId, Identity.Generation, 1, PoolSecrets.Create())],
+            };
+            Broker.Apply(Deployment);
         }
+
+        public StartPoolBackend Start(int protocol, object configuration, string? settings = null) => new()
+        {
+            Connect = new BackendConnect { DeploymentId = Deployment.DeploymentId, BackendId = Identity.BackendId, Generation = Identity.Generation, Epoch = 1, Secret = Deployment.Grants[0].Secret },
+            RelayHost = "127.0.0.1", RelayPort = Broker.Port, CertificateSha256 = Broker.CertificateSha256, ProtocolType = protocol,
+            Configuration = System.Text.Json.JsonSerializer.Serialize(configuration), Identity = Identity, Backend = Backend, ManagedServiceSettingsJson = settings,
+        };
+
+        public Task<Stream> OpenAsync(CancellationToken token)
+            => PoolIngressClient.OpenAsync(new PoolIngressEndpoint("127.0.0.1", Broker.Port, Broker.CertificateSha256, Deployment.DeploymentId, Deployment.IngressSecret),
+                new PoolStreamRequest("tcp", "198.51.100.1", 1234), token);
+
+        public async ValueTask DisposeAsync()
+        {
+            await Broker.DisposeAsync();
+            certificate.Dispose();
+        }
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task Pool_backend_serves_pool_streams_to_a_local_service_until_stopped()
+    {
+        var server = session.Server;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(45));
+        await using var pool = new Pool(server.BackendSessionId, 3, BackendTargetKind.LocalService, session.Echo);
+        var started = Status(await server.SendBackendCommandAsync("StartPoolBackendV1",
+            pool.Start(3, new { UserDomainGuidId = pool.Identity.TunnelId, UserRelayId = "relay-1", ProtocolType = "tcp" }), TimeSpan.FromSeconds(15)));
+        Assert.True(started["dataPlaneReady"]!.GetValue<bool>());
+        await Loopback.WaitAsync(() => pool.Broker.Status("front")?.Backends[0].Health == BackendHealth.Healthy, TimeSpan.FromSeconds(15));
+
+        await using (var stream = await pool.OpenAsync(timeout.Token))
+        {
+            await stream.WriteAsync("pool!"u8.ToArray(), timeout.Token);
+            var buffer = new byte[5];
+            await stream.ReadExactlyAsync(buffer, timeout.Token);
+            Assert.Equal("pool!", System.Text.Encoding.ASCII.GetString(buffer));
+        }
+
+        var stopped = Status(await server.SendBackendCommandAsync("StopPoolBackendV1", new TunnelBackendCommand { ContractVersion = 1, Identity = pool.Identity }, TimeSpan.FromSeconds(15)));
+        Assert.Equal("Stopped", stopped["state"]!.GetValue<string>());
+        await Loopback.WaitAsync(() => pool.Broker.Status("front")?.Backends[0].Health != BackendHealth.Healthy, TimeSpan.FromSeconds(30));
+    }
+
+    private static async Task<string> HttpAsync(Pool pool, string request, CancellationToken token)
+    {
+        await using var stream = await pool.OpenAsync(token);
+        await stream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(request), token);
+        var reply = new MemoryStream();
+        try { await stream.CopyToAsync(reply, token); } catch (IOException) { }
+        return System.Text.Encoding.UTF8.GetString(reply.ToArray());
+    }
+
+    private static string Basic(string user, string password) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(user + ":" + password));
+
+    [Fact(Timeout = 60000)]
+    public async Task Pool_webdav_service_takes_put_and_propfind_and_new_users()
+    {
+        var server = session.Server;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(50));
+        var root = Directory.CreateTempSubdirectory("jalvolor-webdav").FullName;
+        await using var pool = new Pool(server.BackendSessionId, 5, BackendTargetKind.ManagedService, 0);
+        var settings = System.Text.Json.JsonSerializer.Serialize(new { UserRoleFileServer = new Dictionary<string, object> { ["bob"] = new { Password = "pw", CanReadAccess = true, CanWriteAccess = true } } });
+        var started = Status(await server.SendBackendCommandAsync("StartPoolBackendV1",
+            pool.Start(5, new { UserDomainGuidId = pool.Identity.TunnelId, UserRelayId = "relay-2", ProtocolType = "webdav", IsWebDav = true, Path = root }, settings), TimeSpan.FromSeconds(15)));
+        Assert.True(started["dataPlaneReady"]!.GetValue<bool>(), started.ToJsonString());
+        await Loopback.WaitAsync(() => pool.Broker.Status("front")?.Backends[0].Health == BackendHealth.Healthy, TimeSpan.FromSeconds(15));
+
+        var put = await HttpAsync(pool, $"PUT /note.txt HTTP/1.1\r\nHost: files.test\r\nAuthorization: Basic {Basic("bob", "pw")}\r\nContent-Length: 5\r\nConnection: close\r\n\r\nhello", timeout.Token);
+        Assert.Matches("^HTTP/1.1 20[14]", put);
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(root, "note.txt")));
+        var propfind = $"PROPFIND / HTTP/1.1\r\nHost: files.test\r\nAuthorization: Basic {{0}}\r\nDepth: 1\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
+        var listing = await HttpAsync(pool, string.Format(propfind, Basic("bob", "pw")), timeout.Token);
+        Assert.StartsWith("HTTP/1.1 207", listing);
+        Assert.Contains("note.txt", listing);
+
+        Assert.StartsWith("HTTP/1.1 401", await HttpAsync(pool, string.Format(propfind, Basic("carol", "pw2")), timeout.Token));
+        var update = System.Text.Json.JsonSerializer.Serialize(new { UserRoleFileServer = new Dictionary<string, object> { ["carol"] = new { Password = "pw2", CanReadAccess = true } } });
+        await server.SendCommandAsync("UpdateSettingFileServer", Newtonsoft.Json.JsonConvert.SerializeObject((update, pool.Identity.TunnelId)));
+        await Loopback.WaitAsync(() => HttpAsync(pool, string.Format(propfind, Basic("carol", "pw2")), timeout.Token).Result.StartsWith("HTTP/1.1 207"), TimeSpan.FromSeconds(20));
+
+        Status(await server.SendBackendCommandAsync("StopPoolBackendV1", new TunnelBackendCommand { ContractVersion = 1, Identity = pool.Identity }, TimeSpan.FromSeconds(15)));
     }
 }

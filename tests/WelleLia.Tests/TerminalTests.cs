@@ -9,7 +9,8 @@ using WelleLia.Terminal;
 namespace WelleLia.Tests;
 
 /// <summary>The device terminal answers an SSH session that a viewer opens through the rendezvous node.</summary>
-public class TerminalTests
+[Collection("client")]
+public class TerminalTests(ClientSession session)
 {
     [Fact(Timeout = 60000)]
     public Task Exec_through_the_rendezvous_returns_output_and_exit_status() => RunAsync(async (channel, output, closed, token) =>
@@ -31,7 +32,7 @@ public class TerminalTests
         Assert.Contains("42x", output.ToString());
     });
 
-    private static async Task RunAsync(Func<SshChannel, StringBuilder, Task<uint?>, CancellationToken, Task> work)
+    private async Task RunAsync(Func<SshChannel, StringBuilder, Task<uint?>, CancellationToken, Task> work)
     {
         if (OperatingSystem.IsWindows()) return;
         var directory = Environment.GetEnvironmentVariable("JALVOLOR_TERMINAL_DIR")!;
@@ -40,9 +41,8 @@ public class TerminalTests
         string hostKey;
         using (var identity = DeviceTerminalIdentity.LoadOrCreate(directory)) hostKey = Convert.ToBase64String(identity.HostKeyBlob);
 
-        await using var server = new ControlServer.ControlServer(new ControlServerOptions());
-        server.Start();
-        var client = await Loopback.StartClientAsync(server, "terminal-token");
+        var server = session.Server;
+        int paired = server.PairedTerminals;
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
         try
         {
@@ -61,11 +61,10 @@ public class TerminalTests
             channel.DataReceived += (_, data) => { lock (output) output.Append(Encoding.UTF8.GetString(data.ToArray())); channel.AdjustWindow((uint)data.Count); };
             channel.Closed += (_, e) => closed.TrySetResult(e.ExitStatus);
             await work(channel, output, closed.Task, cts.Token);
-            Assert.Equal(1, server.PairedTerminals);
+            Assert.Equal(paired + 1, server.PairedTerminals);
         }
         finally
         {
-            client.StopJalvolor();
             File.Delete(Path.Combine(directory, "terminal.json"));
         }
     }

@@ -1,4 +1,7 @@
 using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
 
 namespace jalvolor.Tests;
 
@@ -71,21 +74,34 @@ public sealed class ProgramTests : IDisposable
         Assert.Null(JalvolorProcess.SavedToken(home));
     }
 
+    /// <summary>Runs `--terminal enable` against the web API and approves its code as the owner would.</summary>
+    private async Task EnableTerminalAsync(string url)
+    {
+        using var enable = new JalvolorProcess(home, ["--terminal", "enable", "--terminal-user", Environment.UserName, "--authtoken", Token], webUrl: url);
+        Assert.True(await enable.WaitForAsync("Waiting for approval"), enable.Output);
+        var code = Regex.Match(enable.Output, @"Approval code: (\d+)").Groups[1].Value;
+        using var http = new HttpClient();
+        (await http.PostAsync($"{url}/commonapi/devices/approve/{code}", null)).EnsureSuccessStatusCode();
+        Assert.Equal(0, await enable.ExitCodeAsync());
+        Assert.Contains("Terminal enabled.", enable.Output);
+    }
+
+    /// <summary>Approves the connection a `jalvolor ssh` run asks for, at the URL it prints.</summary>
+    private static async Task ApproveAsync(JalvolorProcess ssh)
+    {
+        Assert.True(await ssh.WaitForAsync("Approve this connection in your browser: "), ssh.Output);
+        var approve = Regex.Match(ssh.Output, @"in your browser: (\S+)").Groups[1].Value;
+        using var http = new HttpClient();
+        (await http.PostAsync(approve, null)).EnsureSuccessStatusCode();
+    }
+
     [Fact(Timeout = 60000)]
     public async Task TerminalIsEnabledAfterApprovalThenDisabled()
     {
         await using var api = DeviceWebApi.WebApi.Build(["--urls", "http://127.0.0.1:0"]);
         await api.StartAsync();
         var url = api.Urls.First();
-        using (var enable = new JalvolorProcess(home, ["--terminal", "enable", "--terminal-user", Environment.UserName, "--authtoken", Token], webUrl: url))
-        {
-            Assert.True(await enable.WaitForAsync("Waiting for approval"), enable.Output);
-            var code = System.Text.RegularExpressions.Regex.Match(enable.Output, @"Approval code: (\d+)").Groups[1].Value;
-            using var http = new HttpClient();
-            (await http.PostAsync($"{url}/commonapi/devices/approve/{code}", null)).EnsureSuccessStatusCode();
-            Assert.Equal(0, await enable.ExitCodeAsync());
-            Assert.Contains("Terminal enabled.", enable.Output);
-        }
+        await EnableTerminalAsync(url);
         Assert.Contains("The terminal is enabled", (await JalvolorProcess.RunAsync(home, "--terminal", "status", "--authtoken", Token)).Output);
 
         using var disable = new JalvolorProcess(home, ["--terminal", "disable", "--authtoken", Token], webUrl: url);
@@ -158,5 +174,57 @@ public sealed class ProgramTests : IDisposable
         using var run = new JalvolorProcess(home, ["--authtoken", Token, "--iamservice"]);
         Assert.True(await run.WaitForAsync("Application started"), run.Output);
         Assert.True(await run.WaitForAsync("Jalvolor - headless log"), run.Output);
+    }
+
+    [Fact(Timeout = 120000)]
+    public async Task SshRunsACommandOnThePairedDeviceAndStdioPipesTheSession()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        await using var control = new ControlServer.ControlServer(new ControlServer.ControlServerOptions { Token = Token });
+        control.Start();
+        await using var api = DeviceWebApi.WebApi.Build(["--urls", "http://127.0.0.1:0"], control);
+        await api.StartAsync();
+        var url = api.Urls.First();
+        await EnableTerminalAsync(url);
+        using var device = new JalvolorProcess(home, ["--no-service", "--authtoken", Token], webUrl: url, controlPort: control.Port);
+        Assert.True(await device.WaitForAsync("Connection: Connected"), device.Output);
+
+        using (var ssh = new JalvolorProcess(home, ["ssh", Environment.MachineName, "--", "echo from-device; exit 3"], webUrl: url))
+        {
+            await ApproveAsync(ssh);
+            Assert.Equal(3, await ssh.ExitCodeAsync());
+            Assert.Contains("from-device", ssh.Output);
+        }
+        using var stdio = new JalvolorProcess(home, ["ssh", Environment.MachineName, "--stdio"], webUrl: url);
+        await ApproveAsync(stdio);
+        Assert.True(await stdio.WaitForAsync("SSH-2.0-"), stdio.Output);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task NetworkListsEachInterfaceWithItsProbeVerdict()
+    {
+        await using var api = DeviceWebApi.WebApi.Build(["--urls", "http://127.0.0.1:0"]);
+        await api.StartAsync();
+        using var run = new JalvolorProcess(home, ["--network"], webUrl: api.Urls.First());
+        Assert.Equal(0, await run.ExitCodeAsync());
+        Assert.Contains("--net NetworkName --ip 192.168.1.1", run.Output);
+        var addresses = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus is OperationalStatus.Up or OperationalStatus.Unknown)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(a => (n.Name, a.Address)))
+            .Where(x => x.Address.AddressFamily == AddressFamily.InterNetwork).ToList();
+        if (addresses.Count == 0) Assert.Contains("No active network interface", run.Output);
+        // Each probe is bound to its interface; answered, the stand-in reports the address it came from.
+        foreach (var (name, address) in addresses)
+            Assert.Matches($@"--net {Regex.Escape(name)} --ip {address}   --> (No internet access|Internet available \(public IP {address}\))", run.Output);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task InstallServiceWithoutSystemdPointsAtTheForegroundHost()
+    {
+        // A test never installs a real service: only where no systemd runs.
+        if (!OperatingSystem.IsLinux() || Directory.Exists("/run/systemd/system")) return;
+        var (code, output) = await JalvolorProcess.RunAsync(home, "--authtoken", Token, "--install-service");
+        Assert.Equal(0, code);
+        Assert.Contains(Environment.IsPrivilegedProcess ? "Start it in the foreground instead with --iamservice" : "administrator", output);
     }
 }

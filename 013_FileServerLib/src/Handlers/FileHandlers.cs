@@ -115,6 +115,20 @@ namespace FileServerLib.Handlers
             return HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Error(message));
         }
 
+        /// <summary>True when the caller's root and path rules let it see <paramref name="path"/>.</summary>
+        private static bool CanSee(string path)
+        {
+            try
+            {
+                RequestAccess.Require(path, FilePermission.View);
+                return true;
+            }
+            catch (RequestRejectedException)
+            {
+                return false;
+            }
+        }
+
         private async Task<bool> RejectEncryptedAsync(HttpListenerContext context, string path)
         {
             if (!_fileService.IsInsideEncryptedFolder(path)) return false;
@@ -138,8 +152,7 @@ namespace FileServerLib.Handlers
                 items = _fileService.ListDirectory(path);
                 _cacheService.SetFileList(path, items);
             }
-            if (user != null)
-                items = items.Where(i => user.CanAccessPath(i.RelativePath) || i.RelativePath.Length < (user.RootPath?.Length ?? 0)).ToList();
+            items = items.Where(i => CanSee(i.RelativePath)).ToList();
             await HttpHelpers.SendJsonAsync(context.Response, ApiResponse<List<FileItem>>.Ok(items));
         }
 
@@ -462,9 +475,8 @@ namespace FileServerLib.Handlers
                 await SendError(context, 400, "Search query is required");
                 return;
             }
-            var user = RequestAccess.CurrentUser;
             var results = _fileService.Search(query.Trim(), start)
-                .Where(r => user == null || user.CanAccessPath(r.RelativePath))
+                .Where(r => CanSee(r.RelativePath))
                 .Take(500)
                 .ToList();
             await HttpHelpers.SendJsonAsync(context.Response, ApiResponse<List<FileItem>>.Ok(results));

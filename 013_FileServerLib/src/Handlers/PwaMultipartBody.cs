@@ -175,29 +175,47 @@ namespace FileServerLib.Handlers
             }
         }
 
-        /// <summary>Read-only window of <c>length</c> bytes over a stream already positioned at its start.</summary>
+        /// <summary>
+        /// Read-only, seekable window of <c>length</c> bytes over a stream already positioned at its
+        /// start (seekable so callers can size and reserve for it before reading).
+        /// </summary>
         private sealed class SliceStream : Stream
         {
             private readonly Stream _inner;
+            private readonly long _start;
             private long _remaining;
             private readonly long _length;
 
             public SliceStream(Stream inner, long length)
             {
                 _inner = inner;
+                _start = inner.Position;
                 _remaining = length;
                 _length = length;
             }
 
             public override bool CanRead => true;
-            public override bool CanSeek => false;
+            public override bool CanSeek => true;
             public override bool CanWrite => false;
             public override long Length => _length;
-            public override long Position { get => _length - _remaining; set => throw new NotSupportedException(); }
+            public override long Position { get => _length - _remaining; set => Seek(value, SeekOrigin.Begin); }
             public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
             public override void SetLength(long value) => throw new NotSupportedException();
             public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+            public override long Seek(long offset, SeekOrigin origin)
+            {
+                var target = origin switch
+                {
+                    SeekOrigin.Begin => offset,
+                    SeekOrigin.Current => Position + offset,
+                    _ => _length + offset
+                };
+                target = Math.Clamp(target, 0, _length);
+                _inner.Seek(_start + target, SeekOrigin.Begin);
+                _remaining = _length - target;
+                return target;
+            }
 
             public override int Read(byte[] buffer, int offset, int count)
             {

@@ -508,7 +508,7 @@ namespace WelleLia.Services
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 try
                 {
-                    using var response = await client.GetAsync("https://api.relay-host.example/serverip", timeout.Token).ConfigureAwait(false);
+                    using var response = await client.GetAsync((Environment.GetEnvironmentVariable("JALVOLOR_WEB_URL")?.TrimEnd('/') ?? "https://api.relay-host.example") + "/serverip", timeout.Token).ConfigureAwait(false);
                     if (!response.IsSuccessStatusCode) continue;
                     var body = (await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false)).Trim();
                     // The length cap rejects long bodies before parsing. The longest IPv6 text

@@ -7,9 +7,9 @@ namespace WelleLia.Services;
 public class NetworkCheckService
 {
     /// <summary>
-    /// Probed over plain HTTP on port 80 at /serverip.
+    /// Probed over plain HTTP at /serverip; JALVOLOR_WEB_URL points it at another web API, as it does the device API.
     /// </summary>
-    private const string ProbeHost = "api.jalvolor.com";
+    private static readonly Uri ProbeServer = new(Environment.GetEnvironmentVariable("JALVOLOR_WEB_URL") ?? "http://api.jalvolor.com");
 
     /// <summary>
     /// Linux SOL_SOCKET and SO_BINDTODEVICE, set through a raw socket option.
@@ -128,8 +128,8 @@ public class NetworkCheckService
                 }
             }
             socket.Bind(new IPEndPoint(localIp, 0));
-            await socket.ConnectAsync(ProbeHost, 80, timeout.Token).ConfigureAwait(false);
-            byte[] request = System.Text.Encoding.ASCII.GetBytes("GET /serverip HTTP/1.1\r\nHost: " + ProbeHost + "\r\nConnection: close\r\n\r\n");
+            await socket.ConnectAsync(ProbeServer.Host, ProbeServer.Port, timeout.Token).ConfigureAwait(false);
+            byte[] request = System.Text.Encoding.ASCII.GetBytes("GET /serverip HTTP/1.1\r\nHost: " + ProbeServer.Authority + "\r\nConnection: close\r\n\r\n");
             await socket.SendAsync(request, System.Net.Sockets.SocketFlags.None, timeout.Token).ConfigureAwait(false);
             var buffer = new byte[4096];
             int total = 0;

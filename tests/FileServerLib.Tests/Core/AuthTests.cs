@@ -99,4 +99,47 @@ public class AuthTests
         var me = await CoreServer.ReadJson(await again.GetAsync("/api/user/current"));
         Assert.False(me["data"]!["mustChangePassword"]!.GetValue<bool>());
     }
+
+    [Fact]
+    public async Task TwoFactorLoginNeedsTheSecondStep()
+    {
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/fs/users", CoreServer.Json(new { username = "twofa", password = "Twofa-pass-1", permissions = (int)FilePermission.ReadOnly })));
+        using var client = await _s.SignInAsync("twofa", "Twofa-pass-1");
+        await CoreServer.ReadJson(await client.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "Twofa-pass-1", newPassword = "Twofa-pass-2" })));
+        var setup = await CoreServer.ReadJson(await client.PostAsync("/api/security/2fa/setup", CoreServer.Json(new { })));
+        var secret = setup["data"]!["secret"]!.GetValue<string>();
+        var enabled = await CoreServer.ReadJson(await client.PostAsync("/api/security/2fa/enable", CoreServer.Json(new { code = FileServerLib.Services.TotpService.ComputeCode(secret) })));
+        var recovery = enabled["data"]!["recoveryCodes"]![0]!.GetValue<string>();
+
+        using var second = _s.Client();
+        var first = await CoreServer.ReadJson(await second.PostAsync("/api/login", CoreServer.Json(new { username = "twofa", password = "Twofa-pass-2" })));
+        Assert.True(first["twoFactorRequired"]!.GetValue<bool>());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await second.GetAsync("/api/user/current")).StatusCode);
+        var challenge = first["challenge"]!.GetValue<string>();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await second.PostAsync("/api/login/2fa", CoreServer.Json(new { challenge, code = "000000" }))).StatusCode);
+        await CoreServer.ReadJson(await second.PostAsync("/api/login/2fa", CoreServer.Json(new { challenge, recoveryCode = recovery })));
+        var me = await CoreServer.ReadJson(await second.GetAsync("/api/user/current"));
+        Assert.True(me["data"]!["twoFactorEnabled"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task PathRulesDenyWritesBelowAFolder()
+    {
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/createfolder?path=/&name=locked", null));
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/createfolder?path=/&name=open", null));
+        var writer = FilePermission.ReadOnly | FilePermission.Upload;
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/fs/users", CoreServer.Json(new { username = "writer", password = "Writer-pass-1", permissions = (int)writer })));
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/rbac/set", CoreServer.Json(new { username = "writer", path = "/locked", allow = 0, deny = (int)FilePermission.Upload })));
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/createfolder?path=/&name=hidden", null));
+        await CoreServer.ReadJson(await _s.Admin.PostAsync("/api/rbac/set", CoreServer.Json(new { username = "writer", path = "/hidden", allow = 0, deny = (int)FilePermission.View })));
+
+        using var client = await _s.SignInAsync("writer", "Writer-pass-1");
+        await CoreServer.ReadJson(await client.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "Writer-pass-1", newPassword = "Writer-pass-2" })));
+        await CoreServer.ReadJson(await client.PostAsync("/api/upload?path=/open", CoreServer.Files(("w.txt", "w"))));
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/api/upload?path=/locked", CoreServer.Files(("w.txt", "w")))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/list?path=/locked")).StatusCode);
+        var root = await CoreServer.ReadJson(await client.GetAsync("/api/list?path=/"));
+        Assert.DoesNotContain(root["data"]!.AsArray(), i => i!["name"]!.GetValue<string>() == "hidden");
+        Assert.Contains(root["data"]!.AsArray(), i => i!["name"]!.GetValue<string>() == "open");
+    }
 }

@@ -8,9 +8,11 @@ public class BackupTests
     private readonly SvcServer _s;
     public BackupTests(SvcServer s) => _s = s;
 
-    private async Task<JsonNode> WaitForJob(string jobId)
-        => await SvcServer.Until(async () => (await _s.Get("/api/backup/jobs/get?id=" + jobId))["data"]!,
-            j => j["status"]!.GetValue<string>().ToLowerInvariant() is "completed" or "failed" or "cancelled");
+    private Task<JsonNode> WaitForJob(string jobId) => WaitForJob(_s, jobId);
+
+    internal static async Task<JsonNode> WaitForJob(SvcServer s, string jobId)
+        => await SvcServer.Until(async () => (await s.Get("/api/backup/jobs/get?id=" + jobId))["data"]!,
+            j => j["status"]!.GetValue<string>().ToLowerInvariant() is "completed" or "failed" or "cancelled", 90);
 
     [Fact]
     public async Task LocalFolderBackupRestoresAndVerifies()
@@ -96,5 +98,106 @@ public class BackupTests
         var restore = (await _s.PostJson("/api/backup/restore", new { providerId = id, snapshotId }))["data"]!;
         Assert.Equal("completed", (await WaitForJob(restore["jobId"]!.GetValue<string>()))["status"]!.GetValue<string>(), ignoreCase: true);
         Assert.Equal("sent through sigv4", File.ReadAllText(Path.Combine(_s.Root, "s3src", "memo.txt")));
+    }
+}
+
+/// <summary>
+/// Backups to loopback FTP and SFTP servers. Each runs on a fresh server of its own, outside the shared collection, so
+/// their per-operation connections do not hold up the other tests.
+/// </summary>
+public class FtpBackupTests
+{
+    [Fact]
+    public async Task FtpBackupToALoopbackServer()
+    {
+        // Debian's python3-pyftpdlib serves a temp folder with one virtual user.
+        if (!File.Exists("/usr/lib/python3/dist-packages/pyftpdlib/__init__.py")) return;
+        using var own = new SvcServer();
+        var dir = Directory.CreateTempSubdirectory("fs-ftp-").FullName;
+        var port = Core.CoreServer.FreePort();
+        using var ftpd = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/python3",
+            $"-m pyftpdlib -i 127.0.0.1 -p {port} -u bk -P bk-pass -d {dir} -w") { RedirectStandardError = true, RedirectStandardOutput = true })!;
+        try
+        {
+            await SvcServer.Until(async () => { try { using var c = new System.Net.Sockets.TcpClient(); await c.ConnectAsync("127.0.0.1", port); return true; } catch { return false; } }, ok => ok, 15);
+            own.Put("/ftpsrc/plan.txt", "over the control channel");
+            var provider = (await own.PostJson("/api/backup/providers/upsert", new
+            {
+                name = "ftp",
+                type = "FTP",
+                isEnabled = true,
+                settings = new Dictionary<string, string> { ["host"] = "127.0.0.1", ["port"] = port.ToString(), ["username"] = "bk", ["remotePathPrefix"] = "bk" },
+                secureSettings = new Dictionary<string, string> { ["password"] = "bk-pass" }
+            }))["data"]!;
+            var id = provider["id"]!.GetValue<string>();
+            var job = (await own.PostJson("/api/backup/run", new { providerId = id }))["data"]!;
+            var done = await BackupTests.WaitForJob(own, job["jobId"]!.GetValue<string>());
+            Assert.Equal("completed", done["status"]!.GetValue<string>(), ignoreCase: true);
+            Assert.True(File.Exists(Path.Combine(dir, "bk", "backup-index.json")));
+
+            var snapshotId = (await own.Get("/api/backup/snapshots?providerId=" + id))["data"]!.AsArray()[0]!["snapshotId"]!.GetValue<string>();
+            File.Delete(Path.Combine(own.Root, "ftpsrc", "plan.txt"));
+            var restore = (await own.PostJson("/api/backup/restore", new { providerId = id, snapshotId }))["data"]!;
+            Assert.Equal("completed", (await BackupTests.WaitForJob(own, restore["jobId"]!.GetValue<string>()))["status"]!.GetValue<string>(), ignoreCase: true);
+            Assert.Equal("over the control channel", File.ReadAllText(Path.Combine(own.Root, "ftpsrc", "plan.txt")));
+        }
+        finally
+        {
+            try { ftpd.Kill(); } catch { }
+            try { Directory.Delete(dir, true); } catch { }
+        }
+    }
+}
+
+public class SftpBackupTests
+{
+    [Fact]
+    public async Task SftpBackupToALoopbackServer()
+    {
+        // The SSH/SFTP server stand-in of stubs/SFTPServer, with one account whose home is a temp folder. Every
+        // SFTP operation opens its own connection, so this runs on a fresh server with a small tree.
+        using var own = new SvcServer();
+        var dir = Directory.CreateTempSubdirectory("fs-sftp-").FullName;
+        var port = Core.CoreServer.FreePort();
+        var accounts = new SFTPServer.Services.UserManager();
+        accounts.AddOrUpdateUser(new SFTPServer.Services.UserAccount("bk", "bk-pass", dir)
+        {
+            CanUpload = true, CanDownload = true, CanDelete = true, CanCreateDirectory = true, CanOverwrite = true
+        });
+        var sftpd = new SFTPServer.Services.SftpServer(new SFTPServer.Services.SftpServerConfiguration { Port = port, RootDirectory = dir }, accounts);
+        using var stop = new CancellationTokenSource();
+        _ = Task.Run(() => sftpd.Start(stop.Token));
+        try
+        {
+            own.Put("/sftpsrc/keys.txt", "through the ssh channel");
+            var provider = (await own.PostJson("/api/backup/providers/upsert", new
+            {
+                name = "sftp",
+                type = "SFTP",
+                isEnabled = true,
+                settings = new Dictionary<string, string> { ["host"] = "127.0.0.1", ["port"] = port.ToString(), ["username"] = "bk", ["remotePathPrefix"] = "bk" },
+                secureSettings = new Dictionary<string, string> { ["password"] = "bk-pass" }
+            }))["data"]!;
+            var id = provider["id"]!.GetValue<string>();
+            var job = (await own.PostJson("/api/backup/run", new { providerId = id }))["data"]!;
+            var done = await BackupTests.WaitForJob(own, job["jobId"]!.GetValue<string>());
+            Assert.Equal("completed", done["status"]!.GetValue<string>(), ignoreCase: true);
+            Assert.True(File.Exists(Path.Combine(dir, "bk", "backup-index.json")));
+            // The host key seen on first use is pinned on the provider.
+            var listed = (await own.Get("/api/backup/providers/list")).ToJsonString();
+            Assert.Contains("SHA256:", listed);
+
+            var snapshotId = (await own.Get("/api/backup/snapshots?providerId=" + id))["data"]!.AsArray()[0]!["snapshotId"]!.GetValue<string>();
+            File.Delete(Path.Combine(own.Root, "sftpsrc", "keys.txt"));
+            var restore = (await own.PostJson("/api/backup/restore", new { providerId = id, snapshotId }))["data"]!;
+            Assert.Equal("completed", (await BackupTests.WaitForJob(own, restore["jobId"]!.GetValue<string>()))["status"]!.GetValue<string>(), ignoreCase: true);
+            Assert.Equal("through the ssh channel", File.ReadAllText(Path.Combine(own.Root, "sftpsrc", "keys.txt")));
+        }
+        finally
+        {
+            stop.Cancel();
+            sftpd.Stop();
+            try { Directory.Delete(dir, true); } catch { }
+        }
     }
 }

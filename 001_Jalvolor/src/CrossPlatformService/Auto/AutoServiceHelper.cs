@@ -51,6 +51,10 @@ public static class AutoServiceHelper
                 serviceArguments.Add(token);
             }
             serviceArguments.Add("--iamservice");
+            // Started through the dotnet host, the service needs the program's assembly as its first argument.
+            if (Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet"
+                && System.Reflection.Assembly.GetEntryAssembly()?.Location is { Length: > 0 } entry)
+                serviceArguments.Insert(0, entry);
             await manager.InstallAsync(name, DisplayName, Environment.ProcessPath!, serviceArguments);
             AnsiConsole.MarkupLine($"[green]Service {name} installed and started.[/]");
         }

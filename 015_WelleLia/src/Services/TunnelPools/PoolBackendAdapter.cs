@@ -314,6 +314,7 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
                 }, users);
                 managedService = server;
                 stopManaged = server.Stop;
+                RelayClientServer.sFTPUserManager[config.UserDomainGuidId] = (users, root, server);
                 managedRun = Task.Run(() => server.Start(token), token);
             }
             else if (config.IsWebDav == true)
@@ -333,6 +334,7 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
                 stopManaged = webDav.Stop;
                 webDav.UpdateSettingFileServer(JsonConvert.DeserializeObject<WebDAVServer.Models.SettingFileServer>(command.ManagedServiceSettingsJson)!);
                 webDav.Start(localPort);
+                RelayClientServer.webDavServers[config.UserDomainGuidId] = webDav;
             }
             else
             {
@@ -360,6 +362,7 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
                 var commands = new CommandService();
                 foreach (var user in settings.UserRoleFileServer)
                     server.UserManager.AddUserIfNotExists(user.Key, user.Value.Password, commands.BuildPermissionFromEveryoneFlags(user.Value.CanReadAccess, user.Value.CanWriteAccess, user.Value.CanDeleteAccess, user.Value.CanShareAccess, user.Value.IsAdmin));
+                RelayClientServer.fileServers[config.UserDomainGuidId] = server;
                 managedRun = Task.Run(server.Start, token);
             }
             // The continuation reads the exception so a faulted run is observed; ReadyAsync still
@@ -373,6 +376,9 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
         try
         {
             stopManaged?.Invoke();
+            RelayClientServer.webDavServers.TryRemove(new(config.UserDomainGuidId, managedService as WebDavServer));
+            RelayClientServer.fileServers.TryRemove(new(config.UserDomainGuidId, managedService as FileServerLib.FileServer));
+            if (managedService is SFTPServer.Services.SftpServer && RelayClientServer.sFTPUserManager.TryGetValue(config.UserDomainGuidId, out var sftp) && sftp.SFTPServer2 == managedService) RelayClientServer.sFTPUserManager.TryRemove(config.UserDomainGuidId, out _);
             if (managedService is IAsyncDisposable asyncDisposable) await asyncDisposable.DisposeAsync().ConfigureAwait(false);
             else if (managedService is IDisposable disposable) disposable.Dispose();
             // Stop waits at most five seconds for the run task and ignores its outcome so disposal

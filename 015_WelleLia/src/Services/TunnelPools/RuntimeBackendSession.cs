@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Text.Json;
+using Nerdbank.Streams;
 using Jalvolor.ProtocolV3;
 using Jalvolor.TunnelPools.Transport;
 
@@ -7,8 +10,9 @@ namespace WelleLia.Services.TunnelPools;
 
 /// <summary>
 /// The pool runtime commands of one control session: StartPoolBackendV1 builds a PoolBackendAdapter
-/// and registers it with the adaptive transport, so pool streams reach it; StopPoolBackendV1 takes
-/// it down; SetPoolIngressV1 records the ingress route the pool announced for the backend.
+/// and runs its agent (joins the pool relay with its grant, reports health, serves the flows the relay
+/// offers, with the adaptive data transport); StopPoolBackendV1 takes it down; SetPoolIngressV1 records
+/// the ingress route the pool announced for the backend.
 /// </summary>
 internal sealed class RuntimeBackendSession : IAsyncDisposable
 {
@@ -35,8 +39,10 @@ internal sealed class RuntimeBackendSession : IAsyncDisposable
                 if (backends.TryRemove(command.Identity.BackendId, out var previous)) await previous.DisposeAsync().ConfigureAwait(false);
                 var adapter = await PoolBackendAdapter.CreateAsync(command, token).ConfigureAwait(false);
                 var registration = transport.Register(command, adapter.TransportNetworkPolicy, adapter.ConnectRelayAsync, adapter.HandleAsync, token);
-                var backend = new Backend(command.Identity, adapter, registration);
+                var stop = CancellationTokenSource.CreateLinkedTokenSource(token);
+                var backend = new Backend(command.Identity, adapter, registration, stop);
                 backends[command.Identity.BackendId] = backend;
+                _ = RunAgentAsync(command, adapter, registration, stop.Token);
                 return await StatusAsync(backend, "Running").ConfigureAwait(false);
             }
             case PoolRuntimeProtocol.StopBackendCommand:
@@ -69,6 +75,81 @@ internal sealed class RuntimeBackendSession : IAsyncDisposable
         return new TunnelBackendStatus { Identity = backend.Identity, State = state, DataPlaneReady = ready, ObservedUtc = DateTime.UtcNow, ProbeError = error };
     }
 
+    /// <summary>Keeps the backend joined to its pool relay until it is stopped; rejoins after a failure.</summary>
+    private static async Task RunAgentAsync(StartPoolBackend command, PoolBackendAdapter adapter, AdaptiveTransportClient.Registration? registration, CancellationToken token)
+    {
+        while (!token.IsCancellationRequested)
+        {
+            try
+            {
+                await JoinAsync(command, adapter, registration, token).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (!token.IsCancellationRequested)
+            {
+                WelleLia.Diagnostics.AppLog.WarningThrottled(nameof(RuntimeBackendSession), "join:" + command.Identity.BackendId, TimeSpan.FromMinutes(1), "Pool relay connection failed: " + ex.Message);
+            }
+            catch (Exception) { return; }
+            try { await Task.Delay(TimeSpan.FromSeconds(2), token).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
+        }
+    }
+
+    /// <summary>
+    /// One relay connection: TLS pinned to the pool's certificate, the grant, then a multiplexer with a
+    /// "health" channel for heartbeats and one offered channel per flow.
+    /// </summary>
+    private static async Task JoinAsync(StartPoolBackend command, PoolBackendAdapter adapter, AdaptiveTransportClient.Registration? registration, CancellationToken token)
+    {
+        var socket = MySocket.GetSocket();
+        try
+        {
+            using var connect = CancellationTokenSource.CreateLinkedTokenSource(token);
+            connect.CancelAfter(TimeSpan.FromSeconds(15));
+            await adapter.ConnectRelayAsync(socket, command.RelayHost, command.RelayPort, connect.Token).ConfigureAwait(false);
+        }
+        catch
+        {
+            socket.Dispose();
+            throw;
+        }
+        await using var network = new NetworkStream(socket, true);
+        await using var tls = new SslStream(network, false, (_, certificate, _, _) =>
+            certificate is not null && string.Equals(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(certificate.GetRawCertData())), command.CertificateSha256, StringComparison.OrdinalIgnoreCase));
+        await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = command.RelayHost }, token).ConfigureAwait(false);
+        var grant = registration is null ? command.Connect : command.Connect with { Adaptive = registration.Binding };
+        await PoolWire.WriteJsonAsync(tls, grant, token).ConfigureAwait(false);
+        if (!await PoolWire.ReadJsonAsync<bool>(tls, token).ConfigureAwait(false)) throw new UnauthorizedAccessException("The pool relay refused the backend grant.");
+        await using var mux = await MultiplexingStream.CreateAsync(tls, new MultiplexingStream.Options { ProtocolMajorVersion = 3 }, token).ConfigureAwait(false);
+        mux.ChannelOffered += (_, offer) => _ = Task.Run(async () =>
+        {
+            var channel = MuxAccept.Offered(mux, offer);
+            if (channel is null) return;
+            await using var stream = new PoolChannelStream(channel);
+            try
+            {
+                if (offer.Name == "adaptive-data-v1") { await PoolWire.WriteJsonAsync(stream, true, token).ConfigureAwait(false); registration?.Negotiate(); }
+                else if (offer.Name == "adaptive-demand-v1") { registration?.Demand(); await PoolWire.WriteJsonAsync(stream, true, token).ConfigureAwait(false); }
+                else
+                {
+                    var request = await PoolWire.ReadJsonAsync<PoolStreamRequest>(stream, token).ConfigureAwait(false);
+                    await adapter.HandleAsync(request, stream, token).ConfigureAwait(false);
+                }
+            }
+            catch (Exception) { }
+        });
+        await using var health = new PoolChannelStream(await mux.OfferChannelAsync("health", token).ConfigureAwait(false));
+        for (long sequence = 1; !token.IsCancellationRequested && !mux.Completion.IsCompleted; sequence++)
+        {
+            bool ready;
+            using (var probe = CancellationTokenSource.CreateLinkedTokenSource(token))
+            {
+                probe.CancelAfter(TimeSpan.FromSeconds(5));
+                try { ready = await adapter.ReadyAsync(probe.Token).ConfigureAwait(false); } catch (Exception) when (!token.IsCancellationRequested) { ready = false; }
+            }
+            await PoolWire.WriteJsonAsync(health, new PoolHeartbeat(sequence, ready, adapter.HttpPort), token).ConfigureAwait(false);
+            await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(5), token), mux.Completion).ConfigureAwait(false);
+        }
+    }
+
     private static T Read<T>(byte[] body)
         => JsonSerializer.Deserialize<T>(body, PoolRuntimeProtocol.Json) ?? throw new TunnelBackendException("body", "The command body is empty.");
 
@@ -79,10 +160,12 @@ internal sealed class RuntimeBackendSession : IAsyncDisposable
         await transport.DisposeAsync().ConfigureAwait(false);
     }
 
-    private sealed record Backend(TunnelBackendIdentity Identity, PoolBackendAdapter Adapter, IDisposable? Registration) : IAsyncDisposable
+    private sealed record Backend(TunnelBackendIdentity Identity, PoolBackendAdapter Adapter, IDisposable? Registration, CancellationTokenSource Agent) : IAsyncDisposable
     {
         public async ValueTask DisposeAsync()
         {
+            Agent.Cancel();
+            Agent.Dispose();
             Registration?.Dispose();
             await Adapter.DisposeAsync().ConfigureAwait(false);
         }

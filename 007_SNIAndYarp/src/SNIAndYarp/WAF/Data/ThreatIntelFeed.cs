@@ -57,12 +57,14 @@ public static class ThreatIntelFeed
 
 
 
-    private const string SpamhausDropUrl = "https://www.spamhaus.org/drop/drop.txt";
-    private const string SpamhausEdropUrl = "https://www.spamhaus.org/drop/edrop.txt";
-    private const string BlocklistDeAllUrl = "https://lists.blocklist.de/lists/all.txt";
-    private const string FireholLevel1Url = "https://raw.githubusercontent.com/firehol/blocklist-ipsets/master/firehol_level1.netset";
-    private const string IpsumLevel3Url = "https://raw.githubusercontent.com/stamparm/ipsum/master/levels/3.txt";
-    private const string TorExitNodeUrl = "https://check.torproject.org/torbulkexitlist";
+    // Feed and AbuseIPDB addresses: settings LTN_<NAME> (Secrets), the public lists otherwise.
+    private static string SpamhausDropUrl => Secrets.TryGet("SPAMHAUS_DROP_URL") ?? "https://www.spamhaus.org/drop/drop.txt";
+    private static string SpamhausEdropUrl => Secrets.TryGet("SPAMHAUS_EDROP_URL") ?? "https://www.spamhaus.org/drop/edrop.txt";
+    private static string BlocklistDeAllUrl => Secrets.TryGet("BLOCKLISTDE_URL") ?? "https://lists.blocklist.de/lists/all.txt";
+    private static string FireholLevel1Url => Secrets.TryGet("FIREHOL_URL") ?? "https://raw.githubusercontent.com/firehol/blocklist-ipsets/master/firehol_level1.netset";
+    private static string IpsumLevel3Url => Secrets.TryGet("IPSUM_URL") ?? "https://raw.githubusercontent.com/stamparm/ipsum/master/levels/3.txt";
+    private static string TorExitNodeUrl => Secrets.TryGet("TOR_EXIT_LIST_URL") ?? "https://check.torproject.org/torbulkexitlist";
+    private static string AbuseIpDbApiUrl => Secrets.TryGet("ABUSEIPDB_API_URL")?.TrimEnd('/') ?? "https://api.abuseipdb.com/api/v2";
 
 
 
@@ -257,7 +259,7 @@ public static class ThreatIntelFeed
         try
         {
             // The limit caps one refresh at 10000 addresses.
-            var url = $"https://api.abuseipdb.com/api/v2/blacklist?confidenceMinimum={_abuseIpDbMinConfidence}&limit=10000";
+            var url = $"{AbuseIpDbApiUrl}/blacklist?confidenceMinimum={_abuseIpDbMinConfidence}&limit=10000";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Add("Key", _abuseIpDbApiKey);
             request.Headers.Add("Accept", "application/json");
@@ -718,7 +720,7 @@ public static class ThreatIntelFeed
 
         try
         {
-            var url = $"https://api.abuseipdb.com/api/v2/check?ipAddress={Uri.EscapeDataString(ip)}&maxAgeInDays={_abuseIpDbMaxAgeInDays}";
+            var url = $"{AbuseIpDbApiUrl}/check?ipAddress={Uri.EscapeDataString(ip)}&maxAgeInDays={_abuseIpDbMaxAgeInDays}";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Add("Key", _abuseIpDbApiKey);
             request.Headers.Add("Accept", "application/json");
