@@ -189,6 +189,9 @@ public sealed class HttpDuplexStream : Stream, IHttpTransportHalfClose
 
         protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context)
         {
+            // HTTP/2 holds the request headers back until the body is written or flushed; the
+            // gateway answers the headers before any upload, so they are flushed now.
+            await stream.FlushAsync().ConfigureAwait(false);
             body.TrySetResult(stream);
             await done.Task.ConfigureAwait(false);
         }

@@ -17,7 +17,7 @@ public sealed class RelayTunnelOptions
     public string UserRelayId { get; set; } = Guid.NewGuid().ToString("N");
     /// <summary>The client's front end: "tcp", "proxyhttp", "proxysocks", "proxyshadowsocks", "tls".</summary>
     public string ProtocolType { get; set; } = "tcp";
-    /// <summary>The acceptor: V1 TcpMultiplexing, V2 TcpNonMulti, V3 TcpMultiplexingV2, V5 TcpNonMulti2.</summary>
+    /// <summary>The acceptor: V1 TcpMultiplexing, V2 TcpNonMulti, V3 TcpMultiplexingV2, V4 KcpClientAcceptor, V5 TcpNonMulti2, V6 KcpClientAcceptorV2.</summary>
     public string TcpModel { get; set; } = "V2";
     public string LocalIp { get; set; } = "127.0.0.1";
     public int Port { get; set; }
@@ -35,6 +35,7 @@ public sealed class RelayTunnel : IAsyncDisposable
     private readonly Channel<Socket> parked = Channel.CreateUnbounded<Socket>();
     private readonly ConcurrentBag<MultiplexingStream> multiplexers = new();
     private MultiplexingStream? current;
+    private KcpRelay? kcp;
     private int nextChannel;
 
     public RelayTunnel(RelayTunnelOptions options) => Options = options;
@@ -49,6 +50,9 @@ public sealed class RelayTunnel : IAsyncDisposable
     /// <summary>Acceptor connections the client has opened so far.</summary>
     public int ClientConnections;
 
+    /// <summary>Whether the client's acceptor is connected (KCP) or has connected at least once (TCP).</summary>
+    public bool ClientReady => kcp?.Connected ?? ClientConnections > 0;
+
     /// <summary>Verdict bytes the client answered multiplexed V3 channels with.</summary>
     public ConcurrentQueue<byte> Verdicts { get; } = new();
 
@@ -60,6 +64,7 @@ public sealed class RelayTunnel : IAsyncDisposable
         Options.TcpModel,
         ServerIp = "127.0.0.1",
         ServerPort = RelayPort,
+        NetManagerPort = kcp?.Port ?? 0,
         Options.LocalIp,
         Options.Port,
         Options.MaxConnectionForSocket,
@@ -71,6 +76,7 @@ public sealed class RelayTunnel : IAsyncDisposable
 
     public void Start()
     {
+        if (Options.TcpModel is "V4" or "V6") kcp = new KcpRelay(Options.TcpModel == "V6");
         relayListener.Start();
         publicListener.Start();
         _ = AcceptClientsAsync();
@@ -153,6 +159,13 @@ public sealed class RelayTunnel : IAsyncDisposable
         {
             using var wait = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             wait.CancelAfter(TimeSpan.FromSeconds(20));
+            if (kcp is not null)
+            {
+                while (!kcp.Connected) await Task.Delay(50, wait.Token);
+                await kcp.CarryAsync(visitor, lifetime.Token);
+                if (Options.TcpModel == "V6") foreach (var v in kcp.Verdicts) if (!Verdicts.Contains(v)) Verdicts.Enqueue(v);
+                return;
+            }
             switch (Options.TcpModel)
             {
                 case "V2":
@@ -227,6 +240,7 @@ public sealed class RelayTunnel : IAsyncDisposable
         relayListener.Stop();
         publicListener.Stop();
         while (parked.Reader.TryRead(out var socket)) socket.Dispose();
+        kcp?.Dispose();
         foreach (var mux in multiplexers) await mux.DisposeAsync();
     }
 }

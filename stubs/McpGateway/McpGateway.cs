@@ -40,7 +40,10 @@ namespace McpNet.Gateway.Standalone
         public async Task StartAsync(CancellationToken token)
         {
             Directory.CreateDirectory(dataDirectory);
-            listener.Prefixes.Add(prefix);
+            // Requests through a tunnel carry the public host name, so a loopback prefix listens for any
+            // host name; peers that are not on this machine are refused below.
+            var uri = new Uri(prefix);
+            listener.Prefixes.Add(IPAddress.TryParse(uri.Host, out var host) && IPAddress.IsLoopback(host) ? $"{uri.Scheme}://+:{uri.Port}{uri.AbsolutePath}" : prefix);
             listener.Start();
             using var registration = token.Register(() => listener.Close());
             while (!token.IsCancellationRequested)
@@ -56,6 +59,7 @@ namespace McpNet.Gateway.Standalone
 
         private async Task HandleAsync(HttpListenerContext context)
         {
+            if (!IPAddress.IsLoopback(context.Request.RemoteEndPoint.Address)) { context.Response.StatusCode = 403; return; }
             using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
             var body = await reader.ReadToEndAsync();
             var path = context.Request.Url!.AbsolutePath.TrimEnd('/');

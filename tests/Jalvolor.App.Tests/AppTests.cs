@@ -208,6 +208,7 @@ public sealed class AppTests
         window.Page = shell;
         shell.Handler ??= new TestViewHandler();
         await shell.GoToAsync("//TunnelListPage");
+        new JalvolorClient().StartJalvolor(Token);
         bool loggedOut = false;
         model.LoggedOut += () => loggedOut = true;
         model.LogoutCommand.Execute(null);
@@ -215,8 +216,10 @@ public sealed class AppTests
         await WaitForAsync(() => shell.CurrentState?.Location?.ToString().Contains("LoginPage") == true);
         Assert.False(LoginViewModel.TryGetSavedToken(out _));
         Assert.Empty(StaticValues.sessionStatus.UserTunnel);
-        Assert.Equal(ConnectionStatus.NotStarted, JalvolorClient.ConnectionStatus);
         Assert.Null(RefreshLoop(model));
+        // A connection left running would retry within a second and report Disconnected.
+        await Task.Delay(1500);
+        Assert.Equal(ConnectionStatus.NotStarted, JalvolorClient.ConnectionStatus);
 
         TestAppHandler.QuitRequested = false;
         model.ExitCommand.Execute(null);

@@ -67,7 +67,9 @@ public class BackendTests(ClientSession session)
             certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(created.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pkcs12), null);
             Broker = new PoolRelayBroker(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0), certificate);
             Identity = new TunnelBackendIdentity { SessionId = sessionId, TunnelId = Guid.NewGuid(), BackendId = Guid.NewGuid(), Generation = Guid.NewGuid(), Epoch = 1, PoolVersion = 1 };
-            Backend = new BackendDefinition { BackendId = Identity.BackendId, UserTokenId = 1, Name = "a", TargetKind = kind, LocalHost = "127.0.0.1", LocalPort = localPort };
+            Backend = kind == BackendTargetKind.LocalService
+                ? new BackendDefinition { BackendId = Identity.BackendId, UserTokenId = 1, Name = "a", TargetKind = kind, LocalHost = "127.0.0.1", LocalPort = localPort }
+                : new BackendDefinition { BackendId = Identity.BackendId, UserTokenId = 1, Name = "a", TargetKind = kind };
             Deployment = new PoolDeployment
             {
                 DeploymentId = Guid.NewGuid(), FrontendId = "front", MaxConnections = 10, OwnsFrontend = true,
@@ -85,9 +87,9 @@ public class BackendTests(ClientSession session)
             Configuration = System.Text.Json.JsonSerializer.Serialize(configuration), Identity = Identity, Backend = Backend, ManagedServiceSettingsJson = settings,
         };
 
-        public Task<Stream> OpenAsync(CancellationToken token)
+        public Task<Stream> OpenAsync(CancellationToken token, string kind = "tcp")
             => PoolIngressClient.OpenAsync(new PoolIngressEndpoint("127.0.0.1", Broker.Port, Broker.CertificateSha256, Deployment.DeploymentId, Deployment.IngressSecret),
-                new PoolStreamRequest("tcp", "198.51.100.1", 1234), token);
+                new PoolStreamRequest(kind, "198.51.100.1", 1234), token);
 
         public async ValueTask DisposeAsync()
         {
@@ -115,10 +117,20 @@ public class BackendTests(ClientSession session)
             Assert.Equal("pool!", System.Text.Encoding.ASCII.GetString(buffer));
         }
 
-        var stopped = Status(await server.SendBackendCommandAsync("StopPoolBackendV1", new TunnelBackendCommand { ContractVersion = 1, Identity = pool.Identity }, TimeSpan.FromSeconds(15)));
+        var stopped = await StopPoolAsync(pool);
         Assert.Equal("Stopped", stopped["state"]!.GetValue<string>());
         await Loopback.WaitAsync(() => pool.Broker.Status("front")?.Backends[0].Health != BackendHealth.Healthy, TimeSpan.FromSeconds(30));
     }
+
+    private async Task<JsonNode> StartPoolAsync(Pool pool, int protocol, object configuration, string? settings = null)
+    {
+        var started = Status(await session.Server.SendBackendCommandAsync("StartPoolBackendV1", pool.Start(protocol, configuration, settings), TimeSpan.FromSeconds(20)));
+        await Loopback.WaitAsync(() => pool.Broker.Status("front")?.Backends[0].Health == BackendHealth.Healthy, TimeSpan.FromSeconds(20));
+        return started;
+    }
+
+    private async Task<JsonNode> StopPoolAsync(Pool pool)
+        => Status(await session.Server.SendBackendCommandAsync("StopPoolBackendV1", new TunnelBackendCommand { ContractVersion = 1, Identity = pool.Identity }, TimeSpan.FromSeconds(15)));
 
     private static async Task<string> HttpAsync(Pool pool, string request, CancellationToken token)
     {
@@ -157,6 +169,116 @@ public class BackendTests(ClientSession session)
         await server.SendCommandAsync("UpdateSettingFileServer", Newtonsoft.Json.JsonConvert.SerializeObject((update, pool.Identity.TunnelId)));
         await Loopback.WaitAsync(() => HttpAsync(pool, string.Format(propfind, Basic("carol", "pw2")), timeout.Token).Result.StartsWith("HTTP/1.1 207"), TimeSpan.FromSeconds(20));
 
-        Status(await server.SendBackendCommandAsync("StopPoolBackendV1", new TunnelBackendCommand { ContractVersion = 1, Identity = pool.Identity }, TimeSpan.FromSeconds(15)));
+        await StopPoolAsync(pool);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task Pool_mcp_gateway_answers_json_rpc()
+    {
+        var server = session.Server;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40));
+        await using var pool = new Pool(server.BackendSessionId, 24, BackendTargetKind.ManagedService, 0);
+        var started = Status(await server.SendBackendCommandAsync("StartPoolBackendV1",
+            pool.Start(24, new { UserDomainGuidId = pool.Identity.TunnelId, UserRelayId = "relay-mcp-" + Guid.NewGuid().ToString("N"), ProtocolType = "mcp", GatewayAdminToken = "admin" }), TimeSpan.FromSeconds(15)));
+        Assert.True(started["dataPlaneReady"]!.GetValue<bool>(), started.ToJsonString());
+        await Loopback.WaitAsync(() => pool.Broker.Status("front")?.Backends[0].Health == BackendHealth.Healthy, TimeSpan.FromSeconds(15));
+        var body = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\"}";
+        var reply = await HttpAsync(pool, $"POST / HTTP/1.1\r\nHost: mcp.test\r\nContent-Type: application/json\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}", timeout.Token);
+        Assert.StartsWith("HTTP/1.1 200", reply);
+        Assert.Contains("protocolVersion", reply);
+        await StopPoolAsync(pool);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task Pool_file_server_signs_in_a_user_and_lists_the_folder()
+    {
+        var server = session.Server;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(50));
+        var root = Directory.CreateTempSubdirectory("jalvolor-files").FullName;
+        File.WriteAllText(Path.Combine(root, "listed.txt"), "x");
+        await using var pool = new Pool(server.BackendSessionId, 5, BackendTargetKind.ManagedService, 0);
+        var settings = System.Text.Json.JsonSerializer.Serialize(new { UserRoleFileServer = new Dictionary<string, object> { ["dana"] = new { Password = "Dana-pass-42", CanReadAccess = true } } });
+        var started = await StartPoolAsync(pool, 5, new { UserDomainGuidId = pool.Identity.TunnelId, UserRelayId = "relay-files-" + Guid.NewGuid().ToString("N"), ProtocolType = "fileserver", Path = root, ServerDomain = "files.test" }, settings);
+        var login = "{\"username\":\"dana\",\"password\":\"Dana-pass-42\"}";
+        var signedIn = await HttpAsync(pool, $"POST /api/login HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/json\r\nContent-Length: {login.Length}\r\nConnection: close\r\n\r\n{login}", timeout.Token);
+        Assert.StartsWith("HTTP/1.1 200", signedIn);
+        var cookies = string.Join("; ", signedIn.Split("\r\n").Where(l => l.StartsWith("Set-Cookie:", StringComparison.OrdinalIgnoreCase)).Select(l => l[11..].Split(';')[0].Trim()));
+        // The file server asks a new account for a password of its own first.
+        var change = "{\"currentPassword\":\"Dana-pass-42\",\"newPassword\":\"Dana-pass-43\"}";
+        Assert.StartsWith("HTTP/1.1 200", await HttpAsync(pool, $"POST /api/user/change-password HTTP/1.1\r\nHost: 127.0.0.1\r\nCookie: {cookies}\r\nContent-Type: application/json\r\nContent-Length: {change.Length}\r\nConnection: close\r\n\r\n{change}", timeout.Token));
+        var listing = await HttpAsync(pool, $"GET /api/list?path=/ HTTP/1.1\r\nHost: 127.0.0.1\r\nCookie: {cookies}\r\nConnection: close\r\n\r\n", timeout.Token);
+        Assert.StartsWith("HTTP/1.1 200", listing);
+        Assert.Contains("listed.txt", listing);
+        await StopPoolAsync(pool);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task Pool_sftp_service_lists_and_takes_uploads_from_an_ssh_client()
+    {
+        var server = session.Server;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(50));
+        var root = Directory.CreateTempSubdirectory("jalvolor-sftp").FullName;
+        File.WriteAllText(Path.Combine(root, "present.txt"), "here");
+        await using var pool = new Pool(server.BackendSessionId, 5, BackendTargetKind.ManagedService, 0);
+        var settings = System.Text.Json.JsonSerializer.Serialize(new { UserRoleFileServer = new Dictionary<string, object> { ["erin"] = new { Password = "Erin-pw", CanReadAccess = true, CanWriteAccess = true } } });
+        var started = await StartPoolAsync(pool, 5, new { UserDomainGuidId = pool.Identity.TunnelId, UserRelayId = "relay-sftp-" + Guid.NewGuid().ToString("N"), ProtocolType = "sftp", IsSFTP = true, Path = root }, settings);
+
+        // The SSH client dials a loopback port whose connections are carried as pool streams.
+        var forwarder = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        forwarder.Start();
+        _ = Task.Run(async () =>
+        {
+            while (!timeout.IsCancellationRequested)
+            {
+                var accepted = await forwarder.AcceptTcpClientAsync(timeout.Token);
+                _ = Task.Run(async () =>
+                {
+                    using (accepted)
+                    await using (var stream = await pool.OpenAsync(timeout.Token))
+                    {
+                        var local = accepted.GetStream();
+                        await Task.WhenAny(local.CopyToAsync(stream, timeout.Token), stream.CopyToAsync(local, timeout.Token));
+                    }
+                });
+            }
+        });
+        try
+        {
+            using var sftp = new Renci.SshNet.SftpClient("127.0.0.1", ((System.Net.IPEndPoint)forwarder.LocalEndpoint).Port, "erin", "Erin-pw");
+            sftp.Connect();
+            using (var upload = new MemoryStream("uploaded"u8.ToArray())) sftp.UploadFile(upload, "/new.txt");
+            var names = sftp.ListDirectory("/").Select(f => f.Name).ToList();
+            Assert.Contains("present.txt", names);
+            Assert.Contains("new.txt", names);
+            Assert.Equal("uploaded", File.ReadAllText(Path.Combine(root, "new.txt")));
+            sftp.Disconnect();
+        }
+        finally
+        {
+            forwarder.Stop();
+            await StopPoolAsync(pool);
+        }
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task Pool_datagram_stream_reaches_a_local_udp_service()
+    {
+        var server = session.Server;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40));
+        using var udp = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        _ = Task.Run(async () =>
+        {
+            while (!timeout.IsCancellationRequested)
+            {
+                var datagram = await udp.ReceiveAsync(timeout.Token);
+                await udp.SendAsync(datagram.Buffer.Reverse().ToArray(), datagram.RemoteEndPoint, timeout.Token);
+            }
+        });
+        await using var pool = new Pool(server.BackendSessionId, 2, BackendTargetKind.LocalService, ((System.Net.IPEndPoint)udp.Client.LocalEndPoint!).Port);
+        var started = await StartPoolAsync(pool, 2, new { UserDomainGuidId = pool.Identity.TunnelId, UserRelayId = "relay-udp", ProtocolType = "udp" });
+        await using var stream = await pool.OpenAsync(timeout.Token, "udp");
+        await PoolWire.WritePacketAsync(stream, "abc"u8.ToArray(), timeout.Token);
+        Assert.Equal("cba", System.Text.Encoding.ASCII.GetString(await PoolWire.ReadPacketAsync(stream, 65535, timeout.Token)));
+        await StopPoolAsync(pool);
     }
 }

@@ -28,7 +28,7 @@ public sealed class ClientSession : IAsyncLifetime
         tlsService.Start();
         _ = ServeTlsAsync();
         void Add(string name, RelayTunnelOptions options) => tunnels[name] = options;
-        foreach (var model in new[] { "V1", "V2", "V3", "V5" })
+        foreach (var model in new[] { "V1", "V2", "V3", "V4", "V5", "V6" })
             Add("tcp-" + model, new RelayTunnelOptions { ProtocolType = "tcp", TcpModel = model, Port = Echo });
         Add("http", new RelayTunnelOptions { ProtocolType = "proxyhttp", TcpModel = "V2", BasicAuthentication = true, BasicAuthenticationUsername = "u", BasicAuthenticationPassword = "p" });
         Add("socks", new RelayTunnelOptions { ProtocolType = "proxysocks", TcpModel = "V2" });
@@ -40,7 +40,7 @@ public sealed class ClientSession : IAsyncLifetime
         Server = new ControlServer.ControlServer(options);
         Server.Start();
         Client = await Loopback.StartClientAsync(Server, "tok 1");
-        await Loopback.WaitAsync(() => Server.Relays.All(r => r.ClientConnections > 0), TimeSpan.FromSeconds(30));
+        await Loopback.WaitAsync(() => Server.Relays.All(r => r.ClientReady), TimeSpan.FromSeconds(30));
     }
 
     /// <summary>A TLS service that echoes three bytes per connection.</summary>

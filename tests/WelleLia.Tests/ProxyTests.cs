@@ -41,6 +41,32 @@ public class ProxyTests(ClientSession session)
         Assert.StartsWith("HTTP/1.1 407", head);
         stream.Dispose();
 
+        // A plain request is forwarded with its absolute URI rewritten to a path.
+        var web = new TcpListener(IPAddress.Loopback, 0);
+        web.Start();
+        var seen = Task.Run(async () =>
+        {
+            using var accepted = await web.AcceptTcpClientAsync(timeout.Token);
+            var s = accepted.GetStream();
+            var request = new StringBuilder();
+            var one = new byte[1];
+            while (!request.ToString().EndsWith("\r\n\r\n") && await s.ReadAsync(one, timeout.Token) == 1) request.Append((char)one[0]);
+            await s.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok"u8.ToArray(), timeout.Token);
+            return request.ToString();
+        });
+        using (var plain = new TcpClient())
+        {
+            await plain.ConnectAsync(IPAddress.Loopback, relay.PublicPort, timeout.Token);
+            var port = ((IPEndPoint)web.LocalEndpoint).Port;
+            await plain.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"GET http://127.0.0.1:{port}/page?q=1 HTTP/1.1\r\nHost: 127.0.0.1:{port}\r\nProxy-Authorization: Basic {Convert.ToBase64String("u:p"u8.ToArray())}\r\n\r\n"), timeout.Token);
+            var response = new byte[64];
+            int got = 0, n;
+            while ((n = await plain.GetStream().ReadAsync(response.AsMemory(got), timeout.Token)) > 0 && !Encoding.ASCII.GetString(response, 0, got + n).EndsWith("ok")) got += n;
+            Assert.StartsWith("GET /page?q=1 HTTP/1.1", await seen);
+            Assert.DoesNotContain("Proxy-Authorization", await seen);
+        }
+        web.Stop();
+
         // A block list for the tunnel refuses the destination; deleting it lets it through again.
         var id = relay.Options.TunnelId;
         await session.Server.SendCommandAsync("AddAccessControlList", JsonConvert.SerializeObject((id, false, new List<string> { "127.0.0.1" })));

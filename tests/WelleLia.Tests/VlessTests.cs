@@ -28,7 +28,7 @@ public class VlessTests
     }
 
     [Fact(Timeout = 30000)]
-    public async Task Vless_carries_tcp_and_mux_sessions_to_the_destination()
+    public async Task Vless_carries_tcp_udp_and_mux_sessions_to_the_destination()
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(25));
         int echo = Loopback.StartEcho(cts.Token);
@@ -74,6 +74,25 @@ public class VlessTests
                 var data = new byte[BinaryPrimitives.ReadUInt16BigEndian(length)];
                 await stream.ReadExactlyAsync(data, cts.Token);
                 Assert.Equal("mux!", Encoding.ASCII.GetString(data));
+            }
+
+            // UDP: length-prefixed datagrams to a UDP service and back.
+            using (var echoUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var tcp = new TcpClient())
+            {
+                _ = Task.Run(async () =>
+                {
+                    var datagram = await echoUdp.ReceiveAsync(cts.Token);
+                    await echoUdp.SendAsync(datagram.Buffer.Reverse().ToArray(), datagram.RemoteEndPoint, cts.Token);
+                });
+                await tcp.ConnectAsync(IPAddress.Loopback, port, cts.Token);
+                var stream = tcp.GetStream();
+                var udpPort = ((IPEndPoint)echoUdp.Client.LocalEndPoint!).Port;
+                await stream.WriteAsync(Header(user, 2, udpPort).Concat(new byte[] { 0, 3 }).Concat("abc"u8.ToArray()).ToArray(), cts.Token);
+                var reply = new byte[2 + 2 + 3];
+                await stream.ReadExactlyAsync(reply, cts.Token);
+                Assert.Equal(3, BinaryPrimitives.ReadUInt16BigEndian(reply.AsSpan(2)));
+                Assert.Equal("cba", Encoding.ASCII.GetString(reply, 4, 3));
             }
 
             // An unknown user is refused before any destination is opened.

@@ -181,6 +181,10 @@ namespace WelleLia.Connections
                     break;
 
                 // Close a stream.
+                case FrameType.Data:
+                    if (_streams.TryGetValue(streamId, out var target)) _ = target.OnDataFast(payload);
+                    break;
+
                 case FrameType.Fin:
                     if (_streams.TryRemove(streamId, out var removed)) { try { removed.OnFin(); } catch { } try { ((Stream)removed).Dispose(); } catch { } }
                     break;

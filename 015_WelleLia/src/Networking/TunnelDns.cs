@@ -23,6 +23,13 @@ namespace WelleLia.Networking;
 public static class TunnelDns
 {
     private const int MaxCacheEntries = 4096;
+    /// <summary>
+    /// JALVOLOR_DNS_SERVER (address or address:port) stands in for the interface's DNS servers,
+    /// e.g. a resolver on this machine.
+    /// </summary>
+    private static IPEndPoint? ServerSetting =>
+        IPEndPoint.TryParse(Environment.GetEnvironmentVariable("JALVOLOR_DNS_SERVER") ?? "", out var server) ? server : null;
+    private static int ServerPort => ServerSetting is { Port: > 0 } server ? server.Port : 53;
     private static readonly TimeSpan QueryTimeout = TimeSpan.FromSeconds(2);
 
     /// <summary>
@@ -141,6 +148,7 @@ public static class TunnelDns
     private static List<IPAddress> DnsServers(NetworkInterface nic, AddressFamily family)
     {
         var servers = new List<IPAddress>();
+        if (ServerSetting is { } setting) return [setting.Address];
         try
         {
             var properties = nic.GetIPProperties();
@@ -173,7 +181,7 @@ public static class TunnelDns
         timeout.CancelAfter(QueryTimeout);
         using (var udp = MySocket.GetUdpClient(tunnelId, server.AddressFamily))
         {
-            await udp.SendAsync(query, new IPEndPoint(server, 53), timeout.Token).ConfigureAwait(false);
+            await udp.SendAsync(query, new IPEndPoint(server, ServerPort), timeout.Token).ConfigureAwait(false);
             UdpReceiveResult datagram;
             do datagram = await udp.ReceiveAsync(timeout.Token).ConfigureAwait(false);
             // Datagrams from other sources, shorter than a header, or carrying a different ID are
@@ -186,7 +194,7 @@ public static class TunnelDns
         }
 
         using var socket = MySocket.GetSocket(tunnelId, server.AddressFamily);
-        await socket.ConnectAsync(new IPEndPoint(server, 53), timeout.Token).ConfigureAwait(false);
+        await socket.ConnectAsync(new IPEndPoint(server, ServerPort), timeout.Token).ConfigureAwait(false);
         var framed = new byte[query.Length + 2];
         // DNS over TCP puts a two-byte big-endian length in front of each message.
         BinaryPrimitives.WriteUInt16BigEndian(framed, (ushort)query.Length);

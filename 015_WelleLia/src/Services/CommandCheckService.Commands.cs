@@ -1,8 +1,12 @@
+using System.Collections.Concurrent;
 using Jalvolor.Vpn.Shared;
 using Newtonsoft.Json;
+using WelleLia.Diagnostics;
 using WelleLia.Models;
 using WelleLia.Models.AndroidModels;
+using WelleLia.Models.Devices;
 using WelleLia.Models.HttpInceptor;
+using WelleLia.Services.StickRequest;
 
 namespace WelleLia.Services
 {
@@ -78,9 +82,38 @@ namespace WelleLia.Services
                 case "AirPlaneModeSettings":
                     commandService.AirPlaneModeSettings(Read<AirplaneModeSetting>(json));
                     break;
+                case "StickRequest":
+                    var stick = Read<(UserUsbDevice, List<UsbDeviceHttpStep>)>(json);
+                    _ = RunStickRequestAsync(stick.Item1, stick.Item2);
+                    break;
                 default:
                     handled = false;
                     break;
+            }
+        }
+
+        /// <summary>Web UI sessions (login, cookies, tokens) are kept per USB device between stick requests.</summary>
+        private static readonly ConcurrentDictionary<Guid, GenericHttpStepExecutor> stickExecutors = new();
+
+        /// <summary>A stick request's AT-command steps go over the device's serial port, its other steps to the device's web UI.</summary>
+        private static async Task RunStickRequestAsync(UserUsbDevice device, List<UsbDeviceHttpStep> steps)
+        {
+            try
+            {
+                var atSteps = steps.Where(s => string.Equals(s.ExecutorType, "at-command", StringComparison.OrdinalIgnoreCase) || !string.IsNullOrEmpty(s.AtCommand)).ToList();
+                if (atSteps.Count > 0)
+                {
+                    using var modem = new AtCommandExecutor();
+                    await modem.ConnectAsync(device.ComPort, device.BaudRate).ConfigureAwait(false);
+                    await modem.RotateIPAsync(atSteps).ConfigureAwait(false);
+                }
+                var httpSteps = steps.Except(atSteps).ToList();
+                if (httpSteps.Count > 0)
+                    await stickExecutors.GetOrAdd(device.Id, _ => new GenericHttpStepExecutor()).ExecuteStepsAsync(device, httpSteps).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error(nameof(CommandCheckService), ex, $"Stick request for device {device.Id} failed");
             }
         }
 

@@ -30,6 +30,9 @@ namespace WelleLia.Services
 
         private static SocketClient current;
         private readonly SemaphoreSlim writeGate = new(1, 1);
+        /// <summary>Commands run one at a time in the order the server sent them.</summary>
+        private readonly System.Threading.Channels.Channel<(ServerCommand Command, long CorrelationId)> commands =
+            System.Threading.Channels.Channel.CreateUnbounded<(ServerCommand, long)>(new() { SingleReader = true });
         private CancellationTokenSource lifetime;
         private Stream stream;
         private string authToken;
@@ -43,19 +46,23 @@ namespace WelleLia.Services
         public bool Start(string authToken)
         {
             if (string.IsNullOrWhiteSpace(authToken)) return false;
+            Current?.StopForRecovery(); // one connection per process: a restart replaces the running one
             this.authToken = authToken;
             StaticValues.authTokenStatic = authToken;
+            TelemetryService.Enable();
             lifetime?.Cancel();
             lifetime = new CancellationTokenSource();
             Volatile.Write(ref current, this);
             var token = lifetime.Token;
             _ = Task.Run(() => RunAsync(token));
+            _ = Task.Run(() => RunCommandsAsync(token));
             return true;
         }
 
         public void Stop()
         {
             StopForRecovery();
+            Current?.StopForRecovery(); // the running connection, when this client is not the one that started it
             JalvolorClient.ConnectionStatus = ConnectionStatus.NotStarted;
         }
 
@@ -214,9 +221,22 @@ namespace WelleLia.Services
                 case V3FrameType.Command:
                     var command = frame.Deserialize<ServerCommand>();
                     await WriteAsync(V3FrameCodec.Encode(V3FrameType.Ack, new { kind = V3AckKind.Received, command_id = command.CommandId }, frame.CorrelationId)).ConfigureAwait(false);
-                    _ = Task.Run(() => RunCommand(command, frame.CorrelationId));
+                    commands.Writer.TryWrite((command, frame.CorrelationId));
                     break;
             }
+        }
+
+        private async Task RunCommandsAsync(CancellationToken token)
+        {
+            try
+            {
+                await foreach (var (command, correlationId) in commands.Reader.ReadAllAsync(token).ConfigureAwait(false))
+                {
+                    try { RunCommand(command, correlationId); }
+                    catch (Exception ex) { AppLog.Error(nameof(SocketClient), ex, $"Command '{command.Process}' failed"); }
+                }
+            }
+            catch (OperationCanceledException) { }
         }
 
         private void RunCommand(ServerCommand command, long correlationId)

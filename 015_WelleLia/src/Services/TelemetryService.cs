@@ -1,6 +1,6 @@
 namespace WelleLia.Services
 {
-    /// <summary>Whether the client sends usage reports (device metrics, traffic); off once the client stops.</summary>
+    /// <summary>Whether the client sends traffic reports: on while a control session runs, off once the client stops.</summary>
     public static class TelemetryService
     {
         public static bool IsEnabled { get; private set; } = true;

@@ -19,7 +19,7 @@ namespace WelleLia.Services
                     try { await Task.Delay(Interval, token).ConfigureAwait(false); }
                     catch (OperationCanceledException) { }
                     var (up, down) = takeCounters();
-                    if (up == 0 && down == 0) continue;
+                    if (up == 0 && down == 0 || !TelemetryService.IsEnabled) continue;
                     SocketClientToWeb.Send("TunnelTraffic", JsonConvert.SerializeObject(new
                     {
                         UserDomainGuidId = tunnelId,

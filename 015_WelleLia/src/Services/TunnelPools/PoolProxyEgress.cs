@@ -13,8 +13,6 @@ internal sealed class PoolProxyEgress(IProxyEgress inner) : IProxyEgress, IDispo
     private readonly CancellationTokenSource lifetime = new();
     private int flows;
 
-    public int ActiveFlows => Volatile.Read(ref flows);
-
     public Task<Stream> ConnectAsync(string host, int port, CancellationToken cancellationToken)
     {
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, cancellationToken);

@@ -30,9 +30,7 @@ namespace WelleLia.Tunnels.Helpers
                     acceptor = new TcpMultiplexingV2 { _multiPlexingChannelEventArgs = multiPlexingChannel };
                     break;
                 case "V4":
-                    var kcp = new KcpClientAcceptor { _multiPlexingChannelEventArgs = multiPlexingChannel };
-                    acceptor = kcp;
-                    _ = PollAsync(kcp, cancellationToken);
+                    acceptor = new KcpClientAcceptor { _multiPlexingChannelEventArgs = multiPlexingChannel };
                     break;
                 case "V5":
                     acceptor = new TcpNonMulti2 { _nonmulti2 = multiPlexingChannel };
@@ -55,6 +53,7 @@ namespace WelleLia.Tunnels.Helpers
             try
             {
                 acceptor.Start(clientRelayPort, cancellationToken);
+                if (acceptor is KcpClientAcceptor kcp) _ = PollAsync(kcp, cancellationToken);
                 AppLog.Information(nameof(AcceptorHelper), $"Tunnel {id}: {acceptor.GetType().Name} started for {clientRelayPort.ConnectionInfo?.Host}:{clientRelayPort.ConnectionInfo?.Port}");
             }
             catch (Exception ex)
