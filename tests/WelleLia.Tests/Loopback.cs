@@ -5,7 +5,8 @@ using ControlServer;
 using WelleLia.Enums;
 using WelleLia.StaticContent;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// Collections run side by side: "client" (the shared session), "restart" (its own client process) and the standalone classes.
+[assembly: CollectionBehavior(DisableTestParallelization = false)]
 
 namespace WelleLia.Tests;
 
