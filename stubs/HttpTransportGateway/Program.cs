@@ -1,7 +1,8 @@
 // Stand-in for the tunnel service's HTTPS-transport gateway, run as a process on loopback.
 // Usage: HttpTransportGateway [--port N] [--h2c]
 // Prints the gateway URL; point the client at it with JALVOLOR_HTTP_TRANSPORT_URL=<url> and
-// JALVOLOR_HTTP_TRANSPORT_MODE=https (the certificate is self-signed: the client must trust it).
+// JALVOLOR_HTTP_TRANSPORT_MODE=https; the certificate is self-signed, and the client trusts it with
+// SSL_CERT_FILE=<the printed PEM file>.
 // Sessions are carried to 127.0.0.1:<port the client asks for>.
 using HttpTransportGateway;
 
@@ -16,7 +17,13 @@ for (int i = 0; i < args.Length; i++)
 await using var gateway = new TransportGateway(tls, port);
 await gateway.StartAsync();
 Console.WriteLine($"gateway: {gateway.Url}");
-if (gateway.Certificate is { } certificate) Console.WriteLine($"certificate sha1: {certificate.GetCertHashString()}");
+if (gateway.Certificate is { } certificate)
+{
+    var pem = Path.Combine(Path.GetTempPath(), "jalvolor-gateway.pem");
+    File.WriteAllText(pem, certificate.ExportCertificatePem());
+    Console.WriteLine($"certificate: {pem} (trust it with SSL_CERT_FILE={pem})");
+}
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
+using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, e => { e.Cancel = true; stop.TrySetResult(); });
 await stop.Task;

@@ -281,4 +281,116 @@ public class BackendTests(ClientSession session)
         Assert.Equal("cba", System.Text.Encoding.ASCII.GetString(await PoolWire.ReadPacketAsync(stream, 65535, timeout.Token)));
         await StopPoolAsync(pool);
     }
+
+    [Fact(Timeout = 60000)]
+    public async Task Pool_vless_reality_serves_a_known_short_id_and_turns_others_away()
+    {
+        var server = session.Server;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(45));
+        var realityKey = new Org.BouncyCastle.Crypto.Parameters.X25519PrivateKeyParameters(new Org.BouncyCastle.Security.SecureRandom());
+        var user = Guid.NewGuid();
+        await using var pool = new Pool(server.BackendSessionId, 19, BackendTargetKind.ProxyEgress, 0);
+        // localhost:443 is the destination unknown clients are carried to; nothing listens there.
+        await StartPoolAsync(pool, 19, new
+        {
+            UserDomainGuidId = pool.Identity.TunnelId, UserRelayId = "relay-reality", ProtocolType = "vless", BasicAuthenticationPassword = user.ToString(),
+            VlessInfo = new { PrivateKey = Convert.ToBase64String(realityKey.GetEncoded()).TrimEnd('=').Replace('+', '-').Replace('/', '_'), ServerName = "localhost", ShortId = "abcd1234" },
+        });
+        var serverPublic = realityKey.GeneratePublicKey().GetEncoded();
+
+        await using (var stream = await pool.OpenAsync(timeout.Token))
+        {
+            var (send, receive) = await RealityClientAsync(stream, serverPublic, [0xab, 0xcd, 0x12, 0x34], timeout.Token);
+            var echo = session.Echo;
+            await send([0, .. user.ToByteArray(bigEndian: true), 0, 1, (byte)(echo >> 8), (byte)echo, 1, 127, 0, 0, 1, .. "reality"u8.ToArray()]);
+            var reply = new List<byte>();
+            while (reply.Count < 9) reply.AddRange(await receive());
+            Assert.Equal("reality", System.Text.Encoding.ASCII.GetString(reply.ToArray(), 2, 7));
+        }
+        await using (var stream = await pool.OpenAsync(timeout.Token))
+            await Assert.ThrowsAsync<EndOfStreamException>(() => RealityClientAsync(stream, serverPublic, [0x99], timeout.Token));
+        await StopPoolAsync(pool);
+    }
+
+    /// <summary>
+    /// Plays a REALITY client: the short id sealed in the ClientHello session id, then TLS 1.3 (X25519,
+    /// AES-128-GCM) with the certificate HMAC and the server Finished checked; returns the record send/receive.
+    /// </summary>
+    private static async Task<(Func<byte[], Task> Send, Func<Task<byte[]>> Receive)> RealityClientAsync(Stream stream, byte[] serverPublic, byte[] shortId, CancellationToken token)
+    {
+        using var sha = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+        static byte[] Label(byte[] secret, string label, byte[] context, int length)
+            => System.Security.Cryptography.HKDF.Expand(System.Security.Cryptography.HashAlgorithmName.SHA256, secret, length,
+                [0, (byte)length, (byte)(6 + label.Length), .. System.Text.Encoding.ASCII.GetBytes("tls13 " + label), (byte)context.Length, .. context]);
+        static byte[] Nonce(byte[] secret, ulong sequence)
+        {
+            var nonce = Label(secret, "iv", [], 12);
+            for (int i = 0; i < 8; i++) nonce[11 - i] ^= (byte)(sequence >> (8 * i));
+            return nonce;
+        }
+        async Task<byte[]> ReadRecord()
+        {
+            var header = new byte[5];
+            await stream.ReadExactlyAsync(header, token);
+            var body = new byte[header[3] << 8 | header[4]];
+            await stream.ReadExactlyAsync(body, token);
+            return header[0] == 0x14 ? await ReadRecord() : [.. header, .. body];
+        }
+        static byte[] Open(byte[] secret, ulong sequence, byte[] record)
+        {
+            var plain = new byte[record.Length - 5 - 16];
+            using var gcm = new System.Security.Cryptography.AesGcm(Label(secret, "key", [], 16), 16);
+            gcm.Decrypt(Nonce(secret, sequence), record.AsSpan(5, plain.Length), record.AsSpan(5 + plain.Length), plain, record.AsSpan(0, 5));
+            return plain;
+        }
+        static byte[] Seal(byte[] secret, ulong sequence, byte type, byte[] content)
+        {
+            var record = new byte[5 + content.Length + 17];
+            record[0] = 0x17; record[1] = 3; record[2] = 3; record[3] = (byte)((content.Length + 17) >> 8); record[4] = (byte)(content.Length + 17);
+            using var gcm = new System.Security.Cryptography.AesGcm(Label(secret, "key", [], 16), 16);
+            gcm.Encrypt(Nonce(secret, sequence), [.. content, type], record.AsSpan(5, content.Length + 1), record.AsSpan(6 + content.Length), record.AsSpan(0, 5));
+            return record;
+        }
+
+        var key = new Org.BouncyCastle.Crypto.Parameters.X25519PrivateKeyParameters(new Org.BouncyCastle.Security.SecureRandom());
+        var random = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+        byte[] extensions = [0, 0, 0, 14, 0, 12, 0, 0, 9, .. "localhost"u8.ToArray(), 0, 0x2b, 0, 3, 2, 3, 4, 0, 0x0a, 0, 4, 0, 2, 0, 0x1d, 0, 0x0d, 0, 4, 0, 2, 8, 7, 0, 0x33, 0, 0x26, 0, 0x24, 0, 0x1d, 0, 0x20, .. key.GeneratePublicKey().GetEncoded()];
+        byte[] body = [3, 3, .. random, 32, .. new byte[32], 0, 2, 0x13, 0x01, 1, 0, 0, (byte)extensions.Length, .. extensions];
+        byte[] hello = [1, 0, 0, (byte)body.Length, .. body];
+        var shared = new byte[32];
+        key.GenerateSecret(new Org.BouncyCastle.Crypto.Parameters.X25519PublicKeyParameters(serverPublic), shared, 0);
+        var authKey = System.Security.Cryptography.HKDF.DeriveKey(System.Security.Cryptography.HashAlgorithmName.SHA256, shared, 32, random[..20], "REALITY"u8.ToArray());
+        var plain = new byte[16];
+        plain[0] = 1; plain[1] = 8;
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(plain.AsSpan(4), (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        shortId.CopyTo(plain, 8);
+        using (var gcm = new System.Security.Cryptography.AesGcm(authKey, 16)) gcm.Encrypt(random[20..], plain, hello.AsSpan(39, 16), hello.AsSpan(55, 16), hello.ToArray());
+        await stream.WriteAsync((byte[])[0x16, 3, 1, 0, (byte)hello.Length, .. hello], token);
+
+        var serverHello = (await ReadRecord())[5..];
+        sha.AppendData(hello); sha.AppendData(serverHello);
+        var ecdhe = new byte[32];
+        key.GenerateSecret(new Org.BouncyCastle.Crypto.Parameters.X25519PublicKeyParameters(serverHello[^32..]), ecdhe, 0);
+        var zeros = new byte[32];
+        var empty = System.Security.Cryptography.SHA256.HashData([]);
+        var handshake = System.Security.Cryptography.HKDF.Extract(System.Security.Cryptography.HashAlgorithmName.SHA256, ecdhe,
+            Label(System.Security.Cryptography.HKDF.Extract(System.Security.Cryptography.HashAlgorithmName.SHA256, zeros, zeros), "derived", empty, 32));
+        var clientSecret = Label(handshake, "c hs traffic", sha.GetCurrentHash(), 32);
+        var serverSecret = Label(handshake, "s hs traffic", sha.GetCurrentHash(), 32);
+        var flight = Open(serverSecret, 0, await ReadRecord())[..^1];
+
+        // EncryptedExtensions (6 bytes), then the Certificate: its signature is HMAC-SHA512(auth key, its Ed25519 key).
+        var certificate = flight[17..(17 + (flight[15] << 8 | flight[16]))];
+        Assert.Equal(System.Security.Cryptography.HMACSHA512.HashData(authKey, certificate[^106..^74]), certificate[^64..]);
+        sha.AppendData(flight[..^36]);
+        Assert.Equal(System.Security.Cryptography.HMACSHA256.HashData(Label(serverSecret, "finished", [], 32), sha.GetCurrentHash()), flight[^32..]);
+        sha.AppendData(flight[^36..]);
+        var transcript = sha.GetCurrentHash();
+        await stream.WriteAsync(Seal(clientSecret, 0, 0x16, [20, 0, 0, 32, .. System.Security.Cryptography.HMACSHA256.HashData(Label(clientSecret, "finished", [], 32), transcript)]), token);
+
+        var master = System.Security.Cryptography.HKDF.Extract(System.Security.Cryptography.HashAlgorithmName.SHA256, zeros, Label(handshake, "derived", empty, 32));
+        var (up, down) = (Label(master, "c ap traffic", transcript, 32), Label(master, "s ap traffic", transcript, 32));
+        ulong sent = 0, received = 0;
+        return (data => stream.WriteAsync(Seal(up, sent++, 0x17, data), token).AsTask(), async () => Open(down, received++, await ReadRecord())[..^1]);
+    }
 }

@@ -3,7 +3,7 @@ using WelleLia.Interfaces;
 
 namespace VlessServer;
 
-/// <summary>Fluent setup of a VLESS server (raw TCP and plain WebSocket transports).</summary>
+/// <summary>Fluent setup of a VLESS server (raw TCP, plain WebSocket and REALITY transports).</summary>
 public class VlessServerBuilder
 {
     private readonly VlessServerOptions options = new();
@@ -27,8 +27,6 @@ public class VlessServerBuilder
     public VlessServerInstance Build()
     {
         if (options.Users.Count == 0) throw new InvalidOperationException("A VLESS server needs at least one user.");
-        if (options.Reality is not null)
-            throw new NotSupportedException("VLESS Reality transport is not available in this build.");
         return new VlessServerInstance(options);
     }
 }

@@ -14,7 +14,7 @@ using WelleLia.StaticContent;
 namespace VlessServer;
 
 /// <summary>
-/// A VLESS server: accepts raw TCP or plain WebSocket connections, checks the user id, then carries
+/// A VLESS server: accepts raw TCP, plain WebSocket or REALITY (TLS) connections, checks the user id, then carries
 /// the request's TCP stream, UDP (UdpRelay) or Mux.Cool sessions (MuxRelay).
 /// </summary>
 public sealed class VlessServerInstance
@@ -64,6 +64,13 @@ public sealed class VlessServerInstance
             Stream stream = client.GetStream();
             try
             {
+                if (options.Reality is not null)
+                {
+                    // Only a client with a known short id gets through; others were carried to the destination.
+                    var tls = await Reality.RealityHandshake.AcceptAsync(stream, options.Reality, logger, token).ConfigureAwait(false);
+                    if (tls is null) return;
+                    stream = tls;
+                }
                 var first = new byte[4];
                 await stream.ReadExactlyAsync(first, token).ConfigureAwait(false);
                 if (first.AsSpan().SequenceEqual("GET "u8))
@@ -75,7 +82,7 @@ public sealed class VlessServerInstance
                 }
                 await HandleVlessAsync(stream, first, token).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is IOException or OperationCanceledException or WebSocketException or InvalidDataException or SocketException)
+            catch (Exception ex) when (ex is IOException or OperationCanceledException or WebSocketException or InvalidDataException or SocketException or CryptographicException)
             {
                 logger.Debug($"VLESS connection ended: {ex.Message}");
             }
