@@ -12,7 +12,10 @@ internal sealed class JalvolorProcess : IDisposable
     public JalvolorProcess(string home, IEnumerable<string> args, string? webUrl = null, bool terminal = false, int controlPort = 9)
     {
         var program = Path.Combine(AppContext.BaseDirectory, "jalvolor.dll");
-        var info = new ProcessStartInfo(terminal ? "script" : "dotnet")
+        // A runner started in the background of a shell ignores SIGINT and its children inherit
+        // that; the program starts with SIGINT at its default, as from a terminal, so Ctrl+C reaches it.
+        string[] command = ["env", "--default-signal=INT", "dotnet", program, .. args];
+        var info = new ProcessStartInfo(terminal ? "script" : command[0])
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
@@ -23,13 +26,12 @@ internal sealed class JalvolorProcess : IDisposable
         {
             // script gives the program a terminal, which its prompts need.
             info.ArgumentList.Add("-qfec");
-            info.ArgumentList.Add(string.Join(' ', new[] { "dotnet", program }.Concat(args).Select(a => "'" + a + "'")));
+            info.ArgumentList.Add(string.Join(' ', command.Select(a => "'" + a + "'")));
             info.ArgumentList.Add("/dev/null");
         }
         else
         {
-            info.ArgumentList.Add(program);
-            foreach (var arg in args) info.ArgumentList.Add(arg);
+            foreach (var arg in command[1..]) info.ArgumentList.Add(arg);
         }
         info.Environment["HOME"] = home;
         info.Environment["TMPDIR"] = home;

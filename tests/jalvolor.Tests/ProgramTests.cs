@@ -8,7 +8,8 @@ namespace jalvolor.Tests;
 /// <summary>The jobs of the console program, run as the built program with a temporary home.</summary>
 public sealed class ProgramTests : IDisposable
 {
-    private const string Token = "abcdefghijklmnopqrstuvwxyz0123456";
+    // The per-token named mutex lives under /tmp, not the test's TMPDIR, so each test has its own token.
+    private readonly string Token = Guid.NewGuid().ToString("N") + "t";
     private readonly string home = Directory.CreateTempSubdirectory("jalvolor-tests-").FullName;
 
     public void Dispose()
