@@ -162,17 +162,8 @@ public class FileWatcherService : IDisposable
                 ? null
                 : _fileSystem.GetRelativePath(oldFullPath);
 
-            var evt = new
-            {
-                type = "fs",
-                change,
-                path = relative,
-                oldPath = oldRelative,
-                isDirectory,
-                at = DateTime.UtcNow
-            };
-
-            await _realtime.BroadcastAsync(evt);
+            // Each client is shown only the paths it may see.
+            await _realtime.BroadcastFsEventAsync(change, relative, oldRelative, isDirectory);
 
             if (!string.IsNullOrWhiteSpace(relative) && !isDirectory)
             {

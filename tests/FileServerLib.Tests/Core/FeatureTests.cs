@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
+using FileServerLib.Models;
 
 namespace FileServerLib.Tests.Core;
 
@@ -102,6 +103,38 @@ public class FeatureTests
         }
         Assert.Contains("\"type\":\"fs\"", text);
         await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task RealtimeUpdatesLeaveOutAnotherUsersPrivateFolder()
+    {
+        await CoreServer.ReadJson(await A.PostAsync("/api/fs/users", CoreServer.Json(new { username = "watcher", password = "Watcher-pass-1", permissions = (int)FilePermission.ReadOnly })));
+        var cookies = new CookieContainer();
+        var login = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(_s.BaseUrl) };
+        await CoreServer.ReadJson(await login.PostAsync("/api/login", CoreServer.Json(new { username = "watcher", password = "Watcher-pass-1" })));
+        await CoreServer.ReadJson(await login.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "Watcher-pass-1", newPassword = "Watcher-pass-2" })));
+        await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=__private_admin", null));
+        using var socket = new ClientWebSocket();
+        socket.Options.Cookies = cookies;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        await socket.ConnectAsync(new Uri(_s.BaseUrl.Replace("http", "ws") + "/ws/updates"), CancellationToken.None);
+
+        var buffer = new byte[16384];
+        string text = "";
+        var receive = socket.ReceiveAsync(buffer, timeout.Token);
+        for (int attempt = 0; attempt < 10 && !text.Contains("open-folder"); attempt++)
+        {
+            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/__private_admin&name=secret-" + attempt, null));
+            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=open-folder-" + attempt, null));
+            var deadline = Task.Delay(TimeSpan.FromSeconds(2));
+            while (!text.Contains("open-folder") && await Task.WhenAny(receive, deadline) == receive)
+            {
+                text += Encoding.UTF8.GetString(buffer, 0, (await receive).Count);
+                receive = socket.ReceiveAsync(buffer, timeout.Token);
+            }
+        }
+        Assert.Contains("open-folder", text);
+        Assert.DoesNotContain("secret-", text);
     }
 
     [Fact]
