@@ -10,7 +10,7 @@ namespace WelleLia.Tests;
 [Collection("client")]
 public class BackendTests(ClientSession session)
 {
-    private static JsonNode Status(JsonNode result)
+    internal static JsonNode Status(JsonNode result)
     {
         Assert.True(result["status"]!.GetValue<int>() == (int)V3ResultStatus.Completed, result.ToJsonString());
         return JsonNode.Parse(Convert.FromBase64String(result["body"]!.GetValue<string>()))!;
@@ -52,7 +52,7 @@ public class BackendTests(ClientSession session)
     }
 
     /// <summary>008's pool relay broker plays the service's pool relay on loopback, with one backend of this client.</summary>
-    private sealed class Pool : IAsyncDisposable
+    internal sealed class Pool : IAsyncDisposable
     {
         private readonly System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
         public PoolRelayBroker Broker { get; }

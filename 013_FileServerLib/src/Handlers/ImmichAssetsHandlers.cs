@@ -15,6 +15,9 @@ public sealed class ImmichAssetsHandlers : ImmichCompatHandlerBase
     /// </summary>
     private static readonly SemaphoreSlim _thumbSem = new(2, 2);
 
+    /// <summary>Upload warm-ups still building, by asset id; an on-demand request awaits one instead of racing it on the cache file.</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Task> _uploadThumbWarms = new();
+
     public ImmichAssetsHandlers(MobileAssetService assetService, UserManager userManager, string rootDirectory, StorageRouter? router, FfmpegService? ffmpegService, MemoryPressureService? memoryPressureService, TagService? tagService, ImmichCompatState state)
         : base(assetService, userManager, rootDirectory, router, ffmpegService, memoryPressureService, tagService, state) { }
 
@@ -501,7 +504,7 @@ public sealed class ImmichAssetsHandlers : ImmichCompatHandlerBase
             return;
         }
 
-        _ = Task.Run(async () =>
+        var warm = Task.Run(async () =>
         {
             try
             {
@@ -517,6 +520,8 @@ public sealed class ImmichAssetsHandlers : ImmichCompatHandlerBase
                 _thumbSem.Release();
             }
         });
+        _uploadThumbWarms[meta.Id] = warm;
+        _ = warm.ContinueWith(t => _uploadThumbWarms.TryRemove(new KeyValuePair<string, Task>(meta.Id, t)));
     }
 
     /// <summary>
@@ -878,7 +883,8 @@ public sealed class ImmichAssetsHandlers : ImmichCompatHandlerBase
         var fullPath = ResolveAssetReadPath(meta.RelativePath);
         if (!File.Exists(fullPath)) { OnLog("[THUMBNAIL] file not found at " + fullPath); await ServePlaceholderThumbnailAsync(ctx); return; }
 
-        // Serve cached thumbnail
+        // Serve cached thumbnail, once an upload warm-up still writing it has finished
+        if (_uploadThumbWarms.TryGetValue(id, out var warm)) await warm;
         var cachePath = FindThumbCachePath(id);
         if (File.Exists(cachePath))
         {

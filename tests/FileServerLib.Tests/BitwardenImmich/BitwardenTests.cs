@@ -189,13 +189,23 @@ public sealed class BitwardenTests
         var hello = await ws.ReceiveAsync(buffer, cts.Token);
         Assert.Equal("{}\u001e", Encoding.UTF8.GetString(buffer, 0, hello.Count));
 
-        await BwImServer.ReadJson(await c.PostAsync("/api/folders", BwImServer.Json(new { name = "2.f|a|b" })));
-        while (true)
+        var notice = Task.Run(async () =>
         {
-            var frame = await ws.ReceiveAsync(buffer, cts.Token);
-            var text = Encoding.ASCII.GetString(buffer, 0, frame.Count);
-            if (text.Contains("ReceiveMessage")) break;   // pings are skipped
+            while (true)
+            {
+                var frame = await ws.ReceiveAsync(buffer, cts.Token);
+                var text = Encoding.ASCII.GetString(buffer, 0, frame.Count);
+                if (text.Contains("ReceiveMessage")) return;   // pings are skipped
+            }
+        });
+        // The hub lists the socket just after its handshake reply, so a change made in that instant
+        // goes unannounced: the change is repeated until a notice comes.
+        while (!notice.IsCompleted)
+        {
+            await BwImServer.ReadJson(await c.PostAsync("/api/folders", BwImServer.Json(new { name = "2.f|a|b" })));
+            await Task.WhenAny(notice, Task.Delay(1000, cts.Token));
         }
+        await notice;
         await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "done", cts.Token);
     }
 
