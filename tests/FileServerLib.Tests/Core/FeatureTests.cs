@@ -78,63 +78,62 @@ public class FeatureTests
     [Fact]
     public async Task RealtimeUpdatesArriveOverTheWebSocket()
     {
-        using var socket = new ClientWebSocket();
-        var cookies = new CookieContainer();
-        var login = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(_s.BaseUrl) };
-        await CoreServer.ReadJson(await login.PostAsync("/api/login", CoreServer.Json(new { username = CoreServer.AdminName, password = CoreServer.AdminPassword })));
-        socket.Options.Cookies = cookies;
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        await socket.ConnectAsync(new Uri(_s.BaseUrl.Replace("http", "ws") + "/ws/updates"), CancellationToken.None);
-
-        // The socket joins the feed just after the handshake, so a change made at that moment can
-        // be missed: changes are repeated until one arrives.
-        var buffer = new byte[16384];
-        string text = "";
-        var receive = socket.ReceiveAsync(buffer, timeout.Token);
-        for (int attempt = 0; attempt < 10 && !text.Contains("live-folder"); attempt++)
-        {
-            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=live-folder-" + attempt, null));
-            var deadline = Task.Delay(TimeSpan.FromSeconds(2));
-            while (!text.Contains("live-folder") && await Task.WhenAny(receive, deadline) == receive)
-            {
-                text += Encoding.UTF8.GetString(buffer, 0, (await receive).Count);
-                receive = socket.ReceiveAsync(buffer, timeout.Token);
-            }
-        }
+        var cookies = await LogInAsync(CoreServer.AdminName, CoreServer.AdminPassword);
+        var text = await FeedUntilAsync(cookies, "live-folder", async attempt =>
+            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=live-folder-" + attempt, null)));
         Assert.Contains("\"type\":\"fs\"", text);
-        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
     }
 
     [Fact]
     public async Task RealtimeUpdatesLeaveOutAnotherUsersPrivateFolder()
     {
         await CoreServer.ReadJson(await A.PostAsync("/api/fs/users", CoreServer.Json(new { username = "watcher", password = "Watcher-pass-1", permissions = (int)FilePermission.ReadOnly })));
+        var cookies = await LogInAsync("watcher", "Watcher-pass-1", "Watcher-pass-2");
+        await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=__private_admin", null));
+        var text = await FeedUntilAsync(cookies, "open-folder", async attempt =>
+        {
+            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/__private_admin&name=secret-" + attempt, null));
+            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=open-folder-" + attempt, null));
+        });
+        Assert.DoesNotContain("secret-", text);
+    }
+
+    private async Task<CookieContainer> LogInAsync(string user, string password, string? newPassword = null)
+    {
         var cookies = new CookieContainer();
         var login = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(_s.BaseUrl) };
-        await CoreServer.ReadJson(await login.PostAsync("/api/login", CoreServer.Json(new { username = "watcher", password = "Watcher-pass-1" })));
-        await CoreServer.ReadJson(await login.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = "Watcher-pass-1", newPassword = "Watcher-pass-2" })));
-        await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=__private_admin", null));
+        await CoreServer.ReadJson(await login.PostAsync("/api/login", CoreServer.Json(new { username = user, password })));
+        if (newPassword != null)
+        {
+            await CoreServer.ReadJson(await login.PostAsync("/api/user/change-password", CoreServer.Json(new { currentPassword = password, newPassword })));
+        }
+        return cookies;
+    }
+
+    // The socket joins the feed just after the handshake, so a change made at that moment can be
+    // missed: changes are repeated until the marker arrives.
+    private async Task<string> FeedUntilAsync(CookieContainer cookies, string marker, Func<int, Task> change)
+    {
         using var socket = new ClientWebSocket();
         socket.Options.Cookies = cookies;
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         await socket.ConnectAsync(new Uri(_s.BaseUrl.Replace("http", "ws") + "/ws/updates"), CancellationToken.None);
-
         var buffer = new byte[16384];
         string text = "";
         var receive = socket.ReceiveAsync(buffer, timeout.Token);
-        for (int attempt = 0; attempt < 10 && !text.Contains("open-folder"); attempt++)
+        for (int attempt = 0; attempt < 10 && !text.Contains(marker); attempt++)
         {
-            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/__private_admin&name=secret-" + attempt, null));
-            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=open-folder-" + attempt, null));
+            await change(attempt);
             var deadline = Task.Delay(TimeSpan.FromSeconds(2));
-            while (!text.Contains("open-folder") && await Task.WhenAny(receive, deadline) == receive)
+            while (!text.Contains(marker) && await Task.WhenAny(receive, deadline) == receive)
             {
                 text += Encoding.UTF8.GetString(buffer, 0, (await receive).Count);
                 receive = socket.ReceiveAsync(buffer, timeout.Token);
             }
         }
-        Assert.Contains("open-folder", text);
-        Assert.DoesNotContain("secret-", text);
+        Assert.Contains(marker, text);
+        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+        return text;
     }
 
     [Fact]
