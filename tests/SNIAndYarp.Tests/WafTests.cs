@@ -281,6 +281,52 @@ public sealed partial class WafTests(EdgeFixture edge)
         Assert.Equal(HttpStatusCode.Forbidden, (await Get(edge.Client("127.0.0.1"), url, ua: googlebot)).StatusCode);
     }
 
+    /// <summary>
+    /// The resolver can only be pointed at a bot domain by another /etc/hosts, so the edge server runs in
+    /// a child (this assembly with --goodbot-child) inside a private mount namespace where /etc/hosts
+    /// names 127.0.0.9 crawl-9.googlebot.com both ways. Root and unshare only; otherwise it returns.
+    /// </summary>
+    [Fact]
+    public async Task KnownBotUserAgent_IsWhitelisted_WhenReverseAndForwardDnsNameItsDomain()
+    {
+        if (!Environment.IsPrivilegedProcess || !File.Exists("/usr/bin/unshare")) return;
+        var hosts = Path.Combine(edge.Dir, "hosts");
+        File.WriteAllText(hosts, "127.0.0.1 localhost\n::1 localhost\n127.0.0.9 crawl-9.googlebot.com\n");
+        var start = new System.Diagnostics.ProcessStartInfo("/usr/bin/unshare") { RedirectStandardOutput = true, UseShellExecute = false };
+        foreach (var a in new[] { "-m", "sh", "-c", "mount --bind \"$1\" /etc/hosts && exec dotnet \"$2\" --goodbot-child", "sh", hosts, typeof(WafTests).Assembly.Location })
+            start.ArgumentList.Add(a);
+        using var child = System.Diagnostics.Process.Start(start)!;
+        var output = child.StandardOutput.ReadToEndAsync();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+        try { await child.WaitForExitAsync(cts.Token); }
+        finally { if (!child.HasExited) child.Kill(true); }
+
+        // Unverified, the XSS request is blocked; once both lookups agree, the same request passes.
+        Assert.Contains("goodbot: first=403 verified=True second=200", await output);
+    }
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void RunGoodBotChild()
+    {
+        // On a thread of its own: code of this module running on other threads waits until the initializer returns.
+        if (Environment.GetCommandLineArgs() is [_, "--goodbot-child"]) new Thread(GoodBotChild).Start();
+    }
+
+    private static void GoodBotChild()
+    {
+        var edge = new EdgeFixture();
+        edge.InitializeAsync().GetAwaiter().GetResult();
+        var host = new WafTests(edge).WafHost("wafgoodbot", new { WafThreatIntelEnabled = false }).GetAwaiter().GetResult();
+        const string ip = "127.0.0.9", googlebot = "Mozilla/5.0 (compatible; Googlebot/2.1; +http://www.google.com/bot.html)";
+        var url = $"https://{host}/search?q=<script>alert(1)</script>";
+        var first = Get(edge.Client(ip), url, ua: googlebot).GetAwaiter().GetResult().StatusCode;
+        for (var i = 0; i < 100 && !WAF.GoodBotWhitelist.IsVerifiedBot(ip); i++) Thread.Sleep(100);
+        var verified = WAF.GoodBotWhitelist.IsVerifiedBot(ip);
+        var second = Get(edge.Client(ip), url, ua: googlebot).GetAwaiter().GetResult().StatusCode;
+        Console.WriteLine($"goodbot: first={(int)first} verified={verified} second={(int)second}");
+        Environment.Exit(0);
+    }
+
     /// <summary>Pointer track of a person dragging to x: slowing down, wobbling, one small correction.</summary>
     private static object Drag(int x)
     {

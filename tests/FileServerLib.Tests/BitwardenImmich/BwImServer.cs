@@ -26,7 +26,7 @@ public sealed class BwImServer : IDisposable
     public BwImServer()
     {
         Root = Directory.CreateTempSubdirectory("fs-bwim-").FullName;
-        int port = FreePort();
+        int port = Core.CoreServer.FreePort();
         _server = new FileServer(Config = new FileServerConfig
         {
             RootDirectory = Root,
@@ -57,15 +57,6 @@ public sealed class BwImServer : IDisposable
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(expected == response.StatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text}");
         return JsonNode.Parse(text)!;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     public void Dispose()

@@ -92,13 +92,30 @@ public sealed class CoreServer : IDisposable
 
     public static string Q(string path) => Uri.EscapeDataString(path);
 
+    // A free port below the ephemeral range (32768+) and apart from the edge tests' (20000-32000),
+    // so connections other test processes open meanwhile cannot take it before the server binds it.
+    private static readonly HashSet<int> Taken = new();
+
     public static int FreePort()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+        while (true)
+        {
+            int port = Random.Shared.Next(10000, 20000);
+            lock (Taken)
+            {
+                if (!Taken.Add(port)) continue;
+            }
+            try
+            {
+                var probe = new TcpListener(IPAddress.Loopback, port);
+                probe.Start();
+                probe.Stop();
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 
     public void Dispose()
