@@ -330,12 +330,23 @@ public sealed class WebDavServerTests : IDisposable
         string? destination = null, string? overwrite = null, params (string Name, string Value)[] headers)
         => _client.SendAsync(Request(method, path, body, depth, destination, overwrite, headers));
 
+    // A free port below the ephemeral range (32768+) and apart from the other suites' ranges, so
+    // connections other test processes open meanwhile cannot take it before the server binds it.
     private static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            int port = Random.Shared.Next(5000, 10000);
+            try
+            {
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 }
