@@ -36,12 +36,6 @@ namespace FileServerLib.Handlers
             public string? Name { get; set; }
         }
 
-        private static Task Fail(HttpListenerContext context, int status, string message)
-        {
-            context.Response.StatusCode = status;
-            return HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Error(message));
-        }
-
         private static string ParentOf(string path)
         {
             var slash = path.LastIndexOf('/');
@@ -56,13 +50,13 @@ namespace FileServerLib.Handlers
             if (paths.Count == 0 && context.Request.QueryString["path"] is { Length: > 0 } single) paths.Add(single);
             if (paths.Count == 0 || paths.Count > 10000)
             {
-                await Fail(context, 400, "paths are required");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "paths are required");
                 return;
             }
             var sources = paths.Select(p => RequestAccess.Require(p, FilePermission.Download)).ToList();
             if (sources.Any(p => p == "/" || _fileService.IsInsideEncryptedFolder(p)))
             {
-                await Fail(context, 400, "These items cannot be archived");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "These items cannot be archived");
                 return;
             }
             var destination = RequestAccess.Require(string.IsNullOrEmpty(body?.Destination) ? ParentOf(sources[0]) : body!.Destination, FilePermission.Upload);
@@ -72,19 +66,19 @@ namespace FileServerLib.Handlers
             if (!name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) name += ".zip";
             if (!PathGuard.IsSafeFileName(name))
             {
-                await Fail(context, 400, "Invalid archive name");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Invalid archive name");
                 return;
             }
             if (_memoryPressureService.ShouldDeferHeavyOperation(64L * 1024 * 1024))
             {
-                await Fail(context, 503, "The server is short on memory. Please try again later.");
+                await HttpHelpers.SendApiErrorAsync(context, 503, "The server is short on memory. Please try again later.");
                 return;
             }
             var target = PathGuard.Combine(destination, name)!;
             var fullSources = sources.Select(_fileService.GetFullPath).Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
             if (fullSources.Count == 0)
             {
-                await Fail(context, 404, "Nothing to archive");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "Nothing to archive");
                 return;
             }
             var zipPath = Path.Combine(_fileService.GetWriteDirectory(destination), name);
@@ -100,7 +94,7 @@ namespace FileServerLib.Handlers
             var full = _fileService.GetFullPath(zip);
             if (!File.Exists(full) || !zip.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             {
-                await Fail(context, 404, "Zip file not found");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "Zip file not found");
                 return;
             }
             var destinationRaw = context.Request.QueryString["destination"];
@@ -109,7 +103,7 @@ namespace FileServerLib.Handlers
                 : destinationRaw, FilePermission.Upload);
             if (_fileService.IsInsideEncryptedFolder(destination))
             {
-                await Fail(context, 400, "Cannot extract into an encrypted folder");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Cannot extract into an encrypted folder");
                 return;
             }
             int count;
@@ -120,12 +114,12 @@ namespace FileServerLib.Handlers
             }
             catch (InvalidDataException)
             {
-                await Fail(context, 400, "Not a valid zip archive");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Not a valid zip archive");
                 return;
             }
             catch (InvalidOperationException ex)
             {
-                await Fail(context, 400, ex.Message);
+                await HttpHelpers.SendApiErrorAsync(context, 400, ex.Message);
                 return;
             }
             _cacheService.InvalidatePath(ParentOf(destination));
@@ -139,7 +133,7 @@ namespace FileServerLib.Handlers
             var full = _fileService.GetFullPath(zip);
             if (!File.Exists(full))
             {
-                await Fail(context, 404, "Zip file not found");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "Zip file not found");
                 return;
             }
             try
@@ -149,7 +143,7 @@ namespace FileServerLib.Handlers
             }
             catch (InvalidDataException)
             {
-                await Fail(context, 400, "Not a valid zip archive");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Not a valid zip archive");
             }
         }
 

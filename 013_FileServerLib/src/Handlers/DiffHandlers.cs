@@ -22,12 +22,6 @@ namespace FileServerLib.Handlers
             _encryptedFolderService = encryptedFolderService;
         }
 
-        private static Task Fail(HttpListenerContext context, int status, string message)
-        {
-            context.Response.StatusCode = status;
-            return HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Error(message));
-        }
-
         private string RequireTextFile(HttpListenerContext context)
         {
             var path = RequestAccess.Require(context.Request.QueryString["path"]);
@@ -60,14 +54,14 @@ namespace FileServerLib.Handlers
                 var version = string.IsNullOrEmpty(id) ? null : _versionService.GetVersion(path, id);
                 if (version == null)
                 {
-                    await Fail(context, 404, "Version not found");
+                    await HttpHelpers.SendApiErrorAsync(context, 404, "Version not found");
                     return;
                 }
                 await HttpHelpers.SendJsonAsync(context.Response, ApiResponse<FileVersion>.Ok(version));
             }
             catch (VersionContentUnavailableException ex)
             {
-                await Fail(context, 410, ex.Message);
+                await HttpHelpers.SendApiErrorAsync(context, 410, ex.Message);
             }
         }
 
@@ -78,7 +72,7 @@ namespace FileServerLib.Handlers
             var text = _fileService.GetTextContent(path);
             if (text == null)
             {
-                await Fail(context, 404, "File not found");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "File not found");
                 return;
             }
             var version = _versionService.SaveVersion(path, text, RequestAccess.CurrentUser?.Username, context.Request.QueryString["comment"]);
@@ -103,7 +97,7 @@ namespace FileServerLib.Handlers
             }
             catch (VersionContentUnavailableException ex)
             {
-                await Fail(context, 410, ex.Message);
+                await HttpHelpers.SendApiErrorAsync(context, 410, ex.Message);
             }
         }
 
@@ -114,7 +108,7 @@ namespace FileServerLib.Handlers
             var current = _fileService.GetTextContent(path);
             if (current == null)
             {
-                await Fail(context, 404, "File not found");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "File not found");
                 return;
             }
             try
@@ -124,7 +118,7 @@ namespace FileServerLib.Handlers
             }
             catch (VersionContentUnavailableException ex)
             {
-                await Fail(context, 410, ex.Message);
+                await HttpHelpers.SendApiErrorAsync(context, 410, ex.Message);
             }
         }
     }

@@ -43,12 +43,6 @@ namespace FileServerLib.Handlers
             public string? UnlockToken { get; set; }
         }
 
-        private static Task Fail(HttpListenerContext context, int status, string message)
-        {
-            context.Response.StatusCode = status;
-            return HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Error(message));
-        }
-
         private static string ParentOf(string path)
         {
             var slash = path.LastIndexOf('/');
@@ -73,13 +67,13 @@ namespace FileServerLib.Handlers
         {
             if (user == null || user.Username.Equals("anonymous", StringComparison.OrdinalIgnoreCase))
             {
-                await Fail(context, 401, "Sign in first");
+                await HttpHelpers.SendApiErrorAsync(context, 401, "Sign in first");
                 return;
             }
             var encKey = _userManager.GetSessionEncryptionKey(HttpHelpers.GetSessionToken(context.Request) ?? string.Empty);
             if (string.IsNullOrEmpty(encKey))
             {
-                await Fail(context, 403, "This session carries no key. Sign in again.");
+                await HttpHelpers.SendApiErrorAsync(context, 403, "This session carries no key. Sign in again.");
                 return;
             }
             var folder = "/__private_" + user.Username.ToLowerInvariant();
@@ -87,7 +81,7 @@ namespace FileServerLib.Handlers
             var token = await _encryptedFolderService.UnlockWithKeyAsync(folder, encKey);
             if (token == null)
             {
-                await Fail(context, 403, "The private folder could not be unlocked");
+                await HttpHelpers.SendApiErrorAsync(context, 403, "The private folder could not be unlocked");
                 return;
             }
             _cacheService.InvalidatePath("/");
@@ -101,17 +95,17 @@ namespace FileServerLib.Handlers
             var path = RequestAccess.Require(context.Request.QueryString["path"] ?? body?.Path, FilePermission.CreateFolder);
             if (string.IsNullOrEmpty(body?.Password) || body.Password.Length < 8)
             {
-                await Fail(context, 400, "A password of at least 8 characters is required");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "A password of at least 8 characters is required");
                 return;
             }
             if (_fileService.GetFileInfo(path) is not { IsDirectory: true })
             {
-                await Fail(context, 404, "Folder not found");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "Folder not found");
                 return;
             }
             if (!await _encryptedFolderService.EncryptFolderAsync(path, body.Password))
             {
-                await Fail(context, 409, "The folder is already encrypted");
+                await HttpHelpers.SendApiErrorAsync(context, 409, "The folder is already encrypted");
                 return;
             }
             _cacheService.InvalidatePath(ParentOf(path));
@@ -125,13 +119,13 @@ namespace FileServerLib.Handlers
             var path = RequestAccess.Require(context.Request.QueryString["path"] ?? body?.Path, FilePermission.View);
             if (!_encryptedFolderService.IsEncryptedFolder(path))
             {
-                await Fail(context, 400, "Not an encrypted folder");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Not an encrypted folder");
                 return;
             }
             var token = string.IsNullOrEmpty(body?.Password) ? null : await _encryptedFolderService.UnlockWithKeyAsync(path, body.Password);
             if (token == null)
             {
-                await Fail(context, 401, "Wrong password");
+                await HttpHelpers.SendApiErrorAsync(context, 401, "Wrong password");
                 return;
             }
             await HttpHelpers.SendJsonAsync(context.Response, ApiResponse<object>.Ok(new { unlockToken = token }, "Unlocked"));
@@ -144,7 +138,7 @@ namespace FileServerLib.Handlers
             var full = _fileService.GetFullPath(path);
             if (!File.Exists(full))
             {
-                await Fail(context, 404, "File not found");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "File not found");
                 return;
             }
             var name = Path.GetFileName(full);
@@ -169,7 +163,7 @@ namespace FileServerLib.Handlers
             var name = context.Request.QueryString["fileName"] ?? context.Request.Headers["X-File-Name"];
             if (!PathGuard.IsSafeFileName(name) || !_fileService.IsFileNameAllowed(name!, out _))
             {
-                await Fail(context, 400, "Invalid file name");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Invalid file name");
                 return;
             }
             var key = RequireKey(PathGuard.Combine(folder, name!)!, Token(context));
@@ -206,12 +200,12 @@ namespace FileServerLib.Handlers
             var full = _fileService.GetFullPath(path);
             if (!File.Exists(full))
             {
-                await Fail(context, 404, "File not found");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "File not found");
                 return;
             }
             if (new FileInfo(full).Length > MaxTextBytes)
             {
-                await Fail(context, 413, "File is too large to open as text");
+                await HttpHelpers.SendApiErrorAsync(context, 413, "File is too large to open as text");
                 return;
             }
             using var plain = new MemoryStream();
@@ -219,7 +213,7 @@ namespace FileServerLib.Handlers
             {
                 if (!await EncryptedFolderService.DecryptToStreamAsync(cipher, key, plain))
                 {
-                    await Fail(context, 422, "The file could not be decrypted");
+                    await HttpHelpers.SendApiErrorAsync(context, 422, "The file could not be decrypted");
                     return;
                 }
             }
@@ -235,7 +229,7 @@ namespace FileServerLib.Handlers
             var name = path[(path.LastIndexOf('/') + 1)..];
             if (!PathGuard.IsSafeFileName(name))
             {
-                await Fail(context, 400, "Invalid file name");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Invalid file name");
                 return;
             }
             await using var plain = new MemoryStream(Encoding.UTF8.GetBytes(body?.Content ?? string.Empty));

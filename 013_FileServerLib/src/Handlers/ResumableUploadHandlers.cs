@@ -25,17 +25,11 @@ namespace FileServerLib.Handlers
             _fileHandlers = fileHandlers;
         }
 
-        private static Task Fail(HttpListenerContext context, int status, string message)
-        {
-            context.Response.StatusCode = status;
-            return HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Error(message));
-        }
-
         public async Task HandleAsync(HttpListenerContext context, User? user)
         {
             if (user == null)
             {
-                await Fail(context, 401, "Sign in first");
+                await HttpHelpers.SendApiErrorAsync(context, 401, "Sign in first");
                 return;
             }
             var request = context.Request;
@@ -46,7 +40,7 @@ namespace FileServerLib.Handlers
             {
                 if (!long.TryParse(request.Headers["Upload-Length"] ?? request.QueryString["length"], out var length))
                 {
-                    await Fail(context, 400, "Upload-Length is required");
+                    await HttpHelpers.SendApiErrorAsync(context, 400, "Upload-Length is required");
                     return;
                 }
                 var target = _sessions.CheckTarget(request.QueryString["path"] ?? "/", request.QueryString["fileName"] ?? string.Empty);
@@ -67,7 +61,7 @@ namespace FileServerLib.Handlers
             var found = _sessions.Find(request.QueryString["id"], owner);
             if (found == null)
             {
-                await Fail(context, 404, "Upload session not found or expired");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "Upload session not found or expired");
                 return;
             }
 
@@ -91,7 +85,7 @@ namespace FileServerLib.Handlers
                     {
                         if (lease == null)
                         {
-                            await Fail(context, 409, "The upload is busy");
+                            await HttpHelpers.SendApiErrorAsync(context, 409, "The upload is busy");
                             return;
                         }
                         _sessions.Remove(lease);
@@ -103,14 +97,14 @@ namespace FileServerLib.Handlers
                 case "PUT":
                     if (!long.TryParse(request.Headers["Upload-Offset"] ?? request.QueryString["offset"], out var offset))
                     {
-                        await Fail(context, 400, "Upload-Offset is required");
+                        await HttpHelpers.SendApiErrorAsync(context, 400, "Upload-Offset is required");
                         return;
                     }
                     using (var lease = await _sessions.AcquireAsync(found, TimeSpan.FromSeconds(30)))
                     {
                         if (lease == null)
                         {
-                            await Fail(context, 409, "Another chunk of this upload is still being written");
+                            await HttpHelpers.SendApiErrorAsync(context, 409, "Another chunk of this upload is still being written");
                             return;
                         }
                         var result = await _sessions.AppendAsync(lease, offset, request.InputStream, request.ContentLength64, request.Headers["Upload-Chunk-Checksum"]);
@@ -147,7 +141,7 @@ namespace FileServerLib.Handlers
                     return;
 
                 default:
-                    await Fail(context, 405, "Method not allowed");
+                    await HttpHelpers.SendApiErrorAsync(context, 405, "Method not allowed");
                     return;
             }
         }

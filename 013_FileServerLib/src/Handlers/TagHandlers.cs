@@ -36,12 +36,6 @@ namespace FileServerLib.Handlers
             public bool MatchAll { get; set; }
         }
 
-        private static Task Fail(HttpListenerContext context, int status, string message)
-        {
-            context.Response.StatusCode = status;
-            return HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Error(message));
-        }
-
         private static async Task<TagRequest> ReadAsync(HttpListenerContext context)
             => context.Request.HasEntityBody ? await HttpHelpers.ReadJsonAsync<TagRequest>(context.Request) ?? new TagRequest() : new TagRequest();
 
@@ -76,7 +70,7 @@ namespace FileServerLib.Handlers
             var name = (body.Name ?? context.Request.QueryString["name"])?.Trim();
             if (string.IsNullOrEmpty(name) || name.Length > 64)
             {
-                await Fail(context, 400, "A tag name of 1 to 64 characters is required");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "A tag name of 1 to 64 characters is required");
                 return;
             }
             var color = body.Color ?? context.Request.QueryString["color"] ?? "#3498DB";
@@ -90,7 +84,7 @@ namespace FileServerLib.Handlers
             var id = context.Request.QueryString["id"] ?? body.Id;
             if (string.IsNullOrEmpty(id) || !await _tagService.DeleteTag(id))
             {
-                await Fail(context, 404, "Tag not found");
+                await HttpHelpers.SendApiErrorAsync(context, 404, "Tag not found");
                 return;
             }
             await HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Ok("Tag deleted"));
@@ -110,7 +104,7 @@ namespace FileServerLib.Handlers
             var ids = TagIds(context, body).Where(id => _tagService.GetTag(id) != null).ToList();
             if (ids.Count == 0)
             {
-                await Fail(context, 400, "Known tagIds are required");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Known tagIds are required");
                 return;
             }
             var meta = await _tagService.AddTagsToFile(path, ids, user?.Username);
@@ -132,7 +126,7 @@ namespace FileServerLib.Handlers
             int? rating = body.Rating ?? (int.TryParse(context.Request.QueryString["rating"], out var r) ? r : null);
             if (rating is null or < 0 or > 5)
             {
-                await Fail(context, 400, "Rating must be between 0 and 5");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Rating must be between 0 and 5");
                 return;
             }
             var meta = await _tagService.SetFileRating(path, rating.Value, user?.Username);
@@ -146,7 +140,7 @@ namespace FileServerLib.Handlers
             var notes = body.Notes ?? context.Request.QueryString["notes"];
             if (notes != null && notes.Length > 10000)
             {
-                await Fail(context, 400, "Notes are limited to 10,000 characters");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "Notes are limited to 10,000 characters");
                 return;
             }
             var meta = await _tagService.SetFileNotes(path, notes, user?.Username);
@@ -159,7 +153,7 @@ namespace FileServerLib.Handlers
             var ids = TagIds(context, body);
             if (ids.Count == 0)
             {
-                await Fail(context, 400, "tagIds are required");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "tagIds are required");
                 return;
             }
             var matchAll = body.MatchAll || context.Request.QueryString["matchAll"] is "1" or "true";

@@ -78,12 +78,6 @@ render();");
             return sb.ToString();
         }
 
-        private static Task Fail(HttpListenerContext context, int status, string message)
-        {
-            context.Response.StatusCode = status;
-            return HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Error(message));
-        }
-
         private string RequireTaskFile(HttpListenerContext context, FilePermission permission)
         {
             var path = RequestAccess.Require(context.Request.QueryString["path"], permission);
@@ -122,7 +116,7 @@ render();");
         {
             if (context.Request.HttpMethod != "POST" && context.Request.HttpMethod != "PUT")
             {
-                await Fail(context, 405, "Method not allowed");
+                await HttpHelpers.SendApiErrorAsync(context, 405, "Method not allowed");
                 return;
             }
             var path = RequireTaskFile(context, FilePermission.Upload);
@@ -136,7 +130,7 @@ render();");
             }
             catch (JsonException)
             {
-                await Fail(context, 400, "The board must be a JSON object with a columns array");
+                await HttpHelpers.SendApiErrorAsync(context, 400, "The board must be a JSON object with a columns array");
                 return;
             }
             var full = FullPath(path);

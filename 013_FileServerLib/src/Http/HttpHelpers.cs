@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using FileServerLib.Models;
 
 namespace FileServerLib.Http;
 
@@ -45,6 +46,13 @@ public static class HttpHelpers
     {
         try { context.Response.StatusCode = statusCode; } catch (InvalidOperationException) { }
         await SendJsonAsync(context.Response, new { success = false, message, error = message });
+    }
+
+    /// <summary>Sets the status and sends the API's error envelope (<see cref="ApiResponse.Error"/>).</summary>
+    public static Task SendApiErrorAsync(HttpListenerContext context, int status, string message)
+    {
+        context.Response.StatusCode = status;
+        return SendJsonAsync(context.Response, ApiResponse.Error(message));
     }
 
     public static Task SendJsonResponse(HttpListenerContext context, object data)
