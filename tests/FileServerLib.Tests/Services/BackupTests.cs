@@ -10,6 +10,36 @@ public class BackupTests
 
     private Task<JsonNode> WaitForJob(string jobId) => WaitForJob(_s, jobId);
 
+    /// <summary>
+    /// Backs a file up to a remote provider of the given type (account "bk" on 127.0.0.1:port, its
+    /// folder <paramref name="dir"/>), then deletes the file and restores it from the snapshot.
+    /// </summary>
+    internal static async Task RoundTripThroughRemote(SvcServer own, string type, int port, string dir, string file, string content, Func<Task>? afterBackup = null)
+    {
+        own.Put(file, content);
+        var provider = (await own.PostJson("/api/backup/providers/upsert", new
+        {
+            name = type.ToLowerInvariant(),
+            type,
+            isEnabled = true,
+            settings = new Dictionary<string, string> { ["host"] = "127.0.0.1", ["port"] = port.ToString(), ["username"] = "bk", ["remotePathPrefix"] = "bk" },
+            secureSettings = new Dictionary<string, string> { ["password"] = "bk-pass" }
+        }))["data"]!;
+        var id = provider["id"]!.GetValue<string>();
+        var job = (await own.PostJson("/api/backup/run", new { providerId = id }))["data"]!;
+        var done = await WaitForJob(own, job["jobId"]!.GetValue<string>());
+        Assert.Equal("completed", done["status"]!.GetValue<string>(), ignoreCase: true);
+        Assert.True(File.Exists(Path.Combine(dir, "bk", "backup-index.json")));
+        if (afterBackup != null) await afterBackup();
+
+        var snapshotId = (await own.Get("/api/backup/snapshots?providerId=" + id))["data"]!.AsArray()[0]!["snapshotId"]!.GetValue<string>();
+        var local = Path.Combine(own.Root, file.TrimStart('/'));
+        File.Delete(local);
+        var restore = (await own.PostJson("/api/backup/restore", new { providerId = id, snapshotId }))["data"]!;
+        Assert.Equal("completed", (await WaitForJob(own, restore["jobId"]!.GetValue<string>()))["status"]!.GetValue<string>(), ignoreCase: true);
+        Assert.Equal(content, File.ReadAllText(local));
+    }
+
     internal static async Task<JsonNode> WaitForJob(SvcServer s, string jobId)
         => await SvcServer.Until(async () => (await s.Get("/api/backup/jobs/get?id=" + jobId))["data"]!,
             j => j["status"]!.GetValue<string>().ToLowerInvariant() is "completed" or "failed" or "cancelled", 90);
@@ -120,26 +150,7 @@ public class FtpBackupTests
         try
         {
             await SvcServer.Until(async () => { try { using var c = new System.Net.Sockets.TcpClient(); await c.ConnectAsync("127.0.0.1", port); return true; } catch { return false; } }, ok => ok, 15);
-            own.Put("/ftpsrc/plan.txt", "over the control channel");
-            var provider = (await own.PostJson("/api/backup/providers/upsert", new
-            {
-                name = "ftp",
-                type = "FTP",
-                isEnabled = true,
-                settings = new Dictionary<string, string> { ["host"] = "127.0.0.1", ["port"] = port.ToString(), ["username"] = "bk", ["remotePathPrefix"] = "bk" },
-                secureSettings = new Dictionary<string, string> { ["password"] = "bk-pass" }
-            }))["data"]!;
-            var id = provider["id"]!.GetValue<string>();
-            var job = (await own.PostJson("/api/backup/run", new { providerId = id }))["data"]!;
-            var done = await BackupTests.WaitForJob(own, job["jobId"]!.GetValue<string>());
-            Assert.Equal("completed", done["status"]!.GetValue<string>(), ignoreCase: true);
-            Assert.True(File.Exists(Path.Combine(dir, "bk", "backup-index.json")));
-
-            var snapshotId = (await own.Get("/api/backup/snapshots?providerId=" + id))["data"]!.AsArray()[0]!["snapshotId"]!.GetValue<string>();
-            File.Delete(Path.Combine(own.Root, "ftpsrc", "plan.txt"));
-            var restore = (await own.PostJson("/api/backup/restore", new { providerId = id, snapshotId }))["data"]!;
-            Assert.Equal("completed", (await BackupTests.WaitForJob(own, restore["jobId"]!.GetValue<string>()))["status"]!.GetValue<string>(), ignoreCase: true);
-            Assert.Equal("over the control channel", File.ReadAllText(Path.Combine(own.Root, "ftpsrc", "plan.txt")));
+            await BackupTests.RoundTripThroughRemote(own, "FTP", port, dir, "/ftpsrc/plan.txt", "over the control channel");
         }
         finally
         {
@@ -169,29 +180,12 @@ public class SftpBackupTests
         _ = Task.Run(() => sftpd.Start(stop.Token));
         try
         {
-            own.Put("/sftpsrc/keys.txt", "through the ssh channel");
-            var provider = (await own.PostJson("/api/backup/providers/upsert", new
+            await BackupTests.RoundTripThroughRemote(own, "SFTP", port, dir, "/sftpsrc/keys.txt", "through the ssh channel", async () =>
             {
-                name = "sftp",
-                type = "SFTP",
-                isEnabled = true,
-                settings = new Dictionary<string, string> { ["host"] = "127.0.0.1", ["port"] = port.ToString(), ["username"] = "bk", ["remotePathPrefix"] = "bk" },
-                secureSettings = new Dictionary<string, string> { ["password"] = "bk-pass" }
-            }))["data"]!;
-            var id = provider["id"]!.GetValue<string>();
-            var job = (await own.PostJson("/api/backup/run", new { providerId = id }))["data"]!;
-            var done = await BackupTests.WaitForJob(own, job["jobId"]!.GetValue<string>());
-            Assert.Equal("completed", done["status"]!.GetValue<string>(), ignoreCase: true);
-            Assert.True(File.Exists(Path.Combine(dir, "bk", "backup-index.json")));
-            // The host key seen on first use is pinned on the provider.
-            var listed = (await own.Get("/api/backup/providers/list")).ToJsonString();
-            Assert.Contains("SHA256:", listed);
-
-            var snapshotId = (await own.Get("/api/backup/snapshots?providerId=" + id))["data"]!.AsArray()[0]!["snapshotId"]!.GetValue<string>();
-            File.Delete(Path.Combine(own.Root, "sftpsrc", "keys.txt"));
-            var restore = (await own.PostJson("/api/backup/restore", new { providerId = id, snapshotId }))["data"]!;
-            Assert.Equal("completed", (await BackupTests.WaitForJob(own, restore["jobId"]!.GetValue<string>()))["status"]!.GetValue<string>(), ignoreCase: true);
-            Assert.Equal("through the ssh channel", File.ReadAllText(Path.Combine(own.Root, "sftpsrc", "keys.txt")));
+                // The host key seen on first use is pinned on the provider.
+                var listed = (await own.Get("/api/backup/providers/list")).ToJsonString();
+                Assert.Contains("SHA256:", listed);
+            });
         }
         finally
         {
