@@ -24,9 +24,10 @@ internal sealed class JalvolorProcess : IDisposable
         };
         if (terminal)
         {
-            // script gives the program a terminal, which its prompts need.
+            // script gives the program a terminal, which its prompts need; exec, so that no shell
+            // (dash dies of SIGINT) stands between the terminal and the program.
             info.ArgumentList.Add("-qfec");
-            info.ArgumentList.Add(string.Join(' ', command.Select(a => "'" + a + "'")));
+            info.ArgumentList.Add("exec " + string.Join(' ', command.Select(a => "'" + a + "'")));
             info.ArgumentList.Add("/dev/null");
         }
         else
