@@ -144,8 +144,10 @@ public class FileWatcherService : IDisposable
     {
         try
         {
-            // If either side of a rename carries the upload temp prefix, the whole rename is
-            // skipped, including a rename from a temp name to a final name.
+            // An upload ends by renaming its temp file onto the final name: that rename is the
+            // final file's creation. Every other event with the upload temp prefix is skipped.
+            if (change == "renamed" && ShouldIgnoreWatcherPath(oldFullPath) && !ShouldIgnoreWatcherPath(fullPath))
+                (change, oldFullPath) = ("created", null);
             if (ShouldIgnoreWatcherPath(fullPath) ||
                 (!string.IsNullOrWhiteSpace(oldFullPath) && ShouldIgnoreWatcherPath(oldFullPath)))
                 return;

@@ -79,9 +79,9 @@ public class FeatureTests
     public async Task RealtimeUpdatesArriveOverTheWebSocket()
     {
         var cookies = await LogInAsync(CoreServer.AdminName, CoreServer.AdminPassword);
-        var text = await FeedUntilAsync(cookies, "live-folder", async attempt =>
-            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=live-folder-" + attempt, null)));
-        Assert.Contains("\"type\":\"fs\"", text);
+        var text = await FeedUntilAsync(cookies, "live-upload", attempt => _s.UploadAsync("/", ("live-upload-" + attempt + ".txt", "x")));
+        Assert.Contains("\"type\":\"fs\",\"change\":\"created\",\"path\":\"/live-upload-", text);
+        Assert.DoesNotContain(".fsupload_", text);
     }
 
     [Fact]
@@ -92,8 +92,8 @@ public class FeatureTests
         await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=__private_admin", null));
         var text = await FeedUntilAsync(cookies, "open-folder", async attempt =>
         {
-            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/__private_admin&name=secret-" + attempt, null));
-            await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=open-folder-" + attempt, null));
+            await _s.UploadAsync("/__private_admin", ("secret-" + attempt + ".txt", "x"));
+            await _s.UploadAsync("/", ("open-folder-" + attempt + ".txt", "x"));
         });
         Assert.DoesNotContain("secret-", text);
     }
