@@ -53,7 +53,7 @@ public sealed class FileDropBoardTests
         using var sender = new FileDropTransfer(senderConfig, senderPeers, senderTuntap);
         try
         {
-            await VpnFactory.CreateVpnAsync(config, new LinkerTunDeviceAdapter(), _ => { }, new NoHostRunner());
+            await VpnFactory.CreateVpnAsync(config, new LinkerTunDeviceAdapter { InMemory = true }, _ => { }, new NoHostRunner());
             var vpn = VpnFactory.Current!;
             vpn.Peers.Set(new TuntapInfo { MachineId = "s", Name = "sender", IP = IPAddress.Parse("127.0.0.5"), Available = true });
             senderPeers.Set(new TuntapInfo { MachineId = "r", Name = "receiver", IP = IPAddress.Parse("127.0.0.4"), Available = true, FileDrop = true });

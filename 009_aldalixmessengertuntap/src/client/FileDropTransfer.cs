@@ -119,6 +119,7 @@ public sealed class FileDropTransfer : IDisposable
 			catch( SocketException ex )
 			{
 				lastError = ex.SocketErrorCode.ToString();
+				LoggerHelper.Instance.Warning($"file drop cannot listen on {address}:{Port}: {lastError}");
 			}
 		}
 		finally

@@ -178,7 +178,10 @@ public sealed class JalvolorVpnClient
     {
         var info = Config.Info;
         if (!device.Setup(config.Tuntap.Name, info.IP!, info.PrefixLength, 1400, out var error))
+        {
+            log($"vpn device {config.Tuntap.Name} not set up: {error}");
             throw new InvalidOperationException($"vpn device {config.Tuntap.Name}: {error}");
+        }
     }
 
     /// <summary>

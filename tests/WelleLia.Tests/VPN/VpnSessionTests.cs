@@ -1,5 +1,9 @@
 using System.Buffers.Binary;
+using System.Diagnostics;
 using System.Net;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using aldalix.libs;
 using aldalix.messenger.tuntap;
 using aldalix.tun.host;
 using Jalvolor.Vpn.Shared;
@@ -22,18 +26,39 @@ public class VpnSessionTests
         }
     }
 
-    static byte[] Udp(string source, string destination, ushort port)
+    [DllImport("libc", SetLastError = true)]
+    static extern int setns(nint fd, int nstype);
+
+    static (bool Ok, string Output) Ip(params string[] args)
     {
-        var packet = new byte[29];
+        var info = new ProcessStartInfo("ip") { RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var arg in args) info.ArgumentList.Add(arg);
+        try
+        {
+            using var process = Process.Start(info)!;
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode == 0, output);
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return (false, "");
+        }
+    }
+
+    static byte[] Udp(string source, string destination, ushort port, params byte[] payload)
+    {
+        var packet = new byte[28 + payload.Length];
         packet[0] = 0x45;
-        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), 29);
+        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)packet.Length);
         packet[8] = 64;
         packet[9] = 17;
         IPAddress.Parse(source).TryWriteBytes(packet.AsSpan(12), out _);
         IPAddress.Parse(destination).TryWriteBytes(packet.AsSpan(16), out _);
         BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(20), 40000);
         BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(22), port);
-        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(24), 9);
+        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(24), (ushort)(packet.Length - 20));
+        payload.CopyTo(packet, 28);
         return packet;
     }
 
@@ -50,7 +75,7 @@ public class VpnSessionTests
         var folder = Path.Combine(Path.GetTempPath(), "vpn-" + Guid.NewGuid().ToString("N"));
         VpnFactory.JournalPath = Path.Combine(folder, "journal.json");
         var runner = new RecordingRunner();
-        var device = new LinkerTunDeviceAdapter();
+        var device = new LinkerTunDeviceAdapter { InMemory = true };
         var config = new VpnConfig
         {
             UserId = Guid.NewGuid(), VpnKey = "net", AccessTicket = "ticket", Host = "127.0.0.1",
@@ -113,5 +138,58 @@ public class VpnSessionTests
             VpnPlatformBridge.StopAsync = null;
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
+    }
+
+    [Fact]
+    public async Task On_a_kernel_device_the_services_bind_its_address_and_stop_removes_it()
+    {
+        // Only as root, in a network namespace made here, so no device or route touches this machine.
+        var ns = "vpn-" + Guid.NewGuid().ToString("N")[..8];
+        if (!OperatingSystem.IsLinux() || !Ip("netns", "add", ns).Ok)
+            return;
+        var folder = Path.Combine(Path.GetTempPath(), ns);
+        VpnFactory.JournalPath = Path.Combine(folder, "journal.json");
+        Exception? failed = null;
+        // A namespace is entered per thread: the device is made and the services bind on this one.
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                using (var handle = File.OpenHandle("/var/run/netns/" + ns))
+                    Assert.Equal(0, setns(handle.DangerousGetHandle(), 0x40000000));
+                var config = new VpnConfig
+                {
+                    UserId = Guid.NewGuid(), Name = "deva", VpnKey = "net", AccessTicket = "ticket", Host = "127.0.0.1",
+                    Tuntap = new VpnTuntap { Name = "aldalix0", IP = "10.7.0.1", PrefixLength = 24, MagicDns = true },
+                };
+                VpnFactory.CreateVpnAsync(config, null, _ => { }, new RecordingRunner()).GetAwaiter().GetResult();
+                var client = VpnFactory.Current!;
+                Assert.Contains("inet 10.7.0.1/24", Ip("netns", "exec", ns, "ip", "addr", "show", "aldalix0").Output);
+                Assert.True(client.Files.Listening);
+
+                // A peer asks MagicDNS through the device; the answer comes back out of it for that peer.
+                client.Peers.Set(new TuntapInfo { MachineId = "p2", IP = IPAddress.Parse("10.7.0.2"), Available = true });
+                var answer = new TaskCompletionSource<byte[]>();
+                client.PacketToPeer += (packet, _) => answer.TrySetResult(packet);
+                var query = Udp("10.7.0.2", "10.7.0.1", 53, [0x12, 0x34, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 4, .. "deva"u8, 7, .. "aldalix"u8, 0, 0, 1, 0, 1]);
+                ChecksumHelper.Checksum(query, true, true);
+                Assert.True(client.DeliverAsync(query, "p2").AsTask().GetAwaiter().GetResult());
+                Assert.Equal([10, 7, 0, 1], answer.Task.WaitAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult()[^4..]);
+
+                VpnFactory.StopVpnAsync().GetAwaiter().GetResult();
+                Assert.False(Ip("netns", "exec", ns, "ip", "link", "show", "aldalix0").Ok);
+            }
+            catch (Exception e)
+            {
+                failed = e;
+            }
+        });
+        thread.Start();
+        thread.Join();
+        await VpnFactory.StopVpnAsync();
+        Ip("netns", "del", ns);
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        if (failed is not null)
+            ExceptionDispatchInfo.Throw(failed);
     }
 }
