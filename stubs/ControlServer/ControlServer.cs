@@ -129,11 +129,11 @@ public sealed class ControlServer : IAsyncDisposable
         catch { client.Dispose(); }
     }
 
-    /// <summary>Sends a command to every logged-in client.</summary>
-    public async Task SendCommandAsync(string process, string json)
+    /// <summary>Sends a command to every logged-in client (a backend command's Result carries <paramref name="commandId"/>).</summary>
+    public async Task SendCommandAsync(string process, string json, Guid? commandId = null)
     {
         foreach (var session in sessions.Keys.Where(s => s.LoggedIn))
-            await session.SendCommandAsync(process, json);
+            await session.SendCommandAsync(process, json, commandId);
     }
 
     /// <summary>Sends a command that the client answers with a Result frame, and returns that result.</summary>

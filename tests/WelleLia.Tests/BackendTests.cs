@@ -51,53 +51,6 @@ public class BackendTests(ClientSession session)
         }
     }
 
-    /// <summary>008's pool relay broker plays the service's pool relay on loopback, with one backend of this client.</summary>
-    internal sealed class Pool : IAsyncDisposable
-    {
-        private readonly System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
-        public PoolRelayBroker Broker { get; }
-        public PoolDeployment Deployment { get; }
-        public TunnelBackendIdentity Identity { get; }
-        public BackendDefinition Backend { get; }
-
-        public Pool(Guid sessionId, int protocol, BackendTargetKind kind, int localPort)
-        {
-            using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
-            using var created = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=relay", key, System.Security.Cryptography.HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(created.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pkcs12), null);
-            Broker = new PoolRelayBroker(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0), certificate);
-            Identity = new TunnelBackendIdentity { SessionId = sessionId, TunnelId = Guid.NewGuid(), BackendId = Guid.NewGuid(), Generation = Guid.NewGuid(), Epoch = 1, PoolVersion = 1 };
-            Backend = kind == BackendTargetKind.LocalService
-                ? new BackendDefinition { BackendId = Identity.BackendId, UserTokenId = 1, Name = "a", TargetKind = kind, LocalHost = "127.0.0.1", LocalPort = localPort }
-                : new BackendDefinition { BackendId = Identity.BackendId, UserTokenId = 1, Name = "a", TargetKind = kind };
-            Deployment = new PoolDeployment
-            {
-                DeploymentId = Guid.NewGuid(), FrontendId = "front", MaxConnections = 10, OwnsFrontend = true,
-                IngressSecret = PoolSecrets.Create(), ExpiresUtc = DateTime.UtcNow.AddHours(1),
-                Definition = new PoolDefinition { TunnelId = Identity.TunnelId, Version = 1, ProtocolType = protocol, Algorithm = PoolAlgorithm.RoundRobin, Backends = [Backend] },
-                Grants = [new PoolBackendGrant(Identity.BackendId, Identity.Generation, 1, PoolSecrets.Create())],
-            };
-            Broker.Apply(Deployment);
-        }
-
-        public StartPoolBackend Start(int protocol, object configuration, string? settings = null) => new()
-        {
-            Connect = new BackendConnect { DeploymentId = Deployment.DeploymentId, BackendId = Identity.BackendId, Generation = Identity.Generation, Epoch = 1, Secret = Deployment.Grants[0].Secret },
-            RelayHost = "127.0.0.1", RelayPort = Broker.Port, CertificateSha256 = Broker.CertificateSha256, ProtocolType = protocol,
-            Configuration = System.Text.Json.JsonSerializer.Serialize(configuration), Identity = Identity, Backend = Backend, ManagedServiceSettingsJson = settings,
-        };
-
-        public Task<Stream> OpenAsync(CancellationToken token, string kind = "tcp")
-            => PoolIngressClient.OpenAsync(new PoolIngressEndpoint("127.0.0.1", Broker.Port, Broker.CertificateSha256, Deployment.DeploymentId, Deployment.IngressSecret),
-                new PoolStreamRequest(kind, "198.51.100.1", 1234), token);
-
-        public async ValueTask DisposeAsync()
-        {
-            await Broker.DisposeAsync();
-            certificate.Dispose();
-        }
-    }
-
     [Fact(Timeout = 60000)]
     public async Task Pool_backend_serves_pool_streams_to_a_local_service_until_stopped()
     {

@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Jalvolor.ProtocolV3;
 using Jalvolor.TunnelPools;
-using Pool = WelleLia.Tests.BackendTests.Pool;
+using Pool = ControlServer.Pool;
 
 namespace WelleLia.Tests;
 

@@ -40,7 +40,7 @@ namespace WelleLia.Services
                     break;
                 case "AddAccessControlList":
                     var acl = Read<(Guid, bool, List<string>)>(json);
-                    _ = commandService.AddAccessControlList(acl.Item1, acl.Item2, acl.Item3);
+                    _ = Logged(process, commandService.AddAccessControlList(acl.Item1, acl.Item2, acl.Item3));
                     break;
                 case "DeleteAccessControlList":
                     commandService.DeleteAccessControlList(Read<Guid>(json));
@@ -53,22 +53,22 @@ namespace WelleLia.Services
                     break;
                 case "UpdateSettingFileServer":
                     var setting = Read<(string, Guid)>(json);
-                    _ = commandService.UpdateSettingFileServer(setting.Item1, setting.Item2);
+                    _ = Logged(process, commandService.UpdateSettingFileServer(setting.Item1, setting.Item2));
                     break;
                 case "StartVPN":
-                    _ = commandService.StartVPN(Read<VpnConfig>(json));
+                    _ = Logged(process, commandService.StartVPN(Read<VpnConfig>(json)));
                     break;
                 case "StopVPN":
-                    _ = commandService.StopVPN();
+                    _ = Logged(process, commandService.StopVPN());
                     break;
                 case "VPNTunTapSettings":
-                    _ = commandService.VPNTunTapSettings(Read<VpnTuntap>(json));
+                    _ = Logged(process, commandService.VPNTunTapSettings(Read<VpnTuntap>(json)));
                     break;
                 case "VPNAddFirewallRule":
-                    _ = commandService.VPNAddFirewallRule(Read<VpnFirewallRule>(json));
+                    _ = Logged(process, commandService.VPNAddFirewallRule(Read<VpnFirewallRule>(json)));
                     break;
                 case "VPNRemoveFirewallRule":
-                    _ = commandService.VPNRemoveFirewallRule(ReadString(json));
+                    _ = Logged(process, commandService.VPNRemoveFirewallRule(ReadString(json)));
                     break;
                 case "ToogleAirplaneMode":
                     commandService.ToogleAirplaneMode();
@@ -114,6 +114,19 @@ namespace WelleLia.Services
             catch (Exception ex)
             {
                 AppLog.Error(nameof(CommandCheckService), ex, $"Stick request for device {device.Id} failed");
+            }
+        }
+
+        /// <summary>An async command's failure is logged with its reason, as StartJob logs a synchronous one's.</summary>
+        private static async Task Logged(string process, Task command)
+        {
+            try
+            {
+                await command.ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error(nameof(CommandCheckService), ex, $"Command '{process}' failed");
             }
         }
 
