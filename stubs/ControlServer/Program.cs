@@ -88,17 +88,21 @@ _ = Task.Run(async () =>
     foreach (var command in commands) await SendAsync(command.Split('=', 2) is [var process, var file] ? $"{process} @{file}" : command);
     foreach (var poolFile in poolFiles)
     {
-        var described = JsonNode.Parse(File.ReadAllText(poolFile))!;
-        int protocol = described["Protocol"]!.GetValue<int>();
-        var configuration = described["Configuration"]!.AsObject();
-        var kind = ProtocolProfile.FromLegacyProtocol(protocol, configuration["IsSFTP"]?.GetValue<bool>() == true).TargetKind;
-        var pool = new Pool(server.BackendSessionId, protocol, kind, configuration["Port"]?.GetValue<int>() ?? 0);
-        configuration["UserDomainGuidId"] = pool.Identity.TunnelId;
-        configuration["UserRelayId"] ??= "pool-" + pool.Identity.TunnelId;
-        var start = pool.Start(protocol, configuration, described["Settings"]?.ToJsonString());
-        pools.Add(pool);
-        Console.WriteLine($"pool {pool.Identity.TunnelId} protocol {protocol}: visitors at 127.0.0.1:{pool.ServeVisitors()}");
-        await SendAsync("StartPoolBackendV1 " + JsonSerializer.Serialize(start, V3Protocol.JsonOptions));
+        try
+        {
+            var described = JsonNode.Parse(File.ReadAllText(poolFile))!;
+            int protocol = described["Protocol"]!.GetValue<int>();
+            var configuration = described["Configuration"]!.AsObject();
+            var kind = ProtocolProfile.FromLegacyProtocol(protocol, configuration["IsSFTP"]?.GetValue<bool>() == true).TargetKind;
+            var pool = new Pool(server.BackendSessionId, protocol, kind, configuration["Port"]?.GetValue<int>() ?? 0);
+            configuration["UserDomainGuidId"] = pool.Identity.TunnelId;
+            configuration["UserRelayId"] ??= "pool-" + pool.Identity.TunnelId;
+            var start = pool.Start(protocol, configuration, described["Settings"]?.ToJsonString());
+            pools.Add(pool);
+            Console.WriteLine($"pool {pool.Identity.TunnelId} protocol {protocol}: visitors at 127.0.0.1:{pool.ServeVisitors()}");
+            await SendAsync("StartPoolBackendV1 " + JsonSerializer.Serialize(start, V3Protocol.JsonOptions));
+        }
+        catch (Exception ex) { Console.WriteLine($"pool {poolFile} not started: {ex.Message}"); }
     }
     while (Console.ReadLine() is { } line)
         if (line.Trim().Length > 0) await SendAsync(line);
