@@ -1,5 +1,6 @@
 // Runs the service API / certificate authority stand-in on its own:
-//   dotnet run --project stubs/ServiceApi -- <port> <edge-http-port>
+//   dotnet run --project stubs/ServiceApi -- <port> <edge-http-port> [<edge-certcache-folder>]
+// With the edge's certificate folder, the platform's wildcard certificates are installed there.
 namespace ServiceApiStandIn;
 
 public static class Program
@@ -10,6 +11,7 @@ public static class Program
         var validationPort = args.Length > 1 ? int.Parse(args[1]) : 80;
         await using var host = new ServiceApiHost(port, validationPort);
         await host.StartAsync();
+        if (args.Length > 2) host.InstallPlatformCertificates(args[2]);
         Console.WriteLine($"Service API stand-in on http://127.0.0.1:{port} (validation via 127.0.0.1:{validationPort}); access key '{host.AccessKey}', API token '{host.ApiToken}'.");
         await Task.Delay(Timeout.Infinite);
     }

@@ -1,6 +1,7 @@
 // Stands in for the tunnel service's API and the certificate authorities it fronts, on loopback:
-//  - service API: /get-wildcard-domains, /domainsslverification/CreateCertificateAsync (ZeroSSL
-//    order with a new key), /tunnelauth/verify and /tunnelauth/login (tunnel SSO);
+//  - service API: /get-wildcard-domains (whose roots' wildcard certificates it installs on the edge),
+//    /domainsslverification/CreateCertificateAsync (ZeroSSL order with a new key), /tunnelauth/verify
+//    and /tunnelauth/login (tunnel SSO);
 //  - ZeroSSL REST: /certificates/{id}, /certificates/{id}/challenges (HTTP file validation against
 //    the edge's HTTP port), /certificates/{id}/download/return;
 //  - ACME (RFC 8555) HTTP-01 under /acme/ with ES256 JWS checks and nonces.
@@ -49,6 +50,8 @@ public sealed class ServiceApiHost : IAsyncDisposable
     private readonly ConcurrentDictionary<string, byte> _nonces = new();
     private readonly ConcurrentDictionary<string, string> _tunnelTokens = new();
     private string Base => "http://127.0.0.1:" + Port;
+    /// <summary>The platform's wildcard roots; tunnel.example is the edge's fallback root.</summary>
+    private static readonly string[] WildcardRoots = ["tunnel-service.example", "tunnel.example"];
 
     public int Port { get; }
     public int ValidationPort { get; set; }
@@ -70,12 +73,29 @@ public sealed class ServiceApiHost : IAsyncDisposable
     public Task StartAsync() => _app.StartAsync();
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 
+    /// <summary>
+    /// Installs the platform's wildcard certificate for each root, signed by the local CA, in the edge's
+    /// certificate folder as cert.pem_&lt;root&gt;.pem (as the service provisions its nodes); the edge
+    /// presents the one of its fallback root to names that have no certificate yet.
+    /// </summary>
+    public void InstallPlatformCertificates(string certCacheDirectory)
+    {
+        Directory.CreateDirectory(certCacheDirectory);
+        foreach (var root in WildcardRoots)
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=*." + root, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            File.WriteAllText(Path.Combine(certCacheDirectory, "cert.pem_" + root + ".pem"),
+                _ca.IssuePem(request, [root, "*." + root]) + _ca.RootPem + key.ExportPkcs8PrivateKeyPem());
+        }
+    }
+
     /// <summary>Lets the token sign a visitor in to the tunnel (as the service's login would).</summary>
     public void AllowTunnelToken(Guid tunnelId, string token) => _tunnelTokens[token] = tunnelId.ToString();
 
     private void Map(WebApplication app)
     {
-        app.MapGet("/get-wildcard-domains", () => Results.Json(new[] { "tunnel-service.example" }));
+        app.MapGet("/get-wildcard-domains", () => Results.Json(WildcardRoots));
 
         app.MapGet("/tunnelauth/verify", (string tunnelId, string token) =>
             Results.Json(new { allowed = _tunnelTokens.TryGetValue(token, out var t) && t == tunnelId, reason = "stand-in" }));

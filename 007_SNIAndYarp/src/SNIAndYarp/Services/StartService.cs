@@ -303,7 +303,7 @@ public class StartService
                                         }
                                         // The handshake always completes, with the fallback
                                         // certificate whenever no matching context exists.
-                                        return ValueTask.FromResult(LeasedServerOptions(CertificateService.GetFallbackCertificateContext("localto.net"), context));
+                                        return ValueTask.FromResult(LeasedServerOptions(CertificateService.GetFallbackCertificateContext(), context));
                                     }
                                 });
                             });
@@ -339,7 +339,7 @@ public class StartService
                                                 // QueueCertificateFetch for this path.
                                                 if (!string.IsNullOrEmpty(domainName) && !isIp && ShouldLookupCertificate(domainName))
                                                     QueueCertificateFetch(domainName);
-                                                return ValueTask.FromResult(LeasedServerOptions(CertificateService.GetFallbackCertificateContext("localto.net"), context));
+                                                return ValueTask.FromResult(LeasedServerOptions(CertificateService.GetFallbackCertificateContext(), context));
                                             }
                                         });
                                     });
