@@ -13,6 +13,6 @@ public static class Program
         await host.StartAsync();
         if (args.Length > 2) host.InstallPlatformCertificates(args[2]);
         Console.WriteLine($"Service API stand-in on http://127.0.0.1:{port} (validation via 127.0.0.1:{validationPort}); access key '{host.AccessKey}', API token '{host.ApiToken}'.");
-        await Task.Delay(Timeout.Infinite);
+        await host.WaitForShutdownAsync();
     }
 }

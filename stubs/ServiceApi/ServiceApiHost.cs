@@ -71,6 +71,7 @@ public sealed class ServiceApiHost : IAsyncDisposable
     }
 
     public Task StartAsync() => _app.StartAsync();
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 
     /// <summary>
