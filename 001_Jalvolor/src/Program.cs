@@ -72,14 +72,6 @@ internal static class Program
             return 0;
         }
 
-        // Headless mode: only on the explicit `--no-service` flag.
-        if (HeadlessOptions.IsRequested(args))
-        {
-            return await HeadlessRunner.RunAsync(args);
-        }
-
-        AnsiConsole.MarkupLine("[bold blue]Welcome to Jalvolor[/]");
-        AnsiConsole.WriteLine();
         string net = string.Empty, ip = string.Empty;
         if (arguments.TryGetValue("--net", out net) &&
             arguments.TryGetValue("--ip", out ip))
@@ -94,6 +86,14 @@ internal static class Program
                 }
             }
         }
+        // Headless mode: only on the explicit `--no-service` flag.
+        if (HeadlessOptions.IsRequested(args))
+        {
+            return await HeadlessRunner.RunAsync(args);
+        }
+
+        AnsiConsole.MarkupLine("[bold blue]Welcome to Jalvolor[/]");
+        AnsiConsole.WriteLine();
         try
         {
             ClientOptions.Apply(CliArguments.Parse(args), true);

@@ -122,9 +122,10 @@ namespace WelleLia
                 _ = Task.Run(async () =>
                 {
                     // Nothing is sent until the socket reports Connected; this wait has no
-                    // timeout.
+                    // timeout, but ends once this client's connection is stopped or replaced.
                     while (ConnectionStatus != ConnectionStatus.Connected)
                     {
+                        if (SocketClient.Current != socketClient) return;
                         await Task.Delay(1000).ConfigureAwait(false);
                     }
 

@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using ControlServer;
 using Jalvolor.Services;
 using Jalvolor.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -89,6 +92,32 @@ public sealed class AppTests
         Assert.True(condition());
     }
 
+    /// <summary>Starts the control and relay server stand-in for Token and points the client at it.</summary>
+    private static ControlServer.ControlServer StartServer(params RelayTunnelOptions[] tunnels)
+    {
+        var options = new ControlServerOptions { Token = Token, UserName = "home" };
+        options.Tunnels.AddRange(tunnels);
+        var server = new ControlServer.ControlServer(options);
+        server.Start();
+        Environment.SetEnvironmentVariable("JALVOLOR_SOCKET_SERVER", $"tcp://127.0.0.1:{server.Port}");
+        return server;
+    }
+
+    /// <summary>A loopback service that echoes what each connection sends.</summary>
+    private static int StartEcho(TcpListener listener)
+    {
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = client.GetStream().CopyToAsync(client.GetStream()).ContinueWith(_ => client.Dispose());
+            }
+        });
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
     [Fact(Timeout = 30000)]
     public async Task OpensLoginWithoutTokenAndDashboardWithOne()
     {
@@ -105,9 +134,9 @@ public sealed class AppTests
     }
 
     [Fact(Timeout = 30000)]
-    public async Task TokenFromClipboardLogsInAndShortOneIsRefused()
+    public async Task TokenFromClipboardIsFilledInAndShortOneIsRefused()
     {
-        var (_, window, shell) = await StartAppAsync();
+        var (_, window, _) = await StartAppAsync();
         var page = new LoginPage();
         var model = (LoginViewModel)page.BindingContext;
         bool loggedIn = false;
@@ -123,13 +152,6 @@ public sealed class AppTests
         window.Page = page;
         page.SendAppearing();
         await WaitForAsync(() => model.Token == Token);
-        window.Page = shell;
-        model.LoginCommand.Execute(null);
-        Assert.True(loggedIn);
-        await WaitForAsync(() => shell.CurrentState?.Location?.ToString().Contains("TunnelListPage") == true);
-        Assert.True(LoginViewModel.TryGetSavedToken(out var saved));
-        Assert.Equal(Token, saved);
-        new JalvolorClient().StopJalvolor();
     }
 
     [Fact(Timeout = 30000)]
@@ -165,34 +187,71 @@ public sealed class AppTests
         Assert.False(ThemeService.IsDark);
     }
 
-    [Fact(Timeout = 30000)]
+    [Fact(Timeout = 60000)]
     public async Task DashboardListsFiltersCopiesAndLogsOut()
     {
+        using var echo = new TcpListener(IPAddress.Loopback, 0);
+        var proxy = new RelayTunnelOptions { ProtocolType = "proxyhttp" };
+        var ssh = new RelayTunnelOptions { ProtocolType = "tcp", Port = StartEcho(echo) };
+        await using var server = StartServer(proxy, ssh);
         var (_, window, shell) = await StartAppAsync();
-        AppPreferencesService.AuthTokens.SaveToken(Token);
-        StaticValues.userInfoStatic = new UserInfo { AuthTokenName = "home" };
-        var web = Tunnel("http", "web.example", 0);
-        var ssh = Tunnel("tcp", "ssh.example", 2222);
-        StaticValues.sessionStatus = new SessionStatus();
-        StaticValues.sessionStatus.UserTunnel[web.UserDomainGuidId] = web;
-        StaticValues.sessionStatus.UserTunnel[ssh.UserDomainGuidId] = ssh;
+        var login = new LoginPage();
+        var form = (LoginViewModel)login.BindingContext;
+        bool loggedIn = false;
+        form.LoginSucceeded += () => loggedIn = true;
+
+        // A refused token stays on the login page with the server's reason, stopped and unsaved.
+        form.Token = "refusedrefusedrefusedrefusedrefus";
+        form.LoginCommand.Execute(null);
+        await WaitForAsync(() => form.ErrorMessage == "Unknown token.");
+        await Task.Delay(1500);
+        Assert.Equal(ConnectionStatus.NotStarted, JalvolorClient.ConnectionStatus);
+        Assert.False(loggedIn);
+        Assert.False(LoginViewModel.TryGetSavedToken(out _));
+        Assert.DoesNotContain("TunnelListPage", shell.CurrentState?.Location?.ToString() ?? "");
+
+        form.Token = Token;
+        form.LoginCommand.Execute(null);
+        await WaitForAsync(() => shell.CurrentState?.Location?.ToString().Contains("TunnelListPage") == true);
+        Assert.True(loggedIn);
+        Assert.True(LoginViewModel.TryGetSavedToken(out var saved));
+        Assert.Equal(Token, saved);
 
         var page = new TunnelListPage();
         var model = (TunnelListViewModel)page.BindingContext;
-        await model.RefreshAsync();
-        Assert.Equal(2, model.TunnelItems.Count);
+        // The client marks a tunnel "OK" at its first relay ping after the relay is up (every 15 s).
+        for (int i = 0; i < 150 && model.OnlineCountText != "2"; i++)
+        {
+            await model.RefreshAsync();
+            await Task.Delay(200);
+        }
+        Assert.Equal("2", model.OnlineCountText);
         Assert.Equal("home", model.TokenName);
-        Assert.Equal(["All", "HTTP", "TCP"], model.FilterChips.Select(c => c.Label));
+        Assert.Equal(["All", "PROXYHTTP", "TCP"], model.FilterChips.Select(c => c.Label));
 
-        model.SearchText = "ssh";
-        Assert.Equal("ssh.example:2222", Assert.Single(model.TunnelItems).Https);
+        // Bytes echoed through the tcp tunnel show as its rates.
+        using (var visitor = new TcpClient())
+        {
+            await visitor.ConnectAsync(IPAddress.Loopback, server.Relays.Single(r => r.Options == ssh).PublicPort);
+            var data = new byte[200_000];
+            await visitor.GetStream().WriteAsync(data);
+            await visitor.GetStream().ReadExactlyAsync(data);
+        }
+        await model.RefreshAsync();
+        var row = model.TunnelItems.Single(t => t.TunnelId == ssh.TunnelId.ToString());
+        Assert.True(row.IsOnline);
+        Assert.True(row.UploadBytesPerSecond > 0 && row.DownloadBytesPerSecond > 0, row.TrafficText);
+        Assert.NotEqual("0 B/s", model.TotalUploadText);
+
+        model.SearchText = ssh.TunnelId.ToString();
+        Assert.Equal("TCP", Assert.Single(model.TunnelItems).ProtocolType);
         model.SearchText = string.Empty;
-        model.FilterChips.Single(c => c.Label == "HTTP").SelectCommand.Execute(null);
-        var row = Assert.Single(model.TunnelItems);
-        Assert.True(model.FilterChips.Single(c => c.Label == "HTTP").IsSelected);
+        model.FilterChips.Single(c => c.Label == "PROXYHTTP").SelectCommand.Execute(null);
+        row = Assert.Single(model.TunnelItems);
+        Assert.True(model.FilterChips.Single(c => c.Label == "PROXYHTTP").IsSelected);
 
         row.CopyUrlCommand!.Execute(null);
-        await WaitForAsync(() => TestPlatform.Clipboard.Text == "https://web.example");
+        await WaitForAsync(() => TestPlatform.Clipboard.Text == row.Https && row.Https.StartsWith("127.0.0.1:"));
 
         // Sleep and resume stop and restart the 3-second polling of the page on screen.
         window.Page = page;
@@ -208,7 +267,6 @@ public sealed class AppTests
         window.Page = shell;
         shell.Handler ??= new TestViewHandler();
         await shell.GoToAsync("//TunnelListPage");
-        new JalvolorClient().StartJalvolor(Token);
         bool loggedOut = false;
         model.LoggedOut += () => loggedOut = true;
         model.LogoutCommand.Execute(null);
@@ -228,16 +286,4 @@ public sealed class AppTests
 
     private static object? RefreshLoop(TunnelListViewModel model) =>
         typeof(TunnelListViewModel).GetField("_refreshCts", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(model);
-
-    private static ClientRelayPort Tunnel(string protocol, string domain, int port) => new()
-    {
-        UserDomainGuidId = Guid.NewGuid(),
-        ProtocolType = protocol,
-        ServerDomain = domain,
-        ServerPort = port,
-        LocalIp = "127.0.0.1",
-        Port = 8080,
-        TunnelStatus = "Connected",
-        Ping = 20,
-    };
 }

@@ -162,9 +162,19 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact(Timeout = 60000)]
+    public async Task HeadlessLogsARefusedToken()
+    {
+        await using var server = new ControlServer.ControlServer(new ControlServer.ControlServerOptions { Token = Token });
+        server.Start();
+        using var run = new JalvolorProcess(home, ["--no-service", "--authtoken", Guid.NewGuid().ToString("N") + "x"], controlPort: server.Port);
+        Assert.True(await run.WaitForAsync("Authentication failed: AuthToken was rejected."), run.Output);
+    }
+
+    [Fact(Timeout = 60000)]
     public async Task BadNetIpValueIsReported()
     {
-        var (code, output) = await JalvolorProcess.RunAsync(home, "--authtoken", Token, "--net", "lo", "--ip", "not-an-ip");
+        // Headless runs apply --net/--ip as the dashboard run does.
+        var (code, output) = await JalvolorProcess.RunAsync(home, "--no-service", "--authtoken", Token, "--net", "lo", "--ip", "not-an-ip");
         Assert.Equal(1, code);
         Assert.Contains("not-an-ip", output);
     }

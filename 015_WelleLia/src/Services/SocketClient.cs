@@ -40,6 +40,9 @@ namespace WelleLia.Services
 
         internal static SocketClient Current => Volatile.Read(ref current);
 
+        /// <summary>The reason the server's hello refused the token; null once a hello accepts it.</summary>
+        public static string Refusal { get; private set; }
+
         /// <summary>Host, port and TLS of the server the connection is on, for the terminal rendezvous.</summary>
         internal (string host, int port, bool tls) Server { get; private set; }
 
@@ -48,6 +51,7 @@ namespace WelleLia.Services
             if (string.IsNullOrWhiteSpace(authToken)) return false;
             Current?.StopForRecovery(); // one connection per process: a restart replaces the running one
             this.authToken = authToken;
+            Refusal = null; // nothing is known of this token until the server's hello
             StaticValues.authTokenStatic = authToken;
             TelemetryService.Enable();
             lifetime?.Cancel();
@@ -208,7 +212,8 @@ namespace WelleLia.Services
             {
                 case V3FrameType.ServerHello:
                     var hello = frame.Deserialize<ServerHello>();
-                    if (!hello.Accepted) throw new UnauthorizedAccessException(hello.Error ?? "The server refused the token.");
+                    Refusal = hello.Accepted ? null : hello.Error ?? "The server refused the token.";
+                    if (!hello.Accepted) throw new UnauthorizedAccessException(Refusal);
                     NegotiateBackend(hello.Capabilities);
                     JalvolorClient.ConnectionStatus = ConnectionStatus.Connected;
                     break;

@@ -51,7 +51,7 @@ public static class TunnelItemFactory
 
     private static TunnelItem CreateItem(ClientRelayPort tunnel, int index, DateTime now)
     {
-        bool online = string.Equals(tunnel.TunnelStatus, "Connected", StringComparison.OrdinalIgnoreCase);
+        bool online = string.Equals(tunnel.TunnelStatus, "OK", StringComparison.OrdinalIgnoreCase);
         var (received, sent) = TunnelTrafficTracker.Totals(tunnel.UserDomainGuidId);
         long upload = 0, download = 0;
         if (LastTotals.TryGetValue(tunnel.UserDomainGuidId, out var last) && now > last.At)

@@ -3,12 +3,14 @@ using Jalvolor.Services;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Controls;
 using WelleLia;
+using WelleLia.Enums;
+using WelleLia.Services;
 
 namespace Jalvolor.ViewModels;
 
 /// <summary>
 /// The login form: a 33-character auth token, typed, pasted, taken from the clipboard or scanned;
-/// logging in saves it and starts the client.
+/// logging in starts the client and saves the token once the server accepts it.
 /// </summary>
 public class LoginViewModel : BaseViewModel
 {
@@ -90,7 +92,7 @@ public class LoginViewModel : BaseViewModel
         }
     }
 
-    private void Login()
+    private async void Login()
     {
         var token = Token.Trim();
         if (token.Length != TokenLength)
@@ -98,8 +100,20 @@ public class LoginViewModel : BaseViewModel
             ErrorMessage = $"An auth token has {TokenLength} characters.";
             return;
         }
+        var client = new JalvolorClient();
+        client.StartJalvolor(token);
+        // A refused token stops the client and stays on the form with the server's reason.
+        while (JalvolorClient.ConnectionStatus != ConnectionStatus.Connected)
+        {
+            if (SocketClient.Refusal is { } refusal)
+            {
+                client.StopJalvolor();
+                ErrorMessage = refusal;
+                return;
+            }
+            await Task.Delay(200);
+        }
         AppPreferencesService.AuthTokens.SaveToken(token);
-        new JalvolorClient().StartJalvolor(token);
         LoginSucceeded?.Invoke();
     }
 }

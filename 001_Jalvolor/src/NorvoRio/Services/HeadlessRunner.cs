@@ -3,6 +3,7 @@ using CrossPlatformService;
 using NorvoRio.Helpers;
 using WelleLia;
 using WelleLia.Models;
+using WelleLia.Services;
 using WelleLia.StaticContent;
 
 namespace NorvoRio.Services;
@@ -85,7 +86,7 @@ public static class HeadlessRunner
         {
             while (true)
             {
-                log.Update(JalvolorClient.ConnectionStatus.ToString(), false,
+                log.Update(JalvolorClient.ConnectionStatus.ToString(), SocketClient.Refusal != null,
                     StaticValues.userInfoStatic?.AuthTokenName, Tunnels());
                 if (board != null)
                 {

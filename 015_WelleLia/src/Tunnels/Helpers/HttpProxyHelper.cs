@@ -247,6 +247,7 @@ public sealed partial class HttpProxyHelper
                 // The returned length includes the bytes carried over from the previous interim
                 // response, so only the newly read part is counted.
                 Interlocked.Add(ref _byteCountDown, len - have);
+                TunnelTrafficTracker.RecordBytes(_userRelayGuidId, 0, len - have);
 
                 // Treats the response as interim only when it has a full status line: in "HTTP/1.1
                 // 101 ..." byte 9 is the first digit of the status code, so a '1' there marks a
@@ -624,6 +625,7 @@ public sealed partial class HttpProxyHelper
                         await limiter.ThrottleAsync(n, ctsRelay.Token).ConfigureAwait(false);
                     await dst.WriteAsync(rentedBuf.AsMemory(0, n), ctsRelay.Token).ConfigureAwait(false);
                     Interlocked.Add(ref _byteCountUp, n);
+                    TunnelTrafficTracker.RecordBytes(_userRelayGuidId, n, 0);
                 }
             }
             else
@@ -635,6 +637,7 @@ public sealed partial class HttpProxyHelper
                         await limiter.ThrottleAsync(n, ctsRelay.Token).ConfigureAwait(false);
                     await dst.WriteAsync(rentedBuf.AsMemory(0, n), ctsRelay.Token).ConfigureAwait(false);
                     Interlocked.Add(ref _byteCountDown, n);
+                    TunnelTrafficTracker.RecordBytes(_userRelayGuidId, 0, n);
                 }
             }
         }

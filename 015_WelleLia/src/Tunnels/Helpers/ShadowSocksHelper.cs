@@ -78,6 +78,7 @@ namespace WelleLia.Tunnels.Helpers
                     ? await _egress.ConnectAsync(host, port, token).ConfigureAwait(false)
                     : await ConnectDirectAsync(host, port, token).ConfigureAwait(false);
                 if (first.Length > headerLength) await target.WriteAsync(first.AsMemory(headerLength), token).ConfigureAwait(false);
+                TunnelTrafficTracker.RecordBytes(_clientRelayPort.UserDomainGuidId, first.Length - headerLength, 0);
 
                 var replySalt = RandomNumberGenerator.GetBytes(SaltSize);
                 var writer = new AeadWriter(stream, new ChaCha20Poly1305(SubKey(replySalt)));
@@ -89,7 +90,10 @@ namespace WelleLia.Tunnels.Helpers
                     {
                         byte[] chunk;
                         while ((chunk = await reader.ReadChunkAsync(token).ConfigureAwait(false)) != null)
+                        {
                             await target.WriteAsync(chunk, token).ConfigureAwait(false);
+                            TunnelTrafficTracker.RecordBytes(_clientRelayPort.UserDomainGuidId, chunk.Length, 0);
+                        }
                     }
                     catch { }
                 });
@@ -100,7 +104,10 @@ namespace WelleLia.Tunnels.Helpers
                     {
                         int read;
                         while ((read = await target.ReadAsync(buffer, token).ConfigureAwait(false)) > 0)
+                        {
                             await writer.WriteChunkAsync(buffer.AsMemory(0, read), token).ConfigureAwait(false);
+                            TunnelTrafficTracker.RecordBytes(_clientRelayPort.UserDomainGuidId, 0, read);
+                        }
                     }
                     catch { }
                 });

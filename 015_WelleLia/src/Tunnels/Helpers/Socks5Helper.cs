@@ -71,8 +71,9 @@ namespace WelleLia.Tunnels.Helpers
                     await ReplyAsync(stream, 0, handshake.Token).ConfigureAwait(false);
                 }
 
-                var up = CopyAsync(stream, target, token);
-                var down = CopyAsync(target, stream, token);
+                var tunnelId = _clientRelayPort.UserDomainGuidId;
+                var up = CopyAsync(stream, target, n => TunnelTrafficTracker.RecordBytes(tunnelId, n, 0), token);
+                var down = CopyAsync(target, stream, n => TunnelTrafficTracker.RecordBytes(tunnelId, 0, n), token);
                 await Task.WhenAny(up, down).ConfigureAwait(false);
                 linked.Cancel();
             }
@@ -170,9 +171,19 @@ namespace WelleLia.Tunnels.Helpers
             }
         }
 
-        private static async Task CopyAsync(Stream from, Stream to, CancellationToken token)
+        private static async Task CopyAsync(Stream from, Stream to, Action<long> count, CancellationToken token)
         {
-            try { await from.CopyToAsync(to, 65536, token).ConfigureAwait(false); } catch { }
+            var buffer = new byte[65536];
+            try
+            {
+                int read;
+                while ((read = await from.ReadAsync(buffer, token).ConfigureAwait(false)) > 0)
+                {
+                    await to.WriteAsync(buffer.AsMemory(0, read), token).ConfigureAwait(false);
+                    count(read);
+                }
+            }
+            catch { }
         }
 
         /// <summary>Sends one SOCKS5 UDP datagram of a pool flow and relays the replies through send.</summary>

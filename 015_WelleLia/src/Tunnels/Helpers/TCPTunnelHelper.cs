@@ -375,6 +375,7 @@ namespace WelleLia.Tunnels.Helpers
 
                     await destination.WriteAsync(buffer.AsMemory(0, bytesRead), cancellationToken).ConfigureAwait(false);
                     Interlocked.Add(ref _byteCountUp, bytesRead);
+                    TunnelTrafficTracker.RecordBytes(_clientRelayPortMain.UserDomainGuidId, 0, bytesRead);
                 }
             }
             catch
@@ -404,6 +405,7 @@ namespace WelleLia.Tunnels.Helpers
 
                     await destination.WriteAsync(buffer.AsMemory(0, bytesRead), cancellationToken).ConfigureAwait(false);
                     Interlocked.Add(ref _byteCountDown, bytesRead);
+                    TunnelTrafficTracker.RecordBytes(_clientRelayPortMain.UserDomainGuidId, bytesRead, 0);
                 }
             }
             catch
