@@ -72,8 +72,8 @@ namespace WelleLia.Tunnels.Helpers
                 }
 
                 var tunnelId = _clientRelayPort.UserDomainGuidId;
-                var up = CopyAsync(stream, target, n => TunnelTrafficTracker.RecordBytes(tunnelId, n, 0), token);
-                var down = CopyAsync(target, stream, n => TunnelTrafficTracker.RecordBytes(tunnelId, 0, n), token);
+                var up = VlessServer.VlessServerInstance.CopyAsync(stream, target, n => TunnelTrafficTracker.RecordBytes(tunnelId, n, 0), token);
+                var down = VlessServer.VlessServerInstance.CopyAsync(target, stream, n => TunnelTrafficTracker.RecordBytes(tunnelId, 0, n), token);
                 await Task.WhenAny(up, down).ConfigureAwait(false);
                 linked.Cancel();
             }
@@ -169,21 +169,6 @@ namespace WelleLia.Tunnels.Helpers
                 socket.Dispose();
                 throw;
             }
-        }
-
-        private static async Task CopyAsync(Stream from, Stream to, Action<long> count, CancellationToken token)
-        {
-            var buffer = new byte[65536];
-            try
-            {
-                int read;
-                while ((read = await from.ReadAsync(buffer, token).ConfigureAwait(false)) > 0)
-                {
-                    await to.WriteAsync(buffer.AsMemory(0, read), token).ConfigureAwait(false);
-                    count(read);
-                }
-            }
-            catch { }
         }
 
         /// <summary>Sends one SOCKS5 UDP datagram of a pool flow and relays the replies through send.</summary>

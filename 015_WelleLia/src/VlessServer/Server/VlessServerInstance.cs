@@ -158,7 +158,8 @@ public sealed class VlessServerInstance
         catch { socket.Dispose(); throw; }
     }
 
-    private static async Task CopyAsync(Stream from, Stream to, Action<long> count, CancellationToken token)
+    /// <summary>Copies until either side ends, counting each chunk written (also the SOCKS5 helper's relay).</summary>
+    internal static async Task CopyAsync(Stream from, Stream to, Action<long> count, CancellationToken token)
     {
         var buffer = new byte[65536];
         try
