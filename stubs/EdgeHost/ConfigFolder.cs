@@ -2,7 +2,8 @@
 // through the calls that server makes: each *.json file in the folder is applied when it appears or
 // changes (a DomainConfigModel object through YarpService.AddDomainConfigurationAsync, an array
 // through AddDomainConfigurationByDicAsync), and a removed file is taken back with
-// RemoveDomainConfigurationAsync(Id, first domain) for each configuration it held.
+// RemoveDomainConfigurationAsync(Id, first domain) for each configuration it held; so is each
+// configuration Id that a rewritten file no longer holds (a kept Id's dropped hosts the edge clears).
 // The calls wait inside the edge until its router and proxy run, so files may be there before it starts.
 using System.Threading.Channels;
 using Newtonsoft.Json.Linq;
@@ -59,7 +60,12 @@ public sealed class ConfigFolder : IDisposable
         var models = token is JArray array ? array.Children<JObject>().ToList() : [(JObject)token];
         if (token is JArray) await YarpService.AddDomainConfigurationByDicAsync(json);
         else await YarpService.AddDomainConfigurationAsync(json);
-        _applied[file] = models.Select(m => ((string?)m["Id"] ?? "", (string?)m["Domains"]?.FirstOrDefault() ?? "")).ToList();
+        var held = models.Select(m => ((string?)m["Id"] ?? "", (string?)m["Domains"]?.FirstOrDefault() ?? "")).ToList();
+        // Removing by Id takes back the whole tunnel, so a pair whose Id is still held stays; an Id-less one goes by its domain.
+        foreach (var (id, domain) in _applied.GetValueOrDefault(file, []).Except(held))
+            if (id == "" || !held.Any(h => h.Item1 == id))
+                await YarpService.RemoveDomainConfigurationAsync(id, domain);
+        _applied[file] = held;
         Console.WriteLine($"config {Path.GetFileName(file)}: applied {models.Count}");
     }
 

@@ -7,28 +7,34 @@ namespace SNIAndYarp.Tests;
 public sealed class ConfigFolderTests(EdgeFixture edge)
 {
     [Fact]
-    public async Task ConfigFile_RoutesItsSite_AndRemovingItTakesTheSiteBack()
+    public async Task ConfigFile_RoutesItsSites_RewritingOrRemovingItTakesThemBack()
     {
         var dir = Directory.CreateTempSubdirectory("tunnels-").FullName;
         using var folder = new ConfigFolder(dir);
         var file = Path.Combine(dir, "site.json");
-        await File.WriteAllTextAsync(file, $$"""
-            {"Id": "folder-1", "UserRelayGuidId": "{{Guid.NewGuid()}}", "Domains": ["folder.edge.test"],
+        string Site(int n) => $$"""
+            {"Id": "folder-{{n}}", "UserRelayGuidId": "{{Guid.NewGuid()}}", "Domains": ["folder{{n}}.edge.test"],
              "Destination": "http://127.0.0.1:{{edge.BackendPort}}", "WAFConfig": "{\"WafThreatIntelEnabled\":false}"}
-            """);
+            """;
+        await File.WriteAllTextAsync(file, $"[{Site(1)}, {Site(2)}]");
+        Assert.StartsWith("backend /page", await Until(HttpStatusCode.OK, "folder1.edge.test"));
+        await Until(HttpStatusCode.OK, "folder2.edge.test");
 
-        Assert.StartsWith("backend /page", await Until(HttpStatusCode.OK));
+        await File.WriteAllTextAsync(file, Site(1));
+        await Until(HttpStatusCode.NotFound, "folder2.edge.test");
+        await Until(HttpStatusCode.OK, "folder1.edge.test");
+
         File.Delete(file);
-        await Until(HttpStatusCode.NotFound);
+        await Until(HttpStatusCode.NotFound, "folder1.edge.test");
     }
 
-    private async Task<string> Until(HttpStatusCode status)
+    private async Task<string> Until(HttpStatusCode status, string host)
     {
         using var http = new HttpClient();
         for (var i = 0; ; i++)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{edge.HttpPort}/page");
-            request.Headers.Host = "folder.edge.test";
+            request.Headers.Host = host;
             var response = await http.SendAsync(request);
             if (response.StatusCode == status || i == 50)
             {
