@@ -115,20 +115,6 @@ namespace FileServerLib.Handlers
             return HttpHelpers.SendJsonAsync(context.Response, ApiResponse.Error(message));
         }
 
-        /// <summary>True when the caller's root and path rules let it see <paramref name="path"/>.</summary>
-        private static bool CanSee(string path)
-        {
-            try
-            {
-                RequestAccess.Require(path, FilePermission.View);
-                return true;
-            }
-            catch (RequestRejectedException)
-            {
-                return false;
-            }
-        }
-
         private async Task<bool> RejectEncryptedAsync(HttpListenerContext context, string path)
         {
             if (!_fileService.IsInsideEncryptedFolder(path)) return false;
@@ -152,7 +138,7 @@ namespace FileServerLib.Handlers
                 items = _fileService.ListDirectory(path);
                 _cacheService.SetFileList(path, items);
             }
-            items = items.Where(i => CanSee(i.RelativePath)).ToList();
+            items = items.Where(i => RequestAccess.CanView(i.RelativePath)).ToList();
             await HttpHelpers.SendJsonAsync(context.Response, ApiResponse<List<FileItem>>.Ok(items));
         }
 
@@ -476,7 +462,7 @@ namespace FileServerLib.Handlers
                 return;
             }
             var results = _fileService.Search(query.Trim(), start)
-                .Where(r => CanSee(r.RelativePath))
+                .Where(r => RequestAccess.CanView(r.RelativePath))
                 .Take(500)
                 .ToList();
             await HttpHelpers.SendJsonAsync(context.Response, ApiResponse<List<FileItem>>.Ok(results));

@@ -145,23 +145,10 @@ namespace FileServerLib.Handlers
             // An empty or absent RootPath falls back to "/".
             var startPath = string.IsNullOrEmpty(viewer?.RootPath) ? "/" : viewer!.RootPath;
             // The query walks the tree, so it runs off the request thread.
-            var matches = await Task.Run(() => _svc.Query(col, CanView, startPath));
-            await SendJsonAsync(context.Response, ApiResponse<List<FileItem>>.Ok(matches));
-        }
-
-        private static bool CanView(string path)
-        {
             // Collection queries soft-skip paths the caller may not view rather
             // than failing the whole request — the result set just omits them.
-            try
-            {
-                RequestAccess.Require(path, FilePermission.View);
-                return true;
-            }
-            catch (RequestRejectedException)
-            {
-                return false;
-            }
+            var matches = await Task.Run(() => _svc.Query(col, RequestAccess.CanView, startPath));
+            await SendJsonAsync(context.Response, ApiResponse<List<FileItem>>.Ok(matches));
         }
     }
 }

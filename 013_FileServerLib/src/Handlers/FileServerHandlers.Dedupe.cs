@@ -89,8 +89,9 @@ namespace FileServerLib.Handlers
                 Budget = TimeSpan.FromSeconds(budgetSeconds),
                 Threshold = threshold,
                 User = user,
-                IsVisible = CanView,
-                IsDirectoryVisible = CanView
+                // Scans consult the caller's view right per directory before listing it and per file before hashing it.
+                IsVisible = RequestAccess.CanView,
+                IsDirectoryVisible = RequestAccess.CanView
             };
         }
 
@@ -185,21 +186,6 @@ namespace FileServerLib.Handlers
                 throw new RequestRejectedException(403, "Encrypted folders are not scanned.");
             }
             return path;
-        }
-
-        /// <summary>True when the caller may view the path — scans consult this per
-        /// directory before listing it and per file before hashing it.</summary>
-        private static bool CanView(string path)
-        {
-            try
-            {
-                RequestAccess.Require(path, FilePermission.View);
-                return true;
-            }
-            catch (RequestRejectedException)
-            {
-                return false;
-            }
         }
 
         private async Task HandleResolveAsync(HttpListenerContext context, User? user)

@@ -118,20 +118,9 @@ public class SearchAndPreviewHandlers
 
     private static bool CanView(string path)
     {
-        // Items without a relative path are never shown.
-        if (string.IsNullOrEmpty(path))
-            return false;
-
-        try
-        {
-            // A denial here hides the one item instead of failing the whole search.
-            RequestAccess.Require(path, FilePermission.View);
-            return true;
-        }
-        catch (RequestRejectedException)
-        {
-            return false;
-        }
+        // Items without a relative path are never shown; a denial hides the one item instead of
+        // failing the whole search.
+        return !string.IsNullOrEmpty(path) && RequestAccess.CanView(path);
     }
 
     /// <summary>

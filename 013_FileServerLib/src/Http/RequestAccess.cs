@@ -56,6 +56,23 @@ public static class RequestAccess
         return normalized;
     }
 
+    /// <summary>
+    /// True when <see cref="Require"/> lets the caller view <paramref name="path"/>; listings, searches
+    /// and scans use it to leave out what the caller may not see instead of failing the request.
+    /// </summary>
+    public static bool CanView(string path)
+    {
+        try
+        {
+            Require(path, FilePermission.View);
+            return true;
+        }
+        catch (RequestRejectedException)
+        {
+            return false;
+        }
+    }
+
     /// <summary>Checks a bare file name (no folders) and returns it.</summary>
     public static string RequireName(string? fileName)
     {
