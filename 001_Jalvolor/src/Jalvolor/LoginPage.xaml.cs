@@ -88,13 +88,17 @@ public partial class LoginPage : ContentPage {
 
             scannerPage.CodeScanned += code => tcs.TrySetResult(code);
             scannerPage.Cancelled += () => tcs.TrySetResult(null);
+            // A system back dismissal raises no Cancelled, so leaving the page counts as a cancel.
+            scannerPage.Disappearing += (_, _) => tcs.TrySetResult(null);
 
             await Shell.Current.Navigation.PushModalAsync(scannerPage);
             var result = await tcs.Task;
             // Stopped before the modal pops so the camera is released and no further detections
             // arrive.
             scannerPage.StopScanning();
-            await Shell.Current.Navigation.PopModalAsync();
+            if (Shell.Current.Navigation.ModalStack.Contains(scannerPage)) {
+                await Shell.Current.Navigation.PopModalAsync();
+            }
 
             // A cancel or blank result leaves the typed token untouched.
             if (!string.IsNullOrWhiteSpace(result)) {
