@@ -156,11 +156,15 @@ internal static class Program
         {
             token = GetTokenWithPin(pin);
         }
-        // Keeps prompting until the value is 33 characters. Each prompt also stores the entered
-        // value in settings.
+        // Keeps prompting until the value is 33 characters, or ends when no prompt can be shown.
+        // Each prompt also stores the entered value in settings.
         while (string.IsNullOrWhiteSpace(token) || !(token.Length == 33))
         {
             AnsiConsole.MarkupLine("[red]Wrong Token![/] [blue] Go ==> https://jalvolor.com[/]");
+            if (!AnsiConsole.Profile.Capabilities.Interactive)
+            {
+                return 1;
+            }
             token = AskToken();
         }
         token = token.Trim();
@@ -243,7 +247,7 @@ internal static class Program
                     filenameToken = filenameToken.Replace(ch, '_');
                 }
 
-                Mutex mutex = new Mutex(false, filenameToken);
+                Mutex mutex = tokenMutex = new Mutex(false, filenameToken);
                 // Non-blocking check. The mutex is never released, so it stays held until the
                 // process exits.
                 if (!mutex.WaitOne(0, true))
@@ -267,7 +271,11 @@ internal static class Program
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                AnsiConsole.WriteException(ex);
+                return 1;
+            }
 
             // This is a second handler. It runs alongside the first one.
             Console.CancelKeyPress += (s, e) =>
@@ -410,4 +418,5 @@ internal static class Program
         }
     }
     private static ManualResetEvent quitEvent = new ManualResetEvent(false);
+    private static Mutex? tokenMutex;
 }

@@ -123,6 +123,14 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact(Timeout = 60000)]
+    public async Task NoTokenWithoutATerminalEnds()
+    {
+        var (code, output) = await JalvolorProcess.RunAsync(home);
+        Assert.Equal(1, code);
+        Assert.Contains("Wrong Token!", output);
+    }
+
+    [Fact(Timeout = 60000)]
     public async Task SixDigitPinIsExchangedForTheToken()
     {
         await using var api = DeviceWebApi.WebApi.Build(["--urls", "http://127.0.0.1:0"]);
