@@ -53,8 +53,11 @@ internal sealed class WebDavOrderpatchMethodHandler : WebDavMethodHandlerBase, I
                 throw new WebDavBadRequestException("Missing ordering-type element");
 
             if (targetCollection is IWebDavOrderedStoreCollection orderedCollection) {
-                string position = requestDoc.Root?.Element(nsDoc + "position-1")?.Value;
-                string segment = requestDoc.Root?.Element(nsDoc + "segment")?.Value;
+                XElement orderMember = requestDoc.Root?.Element(nsDoc + "order-member") ?? requestDoc.Root;
+                // The position holds first, last, before or after; before and after name a segment.
+                XElement place = orderMember?.Element(nsDoc + "position")?.Elements().FirstOrDefault();
+                string position = place == null ? null : (place.Name.LocalName + " " + place.Value).Trim();
+                string segment = orderMember?.Element(nsDoc + "segment")?.Value;
 
                 // An empty element counts as missing.
                 if (string.IsNullOrEmpty(position) || string.IsNullOrEmpty(segment))
