@@ -46,7 +46,7 @@ namespace WebDAVSharp.Server.Security
                 ["CHECKOUT"] = Access.Write,
                 ["REPORT"] = Access.Read,
                 ["SEARCH"] = Access.Read,
-                ["ACL"] = Access.Read
+                ["ACL"] = Access.Write
             };
 
         /// <summary>
