@@ -13,8 +13,8 @@ namespace aldalix.libs;
 /// number, the ciphertext and a 16-byte tag. The header is authenticated as
 /// associated data. Keys ratchet forward via HKDF once a key has been used
 /// for <see cref="RekeyInterval"/> or <see cref="RekeyMessages"/> datagrams;
-/// the receiver follows one epoch ahead once a datagram authenticates under
-/// the next key, and keeps the previous key for datagrams still in flight.
+/// the receiver follows forward once a datagram authenticates under a later
+/// key, and keeps the previous key for datagrams still in flight.
 /// Keys are zeroed when they stop being used.
 /// </summary>
 public sealed class SecureSession : ICrypto
@@ -249,20 +249,27 @@ public sealed class SecureSession : ICrypto
         {
             ObjectDisposedException.ThrowIf(disposed, this);
 
-            // Only the current epoch, the next one, or the previous one
+            // Only the current epoch, a later one, or the previous one
             // can decrypt; anything else is rejected before any crypto runs.
             RecvState? target;
             bool ratchet = false;
+            int ahead = (epoch - current.Epoch) & 0xF;
             if (epoch == current.Epoch) target = current;
-            else if (epoch == ((current.Epoch + 1) & 0xF)) { target = null; ratchet = true; }
             else if (previous is not null && epoch == previous.Epoch) target = previous;
+            else if (ahead < 15) { target = null; ratchet = true; }
             else return false;  // stale, or not a value this chain ever produces
 
             if (ratchet)
             {
                 // Step forward only once the datagram authenticates under
-                // the next key, so a forged datagram cannot move the chain.
+                // that epoch's key, so a forged datagram cannot move the chain.
                 var ratcheted = Ratchet(current.Key);
+                for (int i = 1; i < ahead; i++)
+                {
+                    var next = Ratchet(ratcheted);
+                    CryptographicOperations.ZeroMemory(ratcheted);
+                    ratcheted = next;
+                }
                 using var probe = new Aead(cipher, ratcheted);
                 // Failing here leaves current, previous and both windows unchanged.
                 try { probe.Decrypt(nonce, cipherIn, tag, destination[..plaintextLen], aad); }
@@ -270,7 +277,7 @@ public sealed class SecureSession : ICrypto
 
                 // Keep the old key for datagrams still in flight under it.
                 previous?.Aead.Dispose();
-                // The key being dropped is two epochs old, and once it is zeroed its datagrams can
+                // The key being dropped is at least two epochs old, and once it is zeroed its datagrams can
                 // no longer be decrypted.
                 if (previous is not null) CryptographicOperations.ZeroMemory(previous.Key);
                 previous = current;

@@ -53,6 +53,24 @@ public class AldalixLibsTests
         }
     }
 
+    [Fact]
+    public void SecureSessionFollowsPastAnEpochWhoseOnlyDatagramWasLost()
+    {
+        var (a, b) = SecureSession.CreateUnauthenticatedPair();
+        var interval = SecureSession.RekeyInterval;
+        // Every send ratchets, as after a quiet spell longer than the interval.
+        SecureSession.RekeyInterval = TimeSpan.Zero;
+        using (a) using (b)
+        {
+            try
+            {
+                a.Encode([1]); // lost
+                Assert.Equal(2, b.Decode(a.Encode([2])).Span[0]);
+            }
+            finally { SecureSession.RekeyInterval = interval; }
+        }
+    }
+
     static byte[] Ipv6(byte next, byte[] payload, string source = "2001:db8::1", string destination = "2001:db8::2")
     {
         var packet = new byte[40 + payload.Length];
