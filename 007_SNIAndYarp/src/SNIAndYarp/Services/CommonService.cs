@@ -6,7 +6,7 @@ public class CommonService
 {
     /// <summary>
     /// The write runs on a thread-pool task and the caller never awaits it, so a failure only
-    /// reaches the log. Each call appends a line, and the loader reads only the first line.
+    /// reaches the log. Each call overwrites the file, and the loader reads only the first line.
     /// </summary>
     public static void SaveServerIdToTextFile(string serverId) => _ = Task.Run(() =>
     {
@@ -14,7 +14,7 @@ public class CommonService
 
         try
         {
-            using (var writer = new StreamWriter(filePath, true, System.Text.Encoding.UTF8)) // true -> Append modu
+            using (var writer = new StreamWriter(filePath, false, System.Text.Encoding.UTF8)) // false -> Overwrite modu
             {
                 writer.WriteLine(serverId);
             }
