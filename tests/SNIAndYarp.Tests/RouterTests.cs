@@ -39,6 +39,16 @@ public sealed class RouterTests(EdgeFixture edge)
     }
 
     [Fact]
+    public async Task TerminatingRoute_TakesPlainHostAndPortDestination()
+    {
+        edge.SeedCertificate("hostport.edge.test");
+        await EdgeFixture.AddTunnel(new { Id = "tls-hostport", UserRelayGuidId = Guid.NewGuid(), Domains = new[] { "hostport.edge.test" }, IsTlsTunnel = true, Destination = "localhost:" + edge.EchoPort });
+
+        var (stream, _) = await edge.ConnectTls("hostport.edge.test");
+        Assert.Equal("echo:lh", await EdgeFixture.EchoAsync(stream, "lh"));
+    }
+
+    [Fact]
     public async Task AllowList_OnTlsRoute_DropsUnlistedClient()
     {
         await EdgeFixture.AddTunnel(TlsTunnel("deny.edge.test", edge.TlsEchoPort, passThrough: true, new[] { "10.9.0.0/16" }));

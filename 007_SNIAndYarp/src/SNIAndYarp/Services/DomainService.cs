@@ -188,7 +188,7 @@ public class DomainService
             return false;
 
         // URI ("http://host:port" / "https://host:port") ya da düz "host:port" olabilir.
-        if (Uri.TryCreate(destination, UriKind.Absolute, out var uri))
+        if (Uri.TryCreate(destination, UriKind.Absolute, out var uri) && !string.IsNullOrEmpty(uri.Host))
         {
             host = uri.Host;
             port = uri.Port;
