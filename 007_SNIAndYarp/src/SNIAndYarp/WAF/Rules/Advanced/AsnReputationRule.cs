@@ -16,7 +16,7 @@ public sealed class AsnReputationRule : RuleBase
     private static readonly ConcurrentDictionary<string, SubnetRequestProfile> _subnetProfiles = new();
     /// <summary>
     /// A /24 is flagged only once at least this many distinct addresses have been recorded for it
-    /// and the profile is still inside SubnetWindowSeconds of its first sighting.
+    /// and the profile is still inside SubnetWindowSeconds of its current window start.
     /// </summary>
     private const int SubnetBotnetThreshold = 50; // unique IPs from same /24 in window
     private const int SubnetWindowSeconds = 60;
@@ -236,9 +236,8 @@ public sealed class AsnReputationRule : RuleBase
             {
                 // Recorded before the check, so the current request counts toward the threshold.
                 profile.RecordIp(ip);
-                // The window is measured from the profile's creation, not sliding. Once a profile
-                // is older than 60 s it never flags again until Cleanup drops it after 300 s idle
-                // and a fresh profile starts.
+                // The window is tumbling, not sliding. Once a window is older than 60 s the next
+                // recorded request clears the addresses and starts a fresh window.
                 if (profile.UniqueIpCount >= SubnetBotnetThreshold && profile.IsWithinWindow(SubnetWindowSeconds))
                 {
                     matches.Add(new WafRuleMatch
@@ -322,7 +321,7 @@ public sealed class AsnReputationRule : RuleBase
     private sealed class SubnetRequestProfile
     {
         /// <summary>
-        /// The set grows without limit while a profile lives. Only Cleanup releases it.
+        /// The set is cleared when a new window starts, and Cleanup releases idle profiles.
         /// </summary>
         private readonly HashSet<string> _ips = new(StringComparer.OrdinalIgnoreCase);
         private long _firstSeen = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -331,8 +330,14 @@ public sealed class AsnReputationRule : RuleBase
 
         public void RecordIp(string ip)
         {
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            if (now - _firstSeen > SubnetWindowSeconds)
+            {
+                _ips.Clear();
+                _firstSeen = now;
+            }
             _ips.Add(ip);
-            LastSeen = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            LastSeen = now;
         }
 
         public bool IsWithinWindow(int windowSeconds)
