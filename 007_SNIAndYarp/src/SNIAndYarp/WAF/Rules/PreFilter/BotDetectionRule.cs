@@ -112,7 +112,7 @@ public sealed class BotDetectionRule : RuleBase
 
     /// <summary>
     /// Matched as plain substrings anywhere in the user-agent, so any UA that contains one of these
-    /// words skips every check in this rule, headers included.
+    /// words skips the header checks in this rule but is still scored on its user-agent.
     /// </summary>
     private static readonly FrozenSet<string> _goodBotKeywords =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -140,15 +140,19 @@ public sealed class BotDetectionRule : RuleBase
     {
         var matches = new List<WafRuleMatch>();
         var ua = context.UserAgent;
+        var isGoodBot = false;
 
         if (!string.IsNullOrEmpty(ua))
         {
-            // Runs before the API-client and header checks, so a good-bot keyword suppresses even
-            // the empty-header and Chrome checks.
+            // The keyword is not verified, so it skips only the header checks; the user-agent
+            // patterns below still run.
             foreach (var goodBot in _goodBotKeywords)
             {
                 if (ua.Contains(goodBot, StringComparison.OrdinalIgnoreCase))
-                    return Task.FromResult(matches);
+                {
+                    isGoodBot = true;
+                    break;
+                }
             }
         }
 
@@ -200,7 +204,7 @@ public sealed class BotDetectionRule : RuleBase
             }
         }
 
-        if (isApiClient)
+        if (isApiClient || isGoodBot)
             return Task.FromResult(matches);
 
         var missingHeaders = 0;
