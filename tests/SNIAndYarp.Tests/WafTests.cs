@@ -143,6 +143,16 @@ public sealed partial class WafTests(EdgeFixture edge)
     }
 
     [Fact]
+    public async Task Dashboard_DomainKey_CannotBan()
+    {
+        var host = await WafHost("wafban", new { WafThreatIntelEnabled = false }, key: "tenant-key");
+
+        var ban = await edge.Client(EdgeFixture.NextIp()).SendAsync(Dashboard(host, HttpMethod.Post, "ban", key: "tenant-key", body: "{\"ip\":\"198.51.100.252\"}"));
+
+        Assert.Equal(HttpStatusCode.Forbidden, ban.StatusCode);
+    }
+
+    [Fact]
     public async Task CustomBlockPage_IsServedForBlockedRequest()
     {
         var host = await WafHost("wafpage", new { WafThreatIntelEnabled = false, WafCustomBlockPageHtml = "<h1>Custom stop</h1><p>{{REASON}}</p>" });

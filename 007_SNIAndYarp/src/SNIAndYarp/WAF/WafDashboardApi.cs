@@ -171,6 +171,13 @@ namespace SNIAndYarp.WAF
                         await HandleCustomRuleApplyTemplateAsync(context, auth);
                     else if (action == "config/import")
                         await HandleConfigImportAsync(context, auth);
+                    else if (!auth.IsAdmin && (action == "ban" || action == "unban" || (action.StartsWith("ip/") && (action.EndsWith("/ban") || action.EndsWith("/unban")))))
+                    {
+                        context.Response.StatusCode = 403;
+                        context.Response.ContentType = "application/json";
+                        await context.Response.WriteAsync(JsonSerializer.Serialize(
+                            new { Error = "Forbidden", Message = "Ban and unban require admin access" }, _jsonOptions));
+                    }
                     else if (action == "ban")
                         await HandleIpBanFromBodyAsync(context);
                     else if (action == "unban")
