@@ -143,6 +143,21 @@ public sealed partial class WafTests(EdgeFixture edge)
     }
 
     [Fact]
+    public async Task LogCustomRule_IsScoredOnce()
+    {
+        var host = await WafHost("waflog", new
+        {
+            WafThreatIntelEnabled = false,
+            WafCustomRules = new[] { new { Id = "l1", Name = "note", Enabled = true, Field = "Path", MatchType = "StartsWith", MatchValue = "/noted", Action = "Log", Score = 5 } }
+        });
+
+        var response = await Get(edge.Client(EdgeFixture.NextIp()), $"https://{host}/noted");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("5", response.Headers.GetValues("X-WAF-Score").Single());
+    }
+
+    [Fact]
     public async Task Dashboard_DomainKey_CannotBan()
     {
         var host = await WafHost("wafban", new { WafThreatIntelEnabled = false }, key: "tenant-key");

@@ -412,7 +412,7 @@ public sealed class WafEngine
                 }
             }
 
-            if (config.CustomRules.Count > 0 && config.Mode == WafMode.Prevention)
+            if (config.CustomRules.Count > 0 && config.Mode == WafMode.Prevention && isStaticAsset)
             {
                 var customMatches = await EvaluateCustomRulesAsync(context, config);
                 if (customMatches.Count > 0)
