@@ -81,8 +81,8 @@ public sealed class WafMiddleware
     public async Task InvokeAsync(HttpContext context)
     {
         // This is set just before each call to _next. If an exception is caught after the request
-        // was forwarded, _next is called again from the catch block. If it was never forwarded, no
-        // second call happens.
+        // was forwarded, it is rethrown from the catch block. If it was never forwarded, it is
+        // handled here.
         var forwarded = false;
         try
         {
@@ -252,8 +252,7 @@ public sealed class WafMiddleware
             AppLogger.LogError(ex, "[WAF] Middleware error");
             if (forwarded)
             {
-                await _next(context);
-                return;
+                throw;
             }
 
             if (!context.Response.HasStarted)
