@@ -751,7 +751,7 @@ internal sealed class ExitTcpFlow
     /// has been handed to the upstream.</summary>
     void MaybeFinishClose()
     {
-        if (closed || !clientFin || !finSent || !finAcked || !toUpstream.IsEmpty) return;
+        if (closed || !clientFin || !finSent || !finAcked || !toUpstream.IsEmpty || !upstreamShutdown) return;
         Close(graceful: true);
     }
 
