@@ -39,6 +39,7 @@ public sealed partial class LiteChannelStream : Stream
     private int _disposed;
     private int _finSent;
     private bool _pauseSent;
+    private readonly object _pauseLock = new();
 
     public int ChannelId => _id;
     public int QueuedBytes => Volatile.Read(in _queuedBytes);
@@ -173,10 +174,11 @@ public sealed partial class LiteChannelStream : Stream
                         var seg = await _in.Reader.ReadAsync(ct).ConfigureAwait(false);
                         _cur = seg;
                     }
-                    catch (ChannelClosedException)
+                    catch (ChannelClosedException e)
                     {
-                        // A completed channel, whether by Fin or overflow, ends the read with
-                        // zero.
+                        // A channel completed by Fin ends the read with zero; an overflow error
+                        // is passed on to the reader.
+                        if (e.InnerException is IOException io) throw io;
                         return 0;
                     }
                 }
@@ -335,22 +337,26 @@ public sealed partial class LiteChannelStream : Stream
         {
             if (Volatile.Read(in _disposed) == 1) return;
 
-            // Hysteresis: Pause is sent at StreamHigh and Resume only after falling to StreamLow,
-            // so counts between them send nothing.
-            if (!_pauseSent && total >= _limits.StreamHigh)
+            lock (_pauseLock)
             {
-                Span<byte> h = stackalloc byte[Framing.HeaderSize];
-                int n = Framing.Write(h, FrameType.Pause, _id, ReadOnlySpan<byte>.Empty);
-                // Control frames go on channel 0, separate from data channels.
-                _peer?.Send(h.ToArray(), 0, n, LnCh.CONTROL, DeliveryMethod.ReliableOrdered);
-                _pauseSent = true;
-            }
-            else if (_pauseSent && total <= _limits.StreamLow)
-            {
-                Span<byte> h = stackalloc byte[Framing.HeaderSize];
-                int n = Framing.Write(h, FrameType.Resume, _id, ReadOnlySpan<byte>.Empty);
-                _peer?.Send(h.ToArray(), 0, n, LnCh.CONTROL, DeliveryMethod.ReliableOrdered);
-                _pauseSent = false;
+                total = Volatile.Read(in _queuedBytes);
+                // Hysteresis: Pause is sent at StreamHigh and Resume only after falling to StreamLow,
+                // so counts between them send nothing.
+                if (!_pauseSent && total >= _limits.StreamHigh)
+                {
+                    Span<byte> h = stackalloc byte[Framing.HeaderSize];
+                    int n = Framing.Write(h, FrameType.Pause, _id, ReadOnlySpan<byte>.Empty);
+                    // Control frames go on channel 0, separate from data channels.
+                    _peer?.Send(h.ToArray(), 0, n, LnCh.CONTROL, DeliveryMethod.ReliableOrdered);
+                    _pauseSent = true;
+                }
+                else if (_pauseSent && total <= _limits.StreamLow)
+                {
+                    Span<byte> h = stackalloc byte[Framing.HeaderSize];
+                    int n = Framing.Write(h, FrameType.Resume, _id, ReadOnlySpan<byte>.Empty);
+                    _peer?.Send(h.ToArray(), 0, n, LnCh.CONTROL, DeliveryMethod.ReliableOrdered);
+                    _pauseSent = false;
+                }
             }
         }
         catch

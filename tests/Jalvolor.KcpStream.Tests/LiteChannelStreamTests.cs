@@ -107,11 +107,11 @@ public sealed class LiteChannelStreamTests : IDisposable
         Assert.False(client.Gates[9].IsPaused);
         await down.ReadExactlyAsync(buffer.AsMemory(0, 100), timeout.Token);
 
-        // A peer that ignores Pause overflows the stream: the excess is dropped, buffered data still reads, then the stream ends.
+        // A peer that ignores Pause overflows the stream: the excess is dropped, buffered data still reads, then the read fails.
         Assert.True(down.OnDataFast(new byte[15_000]).IsCompletedSuccessfully);
         Assert.True(down.OnDataFast(new byte[6_000]).IsCompletedSuccessfully);
         await down.ReadExactlyAsync(new byte[15_000], timeout.Token);
-        Assert.Equal(0, await down.ReadAsync(buffer, timeout.Token));
+        await Assert.ThrowsAsync<IOException>(async () => await down.ReadAsync(buffer, timeout.Token));
         Assert.Equal(0, down.QueuedBytes);
     }
 }
