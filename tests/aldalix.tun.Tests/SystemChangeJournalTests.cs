@@ -13,7 +13,7 @@ public class SystemChangeJournalTests
             inner.RunAsync(command with { Program = "ip", Args = ["netns", "exec", ns, command.Program, .. command.Args] }, token);
     }
 
-    /// <summary>Records the commands and fails those whose text contains "fail".</summary>
+    /// <summary>Records the commands, fails those whose text contains "fail" and is cancelled at "cancel".</summary>
     sealed class RecordingRunner : IHostCommandRunner
     {
         public List<string> Ran { get; } = [];
@@ -21,6 +21,7 @@ public class SystemChangeJournalTests
         {
             Ran.Add(command.ToString());
             var text = command.ToString();
+            if (text == "cancel") throw new OperationCanceledException();
             return Task.FromResult(text.Contains("fail")
                 ? new HostCommandResult(false, "", "failed")
                 : new HostCommandResult(true, command.CaptureAs is null ? "" : "7\n", null));
@@ -116,6 +117,18 @@ public class SystemChangeJournalTests
 
         Assert.False(await journal.ApplyAsync(change));
         Assert.Equal(["second-undo", "sysctl -w fwd=7"], runner.Ran[^2..]);
+        Assert.Empty(journal.Applied);
+    }
+
+    [Fact]
+    public async Task A_cancelled_step_undoes_the_steps_taken()
+    {
+        var runner = new RecordingRunner();
+        var journal = new SystemChangeJournal(runner);
+        var change = new HostChange { Id = "t", Do = [new HostCommand("ip", "link", "add"), new HostCommand("cancel")], Undo = [new HostCommand("ip", "link", "del")] };
+
+        await Assert.ThrowsAsync<OperationCanceledException>(() => journal.ApplyAsync(change));
+        Assert.Equal("ip link del", runner.Ran[^1]);
         Assert.Empty(journal.Applied);
     }
 }

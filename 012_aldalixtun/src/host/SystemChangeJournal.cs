@@ -90,30 +90,46 @@ public sealed class SystemChangeJournal
             // undo have "{name}" replaced by that value; with fwd captured as "Enabled", "{fwd}"
             // becomes "Enabled".
             var captures  = new Dictionary<string, string>();
+            var undoing   = false;
 
-            foreach (var command in change.Do)
+            try
             {
-                var resolved = Substitute(command, captures);
-                var result   = await this.runner.RunAsync(resolved, token)
-                    .ConfigureAwait(false);
-
-                if (!result.Succeeded && !command.AllowFailure)
+                foreach (var command in change.Do)
                 {
-                    LoggerHelper.Instance.Warning(
-                        $"host change {change.Id} failed at '{resolved}': {Trim(result.Error)}; undoing it");
-                    // The whole undo list runs in reverse, even for steps that never ran. It is
-                    // filled only with the values captured so far.
-                    await this.RunUndo(change.Undo.Select(c => Substitute(c, captures))
-                            .ToList(),
-                        token)
+                    var resolved = Substitute(command, captures);
+                    var result   = await this.runner.RunAsync(resolved, token)
                         .ConfigureAwait(false);
-                    return false;
-                }
 
-                if (command.CaptureAs is not null)
-                {
-                    captures[command.CaptureAs] = result.Output.Trim();
+                    if (!result.Succeeded && !command.AllowFailure)
+                    {
+                        LoggerHelper.Instance.Warning(
+                            $"host change {change.Id} failed at '{resolved}': {Trim(result.Error)}; undoing it");
+                        // The whole undo list runs in reverse, even for steps that never ran. It is
+                        // filled only with the values captured so far.
+                        undoing = true;
+                        await this.RunUndo(change.Undo.Select(c => Substitute(c, captures))
+                                .ToList(),
+                            token)
+                            .ConfigureAwait(false);
+                        return false;
+                    }
+
+                    if (command.CaptureAs is not null)
+                    {
+                        captures[command.CaptureAs] = result.Output.Trim();
+                    }
                 }
+            }
+            catch (Exception) when (!undoing)
+            {
+                // Cancelled or thrown part way: the steps already taken are undone before the
+                // exception goes on, since no entry records them.
+                LoggerHelper.Instance.Warning($"host change {change.Id} interrupted; undoing it");
+                await this.RunUndo(change.Undo.Select(c => Substitute(c, captures))
+                        .ToList(),
+                    CancellationToken.None)
+                    .ConfigureAwait(false);
+                throw;
             }
 
             // The undo is stored already filled in, so a later run can revert it without the
