@@ -366,8 +366,8 @@ public sealed class BitwardenVaultService
     }
 
     /// <summary>
-    /// A missing, unreadable or non-array file yields an empty list; a corrupt file is then
-    /// overwritten on the next save.
+    /// A missing file yields an empty list; an unreadable or non-array file throws, so it is
+    /// never overwritten by a save.
     /// </summary>
     private static JsonArray Load(string path)
     {
@@ -375,9 +375,10 @@ public sealed class BitwardenVaultService
         {
             if (!File.Exists(path)) return [];
             var text = File.ReadAllText(path);
-            return JsonNode.Parse(text) as JsonArray ?? [];
+            return JsonNode.Parse(text) as JsonArray
+                ?? throw new InvalidDataException($"Vault file is not a JSON array: {path}");
         }
-        catch { return []; }
+        catch (FileNotFoundException) { return []; }
     }
 
     private static void Save(string path, JsonArray arr)
