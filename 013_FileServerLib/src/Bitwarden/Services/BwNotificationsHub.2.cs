@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace FileServerLib.Bitwarden.Services;
@@ -14,6 +15,7 @@ public sealed class BwNotificationsHub
     private const byte RecordSeparator = 0x1E;
     private static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan SendTimeout = TimeSpan.FromSeconds(5);
+    private static readonly ConditionalWeakTable<WebSocket, SemaphoreSlim> SendLocks = new();
 
     /// <summary>
     /// Maps user id to all of that user's open sockets, so one user may have several connected
@@ -90,7 +92,7 @@ public sealed class BwNotificationsHub
             {
                 if (socket.State != WebSocketState.Open) continue;
                 using var cts = new CancellationTokenSource(SendTimeout);
-                await socket.SendAsync(frame, WebSocketMessageType.Binary, true, cts.Token);
+                await SendBinaryAsync(socket, frame, cts.Token);
             }
             catch { bag.TryRemove(id, out _); }
         }
@@ -138,10 +140,18 @@ public sealed class BwNotificationsHub
                 if (socket.State != WebSocketState.Open) break;
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
                 cts.CancelAfter(SendTimeout);
-                await socket.SendAsync(ping, WebSocketMessageType.Binary, true, cts.Token);
+                await SendBinaryAsync(socket, ping, cts.Token);
             }
         }
         catch { /* socket dropped; receive loop will clean up */ }
+    }
+
+    private static async Task SendBinaryAsync(WebSocket socket, byte[] data, CancellationToken ct)
+    {
+        var gate = SendLocks.GetValue(socket, _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync(ct);
+        try { await socket.SendAsync(data, WebSocketMessageType.Binary, true, ct); }
+        finally { gate.Release(); }
     }
 
     private static byte[] BuildSyncVaultFrame(string userId)
