@@ -349,6 +349,7 @@ public partial class FileServer : IDisposable
     {
         // Stopping first means no request is still running while the services below are disposed.
         Stop();
+        _fileWatcherService?.Dispose();
         _memoryTelemetryTimer.Dispose();
         _memoryPressureService.Dispose();
         _cacheService.Dispose();

@@ -301,6 +301,7 @@ namespace FileServerLib
             try
             {
                 var listenerPrefix = GetListenerPrefix();
+                _listener.Prefixes.Clear();
                 _listener.Prefixes.Add(listenerPrefix);
                 // Orphaned temp files are cleared before the listener starts accepting requests,
                 // so the cleanup cannot remove files that a live request is using.

@@ -259,6 +259,7 @@ public class FileServer : IDisposable
             var prefix = GetListenerPrefix();
             // The prefix is added before Start. The orphaned temp cleanup runs before listening
             // begins, so no request can create a temp file it would then remove.
+            _listener.Prefixes.Clear();
             _listener.Prefixes.Add(prefix);
             TempFiles.CleanOrphanedOnStartup(null);
             _listener.Start();
@@ -360,17 +361,15 @@ public class FileServer : IDisposable
         if (!_isRunning)
             return;
 
-        // Cancellation comes before closing the listener, so the accept loop sees either the token
-        // or the close exception and exits.
+        // Cancellation comes before stopping the listener, so the accept loop sees either the token
+        // or the stop exception and exits.
         _cancellationTokenSource?.Cancel();
-        _listener.Close();
+        _listener.Stop();
         _isRunning = false;
         _backupService.StopBackgroundAutomation();
         _memoryTelemetryTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
-        // The watcher and realtime service are disposed here, not in Dispose, so a stopped server
-        // cannot be restarted with them.
-        _fileWatcherService?.Dispose();
-        _realtimeService?.Dispose();
+        // The watcher and realtime service stay alive across Stop so a stopped server can be
+        // restarted. They are disposed in Dispose.
 
         OnLog("File Server stopped");
     }
@@ -1056,11 +1055,12 @@ public class FileServer : IDisposable
         _currentPermissionPath.Value = permPath;
         _fileHandlers.SetRequestActor(currentUser?.Username);
 
-        // Path-access defense: when the request carries a file path, the user must be
-        // able to reach it (own RootPath or the private /__private_<username> area).
-        if (!string.IsNullOrEmpty(permPath))
+        // Path-access defense: when the request carries file paths, the user must be
+        // able to reach each of them (own RootPath or the private /__private_<username> area).
+        foreach (var pathKey in new[] { "path", "filePath", "file", "targetPath", "sourcePath", "destPath", "destinationPath", "from", "to" })
         {
-            if (!await CheckPathAccess(context, currentUser, permPath))
+            var checkPath = request.QueryString[pathKey];
+            if (!string.IsNullOrEmpty(checkPath) && !await CheckPathAccess(context, currentUser, checkPath))
                 return;
         }
 
@@ -2250,8 +2250,9 @@ public class FileServer : IDisposable
         // case-insensitively. It matches both the bare folder and anything beneath it, but not a
         // sibling such as "/__private_bobx".
         var privateRoot = "/__private_" + user.Username.ToLowerInvariant();
-        if (normalized.TrimEnd('/').Equals(privateRoot, StringComparison.OrdinalIgnoreCase) ||
-            normalized.StartsWith(privateRoot + "/", StringComparison.OrdinalIgnoreCase))
+        if (!normalized.Replace('\\', '/').Split('/').Contains("..") &&
+            (normalized.TrimEnd('/').Equals(privateRoot, StringComparison.OrdinalIgnoreCase) ||
+             normalized.StartsWith(privateRoot + "/", StringComparison.OrdinalIgnoreCase)))
             return true;
 
         // Default behavior: check user's RootPath
@@ -2369,9 +2370,11 @@ public class FileServer : IDisposable
 
     public void Dispose()
     {
-        // Stop returns early if the server is not running. The listener is closed again in a try
-        // because Stop may already have closed it.
+        // Stop returns early if the server is not running. Stop only stops the listener, so it is
+        // closed here in a try.
         Stop();
+        _fileWatcherService?.Dispose();
+        _realtimeService?.Dispose();
         _memoryTelemetryTimer.Dispose();
         _memoryPressureService.Dispose();
         _cacheService.Dispose();

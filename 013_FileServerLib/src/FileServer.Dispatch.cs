@@ -80,18 +80,17 @@ public partial class FileServer
         if (!_isRunning)
             return;
 
-        // Cancellation comes before closing the listener, so the accept loop sees either the token
-        // or the close exception and exits.
+        // Cancellation comes before stopping the listener, so the accept loop sees either the token
+        // or the stop exception and exits.
         _cancellationTokenSource?.Cancel();
-        _listener.Close();
+        _listener.Stop();
         try { _proxyFrontend?.Dispose(); } catch { }
         _proxyFrontend = null;
         _isRunning = false;
         _backupService.StopBackgroundAutomation();
         _memoryTelemetryTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
-        // The watcher and realtime service are disposed here, not in Dispose, so a stopped server
-        // cannot be restarted with them.
-        _fileWatcherService?.Dispose();
+        // The watcher stays alive across Stop so a stopped server can be restarted; it is disposed
+        // in Dispose.
         _realtimeService?.Dispose();
 
         OnLog("File Server stopped");

@@ -142,4 +142,25 @@ public class AuthTests
         Assert.DoesNotContain(root["data"]!.AsArray(), i => i!["name"]!.GetValue<string>() == "hidden");
         Assert.Contains(root["data"]!.AsArray(), i => i!["name"]!.GetValue<string>() == "open");
     }
+
+    [Fact]
+    public async Task StoppedServerStartsAgain()
+    {
+        var root = Directory.CreateTempSubdirectory("fs-restart-").FullName;
+        int port = CoreServer.FreePort();
+        var server = new FileServer(new FileServerConfig { RootDirectory = root, Host = "127.0.0.1", Port = port });
+        try
+        {
+            server.Start();
+            server.Stop();
+            server.Start();
+            using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(30) };
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/login")).StatusCode);
+        }
+        finally
+        {
+            server.Dispose();
+            try { Directory.Delete(root, true); } catch { }
+        }
+    }
 }
