@@ -328,9 +328,10 @@ public class BulkOperationHandlers
             return;
         }
 
-        // Links here are built from the local endpoint over plain http, unlike zip-share, which
-        // uses the request scheme and Host header.
-        var baseUrl = $"http://{context.Request.LocalEndPoint}";
+        // Links here are built from the request scheme and Host header, as in zip-share.
+        var scheme = context.Request.IsSecureConnection ? "https" : "http";
+        var host = context.Request.Headers["Host"] ?? context.Request.UserHostName;
+        var baseUrl = $"{scheme}://{host}";
         var links = new List<ShareLinkInfo>();
 
         foreach (var path in request.Paths)

@@ -476,8 +476,10 @@ public class BulkOperationHandlers
             return;
         }
 
-        // Links are built from the local endpoint the request arrived on.
-        var baseUrl = $"http://{context.Request.LocalEndPoint}";
+        // Links are built from the request scheme and Host header, as in zip-share.
+        var scheme = context.Request.IsSecureConnection ? "https" : "http";
+        var host = context.Request.Headers["Host"] ?? context.Request.UserHostName;
+        var baseUrl = $"{scheme}://{host}";
         var links = new List<ShareLinkInfo>();
         var rejected = new List<BulkOperationError>();
         // Authorisation failures and per-item failures share one list, which is returned as the

@@ -94,4 +94,15 @@ public class SharingTests
         using var stranger = _s.Client();
         Assert.Equal("shared content", await stranger.GetStringAsync(url.PathAndQuery));
     }
+
+    [Fact]
+    public async Task BulkShareLinksUseTheHostTheRequestNamed()
+    {
+        await _s.UploadAsync("/", ("bulk.txt", "bulk"));
+        var host = "files.example.test:" + new Uri(_s.BaseUrl).Port;
+        var req = new HttpRequestMessage(HttpMethod.Post, "/api/bulk/share") { Content = CoreServer.Json(new { paths = new[] { "/bulk.txt" } }) };
+        req.Headers.Host = host;
+        var res = await CoreServer.ReadJson(await A.SendAsync(req));
+        Assert.StartsWith($"http://{host}/", res["data"]!["links"]![0]!["url"]!.GetValue<string>());
+    }
 }
