@@ -382,7 +382,7 @@ public class BulkOperationHandlers
         }
 
         var job = new ZipJob();
-        var paths = AuthorizePaths(request.Paths, null, job.Skipped, out var firstRejection);
+        var paths = AuthorizePaths(request.Paths, job.ReadPermission, job.Skipped, out var firstRejection);
         // Authorisation runs before the memory check, so a request with nothing allowed costs no
         // budget.
         if (paths.Count == 0)
