@@ -165,7 +165,10 @@ public class DocumentViewerHandlers
 
             if (result.Stream != null)
             {
-                await result.Stream.CopyToAsync(context.Response.OutputStream);
+                using (result.Stream)
+                {
+                    await result.Stream.CopyToAsync(context.Response.OutputStream);
+                }
             }
 
             // Closing the output stream ends the response, even when no stream was returned and
