@@ -164,7 +164,7 @@ internal sealed class DropboxHandlers
     if (busy) return;
     busy = true; refresh(); say('');
     var todo = items.filter(function (i) { return i.state === 'queued' || i.state === 'failed'; });
-    for (var i = 0; i < todo.length; i++) { await sendOne(todo[i]); }
+    for (var i = 0; i < todo.length; i++) { if (items.indexOf(todo[i]) < 0) continue; await sendOne(todo[i]); }
     busy = false; refresh();
     var failed = items.filter(function (i) { return i.state === 'failed' || i.state === 'rejected'; }).length;
     var done = items.filter(function (i) { return i.state === 'done'; }).length;
