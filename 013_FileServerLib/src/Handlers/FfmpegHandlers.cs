@@ -278,7 +278,8 @@ public class FfmpegHandlers
         // path as rooted and drop the root. GetFullPath resolves ".." segments before the prefix
         // check below.
         var fullPath = Path.GetFullPath(Path.Combine(_rootDirectory, path.TrimStart('/', '\\')));
-        if (!fullPath.StartsWith(_rootDirectory, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(fullPath))
+        var rootPrefix = _rootDirectory.EndsWith(Path.DirectorySeparatorChar) ? _rootDirectory : _rootDirectory + Path.DirectorySeparatorChar;
+        if (!(fullPath + Path.DirectorySeparatorChar).StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(fullPath))
         { context.Response.StatusCode = 400; await HttpHelpers.SendJsonAsync(context.Response, new { success = false, error = "Invalid path" }); return; }
 
         var cacheDir = Path.Combine(_rootDirectory, ".thumbnails");
