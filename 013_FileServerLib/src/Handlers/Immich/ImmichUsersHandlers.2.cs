@@ -58,7 +58,10 @@ public class ImmichUsersHandlers : ImmichHandlerBase
         if (current == null) { await Unauthorized(ctx); return; }
 
         var users = _userManager.GetAllUsers();
-        var list = users.Select(u => (object)BuildUserDto(u)).ToList();
+        var isAdmin = IsAdminDto(BuildUserDto(current));
+        var list = users.Select(u => isAdmin || u.Username == current.Username
+            ? (object)BuildUserDto(u)
+            : PublicUserDto(BuildUserDto(u))).ToList();
         await SendJson(ctx.Response, list);
     }
 
@@ -67,6 +70,12 @@ public class ImmichUsersHandlers : ImmichHandlerBase
     {
         var current = GetAuthenticatedUser(ctx.Request);
         if (current == null) { await Unauthorized(ctx); return; }
+        if (!IsAdminDto(BuildUserDto(current)))
+        {
+            ctx.Response.StatusCode = 403;
+            await SendJson(ctx.Response, new { message = "Forbidden", statusCode = 403, error = "Forbidden" });
+            return;
+        }
 
         var users = _userManager.GetAllUsers();
         var list = users.Select(u => (object)BuildUserDto(u)).ToList();
@@ -90,6 +99,12 @@ public class ImmichUsersHandlers : ImmichHandlerBase
         {
             ctx.Response.StatusCode = 404;
             await SendJson(ctx.Response, new { message = "User not found" });
+            return;
+        }
+        var isSelf = user.Username == current.Username;
+        if (!isSelf && !IsAdminDto(BuildUserDto(current)))
+        {
+            await SendJson(ctx.Response, PublicUserDto(BuildUserDto(user)));
             return;
         }
         await SendJson(ctx.Response, BuildUserDto(user));
@@ -131,5 +146,22 @@ public class ImmichUsersHandlers : ImmichHandlerBase
         var user = GetAuthenticatedUser(ctx.Request);
         if (user == null) { await Unauthorized(ctx); return; }
         await HandleGetMePreferencesAsync(ctx);
+    }
+
+    private bool IsAdminDto(object dto)
+    {
+        var el = JsonSerializer.SerializeToElement(dto, _jsonOptions);
+        return el.ValueKind == JsonValueKind.Object
+            && el.TryGetProperty("isAdmin", out var v) && v.ValueKind == JsonValueKind.True;
+    }
+
+    private object PublicUserDto(object dto)
+    {
+        var el = JsonSerializer.SerializeToElement(dto, _jsonOptions);
+        var result = new Dictionary<string, JsonElement>();
+        if (el.ValueKind != JsonValueKind.Object) return result;
+        foreach (var key in new[] { "id", "name", "email", "profileImagePath", "avatarColor", "profileChangedAt" })
+            if (el.TryGetProperty(key, out var v)) result[key] = v.Clone();
+        return result;
     }
 }
