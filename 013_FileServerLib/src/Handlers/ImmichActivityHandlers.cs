@@ -1001,6 +1001,15 @@ public sealed class ImmichActivityHandlers : ImmichCompatHandlerBase
         {
             if (ctx.Request.HttpMethod.Equals("POST", StringComparison.OrdinalIgnoreCase))
             {
+                var user = GetAuthenticatedUser(ctx.Request);
+                if (user == null) { await Unauthorized(ctx); return; }
+                if (user.Permissions != FilePermission.Admin)
+                {
+                    ctx.Response.StatusCode = 403;
+                    await SendJson(ctx.Response, new { error = "Forbidden" });
+                    return;
+                }
+
                 var body = string.Empty;
                 try
                 {

@@ -192,4 +192,15 @@ public sealed class ImmichTests
         Assert.Equal(HttpStatusCode.OK, (await c.PostAsync($"/socket.io/?EIO=4&transport=polling&sid={sid}", new StringContent("40"))).StatusCode);
         Assert.Equal("40", await c.GetStringAsync($"/socket.io/?EIO=4&transport=polling&sid={sid}"));
     }
+
+    [Fact]
+    public async Task Admin_onboarding_state_changes_only_for_an_admin()
+    {
+        using var anon = _srv.Client();
+        var post = await anon.PostAsync("/api/system-metadata/admin-onboarding", BwImServer.Json(new { isOnboarded = false }));
+        Assert.Equal(HttpStatusCode.Unauthorized, post.StatusCode);
+        using var c = await LoginAsync();
+        var state = await BwImServer.ReadJson(await c.GetAsync("/api/system-metadata/admin-onboarding"));
+        Assert.True(state["isOnboarded"]!.GetValue<bool>());
+    }
 }
