@@ -370,7 +370,9 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
             int      uIdx      = Array.FindIndex(parts, p => p == "user" || p == "users");
             string   targetUuidOrName = uIdx >= 0 && uIdx + 1 < parts.Length ? parts[uIdx + 1] : "";
             var allUsers       = _userManager.GetAllUsers();
-            string targetUserDel = allUsers.FirstOrDefault(u => ImmichHandlerBase.UsernameToUuidStatic(u.Username) == targetUuidOrName)?.Username ?? targetUuidOrName;
+            string targetUserDel = allUsers.FirstOrDefault(u => ImmichHandlerBase.UsernameToUuid(u.Username) == targetUuidOrName || ImmichHandlerBase.UsernameToUuidStatic(u.Username) == targetUuidOrName)?.Username
+                ?? allUsers.FirstOrDefault(u => u.Username.Equals(targetUuidOrName, StringComparison.OrdinalIgnoreCase))?.Username
+                ?? targetUuidOrName;
             var album          = await _assetService.GetAlbumAsync(id);
             if (album == null) { ctx.Response.StatusCode = 404; await ImmichHandlerBase.SendJson(ctx.Response, new { error = "Album not found" }); return; }
             if (album.OwnerId != user.Username && user.Username != targetUserDel) { ctx.Response.StatusCode = 403; await ImmichHandlerBase.SendJson(ctx.Response, new { error = "Forbidden" }); return; }
@@ -403,7 +405,8 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
 
             var putAlbum = await _assetService.GetAlbumAsync(id);
             var putShare = putAlbum?.SharedWith.FirstOrDefault(s => s.UserId == user.Username || s.UserId == uuid || s.UserId == ImmichHandlerBase.UsernameToUuidStatic(user.Username));
-            if (putAlbum != null && (putAlbum.OwnerId == user.Username || putShare?.CanUpload == true))
+            bool putAllowed = putAlbum != null && (putAlbum.OwnerId == user.Username || putShare?.CanUpload == true);
+            if (putAlbum != null && putAllowed)
             {
                 int added = AddMissingAlbumAssetIds(putAlbum, putAssetIds);
                 bool metadataChanged = false;
@@ -422,8 +425,8 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
             await ImmichHandlerBase.SendJson(ctx.Response, putAssetIds.Select(aid => new
             {
                 id = aid,
-                success = true,
-                error = (object?)null,
+                success = putAllowed,
+                error = putAllowed ? (object?)null : (putAlbum == null ? "not_found" : "no_permission"),
                 action = "added"
             }).ToList());
             return;
