@@ -458,6 +458,8 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
             if (delAlbum != null && (delAlbum.OwnerId == user.Username || delShare?.CanDelete == true))
             {
                 delAlbum.AssetIds.RemoveAll(idsToRemove.Contains);
+                if (delAlbum.ThumbnailAssetId != null && !delAlbum.AssetIds.Contains(delAlbum.ThumbnailAssetId))
+                    delAlbum.ThumbnailAssetId = delAlbum.AssetIds.FirstOrDefault();
                 delAlbum.UpdatedAt = DateTime.UtcNow;
                 await _assetService.SaveAlbumAsync(delAlbum);
             }

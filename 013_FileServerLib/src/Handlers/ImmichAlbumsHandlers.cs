@@ -457,9 +457,11 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
             for (int pi = 0; pi < parts.Length; pi++) if (parts[pi] == "user" || parts[pi] == "users") { userIdx = pi; break; }
             var targetUuidOrName = userIdx >= 0 && userIdx + 1 < parts.Length ? parts[userIdx + 1] : "";
             var allUsersForDelete = _userManager.GetAllUsers();
-            // Here only the static UUID form is resolved; any other value is used as the username
-            // directly.
-            var targetUserDel = allUsersForDelete.FirstOrDefault(u => UsernameToUuidStatic(u.Username) == targetUuidOrName)?.Username ?? targetUuidOrName;
+            // Either UUID form resolves first, then a case-insensitive username match; any other
+            // value is used as the username directly.
+            var targetUserDel = allUsersForDelete.FirstOrDefault(u => UsernameToUuid(u.Username) == targetUuidOrName || UsernameToUuidStatic(u.Username) == targetUuidOrName)?.Username
+                ?? allUsersForDelete.FirstOrDefault(u => u.Username.Equals(targetUuidOrName, StringComparison.OrdinalIgnoreCase))?.Username
+                ?? targetUuidOrName;
 
             var album = await _assetService.GetAlbumAsync(id);
             if (album == null) { ctx.Response.StatusCode = 404; await ImmichHandlerBase.SendJson(ctx.Response, new { error = "Album not found" }); return; }
@@ -554,6 +556,8 @@ public sealed class ImmichAlbumsHandlers : ImmichCompatHandlerBase
             if (album != null && (album.OwnerId == user.Username || share?.CanDelete == true))
             {
                 album.AssetIds.RemoveAll(aid => removeIds.Contains(aid));
+                if (album.ThumbnailAssetId != null && !album.AssetIds.Contains(album.ThumbnailAssetId))
+                    album.ThumbnailAssetId = album.AssetIds.FirstOrDefault();
                 album.UpdatedAt = DateTime.UtcNow;
                 await _assetService.SaveAlbumAsync(album);
             }
