@@ -321,12 +321,12 @@ namespace FileServerLib.Handlers;
             var fileCreatedAt = DateTime.UtcNow;
             if (parsed.Fields.TryGetValue("fileCreatedAt", out var fileCreatedAtStr))
             {
-                DateTime.TryParse(fileCreatedAtStr, null, DateTimeStyles.RoundtripKind, out fileCreatedAt);
+                if (DateTime.TryParse(fileCreatedAtStr, null, DateTimeStyles.RoundtripKind, out var parsedCreatedAt)) fileCreatedAt = parsedCreatedAt;
             }
             var fileModifiedAt = DateTime.UtcNow;
             if (parsed.Fields.TryGetValue("fileModifiedAt", out var fileModifiedAtStr))
             {
-                DateTime.TryParse(fileModifiedAtStr, null, DateTimeStyles.RoundtripKind, out fileModifiedAt);
+                if (DateTime.TryParse(fileModifiedAtStr, null, DateTimeStyles.RoundtripKind, out var parsedModifiedAt)) fileModifiedAt = parsedModifiedAt;
             }
 
             // Determine type and mime
@@ -1279,6 +1279,17 @@ namespace FileServerLib.Handlers;
                     return;
                 }
 
+                if (!string.IsNullOrEmpty(link.Password))
+                {
+                    var providedPassword = ctx.Request.QueryString["password"] ?? string.Empty;
+                    if (!string.Equals(providedPassword, link.Password, StringComparison.Ordinal))
+                    {
+                        ctx.Response.StatusCode = 401;
+                        ctx.Response.Close();
+                        return;
+                    }
+                }
+
                 var assetInLink = link.AssetIds.Contains(id);
                 if (!assetInLink && !string.IsNullOrWhiteSpace(link.AlbumId))
                 {
@@ -1536,7 +1547,7 @@ namespace FileServerLib.Handlers;
         foreach (var id in ids)
         {
             var meta = await _assetService.GetAssetMetaAsync(id);
-            if (meta != null) result.Add(BuildAssetDto(meta));
+            if (meta != null && meta.OwnerId == user.Username) result.Add(BuildAssetDto(meta));
         }
 
         await ImmichHandlerBase.SendJson(ctx.Response, result);
