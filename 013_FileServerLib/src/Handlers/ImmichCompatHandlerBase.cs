@@ -2154,7 +2154,7 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
                     continue;
                 }
 
-                var narrow = Regex.Match(headers, @"Content-Disposition:[^\r\n]*name=""([^""]+)""", RegexOptions.IgnoreCase);
+                var narrow = Regex.Match(headers, @"Content-Disposition:[^\r\n]*?\bname=""([^""]+)""", RegexOptions.IgnoreCase);
                 if (!narrow.Success)
                 {
                     partStart = nextBoundary;
