@@ -327,7 +327,7 @@ public sealed class PasskeyHandlers
             // same router by signing in themselves.
             LoginThrottle.Shared.RecordSuccess(LoginThrottle.UserKey(outcome.Username!));
             HttpHelpers.SetSessionCookie(ctx, outcome.SessionToken);
-            await OkAsync(ctx, new { loggedIn = false, twoFactorRequired = false, method = "passkey", userVerified = outcome.UserVerified }, "Login successful");
+            await OkAsync(ctx, new { loggedIn = true, twoFactorRequired = false, method = "passkey", userVerified = outcome.UserVerified }, "Login successful");
             return;
         }
 
