@@ -42,10 +42,7 @@ public class PublicLinkHandlers
         // Enforce IP Restriction
         if (!string.IsNullOrWhiteSpace(link.AllowedIp))
         {
-            var forwardedFor = context.Request.Headers["X-Forwarded-For"];
-            var clientIp = !string.IsNullOrWhiteSpace(forwardedFor) 
-                ? forwardedFor.Split(',')[0].Trim()
-                : context.Request.RemoteEndPoint?.Address.ToString();
+            var clientIp = ClientIp.Get(context.Request);
 
             if (!string.Equals(clientIp, link.AllowedIp, StringComparison.OrdinalIgnoreCase))
             {
@@ -145,11 +142,6 @@ public class PublicLinkHandlers
                     _encryptedFolderService.TryGetKeyFromToken(unlockToken, encAncestor, out var vk) && vk != null)
                 {
                     folderKey = vk;
-                }
-                else
-                {
-                    // Try any cached key bound to this folder
-                    folderKey = _encryptedFolderService.TryGetAnyKey(encAncestor);
                 }
 
                 if (folderKey != null)
@@ -502,6 +494,8 @@ public class PublicLinkHandlers
                     <label for='password'>Enter Password</label>
                     <input type='password' id='password' name='password' placeholder='••••••••' required autofocus />
                 </div>
+                <input type='hidden' id='unlockToken' name='unlockToken' disabled />
+                <script>(function(){{var t=new URLSearchParams(location.search).get('unlockToken');var i=document.getElementById('unlockToken');if(t){{i.value=t;i.disabled=false;}}}})();</script>
                 <button type='submit' class='btn'>Unlock & Download</button>
             </form>
             <div class='footer'>

@@ -473,13 +473,10 @@ namespace FileServerLib.Handlers
                 if (encryptedAncestorPath != null)
                 {
                     byte[]? encKey = null;
-                    // A key obtained from the request's unlock token is preferred; otherwise any
-                    // key already held for the folder is used. With no key at all, the file is
-                    // served by the paths below.
+                    // Only a key obtained from the request's unlock token is used. With no key,
+                    // the file is served by the paths below.
                     if (!string.IsNullOrWhiteSpace(unlockToken) && _encryptedFolderService.TryGetKeyFromToken(unlockToken, encryptedAncestorPath, out var tokenKey) && tokenKey != null)
                         encKey = tokenKey;
-                    else
-                        encKey = _encryptedFolderService.TryGetAnyKey(encryptedAncestorPath);
 
                     if (encKey != null)
                     {

@@ -105,4 +105,18 @@ public class SharingTests
         var res = await CoreServer.ReadJson(await A.SendAsync(req));
         Assert.StartsWith($"http://{host}/", res["data"]!["links"]![0]!["url"]!.GetValue<string>());
     }
+
+    [Fact]
+    public async Task LinkIntoAnEncryptedFolderDecryptsOnlyWithItsToken()
+    {
+        await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=linkvault", null));
+        await CoreServer.ReadJson(await A.PostAsync("/api/encryptedfolder/create", CoreServer.Json(new { path = "/linkvault", password = "vault-password" })));
+        var token = (await CoreServer.ReadJson(await A.PostAsync("/api/encryptedfolder/unlock", CoreServer.Json(new { path = "/linkvault", password = "vault-password" }))))["data"]!["unlockToken"]!.GetValue<string>();
+        await CoreServer.ReadJson(await A.PostAsync("/api/encryptedfolder/savefilecontent", CoreServer.Json(new { path = "/linkvault/v.txt", content = "vault text", unlockToken = token })));
+        var withToken = await CoreServer.ReadJson(await A.PostAsync("/api/publiclink/create", CoreServer.Json(new { filePath = "/linkvault/v.txt", unlockToken = token })));
+        var plain = await CoreServer.ReadJson(await A.PostAsync("/api/publiclink/create", CoreServer.Json(new { filePath = "/linkvault/v.txt" })));
+        using var stranger = _s.Client();
+        Assert.Equal("vault text", await stranger.GetStringAsync(new Uri(withToken["data"]!["url"]!.GetValue<string>()).PathAndQuery));
+        Assert.NotEqual("vault text", await stranger.GetStringAsync("/public/" + plain["data"]!["id"]!.GetValue<string>()));
+    }
 }
