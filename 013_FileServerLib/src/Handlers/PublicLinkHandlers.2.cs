@@ -70,8 +70,9 @@ public class PublicLinkHandlers
             }
         }
         
-        // Only increment access count after password validation passes
-        _publicLinkService.IncrementAccessCount(linkId);
+        // Only increment access count after password validation passes; a .task board view is not counted
+        if (!Path.GetExtension(link.FilePath).Equals(".task", StringComparison.OrdinalIgnoreCase) || context.Request.QueryString["download"] == "1")
+            _publicLinkService.IncrementAccessCount(linkId);
 
         // Serve the file
         var fullPath = _fileService.GetFullPath(link.FilePath);

@@ -404,14 +404,17 @@ namespace FileServerLib.Handlers
             // request that started the transfer, so resumes and scrubbing
             // neither count the file again nor draw a fresh access miss.
             var limitedLink = call.Link.MaxAccessCount.HasValue;
-            // For an unlimited link, a range continuation only has to find the link still live;
-            // every other request, including the first byte request and any request on a limited
-            // link, goes through TryConsumeAccess. A limited link never takes this shortcut, so
-            // each of its requests is weighed against the cap.
+            // For an unlimited link, a range continuation only has to find the link still live,
+            // and so does a .task board view on any link; every other request, including the first
+            // byte request and any download on a limited link, goes through TryConsumeAccess. A
+            // limited link takes this shortcut only for the board view, so each of its downloads
+            // is weighed against the cap.
             var countsAgainstLimit = !limitedLink && RangeResponder.IsContinuationRequest(context.Request);
+            var isBoardView = Path.GetExtension(fullPath).Equals(".task", StringComparison.OrdinalIgnoreCase)
+                && context.Request.QueryString["download"] != "1";
             // A continuation wouldn't bump anything - but if the creator revoked
             // the link mid-transfer the download should stop with it.
-            var accepted = countsAgainstLimit
+            var accepted = (countsAgainstLimit || isBoardView)
                 ? _publicLinkService.GetLink(linkId) != null
                 : _publicLinkService.TryConsumeAccess(linkId);
             if (!accepted)

@@ -119,4 +119,16 @@ public class SharingTests
         Assert.Equal("vault text", await stranger.GetStringAsync(new Uri(withToken["data"]!["url"]!.GetValue<string>()).PathAndQuery));
         Assert.NotEqual("vault text", await stranger.GetStringAsync("/public/" + plain["data"]!["id"]!.GetValue<string>()));
     }
+
+    [Fact]
+    public async Task OneTimeTaskLinkShowsTheBoardAndStillDownloads()
+    {
+        await CoreServer.ReadJson(await A.PostAsync("/api/task/save?path=" + CoreServer.Q("/shared.task"),
+            new StringContent("{\"name\":\"s\",\"columns\":[{\"id\":\"a\",\"title\":\"A\",\"cards\":[{\"id\":\"1\",\"title\":\"Card one\"}]}]}", Encoding.UTF8, "application/json")));
+        var created = await CoreServer.ReadJson(await A.PostAsync("/api/publiclink/create", CoreServer.Json(new { filePath = "/shared.task", maxDownloads = 1 })));
+        var id = created["data"]!["id"]!.GetValue<string>();
+        using var stranger = _s.Client();
+        Assert.Contains("Card one", await stranger.GetStringAsync("/public/" + id));
+        Assert.Contains("Card one", await stranger.GetStringAsync("/public/" + id + "?download=1"));
+    }
 }
