@@ -275,6 +275,7 @@ public sealed class PwaHandlers
             if (value.Length > 0) shareTexts.Add(value);
         }
         bool ensured = false;
+        bool anyFile = false;
 
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -286,6 +287,7 @@ public sealed class PwaHandlers
             // position in the list of file parts.
             if (string.IsNullOrEmpty(part.FileName) && part.Length == 0)
                 continue; // an <input type=file multiple> with nothing picked sends an empty part
+            anyFile = true;
 
             string displayName = ShortName(part.FileName);
             string cleanName   = CleanName(part.FileName, part.ContentType, index);
@@ -296,14 +298,14 @@ public sealed class PwaHandlers
         }
 
         // A share with text but no files is saved as a small text file.
-        if (fileParts.Count == 0 && shareTexts.Count > 0)
+        if (!anyFile && shareTexts.Count > 0)
         {
             string txtName = $"Shared text {DateTime.Now:yyyy-MM-dd HH-mm-ss}.txt";
             var bytes = Encoding.UTF8.GetBytes(string.Join("\n", shareTexts) + "\n");
             await TryStoreFileAsync(txtName, txtName, bytes.Length,
                 () => new MemoryStream(bytes, writable: false));
         }
-        else if (fileParts.Count == 0 && outcome.Saved.Count == 0 && outcome.Failed.Count == 0)
+        else if (!anyFile && outcome.Saved.Count == 0 && outcome.Failed.Count == 0)
         {
             throw new RequestRejectedException(400, "Nothing was shared.");
         }

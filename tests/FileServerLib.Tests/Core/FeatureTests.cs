@@ -202,4 +202,16 @@ public class FeatureTests
         Assert.True(res.StatusCode == HttpStatusCode.OK, $"{url}: {(int)res.StatusCode} {body}");
         Assert.DoesNotContain("\"success\":false", body);
     }
+
+    [Fact]
+    public async Task SharedTextIsSavedBesideAnEmptyFilePart()
+    {
+        var body = new StringContent("--b\r\nContent-Disposition: form-data; name=\"text\"\r\n\r\nshared note\r\n"
+            + "--b\r\nContent-Disposition: form-data; name=\"files\"; filename=\"\"\r\nContent-Type: application/octet-stream\r\n\r\n\r\n--b--\r\n");
+        body.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("multipart/form-data; boundary=b");
+        var req = new HttpRequestMessage(HttpMethod.Post, "/api/pwa/share-target") { Content = body };
+        req.Headers.Add("Accept", "application/json");
+        var res = await CoreServer.ReadJson(await A.SendAsync(req));
+        Assert.Single(res["result"]!["files"]!.AsArray());
+    }
 }
