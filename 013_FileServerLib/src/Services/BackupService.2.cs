@@ -391,7 +391,17 @@ public partial class BackupService : IDisposable
             if (!IsLikelySameRemoteTarget(provider, resolved, candidate, candidateResolved))
                 continue;
 
-            var snapshots = await TryReadSnapshotsAsync(candidate, candidateResolved);
+            List<BackupSnapshot> snapshots;
+            try
+            {
+                snapshots = await TryReadSnapshotsAsync(candidate, candidateResolved);
+            }
+            catch (Exception ex)
+            {
+                Log($"[Backup] Could not read snapshots from provider {candidate.Id}: {Redact(ex.Message, candidate)}");
+                continue;
+            }
+
             foreach (var item in snapshots)
                 merged[item.SnapshotId] = item;
         }
