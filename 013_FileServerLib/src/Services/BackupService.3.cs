@@ -211,14 +211,14 @@ public partial class BackupService : IDisposable
     {
         List<BackupSnapshot> snapshots;
         // Malformed JSON throws from here to the caller. It is not treated as an empty index.
-        var index = JsonSerializer.Deserialize<BackupIndex>(raw, _json);
+        using JsonDocument doc = JsonDocument.Parse(raw);
+        JsonElement root = doc.RootElement;
+        var index = root.ValueKind == JsonValueKind.Array ? null : JsonSerializer.Deserialize<BackupIndex>(raw, _json);
         // A typed index with an empty list falls through to the looser shapes below.
         if ((index?.Snapshots)?.Count > 0)
         {
             return index!.Snapshots;
         }
-        using JsonDocument doc = JsonDocument.Parse(raw);
-        JsonElement root = doc.RootElement;
         // A "snapshots" array that is present but empty returns an empty list here, and the later
         // fallbacks are not tried.
         if (TryReadSnapshotsArray(root, out snapshots))
@@ -256,6 +256,11 @@ public partial class BackupService : IDisposable
     }
     private bool TryGetPropertyIgnoreCase(JsonElement element, string propertyName, out JsonElement value)
     {
+        if (element.ValueKind != JsonValueKind.Object)
+        {
+            value = default;
+            return false;
+        }
         foreach (JsonProperty p in element.EnumerateObject())
         {
             if (string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase))

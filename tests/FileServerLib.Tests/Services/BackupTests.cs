@@ -129,6 +129,35 @@ public class BackupTests
         Assert.Equal("completed", (await WaitForJob(restore["jobId"]!.GetValue<string>()))["status"]!.GetValue<string>(), ignoreCase: true);
         Assert.Equal("sent through sigv4", File.ReadAllText(Path.Combine(_s.Root, "s3src", "memo.txt")));
     }
+
+    [Fact]
+    public async Task SnapshotsListFromAnIndexHeldAsABareArray()
+    {
+        var target = Directory.CreateTempSubdirectory("fs-bk-").FullName;
+        try
+        {
+            _s.Put("/arr/list.txt", "listed");
+            var provider = (await _s.PostJson("/api/backup/providers/upsert", new
+            {
+                name = "array",
+                type = "LocalFolder",
+                isEnabled = true,
+                settings = new Dictionary<string, string> { ["path"] = target }
+            }))["data"]!;
+            var id = provider["id"]!.GetValue<string>();
+            var job = (await _s.PostJson("/api/backup/run", new { providerId = id }))["data"]!;
+            Assert.Equal("completed", (await WaitForJob(job["jobId"]!.GetValue<string>()))["status"]!.GetValue<string>(), ignoreCase: true);
+
+            // The index's top-level value is the snapshot list itself.
+            var index = Directory.EnumerateFiles(target, "backup-index.json", SearchOption.AllDirectories).Single();
+            File.WriteAllText(index, JsonNode.Parse(File.ReadAllText(index))!["snapshots"]!.ToJsonString());
+            Assert.Single((await _s.Get("/api/backup/snapshots?providerId=" + id))["data"]!.AsArray());
+        }
+        finally
+        {
+            try { Directory.Delete(target, true); } catch { }
+        }
+    }
 }
 
 /// <summary>
