@@ -589,7 +589,7 @@ public sealed class BackupVerifyService : IDisposable
             {
                 actual = null;
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 return ("download_failed", "Could not look up the object: " + reader.Redact(ex.Message));
             }
@@ -612,7 +612,7 @@ public sealed class BackupVerifyService : IDisposable
                     await reader.DownloadObjectAsync(item.ObjectKey, target, ct);
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 return BackupService.VerifyReader.IsMissing(ex)
                     ? ("missing_object", "The object is not in the backup store.")
