@@ -218,7 +218,7 @@ public class DocumentIndexService : IDisposable
         
         try
         {
-            var regex = new Regex(pattern, options);
+            var regex = new Regex(pattern, options, TimeSpan.FromSeconds(2));
             var foundMatches = regex.Matches(content);
             
             foreach (Match match in foundMatches)
