@@ -701,7 +701,13 @@ namespace FileServerLib.Services
         private async Task<ReadableDocumentHandle?> PrepareReadableDocumentAsync(string filePath, string? unlockToken)
         {
             string normalized = NormalizeRelativePath(filePath);
-            string fullPath = Path.Combine(_rootDirectory, normalized.TrimStart('/'));
+            string fullPath = Path.GetFullPath(Path.Combine(_rootDirectory, normalized.TrimStart('/')));
+            string relativeToRoot = Path.GetRelativePath(Path.GetFullPath(_rootDirectory), fullPath);
+            if (relativeToRoot == ".." || relativeToRoot.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relativeToRoot))
+            {
+                return null;
+            }
+            normalized = "/" + relativeToRoot.Replace('\\', '/');
             if (!File.Exists(fullPath))
             {
                 return null;
