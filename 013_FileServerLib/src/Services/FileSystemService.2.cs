@@ -1087,6 +1087,12 @@ public class FileSystemService
             var dirRelative = lastSlash >= 0 ? "/" + fixedPath.Substring(0, lastSlash) : "/";
             var parentDir = _router.ResolveWriteDirectory(dirRelative);
             fullPath = Path.Combine(parentDir, fileName);
+
+            var ext = Path.GetExtension(fullPath.TrimEnd('.', ' ')).ToLowerInvariant();
+            if (_config.BlockedExtensions.Contains(ext))
+                throw new InvalidOperationException($"File type '{ext}' is not allowed");
+            if (_config.AllowedExtensions.Count > 0 && !_config.AllowedExtensions.Contains(ext))
+                throw new InvalidOperationException($"File type '{ext}' is not allowed");
         }
         
         // Ensure parent directory exists
