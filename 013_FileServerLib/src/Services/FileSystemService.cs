@@ -1157,7 +1157,17 @@ public class FileSystemService
         {
             if (deleteSource)
             {
-                Directory.Move(sourceFullPath, destinationFullPath);
+                try
+                {
+                    Directory.Move(sourceFullPath, destinationFullPath);
+                }
+                catch (IOException) when (!Directory.Exists(destinationFullPath))
+                {
+                    // Source and destination may live on different span disks (cross-device
+                    // move), so fall back to copy+delete.
+                    CopyDirectory(sourceFullPath, destinationFullPath, 0);
+                    Directory.Delete(sourceFullPath, true);
+                }
             }
             else
             {

@@ -124,4 +124,28 @@ public class FileTests
         await CoreServer.ReadJson(await A.PostAsync("/api/recycle/restore", CoreServer.Json(new { fileName = stored })));
         Assert.Equal("keep me", await A.GetStringAsync("/api/download?path=" + CoreServer.Q("/recycled.txt")));
     }
+
+    [Fact]
+    public async Task CutFolderPastesOntoAnotherDisk()
+    {
+        // A span disk on tmpfs, so the folder crosses devices.
+        if (!Directory.Exists("/dev/shm")) return;
+        var span = Path.Combine("/dev/shm", "fs-span-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(span, "far"));
+        Directory.CreateDirectory(Path.Combine(_s.Root, "near", "moved"));
+        File.WriteAllText(Path.Combine(_s.Root, "near", "moved", "a.txt"), "across");
+        await CoreServer.ReadJson(await A.PostAsync("/api/storage/disks", CoreServer.Json(new { path = span })));
+        try
+        {
+            await CoreServer.ReadJson(await A.PostAsync("/api/cut?path=" + CoreServer.Q("/near/moved"), null));
+            await CoreServer.ReadJson(await A.PostAsync("/api/paste?path=" + CoreServer.Q("/far"), null));
+            Assert.Equal("across", File.ReadAllText(Path.Combine(span, "far", "moved", "a.txt")));
+            Assert.False(Directory.Exists(Path.Combine(_s.Root, "near", "moved")));
+        }
+        finally
+        {
+            await A.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "/api/storage/disks") { Content = CoreServer.Json(new { path = span }) });
+            try { Directory.Delete(span, true); } catch { }
+        }
+    }
 }
