@@ -271,17 +271,27 @@ internal sealed class KeyedRecordStore : IDisposable
 
     public void Clear()
     {
-        lock (_lock)
+        // Waits for a running compaction and holds off new ones, so none can write back the
+        // entries cleared here.
+        SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref _compacting, 1, 0) == 0);
+        try
         {
-            _map.Clear();
-            // Buffered records are dropped too, so they cannot reappear in a journal after the
-            // files are deleted.
-            _buffer.SetLength(0);
-            _journalBytes = 0;
-            TryDelete(_journalPath);
-            TryDelete(_journalPath + ".old");
-            TryDelete(_snapshotPath);
-            TryDelete(AtomicFile.BackupPath(_snapshotPath));
+            lock (_lock)
+            {
+                _map.Clear();
+                // Buffered records are dropped too, so they cannot reappear in a journal after the
+                // files are deleted.
+                _buffer.SetLength(0);
+                _journalBytes = 0;
+                TryDelete(_journalPath);
+                TryDelete(_journalPath + ".old");
+                TryDelete(_snapshotPath);
+                TryDelete(AtomicFile.BackupPath(_snapshotPath));
+            }
+        }
+        finally
+        {
+            Volatile.Write(ref _compacting, 0);
         }
     }
 
@@ -315,13 +325,15 @@ internal sealed class KeyedRecordStore : IDisposable
                 _buffer.Position = 0;
                 _buffer.CopyTo(fs);
                 fs.Flush();
-                // Counted only after a successful write; this total is what triggers compaction.
+                // Counted once written; this total is what triggers compaction.
                 _journalBytes += _buffer.Length;
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Log?.Invoke($"[Index] Could not append to {Path.GetFileName(_journalPath)}: {ex.Message}");
+            // Still counted, so compaction and shutdown know the snapshot lacks these changes.
+            _journalBytes += _buffer.Length;
         }
         finally
         {
@@ -448,6 +460,8 @@ internal sealed class KeyedRecordStore : IDisposable
             // the final snapshot covers them.
             FlushBufferLocked();
         }
+        // Waits for a running compaction so its older snapshot cannot land after this one.
+        SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref _compacting, 1, 0) == 0);
         try
         {
             KeyValuePair<string, byte[]>[] snapshot;
@@ -462,6 +476,10 @@ internal sealed class KeyedRecordStore : IDisposable
             }
         }
         catch (Exception ex) { Log?.Invoke($"[Index] Could not write {Path.GetFileName(_snapshotPath)} on shutdown: {ex.Message}"); }
+        finally
+        {
+            Volatile.Write(ref _compacting, 0);
+        }
     }
 
     /// <summary>Crc32 over every byte read from or written to the wrapped stream.</summary>
