@@ -406,7 +406,7 @@ public static class MobileAssetEncryption
         aes.IV      = iv;
         aes.Mode    = CipherMode.CBC;
         // Decrypting from block 0 with the stored IV needs no seek past the header.
-        aes.Padding = PaddingMode.None;          // raw CBC — no padding trim needed for head
+        aes.Padding = readBlocks == totalBlocks ? PaddingMode.PKCS7 : PaddingMode.None; // the final block carries PKCS7 padding
         // Decrypt the first block using the stored IV (IV is the IV for block 0 in CBC)
         using var dec    = aes.CreateDecryptor();
         var plainBuf     = dec.TransformFinalBlock(cipherBuf, 0, cipherBuf.Length);
