@@ -80,10 +80,10 @@ public class MobileAssetService
     /// cache keyed on the generation is invalidated. Leaves the checksum index intact.</summary>
     private void InvalidateCache()
     {
-        ClearResidentCache();
         // Interlocked keeps concurrent bumps from being lost. At int.MaxValue the counter wraps to
         // negative, so callers should test for inequality, not for a larger value.
         Interlocked.Increment(ref _cacheGeneration);
+        ClearResidentCache();
     }
 
     /// <summary>Release recoverable in-memory metadata caches after heavy operations.</summary>
@@ -105,8 +105,8 @@ public class MobileAssetService
     /// <summary>Clear resident album metadata and bump the album generation. Asset cache is untouched.</summary>
     private void InvalidateAlbumGeneration()
     {
-        _albumCache = null;
         Interlocked.Increment(ref _albumGeneration);
+        _albumCache = null;
     }
 
     /// <summary>Explicitly signal that partner relations changed.</summary>
@@ -644,6 +644,7 @@ public class MobileAssetService
         {
             // Double-check: another waiter may have finished while we waited on the lock.
             if (_assetCache is { } resident) return resident;
+            var generation = _cacheGeneration;
 
             // Load the asset index of every storage root, de-duplicating assets by id.
             var assets = new List<AssetMeta>();
@@ -665,6 +666,8 @@ public class MobileAssetService
             // The caller always gets the full list; only keeping it resident depends on the size
             // guard. When it is not kept, the next call reads every index file again.
             _assetCache = ShouldRetainAssetCache(normalized.Count) ? normalized : null;
+            if (generation != _cacheGeneration)
+                _assetCache = null;
             return normalized;
         }
         finally
@@ -1015,6 +1018,7 @@ public class MobileAssetService
         if (cached != null)
             return FilterAlbums(cached, ownerId);
 
+        var generation = _albumGeneration;
         Directory.CreateDirectory(AlbumsDir);
         var result = new List<AlbumMeta>();
         foreach (var file in Directory.GetFiles(AlbumsDir, "*.json"))
@@ -1033,6 +1037,8 @@ public class MobileAssetService
         // The cache holds every album unfiltered, newest first, so one resident copy serves every
         // owner filter.
         _albumCache = ordered;
+        if (generation != _albumGeneration)
+            _albumCache = null;
         return FilterAlbums(ordered, ownerId);
     }
 
