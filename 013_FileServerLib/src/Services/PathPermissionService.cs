@@ -55,7 +55,7 @@ public class PathPermissionService
         // one root can overwrite each other.
         lock (_lock)
         {
-            var all = GetAll();
+            var all = ReadStore<PathPermission>(_storePath);
             var existing = all.Find(p =>
                 p.Username.Equals(req.Username, StringComparison.OrdinalIgnoreCase) &&
                 p.Path.Equals(NormalizePath(req.Path), StringComparison.OrdinalIgnoreCase));
@@ -87,7 +87,7 @@ public class PathPermissionService
     {
         lock (_lock)
         {
-            var all = GetAll();
+            var all = ReadStore<PathPermission>(_storePath);
             var idx = all.FindIndex(p => p.Id == id);
             if (idx < 0) return false;
             all.RemoveAt(idx);
@@ -165,7 +165,7 @@ public class PathPermissionService
         if (Groups != null && Groups.Get(req.GroupId) == null) throw new ArgumentException("Group not found");
         lock (_lock)
         {
-            var all = GetGroupPermissions(null);
+            var all = ReadStore<GroupPathPermission>(_groupStorePath);
             var path = NormalizePath(req.Path ?? "/");
             var rule = all.Find(p => p.GroupId == req.GroupId && p.Path.Equals(path, StringComparison.OrdinalIgnoreCase));
             if (rule == null)
@@ -185,7 +185,7 @@ public class PathPermissionService
     {
         lock (_lock)
         {
-            var all = GetGroupPermissions(null);
+            var all = ReadStore<GroupPathPermission>(_groupStorePath);
             if (all.RemoveAll(p => p.Id == id) == 0) return false;
             File.WriteAllText(_groupStorePath, JsonSerializer.Serialize(all, _json));
             return true;
@@ -200,6 +200,10 @@ public class PathPermissionService
         if (path.Length > 1) path = path.TrimEnd('/');
         return path;
     }
+
+    // Read errors propagate here, so a write never replaces a store that could not be read.
+    private static List<T> ReadStore<T>(string path) =>
+        File.Exists(path) ? JsonSerializer.Deserialize<List<T>>(File.ReadAllText(path), _json) ?? [] : [];
 
     private void Save(List<PathPermission> perms)
     {

@@ -163,4 +163,16 @@ public class AuthTests
             try { Directory.Delete(root, true); } catch { }
         }
     }
+
+    [Fact]
+    public void UnreadablePathRuleFileIsNotOverwritten()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var rules = new FileServerLib.Services.PathPermissionService(dir);
+        var file = Path.Combine(dir, ".fsdata", "path-permissions.json");
+        File.WriteAllText(file, "[{\"username\":");
+        Assert.ThrowsAny<Exception>(() => rules.Set(new FileServerLib.Services.SetPathPermissionRequest { Username = "bob", Path = "/x" }));
+        Assert.Equal("[{\"username\":", File.ReadAllText(file));
+        Directory.Delete(dir, true);
+    }
 }
