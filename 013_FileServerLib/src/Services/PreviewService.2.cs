@@ -274,15 +274,15 @@ public class PreviewService
 
     /// <summary>
     /// Get text file preview with syntax highlighting info.
-    /// Only files with a known text extension are previewed.
+    /// Only files that have a known text extension or that GetPreviewType reports as Text are previewed.
     /// </summary>
     public async Task<TextPreview?> GetTextPreviewAsync(string filePath, int maxLines = 2000, int maxChars = 500000)
     {
         var ext = Path.GetExtension(filePath);
         
-        // Bare-name and content-sniffed files are not in this check by extension, so they get null
-        // here even when GetPreviewType reports Text.
-        if (!_textExtensions.Contains(ext))
+        // Bare-name and content-sniffed files are not in the set by extension, so they are accepted
+        // here when GetPreviewType reports Text.
+        if (!_textExtensions.Contains(ext) && GetPreviewType(filePath) != PreviewType.Text)
             return null;
         try
         {

@@ -451,13 +451,14 @@ public class PreviewService
     }
 
     /// <summary>
-    /// Returns null for extensions outside the text list. Size problems and read errors come back
+    /// Returns null for files that are neither in the text list nor reported as Text by
+    /// GetPreviewType. Size problems and read errors come back
     /// as a truncated preview with no lines instead of throwing.
     /// </summary>
     public async Task<TextPreview?> GetTextPreviewAsync(string filePath, int maxLines = 2000, int maxChars = 500000)
     {
         var extension = Path.GetExtension(filePath);
-        if (!_textExtensions.Contains(extension))
+        if (!_textExtensions.Contains(extension) && GetPreviewType(filePath) != PreviewType.Text)
         {
             return null;
         }

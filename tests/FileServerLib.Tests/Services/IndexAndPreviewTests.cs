@@ -93,4 +93,12 @@ public class IndexAndPreviewTests
         Assert.Equal("image/jpeg", v.Content.Headers.ContentType?.MediaType);
         Assert.NotNull(SKBitmap.Decode(await v.Content.ReadAsByteArrayAsync()));
     }
+
+    [Fact]
+    public async Task TextPreviewOfBareNamedFile()
+    {
+        _s.Put("/bare/README", "first line\nsecond line");
+        var preview = await _s.Get("/api/preview/text?path=" + Uri.EscapeDataString("/bare/README"));
+        Assert.Contains("second line", preview.ToJsonString());
+    }
 }
