@@ -355,7 +355,7 @@ public class PreviewService
         maxHeight = Math.Clamp(maxHeight, MinThumbnailSide, MaxThumbnailSide);
 
         // Reuse the cached thumbnail while it is not older than the file.
-        if (GetCachedThumbnailPath(filePath) is string cachedThumbnail)
+        if (GetCachedThumbnailPath(filePath, maxWidth, maxHeight) is string cachedThumbnail)
         {
             return cachedThumbnail;
         }
@@ -368,8 +368,7 @@ public class PreviewService
         
         try
         {
-            var fileHash = GetFileHash(filePath);
-            var thumbnailPath = Path.Combine(_cacheDirectory, fileHash + "_thumb.jpg");
+            var thumbnailPath = Path.Combine(_cacheDirectory, GetThumbnailFileName(filePath, maxWidth, maxHeight));
 
             await using var inputStream = File.OpenRead(filePath);
             var thumbnailBytes = VideoThumbnailService.GenerateImageThumbnail(inputStream, maxWidth, maxHeight, 85);
@@ -417,6 +416,11 @@ public class PreviewService
     // the file. It intentionally does not create one.
     public string? GetCachedThumbnailPath(string filePath)
     {
+        return GetCachedThumbnailPath(filePath, 300, 300);
+    }
+
+    private string? GetCachedThumbnailPath(string filePath, int maxWidth, int maxHeight)
+    {
         var extension = Path.GetExtension(filePath);
         if (extension.Equals(".svg", StringComparison.OrdinalIgnoreCase))
         {
@@ -430,8 +434,7 @@ public class PreviewService
 
         try
         {
-            var fileHash = GetFileHash(filePath);
-            var thumbnailPath = Path.Combine(_cacheDirectory, fileHash + "_thumb.jpg");
+            var thumbnailPath = Path.Combine(_cacheDirectory, GetThumbnailFileName(filePath, maxWidth, maxHeight));
             if (!File.Exists(thumbnailPath))
             {
                 return null;
@@ -569,6 +572,15 @@ public class PreviewService
             FilePath = filePath,
             FileSize = fileInfo.Length
         };
+    }
+
+    // The default 300x300 size keeps its plain name; other sizes carry the size in the name.
+    private static string GetThumbnailFileName(string filePath, int maxWidth, int maxHeight)
+    {
+        var fileHash = GetFileHash(filePath);
+        return maxWidth == 300 && maxHeight == 300
+            ? fileHash + "_thumb.jpg"
+            : $"{fileHash}_{maxWidth}x{maxHeight}_thumb.jpg";
     }
 
     // The cache key is the normalized full path plus the cache version, so a
