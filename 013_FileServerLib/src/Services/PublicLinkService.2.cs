@@ -24,6 +24,7 @@ public class PublicLinkService
     private readonly ConcurrentDictionary<string, PublicLink> _links = new();
     private readonly string _dataFile;
     private readonly object _gate = new();
+    private bool _loadFailed;
     private const string TempPrefix = ".fsupload_publiclinks_";
     private const string TempSuffix = ".tmp";
 
@@ -439,7 +440,9 @@ public class PublicLinkService
         }
         catch
         {
-            // Corrupt or unreadable data file - start with an empty link set rather than failing to start the server.
+            // Corrupt or unreadable data file - start with an empty link set rather than failing to start the server,
+            // but never write over the existing data file from this incomplete set.
+            _loadFailed = true;
         }
     }
 
@@ -449,6 +452,7 @@ public class PublicLinkService
     /// </summary>
     private void SaveLinks()
     {
+        if (_loadFailed) return;
         try
         {
             var links = _links.Values.ToList();

@@ -131,4 +131,14 @@ public class SharingTests
         Assert.Contains("Card one", await stranger.GetStringAsync("/public/" + id));
         Assert.Contains("Card one", await stranger.GetStringAsync("/public/" + id + "?download=1"));
     }
+
+    [Fact]
+    public void UnreadableLinkFileIsNotOverwritten()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, ".publiclinks"), "[{\"Id\":");
+        new FileServerLib.Services.PublicLinkService(dir).CreateLink("/a.txt", "admin");
+        Assert.Equal("[{\"Id\":", File.ReadAllText(Path.Combine(dir, ".publiclinks")));
+        Directory.Delete(dir, true);
+    }
 }
