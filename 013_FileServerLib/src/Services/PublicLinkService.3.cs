@@ -274,7 +274,16 @@ public class PublicLinkService
         }
         catch
         {
-            // Ignore load errors
+            // Keep a copy of the unreadable file before the next save replaces it
+            try
+            {
+                if (File.Exists(_dataFile))
+                    File.Copy(_dataFile, $"{_dataFile}.corrupt-{DateTime.UtcNow:yyyyMMddHHmmssfff}", false);
+            }
+            catch
+            {
+                // Ignore copy errors
+            }
         }
     }
 
