@@ -58,7 +58,7 @@ internal sealed class S3ObjectStore : IDisposable
 	/// </summary>
 	private readonly Channel<HashJob> _hashQueue = Channel.CreateBounded<HashJob>(new BoundedChannelOptions(1000)
 	{
-		FullMode = BoundedChannelFullMode.DropWrite,
+		FullMode = BoundedChannelFullMode.Wait,
 		SingleReader = true
 	});
 	private readonly CancellationTokenSource _stop = new();
