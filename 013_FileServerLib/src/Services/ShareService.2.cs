@@ -8,6 +8,7 @@ public class ShareService
     private readonly string _shareDataFile;
     private readonly Dictionary<string, SharedLink> _sharedLinks = new();
     private readonly object _lock = new();
+    private bool _loadFailed;
 
     public ShareService(string dataDirectory)
     {
@@ -125,7 +126,8 @@ public class ShareService
                         _sharedLinks[share.Id] = share;
             }
         }
-        catch { }
+        // An unreadable shares file is kept as it is: saves are skipped so it is not overwritten.
+        catch { _loadFailed = true; }
     }
 
     /// <summary>
@@ -134,6 +136,7 @@ public class ShareService
     /// </summary>
     private void SaveShares()
     {
+        if (_loadFailed) return;
         try
         {
             var dir = Path.GetDirectoryName(_shareDataFile);

@@ -12,6 +12,7 @@ public class ShareService
     private readonly string _shareDataFile;
     private readonly Dictionary<string, SharedLink> _sharedLinks = new();
     private readonly object _lock = new();
+    private bool _loadFailed;
 
     public ShareService(string dataDirectory)
     {
@@ -220,7 +221,8 @@ public class ShareService
         }
         catch
         {
-            // Ignore errors loading shares
+            // An unreadable shares file is kept as it is: saves are skipped so it is not overwritten.
+            _loadFailed = true;
         }
     }
 
@@ -230,6 +232,7 @@ public class ShareService
     /// </summary>
     private void SaveShares()
     {
+        if (_loadFailed) return;
         try
         {
             var dir = Path.GetDirectoryName(_shareDataFile);
