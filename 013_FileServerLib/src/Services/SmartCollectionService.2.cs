@@ -61,9 +61,9 @@ public class SmartCollectionService
 
         lock (_lock)
         {
-            // GetAll re-enters the same lock, which Monitor allows, so the read-modify-write is
+            // ReadStore runs under the same lock, so the read-modify-write is
             // one atomic step.
-            var all = GetAll();
+            var all = ReadStore();
             all.Add(col);
             Save(all);
         }
@@ -74,7 +74,7 @@ public class SmartCollectionService
     {
         lock (_lock)
         {
-            var all = GetAll();
+            var all = ReadStore();
             var idx = all.FindIndex(c => c.Id == id);
             if (idx < 0) return false;
             all.RemoveAt(idx);
@@ -146,6 +146,14 @@ public class SmartCollectionService
         if (col.MaxSizeBytes.HasValue && file.Size > col.MaxSizeBytes.Value) return false;
 
         return true;
+    }
+
+    // Read errors propagate here so a write never replaces a store that could not be read.
+    private List<SmartCollection> ReadStore()
+    {
+        if (!File.Exists(_storePath)) return new List<SmartCollection>();
+        var json = File.ReadAllText(_storePath);
+        return JsonSerializer.Deserialize<List<SmartCollection>>(json, _json) ?? new List<SmartCollection>();
     }
 
     private void Save(List<SmartCollection> collections)
