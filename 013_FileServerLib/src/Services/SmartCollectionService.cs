@@ -96,7 +96,7 @@ public class SmartCollectionService
         {
             // Load, modify and save all happen under one lock, so concurrent Create or Delete
             // calls on this instance don't overwrite each other.
-            var all = LoadLocked();
+            var all = LoadForUpdateLocked();
             all.Add(collection);
             Save(all);
         }
@@ -107,7 +107,7 @@ public class SmartCollectionService
     {
         lock (_lock)
         {
-            var all = LoadLocked();
+            var all = LoadForUpdateLocked();
             var idx = all.FindIndex(c => c.Id == id);
             if (idx < 0) return false;
             all.RemoveAt(idx);
@@ -213,6 +213,13 @@ public class SmartCollectionService
         {
             return new List<SmartCollection>();
         }
+    }
+
+    private List<SmartCollection> LoadForUpdateLocked()
+    {
+        if (!File.Exists(_storePath)) return new List<SmartCollection>();
+        var json = File.ReadAllText(_storePath);
+        return JsonSerializer.Deserialize<List<SmartCollection>>(json, _json) ?? new List<SmartCollection>();
     }
 
     private void Save(List<SmartCollection> collections)
