@@ -171,6 +171,7 @@ namespace FileServerLib.Services
             lock (_gate)
             {
                 var versions = EnsureLoadedLocked(canonical);
+                PersistVersion(version);
 
                 // Newest first. Index 0 is the latest version and index 1 the one before, which
                 // GenerateDiff and CompareWithCurrent use as defaults. LoadVersionsFromDisk
@@ -185,7 +186,6 @@ namespace FileServerLib.Services
                     versions.RemoveAt(versions.Count - 1);
                 }
 
-                PersistVersion(version);
                 foreach (var old in evicted)
                 {
                     TryDeleteVersionFile(canonical, old.Id);
@@ -672,7 +672,8 @@ namespace FileServerLib.Services
             }
             catch (Exception)
             {
-                // Persistence is best-effort; the in-memory cache still works.
+                // The caller is told, so a version without a record on disk is not reported as saved.
+                throw;
             }
         }
 
@@ -706,7 +707,7 @@ namespace FileServerLib.Services
                     // prefix "a_b_", and a record of "a/b/c", named "a_b_c_<id>.json", is two
                     // characters too long and is skipped.
                     if (name.Length != sanitized.Length + VersionFileSuffixLength
-                        || !name.StartsWith(sanitized, StringComparison.Ordinal)
+                        || !name.StartsWith(sanitized, PathComparison)
                         || !Guid.TryParse(name.AsSpan(sanitized.Length, VersionFileGuidLength), out _))
                     {
                         continue;
@@ -807,7 +808,7 @@ namespace FileServerLib.Services
                     {
                         var name = Path.GetFileName(file);
                         if (name.Length != sanitized.Length + VersionFileSuffixLength
-                            || !name.StartsWith(sanitized, StringComparison.Ordinal)
+                            || !name.StartsWith(sanitized, PathComparison)
                             || !Guid.TryParse(name.AsSpan(sanitized.Length, VersionFileGuidLength), out _))
                         {
                             continue;
