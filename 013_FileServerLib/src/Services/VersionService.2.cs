@@ -281,11 +281,14 @@ namespace FileServerLib.Services
                 newVersion = versions[0];
             }
 
-            // An explicit newVersionId without oldVersionId still compares against the second
-            // newest version.
-            if (oldVersionId == null && versions.Count > 1)
+            // Without oldVersionId the old side is the version saved just before the new side.
+            if (oldVersionId == null && newVersion != null)
             {
-                oldVersion = versions[1];
+                var newIndex = versions.IndexOf(newVersion);
+                if (newIndex >= 0 && newIndex + 1 < versions.Count)
+                {
+                    oldVersion = versions[newIndex + 1];
+                }
             }
 
             // With no ids the newest version is compared with the one before, and with a single

@@ -58,8 +58,12 @@ namespace FileServerLib.Services
                 Comment = comment
             };
             
-            // A path first seen here starts a fresh list and never consults disk, so earlier
-            // persisted versions stay out of the cache until the path is deleted and reloaded.
+            // A path first seen here loads its persisted versions from disk first, and starts a
+            // fresh list only if none are found.
+            if (!_versions.ContainsKey(relativePath))
+            {
+                LoadVersionsFromDisk(relativePath);
+            }
             if (!_versions.ContainsKey(relativePath))
             {
                 _versions[relativePath] = new List<FileVersion>();
@@ -139,12 +143,15 @@ namespace FileServerLib.Services
             }
             
             // If no old version was requested, compare with the previous version
-            if (oldVersionId == null && versions.Count > 1)
+            if (oldVersionId == null && newVersion != null)
             {
-                // This is applied even when a new id was given, so the old side is the second
-                // newest version whatever the new side is. If only one version exists the old side
-                // stays null and the diff shows every line as added.
-                oldVersion = versions[1]; // Previous version
+                // The old side is the version saved just before the new side. If none exists the
+                // old side stays null and the diff shows every line as added.
+                var newIndex = versions.IndexOf(newVersion);
+                if (newIndex >= 0 && newIndex + 1 < versions.Count)
+                {
+                    oldVersion = versions[newIndex + 1]; // Previous version
+                }
             }
             
             // An id that matches nothing leaves that side null, which turns the result into a

@@ -148,4 +148,15 @@ public class FileTests
             try { Directory.Delete(span, true); } catch { }
         }
     }
+
+    [Fact]
+    public async Task DiffWithOnlyANewIdComparesWithTheVersionBeforeIt()
+    {
+        var path = CoreServer.Q("/diffs.md");
+        foreach (var text in new[] { "a\n", "a\nb\n", "a\nb\nc\n", "a\nb\nc\nd\n" })
+            await CoreServer.ReadJson(await A.PostAsync("/api/file/save?path=" + path, CoreServer.Json(new { content = text })));
+        var versions = (await CoreServer.ReadJson(await A.GetAsync("/api/versions?path=" + path)))["data"]!.AsArray();
+        var diff = await CoreServer.ReadJson(await A.GetAsync($"/api/diff?path={path}&newId={versions[1]!["id"]!.GetValue<string>()}"));
+        Assert.Equal(1, diff["data"]!["stats"]!["additions"]!.GetValue<int>());
+    }
 }
