@@ -97,6 +97,7 @@ public sealed class WatcherReconciler : IDisposable
         if (_disposed) return;
         lock (_lock)
         {
+            if (_disposed) return;
             // The latest reason overwrites earlier ones, so a coalesced pass reports only the
             // last.
             _reason = string.IsNullOrWhiteSpace(reason) ? "events were lost" : reason;
@@ -324,7 +325,7 @@ public sealed class WatcherReconciler : IDisposable
 
                     // Deduplication happens before the attribute check, so a skipped link's
                     // relative path still counts as seen.
-                    if (!seen.Add(childRel)) continue;
+                    bool firstSeen = seen.Add(childRel);
 
                     // Do not follow links, so a symlink cannot widen this pass or loop it.
                     try
@@ -334,8 +335,11 @@ public sealed class WatcherReconciler : IDisposable
                     catch (IOException) { continue; }
                     catch (UnauthorizedAccessException) { continue; }
 
-                    _documents.NotifyFileChanged(childRel);
-                    notified++;
+                    if (firstSeen)
+                    {
+                        _documents.NotifyFileChanged(childRel);
+                        notified++;
+                    }
 
                     next.Add((childAbs, childRel));
 
