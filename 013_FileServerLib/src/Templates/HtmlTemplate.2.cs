@@ -121,8 +121,8 @@ public static partial class HtmlTemplate
 
         var requestedSegments = segments.Skip(distIndex).ToArray();
         // Segments are already trimmed, so " .. " is caught here too. Without this check,
-        // Path.Combine could climb out of dist/.
-        if (requestedSegments.Any(s => s is "." or ".."))
+        // Path.Combine could climb out of dist/, or start over at a rooted (drive-letter) segment.
+        if (requestedSegments.Any(s => s is "." or ".." || Path.IsPathRooted(s)))
         {
             return false;
         }

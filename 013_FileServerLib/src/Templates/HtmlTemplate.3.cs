@@ -72,7 +72,7 @@ namespace FileServerLib.Templates
             }
 
             var relativeSegments = segments.Skip(distIndex).ToArray();
-            if (relativeSegments.Any(s => s == "." || s == ".."))
+            if (relativeSegments.Any(s => s == "." || s == ".." || Path.IsPathRooted(s)))
             {
                 return false;
             }
