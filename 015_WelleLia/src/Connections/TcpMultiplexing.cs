@@ -333,13 +333,13 @@ namespace WelleLia.Connections
         /// </summary>
         private async Task CleanupIdleStreamsAsync()
         {
-            foreach (var item in multiDicCount)
+            foreach (var itemKey in multiDic.Keys.Union(multiDicCount.Keys))
             {
-                if (item.Value < 1 && item.Key != lastGuid)
+                if ((multiDicCount.TryGetValue(itemKey, out var itemCount) ? itemCount : 0) < 1 && itemKey != lastGuid)
                 {
-                    if (multiDic.TryRemove(item.Key, out var oldStream))
+                    if (multiDic.TryRemove(itemKey, out var oldStream))
                         await oldStream.DisposeAsync().ConfigureAwait(false);
-                    multiDicCount.TryRemove(item.Key, out _);
+                    multiDicCount.TryRemove(itemKey, out _);
                 }
             }
         }
