@@ -168,8 +168,19 @@ namespace WelleLia.Connections
                 relayParkTimeout.CancelAfter(parkTimeout);
                 // The park wait uses its own 240-second limit, measured from registration.
                 byte[] incomingConnectionInfo = new byte[16];
-                await serverSocket.ReceiveAsync(incomingConnectionInfo, SocketFlags.None, relayParkTimeout.Token)
-                    .ConfigureAwait(false);
+                int received = 0;
+                while (received < incomingConnectionInfo.Length)
+                {
+                    int read = await serverSocket.ReceiveAsync(incomingConnectionInfo.AsMemory(received), SocketFlags.None, relayParkTimeout.Token)
+                        .ConfigureAwait(false);
+                    if (read == 0)
+                    {
+                        // The peer closed before sending a full address; there is no visitor.
+                        serverSocket?.Dispose();
+                        return;
+                    }
+                    received += read;
+                }
                 string newIp = new IPAddress(incomingConnectionInfo).ToString().Replace("::ffff:", "");
                 // An all-zero address prints as "::" and is treated as no visitor. The stream is
                 // handed out only while the socket still looks open.
