@@ -277,7 +277,9 @@ internal sealed class AdaptiveUdpBridge : IDisposable
         {
             while (true)
             {
-                var result = await local.ReceiveAsync(token).ConfigureAwait(false);
+                UdpReceiveResult result;
+                try { result = await local.ReceiveAsync(token).ConfigureAwait(false); }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                 // 65507 is the largest payload a UDP datagram over IPv4 can carry (65535 minus 20
                 // header bytes for IP and 8 for UDP). Anything larger, or any non-loopback sender,
                 // is ignored.

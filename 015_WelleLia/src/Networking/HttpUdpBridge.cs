@@ -138,7 +138,9 @@ internal sealed partial class HttpUdpBridge : IDisposable
 
             async ValueTask<byte[]> Receive() {
             while (true) {
-                var received = await local.ReceiveAsync(receiveToken).ConfigureAwait(false);
+                UdpReceiveResult received;
+                try { received = await local.ReceiveAsync(receiveToken).ConfigureAwait(false); }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                 // Only loopback sources may use this relay.
                 if (!IPAddress.IsLoopback(received.RemoteEndPoint.Address)) continue;
                 // The first loopback sender claims the empty consumer slot atomically; if two

@@ -60,7 +60,9 @@ internal sealed class Socks5UdpBridge : IDisposable
         {
             while (!lifetime.IsCancellationRequested)
             {
-                var datagram = await local.ReceiveAsync(lifetime.Token).ConfigureAwait(false);
+                UdpReceiveResult datagram;
+                try { datagram = await local.ReceiveAsync(lifetime.Token).ConfigureAwait(false); }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                 consumer = datagram.RemoteEndPoint;
                 var packet = new WelleLia.Interfaces.ProxyDatagram(target, datagram.Buffer).ToSocks5Packet();
                 await relay.SendAsync(packet, lifetime.Token).ConfigureAwait(false);
