@@ -269,7 +269,19 @@ internal static class HttpTransportRouting
             // of a short total startup budget. Once a gateway is proven for this
             // route, reuse it rather than paying repeated full timeouts.
             if (established != null)
-                return await OpenEntryAsync(established, transport, port, startupToken).ConfigureAwait(false);
+            {
+                try
+                {
+                    return await OpenEntryAsync(established, transport, port, startupToken).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (!token.IsCancellationRequested && CanTryNextGateway(ex))
+                {
+                    if (ex.Data["Jalvolor.HttpTransport.StatusCode"] is not 502)
+                        established.MarkUnavailable();
+                    established = null;
+                    ProxyDiagnostics.Write($"HTTPS transport gateway is unavailable; trying the advertised gateways through the same route; kind={transport}.");
+                }
+            }
             var started = System.Diagnostics.Stopwatch.StartNew();
             Exception? failure = null;
             Exception? backendNotReady = null;
