@@ -225,6 +225,7 @@ internal static class ProxyTunnelRouting
                     OutboundProxy.Configuration.SourceFor(tunnel.ConnectionInfo.Host, "tcp"),
                     WifiSplitRouting.NativeAddress(tunnel)))
                                    .ConfigureAwait(false);
+            if (state.Bridges.TryRemove(kind, out var previous)) previous.Dispose();
             state.Bridges[kind] = bridge;
             return bridge.LocalEndPoint;
         }
@@ -235,6 +236,7 @@ internal static class ProxyTunnelRouting
             var bridge = await Socks5UdpBridge.StartAsync(proxy, tunnel.ConnectionInfo.Host, port, token,
                 OutboundProxy.Configuration.SourceFor(tunnel.ConnectionInfo.Host, "tcp"),
                 WifiSplitRouting.NativeConnector(tunnel)).ConfigureAwait(false);
+            if (state.Bridges.TryRemove(kind, out var previous)) previous.Dispose();
             state.Bridges[kind] = bridge;
             return bridge.LocalEndPoint;
         }
@@ -259,9 +261,10 @@ internal static class ProxyTunnelRouting
         await state.Changes.WaitAsync(token).ConfigureAwait(false);
         try
         {
-            // HttpKinds is never cleared here, so once a kind has moved to the gateway it stays
-            // there for this connection.
-            if (state.HttpKinds.ContainsKey(kind)) return true; // Another datagram electing fallback won.
+            // HttpKinds is never cleared here, so the kind's current bridge is also checked to
+            // confirm it still runs through the gateway.
+            if (state.HttpKinds.ContainsKey(kind) && state.Bridges.TryGetValue(kind, out var current) &&
+                current is HttpUdpBridge) return true; // Another datagram electing fallback won.
             int port = kind == "kcp" ? state.KcpPort : state.QuicPort;
             if (port <= 0) return false;
             var route = await HttpTransportRouting.GetAsync(info.Host, token, true, GatewayHost(tunnel), tunnel.HttpTransport,
