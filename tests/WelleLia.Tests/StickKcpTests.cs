@@ -77,6 +77,51 @@ public class StickKcpTests(ClientSession session)
         }
     }
 
+    [Fact(Timeout = 60000)]
+    public async Task StickRequest_goes_on_when_the_expected_value_is_missing()
+    {
+        HttpListener listener = null!;
+        string prefix = "";
+        for (int attempt = 0; attempt < 20 && prefix == ""; attempt++)
+        {
+            var port = Random.Shared.Next(20000, 60000);
+            listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            try { listener.Start(); prefix = $"http://127.0.0.1:{port}"; }
+            catch (HttpListenerException) { listener.Close(); }
+        }
+        var seen = new List<string>();
+        // A router whose status answer lacks the field the step expects.
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); } catch { return; }
+                lock (seen) seen.Add(context.Request.Url!.AbsolutePath);
+                await context.Response.OutputStream.WriteAsync("{\"result\":\"ok\"}"u8.ToArray());
+                context.Response.Close();
+            }
+        });
+        try
+        {
+            var device = new UserUsbDevice { Id = Guid.NewGuid(), WebUrl = prefix, WebUserName = "admin", WebPassword = "secret" };
+            var steps = new List<UsbDeviceHttpStep>
+            {
+                new() { Id = Guid.NewGuid(), Order = 1, Method = "GET", Url = "/api/state", MaxRetries = 1,
+                    ExpectedJsonPath = "state", ExpectedIsJsonPath = true, ExpectedValue = "up" },
+                new() { Id = Guid.NewGuid(), Order = 2, Method = "POST", Url = "/api/dial", MaxRetries = 1 },
+            };
+            // No go-to-login value is set, so the missing field fails the step and the next one runs.
+            await new GenericHttpStepExecutor().ExecuteStepsAsync(device, steps).WaitAsync(TimeSpan.FromSeconds(20));
+            lock (seen) Assert.Equal(["/api/state", "/api/dial"], seen);
+        }
+        finally
+        {
+            listener.Close();
+        }
+    }
+
     [DllImport("libc", SetLastError = true)]
     private static extern int openpty(out int master, out int slave, IntPtr name, IntPtr termp, IntPtr winp);
 

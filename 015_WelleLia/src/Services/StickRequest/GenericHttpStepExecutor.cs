@@ -334,7 +334,7 @@ public class GenericHttpStepExecutor
                                 var tok = jRes.SelectToken(step.ExpectedJsonPath);
                                 var tokenStr = tok?.ToString();
                                 isMatched = (tokenStr == step.ExpectedValue);
-                                if (!isMatched && tokenStr == step.ExpectedGoUserPasswordStep)
+                                if (!isMatched && step.ExpectedGoUserPasswordStep != null && tokenStr == step.ExpectedGoUserPasswordStep)
                                 {
                                     dateTimeTimeout = DateTime.MinValue;
                                     await ExecuteStepsAsync(device, steps).ConfigureAwait(false);
@@ -351,7 +351,7 @@ public class GenericHttpStepExecutor
                                         var element = xDoc.Descendants(step.ExpectedJsonPath).FirstOrDefault();
                                         var elementValue = element?.Value;
                                         isMatched = (elementValue == step.ExpectedValue);
-                                        if (!isMatched && elementValue == step.ExpectedGoUserPasswordStep)
+                                        if (!isMatched && step.ExpectedGoUserPasswordStep != null && elementValue == step.ExpectedGoUserPasswordStep)
                                         {
                                             dateTimeTimeout = DateTime.MinValue;
                                             await ExecuteStepsAsync(device, steps).ConfigureAwait(false);
