@@ -352,7 +352,19 @@ internal sealed class DeviceTerminalChannel
                 if (Volatile.Read(ref outputEnded) == 0)
                 {
                     _options.Log?.Invoke("The terminal did not end by itself; closing the session.");
-                    await FailAsync(code == 127 ? "the shell could not be started (exit code 127)." : $"the shell exited with code {code} without printing anything.").ConfigureAwait(false);
+                    if (Interlocked.Read(ref received) == 0)
+                    {
+                        await FailAsync(code == 127 ? "the shell could not be started (exit code 127)." : $"the shell exited with code {code} without printing anything.").ConfigureAwait(false);
+                        return;
+                    }
+                    try
+                    {
+                        await _channel.CloseAsync((uint)code).ConfigureAwait(false);
+                    }
+                    catch (OperationCanceledException) { }
+                    catch (ObjectDisposedException) { }
+                    catch (SshConnectionException) { }
+                    catch (SshChannelException) { }
                 }
             });
         }
