@@ -74,6 +74,35 @@ public class TerminalMoreTests(ClientSession session)
     }
 
     [Fact(Timeout = 60000)]
+    public async Task Exec_through_the_helper_runs_the_command_as_the_account()
+    {
+        // As for sftp, the helper needs root; the account here needs a shell.
+        if (OperatingSystem.IsWindows() || Environment.UserName != "root") return;
+        var account = File.ReadLines("/etc/passwd").Select(l => l.Split(':')).FirstOrDefault(f => f.Length >= 7 && f[2] != "0" && f[6].EndsWith("sh"));
+        if (account is null) return;
+        var entry = System.Reflection.Assembly.GetEntryAssembly();
+        System.Reflection.Assembly.SetEntryAssembly(typeof(TerminalMoreTests).Assembly);
+        try
+        {
+            await WithSessionAsync(account[0], async (ssh, token) =>
+            {
+                var channel = await ssh.OpenChannelAsync(token);
+                var output = new StringBuilder();
+                var closed = new TaskCompletionSource<uint?>();
+                channel.DataReceived += (_, data) => { lock (output) output.Append(Encoding.UTF8.GetString(data.ToArray())); channel.AdjustWindow((uint)data.Count); };
+                channel.Closed += (_, e) => closed.TrySetResult(e.ExitStatus);
+                Assert.True(await channel.RequestAsync(new CommandRequestMessage { RequestType = "exec", Command = "echo $((6*7))x", WantReply = true }, token));
+                Assert.Equal(0u, await closed.Task.WaitAsync(token));
+                Assert.Contains("42x", output.ToString());
+            });
+        }
+        finally
+        {
+            System.Reflection.Assembly.SetEntryAssembly(entry);
+        }
+    }
+
+    [Fact(Timeout = 60000)]
     public Task Env_requests_reach_a_pty_command_and_loader_variables_are_refused() => WithSessionAsync(Environment.UserName, async (ssh, token) =>
     {
         var channel = await ssh.OpenChannelAsync(token);

@@ -48,7 +48,7 @@ public static class DeviceTerminalHelper
 
         // The user is switched before exec, so the new image runs with the target uid and gid.
         UnixUsers.SwitchTo(user, uid, gid);
-        UnixExec.Replace(directory, args[pathIndex], args[(pathIndex + 1)..], args[7..pathIndex]);
+        UnixExec.Replace(directory, args[pathIndex], args[pathIndex..], args[7..pathIndex]);
         // Reached only if execve returned, meaning the program could not be run.
         return 126;
     }

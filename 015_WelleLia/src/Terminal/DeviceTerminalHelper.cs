@@ -68,7 +68,7 @@ public static class DeviceTerminalHelper
 
         // As with sftp, what runs from here runs as the user, not as the device agent.
         UnixUsers.SwitchTo(user, uid, gid);
-        UnixExec.Replace(directory, args[environmentStart], args[(environmentStart + 1)..], args[7..environmentStart]);
+        UnixExec.Replace(directory, args[environmentStart], args[environmentStart..], args[7..environmentStart]);
         // Reached only when execve returned, i.e. the command could not be run.
         return 126;
     }
