@@ -42,7 +42,7 @@ namespace WelleLia.Tunnels.Upstreams
 
                 // An IP address takes precedence over the domain; a domain is sent unresolved so
                 // the proxy does the DNS lookup.
-                string? dest = destIp?.ToString() ?? destDomain;
+                string? dest = destIp is { AddressFamily: AddressFamily.InterNetworkV6 } ? $"[{destIp}]" : destIp?.ToString() ?? destDomain;
                 if (string.IsNullOrEmpty(dest))
                 {
                     throw new ArgumentException(
