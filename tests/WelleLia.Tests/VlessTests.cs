@@ -95,6 +95,30 @@ public class VlessTests
                 Assert.Equal("cba", Encoding.ASCII.GetString(reply, 4, 3));
             }
 
+            // Mux UDP: a New frame with no first datagram, then the datagram in a Keep frame.
+            using (var echoUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var tcp = new TcpClient())
+            {
+                _ = Task.Run(async () =>
+                {
+                    var datagram = await echoUdp.ReceiveAsync(cts.Token);
+                    await echoUdp.SendAsync(datagram.Buffer.Reverse().ToArray(), datagram.RemoteEndPoint, cts.Token);
+                });
+                await tcp.ConnectAsync(IPAddress.Loopback, port, cts.Token);
+                var stream = tcp.GetStream();
+                var udpPort = ((IPEndPoint)echoUdp.Client.LocalEndPoint!).Port;
+                byte[] frames = [0, 12, 0, 2, 1, 0, 2, (byte)(udpPort >> 8), (byte)udpPort, 1, 127, 0, 0, 1, 0, 4, 0, 2, 2, 1, 0, 3, .. "abc"u8];
+                await stream.WriteAsync(Header(user, 3, 0).Concat(frames).ToArray(), cts.Token);
+                var length = new byte[2];
+                await stream.ReadExactlyAsync(length, cts.Token); // the response header
+                await stream.ReadExactlyAsync(length, cts.Token);
+                await stream.ReadExactlyAsync(new byte[BinaryPrimitives.ReadUInt16BigEndian(length)], cts.Token);
+                await stream.ReadExactlyAsync(length, cts.Token);
+                var data = new byte[BinaryPrimitives.ReadUInt16BigEndian(length)];
+                await stream.ReadExactlyAsync(data, cts.Token);
+                Assert.Equal("cba", Encoding.ASCII.GetString(data));
+            }
+
             // An unknown user is refused before any destination is opened.
             using (var tcp = new TcpClient())
             {

@@ -655,6 +655,10 @@ public class MuxRelay(Stream wsStream, Logger? logger = null, VlessServerOptions
         EndPoint remote = new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
         try
         {
+            // A socket that has not sent yet has no local port; it is bound here so that
+            // receiving can start before the first datagram goes out.
+            if (!socket.IsBound)
+                socket.Bind(remote);
             while (!ct.IsCancellationRequested && session.UdpClient != null)
             {
                 var result = await socket.ReceiveFromAsync(

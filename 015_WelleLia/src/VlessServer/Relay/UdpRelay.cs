@@ -66,6 +66,10 @@ public class UdpRelay
                     return;
                 }
                 targetEndpoint = new IPEndPoint(address, _targetPort);
+                // A socket that has not sent yet has no local port; it is bound here so that
+                // receiving can start before the first datagram goes out.
+                if (!_udpClient.Client.IsBound)
+                    _udpClient.Client.Bind(new IPEndPoint(_udpClient.Client.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
             }
             _logger?.Info($"UdpRelay started: {_targetAddress}:{_targetPort} → {targetEndpoint}");
 
