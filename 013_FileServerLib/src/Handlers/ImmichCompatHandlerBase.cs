@@ -920,9 +920,9 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
     protected static string BuildAssetSearchBlob(AssetMeta asset, FileMetadataWithTags metadata)
     {
         var normalizedType = NormalizeAssetType(asset.Type);
-        // Despite the name, localDate is the UTC creation time, so dates near midnight can fall on
+        // createdDate is the UTC creation time, so dates near midnight can fall on
         // a different day than local time.
-        var localDate = asset.FileCreatedAt.ToUniversalTime();
+        var createdDate = asset.FileCreatedAt.ToUniversalTime();
         var modifiedDate = asset.FileModifiedAt.ToUniversalTime();
         var mediaTokens = normalizedType == "VIDEO"
             ? "video movie clip footage"
@@ -956,10 +956,10 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
             ratingTokens,
             notes,
             tags,
-            localDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            localDate.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture),
-            localDate.ToString("yyyy-MM", CultureInfo.InvariantCulture),
-            localDate.ToString("MMMM yyyy", CultureInfo.InvariantCulture),
+            createdDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            createdDate.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture),
+            createdDate.ToString("yyyy-MM", CultureInfo.InvariantCulture),
+            createdDate.ToString("MMMM yyyy", CultureInfo.InvariantCulture),
             modifiedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             modifiedDate.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture),
             modifiedDate.ToString("yyyy-MM", CultureInfo.InvariantCulture),
