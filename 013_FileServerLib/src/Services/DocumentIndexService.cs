@@ -1108,8 +1108,7 @@ public class DocumentIndexService : System.IDisposable
 
         try
         {
-            var matcheCollection = regex.Matches(content);
-            foreach (Match match in matcheCollection)
+            foreach (Match match in regex.Matches(content))
             {
                 var context = GetContext(content, match.Index, query.ContextLength);
                 var lineNumber = GetLineNumber(content, match.Index);
