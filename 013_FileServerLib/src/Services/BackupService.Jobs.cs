@@ -321,7 +321,7 @@ public partial class BackupService : IDisposable
     {
         var message = $"{job.Type} completed. Handled {job.ProcessedFiles} of {job.TotalFiles} file(s).";
         if (job.TransferredFiles > 0)
-            message += $" Transferred {job.TransferredFiles} file(s), {_FormatBytes(job.TransferredBytes)}.";
+            message += $" Transferred {job.TransferredFiles} file(s), {FormatBytes(job.TransferredBytes)}.";
         if (job.ReusedFiles > 0)
             message += $" Reused {job.ReusedFiles} unchanged file(s).";
         if (job.SkippedFiles > 0)
@@ -329,7 +329,7 @@ public partial class BackupService : IDisposable
         return message;
     }
 
-    private static string _FormatBytes(long bytes)
+    private static string FormatBytes(long bytes)
     {
         string[] units = ["B", "KB", "MB", "GB", "TB", "PB"];
         double value = bytes;
