@@ -94,7 +94,7 @@ public sealed class ImmichSyncHandlers : ImmichCompatHandlerBase
                 emittedEvents++;
                 // Both writers are flushed every 32 events, so the client gets data in chunks
                 // while memory use stays bounded during a long stream.
-                if (emittedEvents % 32 == 0)
+                if (emittedEvents % SyncFlushInterval == 0)
                 {
                     await writer!.FlushAsync();
                     if (captureSyncSnapshot && snapshotWriter != null)

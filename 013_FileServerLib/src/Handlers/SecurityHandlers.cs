@@ -555,7 +555,7 @@ public sealed class SecurityHandlers
             lastUsedAddress = a.LastUsedAddress
         }).ToList();
 
-        await OkAsync(ctx, new { appPasswords = items, limit = 20, totpEnabled = user.TwoFactorEnabled });
+        await OkAsync(ctx, new { appPasswords = items, limit = UserManager.MaxAppPasswordsPerUser, totpEnabled = user.TwoFactorEnabled });
     }
 
     /// <summary>POST /api/security/app-passwords — the plaintext comes back once; only its hash is kept.</summary>

@@ -2016,7 +2016,7 @@ public class UserManager : IDisposable
         var seen = client with { Address = client.Address ?? challenge.Client.Address };
         if (!accepted)
         {
-            LoginThrottle.Shared.RecordFailure(accountKey, 5);
+            LoginThrottle.Shared.RecordFailure(accountKey, TwoFactorFreeAttempts);
             // Example: a failure on the third attempt leaves two. The fifth failure removes the
             // challenge.
             var attemptsLeft = Math.Max(0, MaxChallengeAttempts - attempt);
@@ -2103,9 +2103,9 @@ public class UserManager : IDisposable
     {
         // Ten codes are made. The plain codes are returned only to this caller and just salted
         // hashes are kept. The caller holds _userLock.
-        var codes = new List<string>(10);
-        var records = new List<RecoveryCodeRecord>(10);
-        for (var i = 0; i < 10; i++)
+        var codes = new List<string>(TotpService.RecoveryCodeCount);
+        var records = new List<RecoveryCodeRecord>(TotpService.RecoveryCodeCount);
+        for (var i = 0; i < TotpService.RecoveryCodeCount; i++)
         {
             var code = TotpService.GenerateRecoveryCode();
             var (salt, hash) = AppPasswordService.HashSecret("FileServerLib.RecoveryCode.v1", TotpService.NormalizeRecoveryCode(code));
@@ -2241,7 +2241,7 @@ public class UserManager : IDisposable
             LoginThrottle.Shared.RecordSuccess(throttleKey);
             return StepUpResult.Ok;
         }
-        LoginThrottle.Shared.RecordFailure(throttleKey, 5);
+        LoginThrottle.Shared.RecordFailure(throttleKey, TwoFactorFreeAttempts);
         if (LoginThrottle.Shared.IsBlocked(throttleKey, out retryAfterSeconds))
             return StepUpResult.Locked;
         return StepUpResult.WrongCode;

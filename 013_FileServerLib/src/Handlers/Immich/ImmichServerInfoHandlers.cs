@@ -22,7 +22,7 @@ public class ImmichServerInfoHandlers : ImmichHandlerBase
     {
         // The numbers here must stay in step with the "2.7.5" string returned by
         // HandleServerAboutAsync.
-        await SendJson(ctx.Response, new { major = 2, minor = 7, patch = 5 });
+        await SendJson(ctx.Response, new { major = MajorVersion, minor = MinorVersion, patch = PatchVersion });
     }
     public async Task HandleServerFeaturesAsync(HttpListenerContext ctx)
     {
