@@ -841,7 +841,7 @@ public sealed class IdentityHandlers
         // Rules are fetched once for all groups and split by GroupId, rather than GroupView making
         // one call per group.
         var all = _rbac.GetGroupPermissions(null);
-        await SendOkAsync(context, _groups.List().Select(g => (object)GroupView(g, all.Where(r => r.GroupId == g.Id).ToList())).ToList());
+        await SendOkAsync(context, _groups.List().Select(g => GroupView(g, all.Where(r => r.GroupId == g.Id).ToList())).ToList());
     }
 
     private async Task CreateGroupAsync(HttpListenerContext context, User admin)

@@ -1379,7 +1379,7 @@ public sealed class ImmichAssetsHandlers : ImmichCompatHandlerBase
         // OrderBy draws each random key once per element, so this is a shuffle followed by taking
         // the first count items.
         var random = nonTrashed.OrderBy(_ => rng.Next()).Take(count).ToList();
-        await SendJson(ctx.Response, random.Select(a => (object)BuildAssetDto(a)).ToList());
+        await SendJson(ctx.Response, random.Select(a => BuildAssetDto(a)).ToList());
     }
 
     public async Task HandleDeleteAssetsAsync(HttpListenerContext ctx)

@@ -1848,7 +1848,7 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
             ["people"] = new List<object>(),
             ["faces"] = new List<object>(),
             ["stack"] = BuildAssetStackDto(a.Id),
-            ["tags"] = (object)BuildTagDtos(metadata),
+            ["tags"] = BuildTagDtos(metadata),
             ["unassignedFaces"] = new List<object>(),
             ["resized"] = false,
         };
@@ -2539,7 +2539,7 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
             return new List<object>();
 
         return metadata.Tags
-            .Select(tag => (object)BuildTagDto(tag, metadata.LastModified))
+            .Select(tag => BuildTagDto(tag, metadata.LastModified))
             .ToList();
     }
 
@@ -3136,7 +3136,7 @@ public abstract class ImmichCompatHandlerBase : Immich.ImmichHandlerBase
         {
             ["id"] = memory.Id,
             ["ownerId"] = UsernameToUuid(user.Username),
-            ["assets"] = memory.Assets.Select(BuildAssetDto).Cast<object>().ToList(),
+            ["assets"] = memory.Assets.Select(BuildAssetDto).ToList(),
             ["createdAt"] = ToIsoUtc(memory.MemoryAtUtc),
             ["updatedAt"] = ToIsoUtc(updatedAt),
             ["memoryAt"] = ToIsoUtc(memory.MemoryAtUtc),

@@ -594,8 +594,7 @@ public sealed class ImmichSyncHandlers : ImmichCompatHandlerBase
                 ? all
                 : all.Where(a => a.FileCreatedAt.ToString("yyyy-MM") == prefix).ToList();
             var assets = items
-                .Select(a => (object)BuildAssetDto(a))
-                .Cast<object>()
+                .Select(a => BuildAssetDto(a))
                 .ToList();
             await FileServerLib.Handlers.Immich.ImmichHandlerBase.SendJson(ctx.Response, assets);
             return;

@@ -56,10 +56,10 @@ public class ImmichUsersHandlers : ImmichHandlerBase
     {
         var allUsers = _userManager.GetAllUsers();
         if (IsAdmin(caller))
-            return allUsers.Select(u => (object)BuildUserDto(u)).ToList();
+            return allUsers.Select(u => BuildUserDto(u)).ToList();
         return allUsers.Select(u =>
             u.Username.Equals(caller.Username, StringComparison.OrdinalIgnoreCase)
-                ? (object)BuildUserDto(u)
+                ? BuildUserDto(u)
                 : BuildPublicUserDto(u)).ToList();
     }
     private static object BuildPublicUserDto(User user)
