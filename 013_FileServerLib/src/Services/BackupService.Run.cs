@@ -301,8 +301,7 @@ public partial class BackupService : IDisposable
         if (hasRemoteIndex)
         {
             // The new snapshot is already in the index here, so it counts toward the kept set.
-            var retentionPlan = await PlanRetentionAsync(job, remoteIndex, provider.Id, resolved, client, backupKey, ct);
-            retention = retentionPlan;
+            retention = await PlanRetentionAsync(job, remoteIndex, provider.Id, resolved, client, backupKey, ct);
             if (retention != null)
             {
                 // Removed snapshots leave the index before it is uploaded. Their objects are

@@ -67,8 +67,7 @@ public partial class BackupService : IDisposable
             return [];
         }
         var manifestKeys = allKeys.Where(IsSnapshotsManifestKey).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        List<BackupSnapshot> snapshots = await BuildSnapshotsFromManifestKeysAsync(client, manifestKeys, ct);
-        return snapshots;
+        return await BuildSnapshotsFromManifestKeysAsync(client, manifestKeys, ct);
     }
     private async Task<List<BackupSnapshot>> BuildSnapshotsFromManifestKeysAsync(IRemoteBackupClient client, List<string> manifestKeys, CancellationToken ct)
     {

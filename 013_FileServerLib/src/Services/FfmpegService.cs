@@ -682,8 +682,7 @@ public class FfmpegService
             return (null, "FFmpeg not installed");
         }
 
-        var gateWait = await AcquireThumbnailLeaseAsync();
-        using var _ = gateWait;
+        using var _ = await AcquireThumbnailLeaseAsync();
 
         if (File.Exists(inputPath))
         {

@@ -549,8 +549,7 @@ public class MobileAssetService
     {
         // The first write always targets the primary metadata directory, regardless of which disk
         // holds the media.
-        var path = GetMetaPath(meta.Id);
-        var actualPath = path;
+        var actualPath = GetMetaPath(meta.Id);
 
         try
         {

@@ -288,8 +288,7 @@ public static class VideoThumbnailService
                         int len = j + 2 - i;
                         if (len > 1024)
                         {
-                            byte[] jpg = data[i..(i + len)];
-                            return jpg;
+                            return data[i..(i + len)];
                         }
 
                         break;
