@@ -39,7 +39,7 @@ public class TcpNonMulti2 : IClientAcceptor
     CancellationToken token;
     ConnectionInfo connectionInfo;
     ClientRelayPort _clientRelayPortMain;
-    public EventHandler<MultiPlexingChannelEventArgs> _nonmulti2;
+    public EventHandler<MultiPlexingChannelEventArgs> _multiPlexingChannelEventArgs;
     uint _generation;
     int errorCount;
     int _idleHandlers;
@@ -378,7 +378,7 @@ public class TcpNonMulti2 : IClientAcceptor
                 // handover.
                 stream = new NetworkStream(listener, ownsSocket: true);
                 var eventArgs = new MultiPlexingChannelEventArgs { channel = stream, Ip = ipString };
-                _nonmulti2?.Invoke(null, eventArgs);
+                _multiPlexingChannelEventArgs?.Invoke(null, eventArgs);
             }
             else
             {

@@ -33,7 +33,7 @@ namespace WelleLia.Tunnels.Helpers
                     acceptor = new KcpClientAcceptor { _multiPlexingChannelEventArgs = multiPlexingChannel };
                     break;
                 case "V5":
-                    acceptor = new TcpNonMulti2 { _nonmulti2 = multiPlexingChannel };
+                    acceptor = new TcpNonMulti2 { _multiPlexingChannelEventArgs = multiPlexingChannel };
                     break;
                 case "V6":
                     acceptor = new KcpClientAcceptorV2 { _kcpChannelEventArgs = multiPlexingChannel };
