@@ -99,7 +99,7 @@ namespace WelleLia.Connections
             // With UnsyncedEvents set, callbacks fire on LiteNetLib's own thread. Registering the
             // manager here also hands it to the shared poller.
             StaticValues._netManagers[_clientRelayPortMain.UserDomainGuidId] = _cli;
-            StaticValues.StartetMaagerPoll();
+            StaticValues.StartManagerPoll();
 
             _ = MonitorTransportAsync();
             _ = Task.Run(async () =>

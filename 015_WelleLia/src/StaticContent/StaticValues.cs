@@ -160,7 +160,7 @@ namespace WelleLia.StaticContent
         private static int pollerStarted;
 
         /// <summary>Starts, once, the loop that polls every registered LiteNetLib manager.</summary>
-        public static void StartetMaagerPoll()
+        public static void StartManagerPoll()
         {
             if (Interlocked.Exchange(ref pollerStarted, 1) != 0) return;
             _ = Task.Run(async () =>
