@@ -141,7 +141,7 @@ namespace WelleLia.Tunnels.Helpers
                 () => (Interlocked.Exchange(ref _byteCountUp, 0), Interlocked.Exchange(ref _byteCountDown, 0)));
         }
 
-        public void CopyToAsyncWithFlushAsync(string ipString, Stream stream1)
+        public void CopyToAsyncWithFlushAsync(string ipString, Stream stream)
         {
             _ = Task.Run(async () =>
             {
@@ -193,7 +193,7 @@ namespace WelleLia.Tunnels.Helpers
 
                     if (socketException is not null && _clientRelayPortMain.ProtocolType.ToLowerInvariant() == "http")
                     {
-                        await stream1.WriteAsync(CommonService.CreateHttpResponseForSocketException(socketException, _clientRelayPortMain)).ConfigureAwait(false);
+                        await stream.WriteAsync(CommonService.CreateHttpResponseForSocketException(socketException, _clientRelayPortMain)).ConfigureAwait(false);
                     }
 
                     if (streamForUDP != null)
@@ -229,7 +229,7 @@ namespace WelleLia.Tunnels.Helpers
                                     }, ctsSsl.Token).ConfigureAwait(false);
                                 }
 
-                                await RelayBothDirectionsAsync(stream1, sslStreamForUDP).ConfigureAwait(false);
+                                await RelayBothDirectionsAsync(stream, sslStreamForUDP).ConfigureAwait(false);
                             }
                             catch (Exception ex)
                             {
@@ -244,7 +244,7 @@ namespace WelleLia.Tunnels.Helpers
                         }
                         else
                         {
-                            await RelayBothDirectionsAsync(stream1, streamForUDP).ConfigureAwait(false);
+                            await RelayBothDirectionsAsync(stream, streamForUDP).ConfigureAwait(false);
                         }
                     }
                 }
@@ -257,7 +257,7 @@ namespace WelleLia.Tunnels.Helpers
                     TunnelConnectionTracker.Decrement(_clientRelayPortMain.UserDomainGuidId);
                     StaticValues.FinishDataExhange(_clientRelayPortMain.UserDomainGuidId.ToString() + ipString);
                     cts?.Dispose();
-                    stream1?.Dispose();
+                    stream?.Dispose();
                     streamForUDP?.Dispose();
                 }
             });
