@@ -78,8 +78,7 @@ public static class MySocket
         }
         if (family is { } af)
             return new Socket(af, SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-        socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp) { NoDelay = true, DualMode = true };
-        return socket;
+        return new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp) { NoDelay = true, DualMode = true };
     }
 
     private static UdpClient Udp(IPEndPoint? binding, AddressFamily? family)

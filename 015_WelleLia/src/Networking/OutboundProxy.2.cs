@@ -82,8 +82,7 @@ public sealed class ProxyOptions
             }
         }
         else if (value.Contains('@')) throw Invalid();
-        var opts = new ProxyOptions(uri, port, username, password);
-        return opts;
+        return new ProxyOptions(uri, port, username, password);
     }
 
     internal ProxyOptions WithCredentials(string username, string password)

@@ -338,8 +338,7 @@ namespace WelleLia.Tunnels.Helpers
 
         private static IPAddress NormalizeAddress(IPAddress address)
         {
-            var normalized = address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
-            return normalized;
+            return address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
         }
 
         private async Task RelayBothDirectionsAsync(Stream tunnelStream, Stream localStream)
