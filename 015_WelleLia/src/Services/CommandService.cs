@@ -562,7 +562,7 @@ namespace WelleLia.Services
                 }
             }
 
-            if (RelayClientServer.sFTPUserManager.TryGetValue(userRelayGuidId, out (UserManager UserManager, string HomeDir, SFTPServer.Services.SftpServer SFTPServer2) fileServerSFTP))
+            if (RelayClientServer.sFTPUserManager.TryGetValue(userRelayGuidId, out (UserManager UserManager, string HomeDir, SFTPServer.Services.SftpServer Server) fileServerSFTP))
             {
                 isFind = true;
                 var settingFileServer = JsonConvert.DeserializeObject<WebDAVServer.Models.SettingFileServer>(settingFileServerJson);

@@ -11,13 +11,13 @@ namespace WelleLia.Services
     {
         public static ConcurrentDictionary<Guid, WebDAVSharp.Server.WebDavServer> webDavServers = new();
         public static ConcurrentDictionary<Guid, FileServerLib.FileServer> fileServers = new();
-        public static ConcurrentDictionary<Guid, (UserManager UserManager, string HomeDir, SftpServer SFTPServer2)> sFTPUserManager = new();
+        public static ConcurrentDictionary<Guid, (UserManager UserManager, string HomeDir, SftpServer Server)> sFTPUserManager = new();
 
         static partial void StopManagedServices(Guid userDomainGuidId)
         {
             if (webDavServers.TryRemove(userDomainGuidId, out var webDav)) { try { webDav.Stop(); } catch { } }
             if (fileServers.TryRemove(userDomainGuidId, out var fileServer)) { try { fileServer.Stop(); } catch { } }
-            if (sFTPUserManager.TryRemove(userDomainGuidId, out var sftp)) { try { sftp.SFTPServer2.Stop(); } catch { } }
+            if (sFTPUserManager.TryRemove(userDomainGuidId, out var sftp)) { try { sftp.Server.Stop(); } catch { } }
         }
     }
 }

@@ -378,7 +378,7 @@ internal sealed class PoolBackendAdapter : IAsyncDisposable
             stopManaged?.Invoke();
             RelayClientServer.webDavServers.TryRemove(new(config.UserDomainGuidId, managedService as WebDavServer));
             RelayClientServer.fileServers.TryRemove(new(config.UserDomainGuidId, managedService as FileServerLib.FileServer));
-            if (managedService is SFTPServer.Services.SftpServer && RelayClientServer.sFTPUserManager.TryGetValue(config.UserDomainGuidId, out var sftp) && sftp.SFTPServer2 == managedService) RelayClientServer.sFTPUserManager.TryRemove(config.UserDomainGuidId, out _);
+            if (managedService is SFTPServer.Services.SftpServer && RelayClientServer.sFTPUserManager.TryGetValue(config.UserDomainGuidId, out var sftp) && sftp.Server == managedService) RelayClientServer.sFTPUserManager.TryRemove(config.UserDomainGuidId, out _);
             if (managedService is IAsyncDisposable asyncDisposable) await asyncDisposable.DisposeAsync().ConfigureAwait(false);
             else if (managedService is IDisposable disposable) disposable.Dispose();
             // Stop waits at most five seconds for the run task and ignores its outcome so disposal
