@@ -167,24 +167,24 @@ namespace WelleLia.Services
                                     // taken as the charset. For example, "text/html;
                                     // charset=UTF-8" gives "UTF-8".
                                     var charSet = contentType.Split(";")[1].TrimStart().Replace("charset= ", "").Replace("charset=", "");
-                                    var _contentType = new MediaTypeHeaderValue(contentTypeMiddle);
+                                    var mediaType = new MediaTypeHeaderValue(contentTypeMiddle);
                                     try
                                     {
                                         // Normalises a known encoding name, e.g. "UTF-8" becomes
                                         // "utf-8". Unknown names make GetEncoding throw and are
                                         // kept as given.
-                                        _contentType.CharSet = Encoding.GetEncoding(charSet).WebName;
+                                        mediaType.CharSet = Encoding.GetEncoding(charSet).WebName;
                                     }
                                     catch
                                     {
-                                        _contentType.CharSet = charSet;
+                                        mediaType.CharSet = charSet;
                                     }
-                                    content.Headers.ContentType = _contentType;
+                                    content.Headers.ContentType = mediaType;
                                 }
                                 else
                                 {
-                                    var _contentType = new MediaTypeHeaderValue(contentType);
-                                    content.Headers.ContentType = _contentType;
+                                    var mediaType = new MediaTypeHeaderValue(contentType);
+                                    content.Headers.ContentType = mediaType;
                                 }
                             }
                         }
