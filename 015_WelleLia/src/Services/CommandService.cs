@@ -183,8 +183,7 @@ namespace WelleLia.Services
                                 }
                                 else
                                 {
-                                    var mediaType = new MediaTypeHeaderValue(contentType);
-                                    content.Headers.ContentType = mediaType;
+                                    content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
                                 }
                             }
                         }
