@@ -133,7 +133,7 @@ namespace WelleLia.Services
 					return;
 				}
 				int interfaceIndex = (ipv6 ? properties.GetIPv6Properties().Index : properties.GetIPv4Properties().Index);
-				int table = 52000 + interfaceIndex;
+				int table = TableBase + interfaceIndex;
 				// Any change of gateway, table or prefix makes the fingerprint differ and forces a
 				// rerun.
 				string fingerprint = $"{nic.Name}|{gateway}|{table}|{match.PrefixLength}";

@@ -11,8 +11,7 @@ namespace WelleLia.Services
 	public static class PingCoordinator
 	{
 		/// <summary>
-		/// A reading stays fresh for one minute; the literal 60000 below must be kept in step with
-		/// this.
+		/// A reading stays fresh for one minute.
 		/// </summary>
 		private const int FreshnessMs = 60000;
 
@@ -68,7 +67,7 @@ namespace WelleLia.Services
 			}
 			Entry entry = For(host);
 			long stamp = Interlocked.Read(ref entry.LastProbeTicks);
-			if (stamp != long.MinValue && Environment.TickCount64 - stamp < 60000)
+			if (stamp != long.MinValue && Environment.TickCount64 - stamp < FreshnessMs)
 			{
 				return Interlocked.Read(ref entry.Roundtrip);
 			}
@@ -87,7 +86,7 @@ namespace WelleLia.Services
 					try
 					{
 						using Ping ping = new Ping();
-						PingReply reply = await ping.SendPingAsync(host,5000).ConfigureAwait(false);
+						PingReply reply = await ping.SendPingAsync(host,PingTimeoutMs).ConfigureAwait(false);
 						if (reply.Status == IPStatus.Success)
 						{
 							measured = reply.RoundtripTime;
@@ -124,7 +123,7 @@ namespace WelleLia.Services
 			try
 			{
 				using CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(token);
-				cts.CancelAfter(4000);
+				cts.CancelAfter(TcpProbeTimeoutMs);
 				using Socket socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
 				Stopwatch sw = Stopwatch.StartNew();
 				await socket.ConnectAsync(host, port, cts.Token).ConfigureAwait(false);
