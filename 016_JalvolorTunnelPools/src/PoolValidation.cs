@@ -33,9 +33,9 @@ public static class PoolValidation
         // A missing list or a count outside 1–32 ends validation, since the per-target rules would
         // be meaningless.
         if (pool.Backends is null ||
-            pool.Backends.Length is < 1 or > 32)
+            pool.Backends.Length is < 1 or > PoolDefinition.MaximumBackends)
         {
-            errors.Add($"Configure between 1 and {32} targets.");
+            errors.Add($"Configure between 1 and {PoolDefinition.MaximumBackends} targets.");
             return errors;
         }
 
