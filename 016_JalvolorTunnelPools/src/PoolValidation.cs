@@ -10,7 +10,7 @@ public static class PoolValidation
     public static IReadOnlyList<string> Validate(PoolDefinition pool)
     {
         var errors = new List<string>();
-        if (pool.ContractVersion != 1)
+        if (pool.ContractVersion != PoolDefinition.CurrentContractVersion)
             errors.Add("Unsupported pool contract version.");
         if (pool.TunnelId == Guid.Empty) errors.Add("A tunnel identity is required.");
         if (pool.Version < 1) errors.Add("Configuration version must be positive.");
