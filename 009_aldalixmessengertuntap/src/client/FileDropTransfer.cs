@@ -14,7 +14,7 @@ public sealed class FileDropTransfer : IDisposable
 	/// <summary>
 	/// SendAsync connects to peers on this same port, so every device must use the same value.
 	/// </summary>
-	const int Port = 48201;
+	const int Port = FileDropService.DefaultPort;
 	/// <summary>
 	/// 4 GiB (4294967296 bytes), used whenever the configured limit is zero or negative.
 	/// </summary>
