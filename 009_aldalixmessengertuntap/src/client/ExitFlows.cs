@@ -251,7 +251,7 @@ internal sealed class ExitTcpFlow
             _ = Task.Run(PumpAsync);
         }
 
-        var oldPeerWindow = peerWindow << 0;
+        var oldPeerWindow = peerWindow;
         // The client's shift applies only when scaling was negotiated: Window 1000 with peerScale
         // 4 gives 16000 bytes.
         peerWindow = (long)header.Window << (windowScaling ? peerScale : 0);
@@ -312,7 +312,7 @@ internal sealed class ExitTcpFlow
             else if (!finishedHandshake)
             {
                 cwnd = cwnd < ssthresh
-                    ? cwnd + Math.Min((int)Math.Min(acked, int.MaxValue), mss)          // slow start
+                    ? cwnd + Math.Min(acked, mss)                                       // slow start
                     : cwnd + Math.Max(1, mss * mss / Math.Max(cwnd, 1));                // congestion avoidance
             }
             cwnd = Math.Min(cwnd, MaxInflight);
