@@ -181,7 +181,7 @@ namespace WelleLia.Connections
                                     StaticContent.StaticValues.TryStartDataExhange(_clientRelayPortMain.UserDomainGuidId.ToString() + ipString);
 
 
-                                await channelStream.WriteAsync(new byte[] { (byte)(handShakeContinue ? (byte)0x01 : (byte)0) }, cts.Token)
+                                await channelStream.WriteAsync(new byte[] { (byte)(handShakeContinue ? 1 : 0) }, cts.Token)
                                     .ConfigureAwait(false);
 
                                 // A refused channel is closed here and never counted.
