@@ -186,7 +186,7 @@ namespace WelleLia.Connections
                     break;
 
                 case FrameType.Fin:
-                    if (_streams.TryRemove(streamId, out var removed)) { try { removed.OnFin(); } catch { } try { ((Stream)removed).Dispose(); } catch { } }
+                    if (_streams.TryRemove(streamId, out var removed)) { try { removed.OnFin(); } catch { } try { removed.Dispose(); } catch { } }
                     break;
             }
             reader.Recycle();
@@ -197,7 +197,7 @@ namespace WelleLia.Connections
             foreach (var kv in _streams)
             {
                 try { kv.Value.OnFin(); } catch { }
-                try { ((Stream)kv.Value).Dispose(); } catch { }
+                try { kv.Value.Dispose(); } catch { }
             }
             _streams.Clear();
         }
