@@ -149,10 +149,10 @@ public class RequestLogService
                     // EnsureConnectionAsync.
                     ResetConnection();
                 }
-                catch (Exception circularFastMiniEx)
+                catch (Exception publishEx)
                 {
                     RecordDroppedLogs(1, "BasicPublish hatası nedeniyle mesaj düşürüldü");
-                    AppLogger.LogError(circularFastMiniEx, "RequestLogService: publish sırasında hata, bağlantı sıfırlanıyor.");
+                    AppLogger.LogError(publishEx, "RequestLogService: publish sırasında hata, bağlantı sıfırlanıyor.");
                     ResetConnection();
                     await Task.Delay(TimeSpan.FromSeconds(5));
                 }
