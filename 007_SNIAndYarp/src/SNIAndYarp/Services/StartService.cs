@@ -129,7 +129,7 @@ public class StartService
         {
             try
             {
-                try { WafChecker.IsWafDownloaded(); }
+                try { WafChecker.StartWafDownload(); }
                 catch (Exception wafEx) { AppLogger.LogError(wafEx, "WAF download kontrolü başarısız"); }
 
                 WafEngine.EnsureCleanupStarted();

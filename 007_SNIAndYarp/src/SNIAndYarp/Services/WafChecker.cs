@@ -12,7 +12,7 @@ namespace SNIAndYarp.Services
         /// <summary>
         /// Fire-and-forget; errors are only logged inside EnsureDownloadedAsync.
         /// </summary>
-        public static void IsWafDownloaded() => _ = EnsureDownloadedAsync();
+        public static void StartWafDownload() => _ = EnsureDownloadedAsync();
 
         public static async Task EnsureDownloadedAsync()
         {
