@@ -111,7 +111,7 @@ public class DomainService
                         ? null
                         : new Yarp.ReverseProxy.Forwarder.ForwarderRequestConfig
                         {
-                            ActivityTimeout = TimeSpan.FromSeconds((long) domainConfigModel.HttpTimeoutSeconds.Value)
+                            ActivityTimeout = TimeSpan.FromSeconds(domainConfigModel.HttpTimeoutSeconds.Value)
                         },
                     Destinations = new Dictionary<string, DestinationConfig>(StringComparer.OrdinalIgnoreCase)
                     {

@@ -1417,7 +1417,7 @@ namespace SNIAndYarp.WAF
                     {
                         var banRequest = JsonSerializer.Deserialize<IpBanRequest>(body, _jsonOptions);
                         if (banRequest?.DurationMinutes > 0)
-                            durationMinutes = (int)banRequest.DurationMinutes;
+                            durationMinutes = banRequest.DurationMinutes;
                     }
                 }
             }
