@@ -31,14 +31,13 @@ internal sealed class WebDavOrderpatchMethodHandler : WebDavMethodHandlerBase, I
 
             // The body is read with a limit of 1048576, which is 1024 × 1024.
             var body = await SafeXml.ReadBodyAsync(context.Request, 1048576).ConfigureAwait(false);
-            var xmlText = body;
             // The DTD check comes before parsing, so such a body is refused with 400 and never
             // loaded.
-            if (SafeXml.ContainsDtd(xmlText))
+            if (SafeXml.ContainsDtd(body))
                 throw new WebDavBadRequestException("DTD is not allowed");
             XDocument requestDoc;
             try {
-                requestDoc = SafeXml.LoadXDocument(xmlText);
+                requestDoc = SafeXml.LoadXDocument(body);
             } catch (XmlException) {
                 throw new WebDavBadRequestException("Invalid XML body");
             }
