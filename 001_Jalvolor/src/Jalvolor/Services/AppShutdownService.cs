@@ -40,11 +40,8 @@ internal static class AppShutdownService
         StaticValues.isRefreshListViewStarted = false;
         StaticValues.tunnelCountCalled = false;
 
-        WelleLia.Models.UserInfo freshUserInfo = new();
-        StaticValues.userInfoStatic = freshUserInfo;
-
-        WelleLia.Models.SessionStatus freshSessionStatus = new();
-        StaticValues.sessionStatus = freshSessionStatus;
+        StaticValues.userInfoStatic = new WelleLia.Models.UserInfo();
+        StaticValues.sessionStatus = new WelleLia.Models.SessionStatus();
 
         StaticValues.authTokenStatic = string.Empty;
         StaticValues.ipAddress = string.Empty;
