@@ -171,8 +171,7 @@ public sealed partial class LiteChannelStream : Stream
                 {
                     try
                     {
-                        var seg = await _in.Reader.ReadAsync(ct).ConfigureAwait(false);
-                        _cur = seg;
+                        _cur = await _in.Reader.ReadAsync(ct).ConfigureAwait(false);
                     }
                     catch (ChannelClosedException e)
                     {
