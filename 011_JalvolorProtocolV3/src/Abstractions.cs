@@ -14,12 +14,12 @@ public sealed class V3FrameParser : IDisposable {
  public void Append(ReadOnlySequence<byte> data){ foreach(var s in data)Append(s.Span); }
  public void Append(ReadOnlySpan<byte> data){ ThrowIfDisposed(); EnsureCapacity(checked(Length+data.Length)); data.CopyTo(_buffer.AsSpan(Length)); Length+=data.Length; }
  /// <summary>
- /// Header layout, big-endian: magic first, byte 4 version, byte 5 type, bytes 6-7 sequence, 8-11
- /// payload length, 12-19 session. The magic is checked before a full header arrives so a bad
+ /// Header layout, big-endian: magic first, byte 4 version, byte 5 type, bytes 6-7 flags, 8-11
+ /// payload length, 12-19 correlation id. The magic is checked before a full header arrives so a bad
  /// stream fails early. A frame is consumed only once complete; for example, length 100 needs 120
  /// buffered bytes.
  /// </summary>
- public bool TryRead(out V3Frame frame){ ThrowIfDisposed(); frame=null!; if(Length<V3Protocol.Magic.Length)return false; if(!_buffer.AsSpan(0,V3Protocol.Magic.Length).SequenceEqual(V3Protocol.Magic))throw new V3ProtocolException("Invalid V3 frame magic."); if(Length<HeaderSize)return false; if(_buffer[4]!=ProtocolVersion)throw new V3ProtocolException($"Unsupported protocol version {_buffer[4]}."); byte raw=_buffer[5]; if(!Enum.IsDefined(typeof(V3FrameType),raw))throw new V3ProtocolException($"Unknown V3 frame type {raw}."); int len=BinaryPrimitives.ReadInt32BigEndian(_buffer.AsSpan(8,4)); if(len<0||len>_maxFrameSize)throw new V3ProtocolException($"Invalid V3 payload length {len}."); int total=checked(HeaderSize+len); if(Length<total)return false; ushort seq=BinaryPrimitives.ReadUInt16BigEndian(_buffer.AsSpan(6,2)); long sess=BinaryPrimitives.ReadInt64BigEndian(_buffer.AsSpan(12,8)); frame=new V3Frame((V3FrameType)raw,seq,sess,_buffer.AsSpan(HeaderSize,len).ToArray()); Consume(total); return true; }
+ public bool TryRead(out V3Frame frame){ ThrowIfDisposed(); frame=null!; if(Length<V3Protocol.Magic.Length)return false; if(!_buffer.AsSpan(0,V3Protocol.Magic.Length).SequenceEqual(V3Protocol.Magic))throw new V3ProtocolException("Invalid V3 frame magic."); if(Length<HeaderSize)return false; if(_buffer[4]!=ProtocolVersion)throw new V3ProtocolException($"Unsupported protocol version {_buffer[4]}."); byte raw=_buffer[5]; if(!Enum.IsDefined(typeof(V3FrameType),raw))throw new V3ProtocolException($"Unknown V3 frame type {raw}."); int len=BinaryPrimitives.ReadInt32BigEndian(_buffer.AsSpan(8,4)); if(len<0||len>_maxFrameSize)throw new V3ProtocolException($"Invalid V3 payload length {len}."); int total=checked(HeaderSize+len); if(Length<total)return false; ushort flags=BinaryPrimitives.ReadUInt16BigEndian(_buffer.AsSpan(6,2)); long correlationId=BinaryPrimitives.ReadInt64BigEndian(_buffer.AsSpan(12,8)); frame=new V3Frame((V3FrameType)raw,flags,correlationId,_buffer.AsSpan(HeaderSize,len).ToArray()); Consume(total); return true; }
  /// <summary>
  /// Unread bytes are moved to the front so the next header starts at index 0.
  /// </summary>
