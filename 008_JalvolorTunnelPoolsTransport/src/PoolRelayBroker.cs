@@ -220,7 +220,7 @@ public sealed class PoolRelayBroker:IAsyncDisposable
     peer.Adaptive=adaptive.Register(binding);
     if(peer.Adaptive!=null)
     {
-     using var dataChannel=await mux.OfferChannelAsync("adaptive-data-v1",authentication.Token).ConfigureAwait(false);
+     using var dataChannel=await mux.OfferChannelAsync(AdaptiveTransportClient.Negotiation,authentication.Token).ConfigureAwait(false);
      using var channelStream=dataChannel.AsStream();
      // When adaptive membership exists, the agent must confirm the data channel before its
      // handshake slot is freed.
@@ -479,7 +479,7 @@ public sealed class PoolRelayBroker:IAsyncDisposable
    using var deadline=CancellationTokenSource.CreateLinkedTokenSource(ct);deadline.CancelAfter(TimeSpan.FromSeconds(10));
    // Adaptive transport covers only tcp and connect streams. It wakes the agent through a demand
    // channel and fails if the agent replies false.
-   if(peer.Adaptive is {} membership && request.Kind is "tcp" or "connect")return await membership.OpenAsync(request,async token=>{using var wake=await peer.Mux.OfferChannelAsync("adaptive-demand-v1",token).ConfigureAwait(false);using var reply=wake.AsStream();if(!await PoolWire.ReadJsonAsync<bool>(reply,token).ConfigureAwait(false))throw new IOException("Data pool wake rejected.");},()=>lease.IsCurrentAndReady&&Configuration.ExpiresUtc>DateTime.UtcNow,deadline.Token).ConfigureAwait(false);
+   if(peer.Adaptive is {} membership && request.Kind is "tcp" or "connect")return await membership.OpenAsync(request,async token=>{using var wake=await peer.Mux.OfferChannelAsync(AdaptiveTransportClient.DemandChannel,token).ConfigureAwait(false);using var reply=wake.AsStream();if(!await PoolWire.ReadJsonAsync<bool>(reply,token).ConfigureAwait(false))throw new IOException("Data pool wake rejected.");},()=>lease.IsCurrentAndReady&&Configuration.ExpiresUtc>DateTime.UtcNow,deadline.Token).ConfigureAwait(false);
    var channel=await peer.Mux.OfferChannelAsync("flow-"+Guid.NewGuid().ToString("N"),deadline.Token).ConfigureAwait(false);
    var stream=new PoolChannelStream(channel);
    // The request header is written before returning. On failure both the wrapper and the channel
