@@ -29,7 +29,7 @@ public sealed class LinuxHostNetwork(Func<string, bool>? fileExists = null,
         // removes only a rule that matches in full. Both FORWARD rules go in at position 1, ahead
         // of existing rules, so the -i rule ends up above the conntrack rule. MASQUERADE rewrites
         // the source of subnet traffic leaving by any interface but the tunnel.
-        HostChange ip = new()
+        return new HostChange
         {
             Id = "aldalix.exit-node",
             Description = $"exit node for {subnet}",
@@ -62,7 +62,6 @@ public sealed class LinuxHostNetwork(Func<string, bool>? fileExists = null,
                                             { AllowFailure = true },
             ],
         };
-        return ip;
     }
 
     public HostChange EnableExitNode6(HostInterface tun, string subnetCidr6, string? uplinkName = null)
