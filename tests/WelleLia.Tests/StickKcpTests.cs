@@ -16,8 +16,8 @@ namespace WelleLia.Tests;
 [Collection("client")]
 public class StickKcpTests(ClientSession session)
 {
-    [Fact(Timeout = 60000)]
-    public async Task StickRequest_runs_the_http_steps_against_the_router_page()
+    // The router's web UI: an HttpListener on a free loopback port.
+    private static (HttpListener Listener, string Prefix) StartRouter()
     {
         HttpListener listener = null!;
         string prefix = "";
@@ -29,6 +29,13 @@ public class StickKcpTests(ClientSession session)
             try { listener.Start(); prefix = $"http://127.0.0.1:{port}"; }
             catch (HttpListenerException) { listener.Close(); }
         }
+        return (listener, prefix);
+    }
+
+    [Fact(Timeout = 60000)]
+    public async Task StickRequest_runs_the_http_steps_against_the_router_page()
+    {
+        var (listener, prefix) = StartRouter();
         var seen = new List<(string Path, string? Token, string Body)>();
         var md5Password = Convert.ToHexString(MD5.HashData("secret"u8)).ToLowerInvariant();
         // A router that accepts only an md5-hashed password and wants its session token in a header.
@@ -80,16 +87,7 @@ public class StickKcpTests(ClientSession session)
     [Fact(Timeout = 60000)]
     public async Task StickRequest_goes_on_when_the_expected_value_is_missing()
     {
-        HttpListener listener = null!;
-        string prefix = "";
-        for (int attempt = 0; attempt < 20 && prefix == ""; attempt++)
-        {
-            var port = Random.Shared.Next(20000, 60000);
-            listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            try { listener.Start(); prefix = $"http://127.0.0.1:{port}"; }
-            catch (HttpListenerException) { listener.Close(); }
-        }
+        var (listener, prefix) = StartRouter();
         var seen = new List<string>();
         // A router whose status answer lacks the field the step expects.
         _ = Task.Run(async () =>
