@@ -156,8 +156,7 @@ namespace WelleLia.Connections
 
         public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channelNumber, DeliveryMethod deliveryMethod)
         {
-            // Only the first frame of each datagram is read. Data, Pause and Resume frames are
-            // ignored.
+            // Only the first frame of each datagram is read. Pause and Resume frames are ignored.
             if (!Framing.TryParse(reader.RawData.AsSpan(reader.UserDataOffset, reader.UserDataSize),
                     out var type, out int streamId, out var payload))
             {
@@ -180,11 +179,12 @@ namespace WelleLia.Connections
                     }
                     break;
 
-                // Close a stream.
+                // Relay data to its stream.
                 case FrameType.Data:
                     if (_streams.TryGetValue(streamId, out var target)) _ = target.OnDataFast(payload);
                     break;
 
+                // Close a stream.
                 case FrameType.Fin:
                     if (_streams.TryRemove(streamId, out var removed)) { try { removed.OnFin(); } catch { } try { removed.Dispose(); } catch { } }
                     break;
