@@ -369,7 +369,9 @@ public partial class FileServer
             return;
         }
 
-        _bitwardenModule = new BitwardenModule(_config, _userManager.HasUser);
+        // Restricted registration takes a file server user's e-mail only from a request signed in as that user.
+        _bitwardenModule = new BitwardenModule(_config, _userManager.HasUser,
+            (ctx, email) => _userManager.ValidateSession(HttpHelpers.GetSessionToken(ctx.Request))?.Username == email);
         _bitwardenModule.LogMessage += (_, msg) => LogMessage?.Invoke(this, msg);
     }
 

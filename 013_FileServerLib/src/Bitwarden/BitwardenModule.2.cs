@@ -28,7 +28,8 @@ public sealed class BitwardenModule
     private readonly BitwardenAccountService _accounts;
     private readonly BitwardenTokenService _tokens;
 
-    public BitwardenModule(FileServerConfig config, Func<string, bool>? fileServerUserExists)
+    public BitwardenModule(FileServerConfig config, Func<string, bool>? fileServerUserExists,
+                           Func<HttpListenerContext, string, bool>? registrationAuthorizer = null)
     {
         // Read through a delegate on each request, so changing the config value turns the
         // notifications hub on or off without rebuilding the module.
@@ -48,7 +49,7 @@ public sealed class BitwardenModule
         // For example, 0 becomes 1 hour and 12 stays 12 hours.
         TimeSpan tokenLifetime = TimeSpan.FromHours(Math.Max(1, config.BitwardenAccessTokenHours));
 
-        _identity = new BwIdentityHandlers(accounts, tokens, tokenLifetime, () => config.BitwardenAllowRegistration, fileServerUserExists);
+        _identity = new BwIdentityHandlers(accounts, tokens, tokenLifetime, () => config.BitwardenAllowRegistration, fileServerUserExists, registrationAuthorizer);
         _accountsHandlers = new BwAccountsHandlers(accounts, tokens, vault);
         _sync = new BwSyncHandlers(accounts, tokens, vault, sends, () => config.BitwardenPublicUrl);
         _ciphers = new BwCiphersHandlers(accounts, tokens, vault, () => config.BitwardenPublicUrl);

@@ -72,6 +72,22 @@ public sealed class BitwardenTests
     }
 
     [Fact]
+    public async Task Restricted_registration_takes_a_user_email_only_when_signed_in_as_that_user()
+    {
+        var body = new { email = BwImServer.AdminName, masterPasswordHash = "client-hash", userSymmetricKey = "2.enc|key|mac", kdf = 0, kdfIterations = 600000 };
+        _srv.Config.BitwardenAllowRegistration = false;
+        try
+        {
+            using var anon = _srv.Client();
+            Assert.Equal(HttpStatusCode.BadRequest, (await anon.PostAsync("/identity/accounts/register/finish", BwImServer.Json(body))).StatusCode);
+            using var user = _srv.Client();   // keeps the file server's session cookie
+            (await user.PostAsync("/api/login", BwImServer.Json(new { username = BwImServer.AdminName, password = BwImServer.AdminPassword }))).EnsureSuccessStatusCode();
+            Assert.True((await user.PostAsync("/identity/accounts/register/finish", BwImServer.Json(body))).IsSuccessStatusCode);
+        }
+        finally { _srv.Config.BitwardenAllowRegistration = true; }
+    }
+
+    [Fact]
     public async Task Two_factor_setup_then_login_needs_a_fresh_code()
     {
         var email = NewEmail();

@@ -12,19 +12,24 @@ internal sealed class BwIdentityHandlers
     private readonly TimeSpan _accessTokenLifetime;
     private readonly Func<bool> _allowOpenRegistration;
     private readonly Func<string, bool> _fileServerUserExists;
+    // Decides registration for an e-mail that matches a file server user: returns false to refuse.
+    // Null accepts any user-matching e-mail.
+    private readonly Func<HttpListenerContext, string, bool>? _registrationAuthorizer;
 
     public BwIdentityHandlers(
         BitwardenAccountService accounts,
         BitwardenTokenService tokens,
         TimeSpan accessTokenLifetime,
         Func<bool> allowOpenRegistration,
-        Func<string, bool> fileServerUserExists)
+        Func<string, bool> fileServerUserExists,
+        Func<HttpListenerContext, string, bool>? registrationAuthorizer = null)
     {
         _accounts = accounts;
         _tokens = tokens;
         _accessTokenLifetime = accessTokenLifetime;
         _allowOpenRegistration = allowOpenRegistration;
         _fileServerUserExists = fileServerUserExists;
+        _registrationAuthorizer = registrationAuthorizer;
     }
 
     public async Task HandlePreloginAsync(HttpListenerContext ctx)
@@ -362,8 +367,9 @@ internal sealed class BwIdentityHandlers
         }
 
         // The same restriction as the verification step is checked again, so calling finish
-        // directly cannot skip it.
-        if (!_allowOpenRegistration() && !_fileServerUserExists(request.Email))
+        // directly cannot skip it; the authorizer, if set, must also let this request in.
+        if (!_allowOpenRegistration() && (!_fileServerUserExists(request.Email)
+                                          || _registrationAuthorizer?.Invoke(ctx, request.Email) == false))
         {
             await BwHttp.WriteApiErrorAsync(ctx, "Registration is restricted to existing server users.");
             return null;
