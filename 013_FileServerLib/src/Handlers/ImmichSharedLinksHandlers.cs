@@ -233,6 +233,17 @@ namespace FileServerLib.Handlers
                 }
                 catch { }
 
+                // Only the owner may share an album or assets through a link: someone else's album is
+                // refused and someone else's assets are skipped.
+                if (!string.IsNullOrWhiteSpace(albumId) && (await _assetService.GetAlbumAsync(albumId))?.OwnerId != user.Username)
+                {
+                    ctx.Response.StatusCode = 403;
+                    await SendJson(ctx.Response, new { error = "Only the album owner can share it" });
+                    return;
+                }
+                for (var i = assetIds.Count - 1; i >= 0; i--)
+                    if ((await _assetService.GetAssetMetaAsync(assetIds[i]))?.OwnerId != user.Username) assetIds.RemoveAt(i);
+
                 var hasAlbum = !string.IsNullOrWhiteSpace(albumId);
                 var linkId = Guid.NewGuid().ToString();
                 var key = linkId.Replace("-", "").Substring(0, 16);
@@ -335,7 +346,9 @@ namespace FileServerLib.Handlers
                             var val = item.ValueKind == JsonValueKind.String
                                 ? item.GetString()
                                 : (item.TryGetProperty("id", out var idEl) ? idEl.GetString() : null);
-                            if (val != null && !record.AssetIds.Contains(val))
+                            // As at creation, only the caller's own assets are added.
+                            if (val != null && !record.AssetIds.Contains(val)
+                                && (await _assetService.GetAssetMetaAsync(val))?.OwnerId == user.Username)
                                 record.AssetIds.Add(val);
                         }
                     }

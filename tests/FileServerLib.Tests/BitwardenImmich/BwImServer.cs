@@ -22,6 +22,7 @@ public sealed class BwImServer : IDisposable
     public string Root { get; }
     public FileServerConfig Config { get; }
     public string BaseUrl { get; }
+    public FileServer Server => _server;
 
     public BwImServer()
     {

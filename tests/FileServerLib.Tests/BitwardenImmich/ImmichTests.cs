@@ -134,6 +134,24 @@ public sealed class ImmichTests
     }
 
     [Fact]
+    public async Task Shared_link_takes_only_the_callers_own_album_and_assets()
+    {
+        using var owner = await LoginAsync();
+        var id = await UploadIdAsync(owner, 7, "private.jpg", DateTime.UtcNow.AddDays(-1));
+        var album = await BwImServer.ReadJson(await owner.PostAsync("/api/albums", BwImServer.Json(new { albumName = "Private", assetIds = new[] { id } })), HttpStatusCode.Created);
+        _srv.Server.UserManager.AddOrUpdateUser("linker", "Linker-pass-123", FileServerLib.Models.FilePermission.View);
+        using var anon = _srv.Client();
+        var login = await BwImServer.ReadJson(await anon.PostAsync("/api/auth/login", BwImServer.Json(new { email = "linker@localhost", password = "Linker-pass-123" })));
+        using var other = _srv.Client(login["accessToken"]!.GetValue<string>());
+
+        var albumLink = await other.PostAsync("/api/shared-links", BwImServer.Json(new { type = "ALBUM", albumId = album["id"]!.GetValue<string>() }));
+        Assert.Equal(HttpStatusCode.Forbidden, albumLink.StatusCode);
+        var link = await BwImServer.ReadJson(await other.PostAsync("/api/shared-links", BwImServer.Json(new { type = "INDIVIDUAL", assetIds = new[] { id } })), HttpStatusCode.Created);
+        var viewed = await BwImServer.ReadJson(await anon.GetAsync($"/api/shared-links/me?key={link["key"]!.GetValue<string>()}"));
+        Assert.Empty(viewed["assets"]!.AsArray());
+    }
+
+    [Fact]
     public async Task Tags_stacks_duplicates_and_trash()
     {
         using var c = await LoginAsync();
