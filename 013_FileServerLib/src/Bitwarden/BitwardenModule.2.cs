@@ -50,7 +50,7 @@ public sealed class BitwardenModule
         TimeSpan tokenLifetime = TimeSpan.FromHours(Math.Max(1, config.BitwardenAccessTokenHours));
 
         _identity = new BwIdentityHandlers(accounts, tokens, tokenLifetime, () => config.BitwardenAllowRegistration, fileServerUserExists, registrationAuthorizer);
-        _accountsHandlers = new BwAccountsHandlers(accounts, tokens, vault);
+        _accountsHandlers = new BwAccountsHandlers(accounts, tokens, vault, sends: sends);
         _sync = new BwSyncHandlers(accounts, tokens, vault, sends, () => config.BitwardenPublicUrl);
         _ciphers = new BwCiphersHandlers(accounts, tokens, vault, () => config.BitwardenPublicUrl);
         // Re-raises cipher handler log lines under this module's event, so a host subscribes in

@@ -51,7 +51,7 @@ public sealed class BitwardenModule
         _identity = new BwIdentityHandlers(_accounts, _tokens, accessTokenTtl,
             () => config.BitwardenAllowRegistration, fileServerUserExists, refreshTokens,
             registrationAuthorizer);
-        _accountsHandlers = new BwAccountsHandlers(_accounts, _tokens, vault, refreshTokens);
+        _accountsHandlers = new BwAccountsHandlers(_accounts, _tokens, vault, refreshTokens, sends);
         _sync = new BwSyncHandlers(_accounts, _tokens, vault, sends, () => config.BitwardenPublicUrl);
         _ciphers = new BwCiphersHandlers(_accounts, _tokens, vault, () => config.BitwardenPublicUrl);
         _ciphers.LogMessage += (_, msg) => LogMessage?.Invoke(this, msg);

@@ -168,6 +168,34 @@ public sealed class BitwardenTests
     }
 
     [Fact]
+    public async Task Key_rotation_stores_the_re_encrypted_items()
+    {
+        var email = NewEmail();
+        await RegisterAsync(email);
+        var (access, _) = await LoginAsync(email);
+        using var c = _srv.Client(access);
+        var deletionDate = DateTime.UtcNow.AddDays(1).ToString("o");
+        var folderId = (await BwImServer.ReadJson(await c.PostAsync("/api/folders", BwImServer.Json(new { name = "2.old|a|b" }))))["id"]!.GetValue<string>();
+        var cipherId = (await BwImServer.ReadJson(await c.PostAsync("/api/ciphers", BwImServer.Json(new { type = 2, name = "2.old|a|b", secureNote = new { type = 0 } }))))["id"]!.GetValue<string>();
+        var sendId = (await BwImServer.ReadJson(await c.PostAsync("/api/sends", BwImServer.Json(new { type = 0, name = "2.old|a|b", key = "2.k|a|b", text = new { text = "2.t|a|b", hidden = false }, deletionDate }))))["id"]!.GetValue<string>();
+
+        var rotate = await c.PostAsync("/api/accounts/key", BwImServer.Json(new
+        {
+            masterPasswordHash = "client-hash", key = "2.newkey|a|b", privateKey = "2.newpriv|a|b",
+            ciphers = new[] { new { id = cipherId, type = 2, name = "2.new|a|b", secureNote = new { type = 0 } } },
+            folders = new[] { new { id = folderId, name = "2.new|a|b" } },
+            sends = new[] { new { id = sendId, type = 0, name = "2.new|a|b", key = "2.k2|a|b", text = new { text = "2.t2|a|b", hidden = false }, deletionDate } }
+        }));
+        Assert.Equal(HttpStatusCode.OK, rotate.StatusCode);
+        using var renewed = _srv.Client((await LoginAsync(email)).Access);   // rotation ends the old tokens
+        var sync = await BwImServer.ReadJson(await renewed.GetAsync("/api/sync"));
+        Assert.Equal("2.newkey|a|b", sync["profile"]!["key"]!.GetValue<string>());
+        Assert.Equal("2.new|a|b", sync["folders"]![0]!["name"]!.GetValue<string>());
+        Assert.Equal("2.new|a|b", sync["ciphers"]![0]!["name"]!.GetValue<string>());
+        Assert.Equal("2.k2|a|b", sync["sends"]![0]!["key"]!.GetValue<string>());
+    }
+
+    [Fact]
     public async Task Text_send_is_readable_once_by_anyone_with_the_link()
     {
         var email = NewEmail();

@@ -20,9 +20,11 @@ internal sealed class BwAccountsHandlers
     /// valid.
     /// </summary>
     private readonly BwRefreshTokenStore? _refreshTokens;
+    /// <summary>May be null. Key rotation then leaves the sends as they are.</summary>
+    private readonly BitwardenSendService? _sends;
 
-    public BwAccountsHandlers(BitwardenAccountService accounts, BitwardenTokenService tokens, BitwardenVaultService vault, BwRefreshTokenStore? refreshTokens = null)
-        { _accounts = accounts; _tokens = tokens; _vault = vault; _refreshTokens = refreshTokens; }
+    public BwAccountsHandlers(BitwardenAccountService accounts, BitwardenTokenService tokens, BitwardenVaultService vault, BwRefreshTokenStore? refreshTokens = null, BitwardenSendService? sends = null)
+        { _accounts = accounts; _tokens = tokens; _vault = vault; _refreshTokens = refreshTokens; _sends = sends; }
 
     public async Task HandleProfileAsync(HttpListenerContext ctx)
     {
@@ -98,6 +100,13 @@ internal sealed class BwAccountsHandlers
         if (string.IsNullOrWhiteSpace(key)) { await BwHttp.WriteApiErrorAsync(ctx, "Key is required.", 400); return; }
         var privateKey = root?["privateKey"]?.GetValue<string>();
         _accounts.RotateKey(account, key, privateKey);
+        // The request carries the vault items re-encrypted under the new key; each replaces its stored copy.
+        foreach (var c in root?["ciphers"] as JsonArray ?? new JsonArray())
+            if (c is JsonObject cipher && cipher["id"]?.GetValue<string>() is { } cipherId) _vault.UpdateCipher(account.Id, cipherId, cipher);
+        foreach (var f in root?["folders"] as JsonArray ?? new JsonArray())
+            if (f?["id"]?.GetValue<string>() is { } folderId) _vault.UpdateFolder(account.Id, folderId, f["name"]?.GetValue<string>());
+        foreach (var s in root?["sends"] as JsonArray ?? new JsonArray())
+            if (s is JsonObject send && send["id"]?.GetValue<string>() is { } sendId) _sends?.UpdateSend(account.Id, sendId, send);
         // Key rotation also drops every refresh family of the account.
         _refreshTokens?.RevokeAccount(account.Id);
         await BwHttp.WriteEmptyAsync(ctx, 200);
