@@ -203,6 +203,7 @@ public class UserManager : IDisposable
                     CreatedAt = createdAt,
                     ExpiresAt = session.ExpiresAt,
                     AbsoluteExpiresAt = absolute,
+                    Lifetime = session.Lifetime,
                     EncryptionKey = encryptionKey,
                     DeviceOS = string.IsNullOrWhiteSpace(session.DeviceOS) ? null : session.DeviceOS,
                     DeviceType = string.IsNullOrWhiteSpace(session.DeviceType) ? null : session.DeviceType,
@@ -251,6 +252,7 @@ public class UserManager : IDisposable
                     CreatedAt = session.CreatedAt,
                     ExpiresAt = session.ExpiresAt,
                     AbsoluteExpiresAt = session.AbsoluteExpiresAt,
+                    Lifetime = session.Lifetime,
                     EncryptionKey = null,
                     EncryptionKeyProtected = string.IsNullOrEmpty(session.EncryptionKey)
                         ? null
@@ -296,6 +298,7 @@ public class UserManager : IDisposable
             CreatedAt = now,
             ExpiresAt = now.Add(timeout),
             AbsoluteExpiresAt = now.Add(absoluteAge),
+            Lifetime = timeout,
             EncryptionKey = encryptionKey,
             DeviceOS = string.IsNullOrWhiteSpace(deviceOS) ? null : deviceOS.Trim(),
             DeviceType = string.IsNullOrWhiteSpace(deviceType) ? null : deviceType.Trim(),
@@ -1143,8 +1146,9 @@ public class UserManager : IDisposable
         }
 
         // Sliding expiry, capped at the session's own absolute limit; the step keeps a busy
-        // client from rewriting the store on every request.
-        var newExpiry = now.Add(_sessionTimeout);
+        // client from rewriting the store on every request. A session asked for a shorter
+        // lifetime than the timeout slides by that lifetime.
+        var newExpiry = now.Add(session.Lifetime is { } own && own < _sessionTimeout ? own : _sessionTimeout);
         // Example with the 24 hour timeout: a session expiring in 23h59m30s is not extended,
         // because the new expiry is only 30 seconds later, under SlideStep. A 30-day remember-me
         // expiry stays as it is until fewer than 24 hours remain.
@@ -2616,6 +2620,8 @@ public class UserManager : IDisposable
         public string AppVersion { get; init; }
         public string Id { get; init; }
         public DateTime? AbsoluteExpiresAt { get; init; }
+        /// <summary>Sliding lifetime the session was created with; null for sessions stored before it was kept.</summary>
+        public TimeSpan? Lifetime { get; init; }
         public DateTime? LastUsedAt { get; init; }
         public string ClientAddress { get; init; }
         public string AuthMethod { get; init; }
@@ -2659,6 +2665,7 @@ public class UserManager : IDisposable
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
         public DateTime ExpiresAt { get; set; } = DateTime.UtcNow;
         public DateTime? AbsoluteExpiresAt { get; set; }
+        public TimeSpan? Lifetime { get; set; }
         public string EncryptionKey { get; set; }
         public string EncryptionKeyProtected { get; set; }
         public string DeviceOS { get; set; }

@@ -201,6 +201,16 @@ public sealed class ImmichTests
     }
 
     [Fact]
+    public async Task A_session_created_with_a_duration_keeps_it_when_used()
+    {
+        using var c = await LoginAsync();
+        var created = await BwImServer.ReadJson(await c.PostAsync("/api/sessions", BwImServer.Json(new { duration = 3600 })), HttpStatusCode.Created);
+        using var s = _srv.Client(created["token"]!.GetValue<string>());
+        var own = (await BwImServer.ReadJson(await s.GetAsync("/api/sessions"))).AsArray().First(x => x!["current"]!.GetValue<bool>())!;
+        Assert.True(DateTime.Parse(own["expiresAt"]!.GetValue<string>()).ToUniversalTime() < DateTime.UtcNow.AddHours(2));
+    }
+
+    [Fact]
     public async Task Socket_io_polling_handshake()
     {
         using var c = await LoginAsync();
