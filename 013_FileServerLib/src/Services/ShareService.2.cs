@@ -29,7 +29,8 @@ public class ShareService
                 FilePath    = filePath,
                 FileName    = fileName,
                 ExpiresAt   = expiresAt,
-                Password    = password,
+                // Hashed at rest (PasswordHashing); the plain text is not kept.
+                Password    = string.IsNullOrEmpty(password) ? null : PasswordHashing.Hash(password),
                 MaxDownloads= maxDownloads
             };
             _sharedLinks[link.Id] = link;
