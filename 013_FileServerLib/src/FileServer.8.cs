@@ -1596,13 +1596,9 @@ public class FileServer : IDisposable
         var now = DateTime.UtcNow;
         retryAfterSeconds = 60;
 
-        // The first entry of X-Forwarded-For becomes the key when the header is present. Otherwise
-        // the socket address is used, and "unknown" when the endpoint is missing, so all such
-        // requests share one bucket.
-        var forwarded = request.Headers["X-Forwarded-For"];
-        var clientKey = string.IsNullOrWhiteSpace(forwarded)
-            ? request.RemoteEndPoint?.Address.ToString() ?? "unknown"
-            : forwarded.Split(',')[0].Trim();
+        // The client address as ClientIp resolves it: X-Forwarded-For counts only from a loopback
+        // proxy, and "unknown" when the endpoint is missing, so all such requests share one bucket.
+        var clientKey = ClientIp.Get(request);
 
         // ConcurrentDictionary alone would not keep the read, compare and write below atomic, so
         // the whole check runs under one lock. PruneTransientState takes the same lock.
