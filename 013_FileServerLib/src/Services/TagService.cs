@@ -16,6 +16,7 @@ public class TagService
     private Dictionary<string, FileTag> _tags = new();
     private Dictionary<string, FileMetadata> _metadata = new();
     private readonly SemaphoreSlim _lock = new(1, 1);
+    private bool _tagsUnreadable;
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
@@ -443,6 +444,8 @@ public class TagService
         {
             LogMessage?.Invoke(this, $"Error loading tags: {ex.Message}");
             _tags = new Dictionary<string, FileTag>();
+            // An existing tags.json that could not be read is never written over from this empty set.
+            _tagsUnreadable = File.Exists(_tagsFile);
         }
     }
 
@@ -455,6 +458,8 @@ public class TagService
     {
         try
         {
+            if (_tagsUnreadable)
+                throw new InvalidOperationException("tags.json could not be read at startup and is left as it is");
             var json = JsonSerializer.Serialize(_tags.Values.ToList(), JsonOptions);
             await File.WriteAllTextAsync(_tagsFile, json);
         }

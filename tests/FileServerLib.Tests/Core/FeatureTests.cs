@@ -35,6 +35,19 @@ public class FeatureTests
     }
 
     [Fact]
+    public async Task UnreadableTagFileIsNotOverwritten()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var file = Path.Combine(dir, ".metadata", "tags.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, "[{\"id\":\"a\",\"name\":\"A\"},{\"id\":\"a\",\"name\":\"B\"}]");
+        var tags = new FileServerLib.Services.TagService(dir);
+        await Assert.ThrowsAnyAsync<Exception>(() => tags.CreateOrUpdateTag("new", "#fff"));
+        Assert.Contains("\"B\"", File.ReadAllText(file));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public async Task ArchivesAreCreatedPreviewedAndExtracted()
     {
         await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=zipme", null));
