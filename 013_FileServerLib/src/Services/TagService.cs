@@ -509,9 +509,8 @@ public class TagService
 
     /// <summary>
     /// Rewrites every metadata entry, not just the one that changed, so the cost of each edit grows
-    /// with the number of tagged files. Errors are logged and swallowed here, unlike SaveTags. A
-    /// failed write therefore leaves the in-memory state ahead of the disk without the caller
-    /// knowing.
+    /// with the number of tagged files. Like SaveTags, errors are logged and rethrown, so a failed
+    /// write reaches the caller, though the in-memory state is already ahead of the disk.
     /// </summary>
     private async Task SaveMetadata()
     {
@@ -532,6 +531,7 @@ public class TagService
         catch (Exception ex)
         {
             LogMessage?.Invoke(this, $"Error saving metadata: {ex.Message}");
+            throw;
         }
     }
 

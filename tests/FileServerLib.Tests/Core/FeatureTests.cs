@@ -48,6 +48,17 @@ public class FeatureTests
     }
 
     [Fact]
+    public async Task FailedMetadataWriteIsReported()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var tags = new FileServerLib.Services.TagService(dir);
+        var name = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes("a.txt"))) + ".meta.json";
+        Directory.CreateDirectory(Path.Combine(dir, ".metadata", name));
+        await Assert.ThrowsAnyAsync<Exception>(() => tags.SetFileRating("a.txt", 3));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public async Task ArchivesAreCreatedPreviewedAndExtracted()
     {
         await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=zipme", null));
