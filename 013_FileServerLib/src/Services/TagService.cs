@@ -338,42 +338,50 @@ public class TagService
     {
         var results = new List<TagSearchResult>();
 
-        foreach (var kvp in _metadata)
+        _lock.Wait();
+        try
         {
-            var metadata = kvp.Value;
-            
-            // With matchAll and an empty id list, All returns true and every file matches. Without
-            // matchAll, an empty list matches nothing.
-            bool matches = matchAll 
-                ? tagIds.All(id => metadata.TagIds.Contains(id))
-                : tagIds.Any(id => metadata.TagIds.Contains(id));
-
-            if (matches)
+            foreach (var kvp in _metadata)
             {
-                var fullPath = Path.Combine(_rootDirectory, metadata.Path);
-                // Entries whose file or folder is gone are left out of the results but stay in the
-                // metadata store. For a folder, FileInfo.Exists is false, so Size is 0 and
-                // Modified is DateTime.MinValue.
-                if (File.Exists(fullPath) || Directory.Exists(fullPath))
+                var metadata = kvp.Value;
+            
+                // With matchAll and an empty id list, All returns true and every file matches. Without
+                // matchAll, an empty list matches nothing.
+                bool matches = matchAll 
+                    ? tagIds.All(id => metadata.TagIds.Contains(id))
+                    : tagIds.Any(id => metadata.TagIds.Contains(id));
+
+                if (matches)
                 {
-                    var info = new FileInfo(fullPath);
-                    results.Add(new TagSearchResult
+                    var fullPath = Path.Combine(_rootDirectory, metadata.Path);
+                    // Entries whose file or folder is gone are left out of the results but stay in the
+                    // metadata store. For a folder, FileInfo.Exists is false, so Size is 0 and
+                    // Modified is DateTime.MinValue.
+                    if (File.Exists(fullPath) || Directory.Exists(fullPath))
                     {
-                        Path = metadata.Path,
-                        Name = Path.GetFileName(metadata.Path),
-                        IsDirectory = Directory.Exists(fullPath),
-                        Size = info.Exists ? info.Length : 0,
-                        Modified = info.Exists ? info.LastWriteTimeUtc : DateTime.MinValue,
-                        Tags = metadata.TagIds
-                            .Select(id => _tags.GetValueOrDefault(id))
-                            .Where(t => t != null)
-                            .Cast<FileTag>()
-                            .ToList(),
-                        Rating = metadata.Rating,
-                        Notes = metadata.Notes
-                    });
+                        var info = new FileInfo(fullPath);
+                        results.Add(new TagSearchResult
+                        {
+                            Path = metadata.Path,
+                            Name = Path.GetFileName(metadata.Path),
+                            IsDirectory = Directory.Exists(fullPath),
+                            Size = info.Exists ? info.Length : 0,
+                            Modified = info.Exists ? info.LastWriteTimeUtc : DateTime.MinValue,
+                            Tags = metadata.TagIds
+                                .Select(id => _tags.GetValueOrDefault(id))
+                                .Where(t => t != null)
+                                .Cast<FileTag>()
+                                .ToList(),
+                            Rating = metadata.Rating,
+                            Notes = metadata.Notes
+                        });
+                    }
                 }
             }
+        }
+        finally
+        {
+            _lock.Release();
         }
 
         return results;
@@ -383,30 +391,38 @@ public class TagService
     {
         var results = new List<TagSearchResult>();
 
-        // A minRating of 0 or below includes unrated entries, since Rating is never negative here.
-        foreach (var metadata in _metadata.Where(m => m.Value.Rating >= minRating))
+        _lock.Wait();
+        try
         {
-            var m = metadata.Value;
-            var fullPath = Path.Combine(_rootDirectory, m.Path);
-            if (File.Exists(fullPath) || Directory.Exists(fullPath))
+            // A minRating of 0 or below includes unrated entries, since Rating is never negative here.
+            foreach (var metadata in _metadata.Where(m => m.Value.Rating >= minRating))
             {
-                var info = new FileInfo(fullPath);
-                results.Add(new TagSearchResult
+                var m = metadata.Value;
+                var fullPath = Path.Combine(_rootDirectory, m.Path);
+                if (File.Exists(fullPath) || Directory.Exists(fullPath))
                 {
-                    Path = m.Path,
-                    Name = Path.GetFileName(m.Path),
-                    IsDirectory = Directory.Exists(fullPath),
-                    Size = info.Exists ? info.Length : 0,
-                    Modified = info.Exists ? info.LastWriteTimeUtc : DateTime.MinValue,
-                    Tags = m.TagIds
-                        .Select(id => _tags.GetValueOrDefault(id))
-                        .Where(t => t != null)
-                        .Cast<FileTag>()
-                        .ToList(),
-                    Rating = m.Rating,
-                    Notes = m.Notes
-                });
+                    var info = new FileInfo(fullPath);
+                    results.Add(new TagSearchResult
+                    {
+                        Path = m.Path,
+                        Name = Path.GetFileName(m.Path),
+                        IsDirectory = Directory.Exists(fullPath),
+                        Size = info.Exists ? info.Length : 0,
+                        Modified = info.Exists ? info.LastWriteTimeUtc : DateTime.MinValue,
+                        Tags = m.TagIds
+                            .Select(id => _tags.GetValueOrDefault(id))
+                            .Where(t => t != null)
+                            .Cast<FileTag>()
+                            .ToList(),
+                        Rating = m.Rating,
+                        Notes = m.Notes
+                    });
+                }
             }
+        }
+        finally
+        {
+            _lock.Release();
         }
 
         return results.OrderByDescending(r => r.Rating).ToList();

@@ -59,6 +59,21 @@ public class FeatureTests
     }
 
     [Fact]
+    public async Task TagReadsRunWhileTagsAreAdded()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var tags = new FileServerLib.Services.TagService(dir);
+        var adding = Task.Run(async () => { for (int i = 0; i < 100; i++) await tags.AddTagsToFile($"f{i}.txt", new() { "work" }); });
+        while (!adding.IsCompleted)
+        {
+            tags.SearchByTags(new() { "work" });
+            tags.SearchByRating(0);
+        }
+        await adding;
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public async Task ArchivesAreCreatedPreviewedAndExtracted()
     {
         await CoreServer.ReadJson(await A.PostAsync("/api/createfolder?path=/&name=zipme", null));
