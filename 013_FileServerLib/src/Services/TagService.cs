@@ -279,30 +279,38 @@ public class TagService
     }
 
     /// <summary>
-    /// Reads without taking the lock, so this can run while a locked writer is changing the same
-    /// dictionaries.
+    /// Reads under the lock, so a lookup never meets a writer halfway through changing the
+    /// dictionary.
     /// </summary>
     public FileMetadata? GetFileMetadata(string relativePath)
     {
         var normalized = NormalizePath(relativePath);
-        var found = _metadata.TryGetValue(normalized, out var metadata);
+        _lock.Wait();
+        try
+        {
+            var found = _metadata.TryGetValue(normalized, out var metadata);
         
-        // Debug logging
-        if (!found && _metadata.Count > 0)
-        {
-            LogMessage?.Invoke(this, $"[TagService] GetFileMetadata: '{relativePath}' -> normalized: '{normalized}' NOT FOUND");
-            // Show what keys exist for debugging
-            LogMessage?.Invoke(this, $"[TagService] Available paths: {string.Join(", ", _metadata.Keys.Take(10))}");
-        }
-        else if (found && metadata != null)
-        {
-            if (metadata.TagIds?.Count > 0)
+            // Debug logging
+            if (!found && _metadata.Count > 0)
             {
-                LogMessage?.Invoke(this, $"[TagService] GetFileMetadata: '{normalized}' FOUND with {metadata.TagIds.Count} tags");
+                LogMessage?.Invoke(this, $"[TagService] GetFileMetadata: '{relativePath}' -> normalized: '{normalized}' NOT FOUND");
+                // Show what keys exist for debugging
+                LogMessage?.Invoke(this, $"[TagService] Available paths: {string.Join(", ", _metadata.Keys.Take(10))}");
             }
-        }
+            else if (found && metadata != null)
+            {
+                if (metadata.TagIds?.Count > 0)
+                {
+                    LogMessage?.Invoke(this, $"[TagService] GetFileMetadata: '{normalized}' FOUND with {metadata.TagIds.Count} tags");
+                }
+            }
         
-        return metadata;
+            return metadata;
+        }
+        finally
+        {
+            _lock.Release();
+        }
     }
 
     public FileMetadataWithTags? GetFileMetadataWithTags(string relativePath)

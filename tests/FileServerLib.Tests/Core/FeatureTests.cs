@@ -63,12 +63,16 @@ public class FeatureTests
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var tags = new FileServerLib.Services.TagService(dir);
+        tags.LogMessage += (_, _) => { };
         var adding = Task.Run(async () => { for (int i = 0; i < 100; i++) await tags.AddTagsToFile($"f{i}.txt", new() { "work" }); });
         while (!adding.IsCompleted)
         {
             tags.SearchByTags(new() { "work" });
             tags.SearchByRating(0);
         }
+        await adding;
+        adding = Task.Run(async () => { for (int i = 0; i < 50; i++) await tags.SetFileRating($"g{i}.txt", 1); });
+        while (!adding.IsCompleted) tags.GetFileMetadata("missing.txt");
         await adding;
         Directory.Delete(dir, true);
     }
