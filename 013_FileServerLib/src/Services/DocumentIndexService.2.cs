@@ -79,7 +79,7 @@ public class DocumentIndexService : IDisposable
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not RegexParseException)
                 {
                     LogMessage?.Invoke(this, $"Error searching in {file}: {ex.Message}");
                 }
@@ -243,8 +243,9 @@ public class DocumentIndexService : IDisposable
                     break;
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not RegexParseException)
         {
+            // A malformed pattern is not a per-file error; it reaches the caller of SearchAsync.
             LogMessage?.Invoke(this, $"Regex error in {filePath}: {ex.Message}");
         }
 
