@@ -475,13 +475,12 @@ namespace FileServerLib.Services
                 var filePath = Path.Combine(versionDir, fileName);
                 
                 var json = JsonSerializer.Serialize(version);
-                // Errors are swallowed, so a version that failed to save still appears in memory
-                // and is lost on restart.
                 File.WriteAllText(filePath, json);
             }
             catch (Exception)
             {
-                // Ignore persistence errors
+                // The caller is told, so a version without a record on disk is not reported as saved.
+                throw;
             }
         }
         
