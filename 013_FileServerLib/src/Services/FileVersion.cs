@@ -3,7 +3,7 @@ namespace FileServerLib.Services;
 /// <summary>One saved version of a text file. Content is filled in only when a version is hydrated from the blob store.</summary>
 public class FileVersion
 {
-    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Id { get; set; } = Guid.NewGuid().ToString();
     public string FilePath { get; set; } = string.Empty;
     public string Content { get; set; } = string.Empty;
     public string ContentHash { get; set; } = string.Empty;

@@ -112,6 +112,17 @@ public class FileTests
     }
 
     [Fact]
+    public void VersionsAreReadBackAfterARestart()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var config = new FileServerLib.Models.FileServerConfig { RootDirectory = dir };
+        using (var before = new FileServerLib.Services.VersionService(config)) before.SaveVersion("/kept.txt", "one");
+        using var after = new FileServerLib.Services.VersionService(config);
+        Assert.Single(after.GetVersions("/kept.txt"));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public async Task DeletedFilesGoToTheRecycleBinAndCanBeRestored()
     {
         await _s.UploadAsync("/", ("recycled.txt", "keep me"));
