@@ -13,11 +13,11 @@ public sealed class ImmichTests
     private readonly BwImServer _srv;
     public ImmichTests(BwImServer srv) => _srv = srv;
 
-    private async Task<HttpClient> LoginAsync()
+    private async Task<HttpClient> LoginAsync(string name = BwImServer.AdminName, string password = BwImServer.AdminPassword)
     {
         using var anon = _srv.Client();
         var login = await BwImServer.ReadJson(await anon.PostAsync("/api/auth/login",
-            BwImServer.Json(new { email = BwImServer.AdminName + "@localhost", password = BwImServer.AdminPassword })));
+            BwImServer.Json(new { email = name + "@localhost", password })));
         return _srv.Client(login["accessToken"]!.GetValue<string>());
     }
 
@@ -140,13 +140,12 @@ public sealed class ImmichTests
         var id = await UploadIdAsync(owner, 7, "private.jpg", DateTime.UtcNow.AddDays(-1));
         var album = await BwImServer.ReadJson(await owner.PostAsync("/api/albums", BwImServer.Json(new { albumName = "Private", assetIds = new[] { id } })), HttpStatusCode.Created);
         _srv.Server.UserManager.AddOrUpdateUser("linker", "Linker-pass-123", FileServerLib.Models.FilePermission.View);
-        using var anon = _srv.Client();
-        var login = await BwImServer.ReadJson(await anon.PostAsync("/api/auth/login", BwImServer.Json(new { email = "linker@localhost", password = "Linker-pass-123" })));
-        using var other = _srv.Client(login["accessToken"]!.GetValue<string>());
+        using var other = await LoginAsync("linker", "Linker-pass-123");
 
         var albumLink = await other.PostAsync("/api/shared-links", BwImServer.Json(new { type = "ALBUM", albumId = album["id"]!.GetValue<string>() }));
         Assert.Equal(HttpStatusCode.Forbidden, albumLink.StatusCode);
         var link = await BwImServer.ReadJson(await other.PostAsync("/api/shared-links", BwImServer.Json(new { type = "INDIVIDUAL", assetIds = new[] { id } })), HttpStatusCode.Created);
+        using var anon = _srv.Client();
         var viewed = await BwImServer.ReadJson(await anon.GetAsync($"/api/shared-links/me?key={link["key"]!.GetValue<string>()}"));
         Assert.Empty(viewed["assets"]!.AsArray());
     }
